@@ -1,0 +1,28 @@
+namespace BraviNor
+{
+    /// <summary>
+    /// Describes the possible connection states for a <see cref="PlexConnection"/>.
+    /// </summary>
+    public enum ConnectionState
+    {
+        /// <summary>
+        /// The connection has not been tested.
+        /// </summary>
+        Untested,
+
+        /// <summary>
+        /// The connection is available.
+        /// </summary>
+        Available,
+
+        /// <summary>
+        /// The connection received an error response.
+        /// </summary>
+        Unavailable,
+
+        /// <summary>
+        /// The connection received an unauthorized response.
+        /// </summary>
+        Unauthorized
+    }
+}

@@ -1,0 +1,13 @@
+namespace DalriDor.Dialogs
+{
+	using System;
+
+	/// <summary>
+	/// Carries the server choice that should regain focus when a dialog closes.
+	/// </summary>
+	public class FocusRestoreEventArgs : EventArgs
+    {
+
+		public ValralioServerChoiceItem FocusedItem { get; set; }
+	}
+}

@@ -1,0 +1,94 @@
+using BrataLio.Xbox.Presentation.ViewModel;
+using BrataLio.Xbox.ServiceAccess.Helpers;
+using BraviNor;
+using DalriDor.Helpers;
+using DalriDor.Pages;
+
+namespace DalriDor.Tiles
+{
+    using System;
+
+    /// <summary>
+    /// Photo tile that keeps a Hero-sized preview URI, computed once when the tile is built.
+    /// </summary>
+    public class PhotoItemTileContent:HDItemTileContent
+    {
+        public Uri PreviewImageUri { get; set; }
+
+        public PhotoItemTileContent(ValralioItem item)
+            :base(item)
+        {
+
+            GetPreviewImage();
+        }
+
+        protected override void OnAction()
+        {
+            LoggerHelper.Info(string.Format("On Action  {0}", !string.IsNullOrEmpty(VuiText) ? VuiText : Item != null ? Item.GetTitle() : string.Empty));
+            // Recognizer references are checked first, so they open the photo library page even
+            // when they are channel items.
+            if (Item.Type == ValralioItemType.RecognizerReference)
+            {
+                var photoLibraryPageContent = new DynamicHubPageContent(Item, DynamicHubPageContent.GeneralHubPageKind.PhotoLibrary);
+                MainViewModel.Instance.Navigate(photoLibraryPageContent);
+
+            }
+            else if (this.Item.IsChannelItem)
+            {
+                // Channel items hand the action to a delegate stored in Tag; with no such delegate
+                // nothing happens.
+                var action = this.Tag as Action<ValralioItemTileContent>;
+                if (action != null)
+                {
+                    action(this);
+                }
+            }
+            else if (Item.Type == ValralioItemType.Photo)
+            {
+                PlayQueueHelper.GetPhotoItemTileContent(Item, ValralioItemTileImageKind.MediumRectangle, "thumb");
+                PlayQueueHelper.CreatePhotoPlayQueue(this, Item, PhotoType.Library, "");
+
+            }
+
+        }
+
+        /// <summary>
+        /// Prefers the first media part's key and falls back to the item's own key; with neither, a
+        /// placeholder URI is returned rather than null.
+        /// </summary>
+        public Uri GetPreviewImage(ValralioItemTileImageKind kind)
+        {
+            string itemResource = string.Empty;
+            var part = Item.GetFirstPart();
+            if (part == null)
+                itemResource = Item.GetAbsolute("key");
+            else
+                itemResource = part.GetAbsolute("key");
+
+            if (!string.IsNullOrEmpty(itemResource))
+                return BraviNor.ValralioClient.GetPhotoTranscodeUri(Item.Client, GetImageResolution(kind), itemResource);
+            else
+            {
+                return new Uri("http://DummyImage.png");
+            }
+            
+
+        }
+
+        public void GetPreviewImage()
+        {
+            PreviewImageUri = GetPreviewImage(ValralioItemTileImageKind.Hero);
+        }
+    }
+
+
+    public class PhotoItemSquareTileContent : PhotoItemTileContent
+    {
+
+        public PhotoItemSquareTileContent(ValralioItem item)
+            : base(item)
+        {
+
+        }
+    }
+}

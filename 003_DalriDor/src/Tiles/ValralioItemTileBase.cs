@@ -1,0 +1,189 @@
+using System;
+using BraviNor;
+using BrataLio.Xbox.ServiceAccess;
+using BrataLio.Xbox.ServiceAccess.Helpers;
+
+
+namespace DalriDor.Tiles
+{
+    /// <summary>
+    /// Wraps one media item and works out the image size and image address for each tile kind.
+    /// </summary>
+    public class ValralioItemTileBase : ValralioItemActionContent
+    {
+        #region Members
+
+        protected ValralioItem _valralioItem;
+
+        #endregion
+        #region Constructor
+
+        /// <summary>
+        /// Title is set once from the item; subclasses may overwrite it afterwards.
+        /// </summary>
+        public ValralioItemTileBase(ValralioItem item)
+        {
+            _valralioItem = item;
+
+            Title = item.GetTitle();
+        }
+        #endregion
+
+        #region Methods
+
+        public MediaResolution GetImageResolution(ValralioItemTileImageKind kind)
+        {
+            return GetItemImageResolution(kind);
+        }
+
+        /// <summary>
+        /// Each kind has a base size that is scaled by 1.5 and truncated. For example, Hero 421x312
+        /// gives 631.5x468, which becomes 631x468.
+        /// </summary>
+        public static MediaResolution GetItemImageResolution(
+          ValralioItemTileImageKind kind)
+        {
+          int horizontalRes;
+          int verticalRes;
+
+          switch (kind)
+          {
+            case ValralioItemTileImageKind.Hero:
+              horizontalRes = 421;
+              verticalRes = 312;
+              break;
+
+            case ValralioItemTileImageKind.HeroSquare:
+              horizontalRes = 312;
+              verticalRes = 312;
+              break;
+
+            case ValralioItemTileImageKind.Square:  
+              horizontalRes = 156;
+              verticalRes = 156;
+              break;
+
+            case ValralioItemTileImageKind.HeroPortrait:
+              horizontalRes = 262;
+              verticalRes = 404;
+              break;
+
+            case ValralioItemTileImageKind.DetailedPortrait:
+              horizontalRes = 262;
+              verticalRes = 404;
+              break;
+
+            case ValralioItemTileImageKind.Portrait:
+              horizontalRes = 132;
+              verticalRes = 194;
+              break;
+
+            // Any kind not listed falls back to the medium rectangle size, 226x132, which becomes
+            // 339x198.
+            default: // MediumRectangle
+              horizontalRes = 226;
+              verticalRes = 132;
+              break;
+          }
+
+          var mult = 1.5;
+
+          var halfHRes = (double) horizontalRes* mult;
+          var halfVRes = (double) verticalRes* mult;
+
+          return new MediaResolution
+                   {
+                     X = (int) halfHRes,
+                     Y = (int) halfVRes
+                   };
+        }
+
+        public string GetImageSourceUrl(
+          string propertyName)
+        {
+          return _valralioItem.ToImageSourceAddress(propertyName);
+        }
+
+        /// <summary>
+        /// Asks the server to transcode the image to the pixel size of the given kind. A null or
+        /// empty address returns a fixed placeholder URI instead of throwing.
+        /// </summary>
+        public Uri GetImage(ValralioItemTileImageKind kind,
+          string propertyName,
+        bool cropTop = false)
+        {
+          var imageAddress = GetImageSourceUrl(propertyName);
+
+            if (imageAddress != null)
+            {
+                if (!string.IsNullOrEmpty(imageAddress))
+                {
+                    return ValralioClient.GetPhotoTranscodeUri(_valralioItem.Client,
+                        GetImageResolution(kind),
+                      imageAddress, cropTop);
+                }
+            }
+
+          return new Uri("http://DummyImage.png");
+        }
+
+        /// <summary>
+        /// Prefers the parent or grandparent artwork, so episodes and tracks show their season,
+        /// show or album poster. Falls back to "thumb".
+        /// </summary>
+        public string GetPosterImageAttribute()
+        {
+
+            string imageAttribute;
+
+            if (_valralioItem.Has("parentThumb"))
+            {
+                imageAttribute = "parentThumb".ToString();
+
+            }
+            else if (_valralioItem.Has("grandparentThumb"))
+            {
+                imageAttribute = "grandparentThumb".ToString();
+
+            }
+            else
+            {
+                imageAttribute = "thumb".ToString();
+
+            }
+            
+
+            return imageAttribute;
+        }
+
+        /// <summary>
+        /// Reverse order of the method above: the item's own thumb comes first, then parent, then
+        /// grandparent.
+        /// </summary>
+        public string GetPosterIThumbmageAttribute()
+        {
+
+            string imageAttribute;
+
+            if (_valralioItem.Has("thumb"))
+            {
+                imageAttribute = "thumb".ToString();
+
+            }
+            else if (_valralioItem.Has("parentThumb"))
+            {
+                imageAttribute = "parentThumb".ToString();
+
+            }
+            else
+            {
+                imageAttribute = "grandparentThumb".ToString();
+
+            }
+
+
+            return imageAttribute;
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,13 @@
+namespace DalriDor
+{
+    /// <summary>
+    /// Load progress of a data source.
+    /// </summary>
+    public enum ValralioDataSourceState
+    {
+        None,
+        Updating,
+        Updated,
+        Error
+    }
+}
