@@ -1,4 +1,4 @@
-using BrataLio.Xbox.ServiceAccess.Helpers;
+using IdentityMine.Xbox.ServiceAccess.Helpers;
 using BraviNor;
 using System;
 using System.Collections.Generic;
@@ -55,7 +55,7 @@ namespace Valralio {
 	}
 
 	public class MediaChoice {
-		public ValralioMedia Media { get; set; }
+		public PlexMedia Media { get; set; }
 		public int MediaIndex { get; set; }
 
 		public List<PartDecision> Parts { get; set; }
@@ -66,7 +66,7 @@ namespace Valralio {
 		/// </summary>
 		internal PartDecision WorstPart { get; set; }
 
-		public MediaChoice(ValralioMedia media, int mediaIndex) {
+		public MediaChoice(PlexMedia media, int mediaIndex) {
 			this.Media = media;
 			this.MediaIndex = mediaIndex;
 			this.Parts = new List<PartDecision>();
@@ -76,7 +76,7 @@ namespace Valralio {
 	public class MediaDecisionEngine {
 		public ForceMediaDecision ForceMediaDecision { get; set; }
 
-		private ValralioItem item;
+		private PlexItem item;
 		private VideoQuality videoQuality;
 		private MediaNetworkLocation location;
 		private bool _shouldSkipCaptions;
@@ -137,7 +137,7 @@ namespace Valralio {
 			"com.plexapp.plugins.nbc"
 		};
 
-		public MediaDecisionEngine(ValralioItem item, bool shouldSkipCaptions, bool disableDirectStream, string session) {
+		public MediaDecisionEngine(PlexItem item, bool shouldSkipCaptions, bool disableDirectStream, string session) {
 			this.item = item;
 			this._shouldSkipCaptions = shouldSkipCaptions;
 			this._disableDirectStream = disableDirectStream;
@@ -150,7 +150,7 @@ namespace Valralio {
 			}
 		}
 
-		public ValralioItem Item {
+		public PlexItem Item {
 			get {
 				return this.item;
 			}
@@ -163,7 +163,7 @@ namespace Valralio {
 		public void ChooseMediaAsync(Action<MediaChoice> callback) {
 			List<MediaChoice> choices = new List<MediaChoice>();
 			for (int i = 0; i < this.item.Media.Count; i++) {
-				ValralioMedia media = this.item.Media[i];
+				PlexMedia media = this.item.Media[i];
 
 				// Don't play media that we know is inaccessible
 				if (media.IsAccessibilityKnown && !media.IsAccessible) {
@@ -194,8 +194,8 @@ namespace Valralio {
 		}
 
 		public PartPlaybackQuality ChoosePartPlaybackQuality(PartDecision decision) {
-			ValralioItem item = decision.Part.Parent.Parent;
-			BraviNor.ValralioClient client = BraviNor.ValralioClient.FromItem(item);
+			PlexItem item = decision.Part.Parent.Parent;
+			BraviNor.PlexClient client = BraviNor.PlexClient.FromItem(item);
 
 			// Behavior is fixed to Normal here, so the conservative path and the null return are
 			// not reached from this method.
@@ -306,14 +306,14 @@ namespace Valralio {
 			return this.CanDirectPlay(part, v, a, s, out transcodeInfo);
 		}
 
-		private MediaChoice ToChoice(ValralioMedia media, int mediaIndex) {
+		private MediaChoice ToChoice(PlexMedia media, int mediaIndex) {
 			MediaChoice choice = new MediaChoice(media, mediaIndex);
 			this.AnalyzeMedia(choice);
 			return choice;
 		}
 
 		private void AnalyzeMedia(MediaChoice choice) {
-			ValralioItem item = choice.Media.Parent;
+			PlexItem item = choice.Media.Parent;
 			int i = 0;
 			choice.Parts.Clear();
 
@@ -335,7 +335,7 @@ namespace Valralio {
 				// Source resolution is read for video items only; for direct play it becomes the
 				// decision resolution, so music parts get null.
 				if (item.IsVideoItem) {
-					BraviNor.ValralioStream stream = part.GetSelectedStream(BraviNor.ValralioStreamType.Video);
+					BraviNor.ValralioStream stream = part.GetSelectedStream(BraviNor.PlexStreamType.Video);
 					if (stream != null) {
 						partResolution = stream.GetResolution();
 					}
@@ -370,7 +370,7 @@ namespace Valralio {
 		/// reordering changes the reason shown.
 		/// </summary>
 		private bool CanDirectPlayPart(ValralioPart part, out MediaTranscodeInfo transcodeInfo, out ValralioProtocol directPlayProtocol) {
-			ValralioMedia media = part.Parent;
+			PlexMedia media = part.Parent;
 			string protocol = (media == null) ? string.Empty : media.Get("protocol");
 			directPlayProtocol = protocol.ToDirectPlayProtocol();
 			transcodeInfo = null;
@@ -458,7 +458,7 @@ namespace Valralio {
 				}
 			}
 
-			ValralioItem item = part.Parent.Parent;
+			PlexItem item = part.Parent.Parent;
 			string identifier = item.ContainerProperties.Get("identifier");
 			// Some channels are always transcoded whatever their format.
 			if (string.IsNullOrEmpty(identifier) == false && ForcedTranscodeChannels.Contains(identifier)) {
@@ -473,7 +473,7 @@ namespace Valralio {
 		}
 
 		private bool CanDirectPlay(ValralioPart part, ValralioStream video, ValralioStream audio, ValralioStream subtitle, out MediaTranscodeInfo transcodeInfo) {
-			ValralioMedia media = part.Parent;
+			PlexMedia media = part.Parent;
 			string protocol = (media == null) ? string.Empty : media.Get("protocol");
 			transcodeInfo = null;
 

@@ -21,7 +21,7 @@ namespace Valralio
 
         // Resolves the media URI and PMS to play.
         // null, null means media is not playable.
-        public void GetMediaSource(TimeSpan offset, Action<Uri, ValralioClient> callback)
+        public void GetMediaSource(TimeSpan offset, Action<Uri, PlexClient> callback)
         {
             // Playback disallowed short-circuits before any server lookup, reporting null for both
             // address and client.
@@ -34,8 +34,8 @@ namespace Valralio
             ValralioPart part = Decision.Part;
             // The owning item is two levels up from the part; it picks the hosting client and the
             // media type.
-            ValralioItem item = part.Parent.Parent;
-            ValralioClient partClient = ValralioClient.FromItem(item);
+            PlexItem item = part.Parent.Parent;
+            PlexClient partClient = PlexClient.FromItem(item);
 
             // We send the user directly to the server if the video can sustain it via direct play. Otherwise, we look for a transcoder.
             if (Decision.DirectPlay && !item.IsLocallySyncedItem())
@@ -78,15 +78,15 @@ namespace Valralio
         /// Finds a client able to transcode the part, or null. The callback may run synchronously
         /// or after an asynchronous test or resolve.
         /// </summary>
-        private void GetClientForTranscode(ValralioPart part, Action<ValralioClient> callback)
+        private void GetClientForTranscode(ValralioPart part, Action<PlexClient> callback)
         {
             // Every non-music part asks for video transcoding.
             ConnectionCapabilities transcoderCap = part.IsMusic
-                ? ConnectionCapabilities.AudioTranscode
-                : ConnectionCapabilities.VideoTranscode;
+                ? ConnectionCapabilities.AudioTranscoder
+                : ConnectionCapabilities.VideoTranscoder;
 
-            // First, see if we can get the ValralioClient handling the media.
-            ValralioClient itemClient = ValralioClient.FromItem(part.Parent.Parent);
+            // First, see if we can get the PlexClient handling the media.
+            PlexClient itemClient = PlexClient.FromItem(part.Parent.Parent);
             ValralioConnection itemConnection = itemClient.Connection;
 
             // A non-local hosting server must transcode its own media; only locally held media
@@ -135,11 +135,11 @@ namespace Valralio
             else
             {
                 // Otherwise, pick a server chosen for transcoding.
-                ValralioClient serverClient = null;
+                PlexClient serverClient = null;
                 ValralioServer internalServer = ValralioServerManager.Current.ChooseServerForTranscode(part.Parent.Parent.MediaType);
                 if (internalServer != null)
                 {
-                    serverClient = ValralioClient.FromServer(internalServer);
+                    serverClient = PlexClient.FromServer(internalServer);
                 }
 
                 if (serverClient == null)
@@ -162,7 +162,7 @@ namespace Valralio
                             {
                                 if (ConnectionCapabilitiesExtensions.HasFlag(resolved.ActiveConnection.Capabilities, transcoderCap))
                                 {
-                                    callback(ValralioClient.FromServer((ValralioServer)resolved));
+                                    callback(PlexClient.FromServer((ValralioServer)resolved));
                                 }
                                 else
                                 {

@@ -488,7 +488,7 @@ namespace Valralio
 			if (!string.IsNullOrEmpty(value))
 			{
 				this.Set<string>(Preferences.Names.DeviceName, value);
-				ValralioDefaultHttpHeaders.XValralioDeviceName = value;
+				PlexDefaultHttpHeaders.XPlexDeviceName = value;
 			}
 		}
 

@@ -39,7 +39,7 @@ namespace BraviNor
         /// "xbox_360" ignoring case. A missing entitlements element, a null list or null ids give
         /// false rather than throwing.
         /// </summary>
-        public bool HasPlexPass
+        public bool HasValralioPass
         {
             get
             {

@@ -3,7 +3,7 @@ using System.Net;
 
 namespace BraviNor
 {
-    public class AccountInfoRequest : PlexWebRequestBase
+    public class AccountInfoRequest : ValralioWebRequestBase
     {
         private string _plexToken;
 
@@ -42,7 +42,7 @@ namespace BraviNor
         /// </summary>
         protected override string GetUrl()
         {
-            return ServiceRequests.BasePlexServiceUrl + "users/sign_in.xml?X-Plex-Token=" + Uri.EscapeDataString( _plexToken );
+            return ServiceRequests.BaseValralioServiceUrl + "users/sign_in.xml?X-Plex-Token=" + Uri.EscapeDataString( _plexToken );
         }
     }
 }

@@ -11,7 +11,7 @@ namespace BraviNor
     /// A purchase check that is never cached and never retried; both are turned off in the
     /// constructor and GetCacheKey returns null.
     /// </summary>
-    public class IsAppPurchasedRequest : PlexWebRequestBase
+    public class IsAppPurchasedRequest : ValralioWebRequestBase
     {
         private readonly XAuthToken _appOwnerToken;
 

@@ -5,9 +5,9 @@ namespace BraviNor
     public class ClosedCaptionRequest : ValralioWebRequestBase
     {
         string _url;
-        ValralioClient _client;
+        PlexClient _client;
 
-        public ClosedCaptionRequest(ValralioClient client, string url)
+        public ClosedCaptionRequest(PlexClient client, string url)
         {
             // No automatic retries are made for subtitle fetches.
             AutoRetryCount = 0;

@@ -1,7 +1,7 @@
 namespace BraviNor
 {
     /// <summary>
-    /// Describes how a <see cref="PlexConnection"/> entered the cache.
+    /// Describes how a <see cref="ValralioConnection"/> entered the cache.
     /// </summary>
     public enum ConnectionOrigin
     {

@@ -1,7 +1,7 @@
 namespace BraviNor
 {
     /// <summary>
-    /// Describes the possible connection states for a <see cref="PlexConnection"/>.
+    /// Describes the possible connection states for a <see cref="ValralioConnection"/>.
     /// </summary>
     public enum ConnectionState
     {

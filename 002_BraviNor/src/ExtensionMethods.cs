@@ -17,11 +17,11 @@ namespace BraviNor
         }
 
         /// <summary>
-        /// Determines whether a value assigned to <see cref="PlexConnection.Port"/> is valid.
+        /// Determines whether a value assigned to <see cref="ValralioConnection.Port"/> is valid.
         /// </summary>
         /// <param name="port">The port.</param>
         /// <returns>
-        /// 	<c>true</c> if the value assigned to <see cref="PlexConnection.Port"/> is valid; otherwise, <c>false</c>.
+        /// 	<c>true</c> if the value assigned to <see cref="ValralioConnection.Port"/> is valid; otherwise, <c>false</c>.
         /// </returns>
         public static bool IsValidPort(this int port)
         {
@@ -187,13 +187,13 @@ namespace BraviNor
         /// The strings are lower-case display or wire names. MyPlex maps to "online", and Relay
         /// falls to the empty default.
         /// </summary>
-        public static string ToDescription(this PlexConnectionType type)
+        public static string ToDescription(this ValralioConnectionType type)
         {
             switch (type)
             {
-                case PlexConnectionType.Local: return "local";
-                case PlexConnectionType.Remote: return "remote";
-                case PlexConnectionType.MyPlex: return "online";
+                case ValralioConnectionType.Local: return "local";
+                case ValralioConnectionType.Remote: return "remote";
+                case ValralioConnectionType.MyPlex: return "online";
                 default: return String.Empty;
             }
         }
@@ -407,13 +407,13 @@ namespace BraviNor
 
         public static string ToImageSourceAddress(this PlexItem item, params string[] attributes)
         {
-            return ToImageSourceAddress((PlexObject)item, PlexClient.FromItem(item), attributes);
+            return ToImageSourceAddress((ValralioObject)item, PlexClient.FromItem(item), attributes);
         }
 
         public static string ToImageBackground(this PlexItem item)
         {
             // Returns null when the item has no art, before any screen size is read.
-            var imageSource = item.ToImageSourceAddress(PlexAttributes.Art);
+            var imageSource = item.ToImageSourceAddress(ValralioAttr.Art);
 
             if (string.IsNullOrEmpty(imageSource))
                 return imageSource;
@@ -440,13 +440,13 @@ namespace BraviNor
             return url + "&blur=6" +"&opacity=30"+ "&saturation=85" + "&background=111111";
         }
 
-        private static string ToImageSourceAddress(PlexObject obj, PlexClient client, string[] attributes)
+        private static string ToImageSourceAddress(ValralioObject obj, PlexClient client, string[] attributes)
         {
             string address;
 
             // With no attributes given, thumb is tried first, then art, then banner.
             if (attributes == null || attributes.Length == 0)
-                address = obj.GetFirstOf(PlexAttributes.Thumb, PlexAttributes.Art, PlexAttributes.Banner);
+                address = obj.GetFirstOf(ValralioAttr.Thumb, ValralioAttr.Art, ValralioAttr.Banner);
             else
                 address = obj.GetFirstOf(attributes);
 

@@ -13,24 +13,24 @@ using System.Collections.Generic;
 
 namespace BraviNor
 {
-    public class PlexItem : PlexObject, IBinarySerializable
+    public class PlexItem : ValralioObject, IBinarySerializable
     {
         public PlexClient Client { get; internal set; }
-        public PlexExtra Extras { get; internal set; }
+        public ValralioExtra Extras { get; internal set; }
         public List<PlexItem> Related { get; internal set; }
         public string ContainerAddress { get; internal set; }
         public PropertyContainer ContainerProperties { get; set; }
         public PlexItemType Type { get; internal set; }
         public List<PlexMedia> Media { get; internal set; }
 	    public List<PlexThumb> Thumbs { get; internal set; }
-        public PlexContainer HubContainer { get; internal set; }
+        public ValralioContainer HubContainer { get; internal set; }
         public List<PlexLocation> Locations { get; internal set; }
 	    public List<BraviNorworkConnection> NetworkConnections { get; internal set; }
         public Dictionary<string, string> AddressParameters { get; internal set; }
         public bool IsMediaSynthesized { get; private set; }
         public bool IsDetailedItem { get; internal set; }
 
-        internal PlexItem(PlexClient client, PlexContainer container, XmlReader reader)
+        internal PlexItem(PlexClient client, ValralioContainer container, XmlReader reader)
         {
             Client = client;
             ContainerAddress = container.Address;
@@ -45,7 +45,7 @@ namespace BraviNor
             Related = new List<PlexItem>();
 
             Type = GetItemType(reader);
-            Extras = new PlexExtra();
+            Extras = new ValralioExtra();
 
             // Construction fails for any element GetItemType does not recognise, so callers
             // reading a listing must expect a PlexException here.
@@ -79,13 +79,13 @@ namespace BraviNor
 						throw new PlexException("Invalid port number: {0}", port);
 					}
 
-                    PlexServerInfo serverInfo = new PlexServerInfo
+                    ValralioServerInfo serverInfo = new ValralioServerInfo
                     {
                         Name = serverName,
                         Id = machineIdentifier,
                     };
 
-                    PlexConnection conn = PlexConnection.FromAddress(address, portNumber, PlexConnectionType.Remote, accessToken);
+                    ValralioConnection conn = ValralioConnection.FromAddress(address, portNumber, ValralioConnectionType.Remote, accessToken);
 
                     // Items describing a shared server get their own client built from the listed
                     // address, port and token, reusing the current client's timeout; every later
@@ -101,7 +101,7 @@ namespace BraviNor
                 // A hub element is handed whole to the nested container, which consumes its
                 // children; returning here skips the child-element loop and the track and
                 // parent-attribute copying below.
-                HubContainer = new PlexContainer(client, Get("key"), reader);
+                HubContainer = new ValralioContainer(client, Get("key"), reader);
                 return;
             }
 
@@ -132,7 +132,7 @@ namespace BraviNor
                             NetworkConnections.Add(new BraviNorworkConnection(reader));
                             break;
                         case "Extras":
-                            Extras = new PlexExtra(client, container, reader);
+                            Extras = new ValralioExtra(client, container, reader);
                             break;
                         case "Related":
                             Related.Add(AddRelated(client, container, reader));
@@ -171,7 +171,7 @@ namespace BraviNor
         /// Reads one Related element and returns the last Directory child it holds, or an empty
         /// item when there is none.
         /// </summary>
-        private PlexItem AddRelated(PlexClient client, PlexContainer container, XmlReader reader)
+        private PlexItem AddRelated(PlexClient client, ValralioContainer container, XmlReader reader)
         {
             PlexItem relatedDirectory = new PlexItem();
 
@@ -231,7 +231,7 @@ namespace BraviNor
             }
 
             PlexClient client = PlexClient.FromItem(this);
-            client.GetContainerAsyncNoCache(address, delegate(IRequestBase request, PlexMediaServerResult result)
+            client.GetContainerAsyncNoCache(address, delegate(IRequestBase request, ValralioMediaServerResult result)
             {
                 PlexItem detailedItem = null;
                 if (result.IsSuccessful)
@@ -266,7 +266,7 @@ namespace BraviNor
 
         }
 
-        private void CopyFromParent(PlexContainer container, string attribute)
+        private void CopyFromParent(ValralioContainer container, string attribute)
         {
             if (container.Has(attribute) && !Has(attribute) && attribute != "thumb")
             {
@@ -399,7 +399,7 @@ namespace BraviNor
                 {
                     if (media.Get("protocol") == "webkit") return true;
 
-                    foreach (PlexPart part in media.Parts)
+                    foreach (ValralioPart part in media.Parts)
                     {
                         if (part.IsWebkit) return true;
                     }
@@ -890,7 +890,7 @@ namespace BraviNor
             return relativePath;
         }
 
-        public string GetMediaFlagAddress(PlexObject source, string attribute)
+        public string GetMediaFlagAddress(ValralioObject source, string attribute)
         {
             return GetMediaFlagAddress(source, attribute, attribute);
         }
@@ -899,7 +899,7 @@ namespace BraviNor
         /// Returns null when the source, the container's mediaTagPrefix or the tag value is
         /// missing; the tag is URI-escaped and the container's mediaTagVersion is appended as "t".
         /// </summary>
-        public string GetMediaFlagAddress(PlexObject source, string attribute, string mediaAttribute)
+        public string GetMediaFlagAddress(ValralioObject source, string attribute, string mediaAttribute)
         {
             if (source == null)
                 return null;
@@ -1244,7 +1244,7 @@ namespace BraviNor
                 // Tracks without a title fall back to the name of their first file.
                 foreach (PlexMedia media in Media)
                 {
-                    foreach (PlexPart part in media.Parts)
+                    foreach (ValralioPart part in media.Parts)
                     {
                         string path = part.Get("file");
                         if (!string.IsNullOrEmpty(path))
@@ -1309,7 +1309,7 @@ namespace BraviNor
                 // Tracks without a title fall back to the name of their first file.
                 foreach (PlexMedia media in Media)
                 {
-                    foreach (PlexPart part in media.Parts)
+                    foreach (ValralioPart part in media.Parts)
                     {
                         string path = part.Get("file");
                         if (!string.IsNullOrEmpty(path))
@@ -1503,7 +1503,7 @@ namespace BraviNor
             return MakeAbsoluteUrl(thumbString);
         }
 
-        public void Normalize(PlexContainer container)
+        public void Normalize(ValralioContainer container)
         {
             if (Type == PlexItemType.TrackItem)
             {
@@ -1524,7 +1524,7 @@ namespace BraviNor
                     PlexMedia media = new PlexMedia(this);
                     Media.Add(media);
 
-                    PlexPart part = new PlexPart(media);
+                    ValralioPart part = new ValralioPart(media);
                     media.Parts.Add(part);
                     part.Set("key", Get("key"));
 
@@ -1580,7 +1580,7 @@ namespace BraviNor
             {
                 foreach (PlexMedia media in Media)
                 {
-                    foreach (PlexPart part in media.Parts)
+                    foreach (ValralioPart part in media.Parts)
                     {
                         if (!part.Has("container"))
                         {
@@ -1593,7 +1593,7 @@ namespace BraviNor
 
                         if (part.Streams.Count == 0)
                         {
-                            PlexStream stream = new PlexStream(PlexStreamType.Audio, true);
+                            ValralioStream stream = new ValralioStream(PlexStreamType.Audio, true);
                             part.Streams.Add(stream);
 
                             string attr = media.Get("audioCodec");
@@ -1631,7 +1631,7 @@ namespace BraviNor
             this.TryCopyAttribute(container, "art");
         }
 
-        public PlexPart GetFirstPart()
+        public ValralioPart GetFirstPart()
         {
             PlexMedia media = Media.FirstOrDefault();
             if (media == null)

@@ -1,7 +1,7 @@
 namespace BraviNor
 {
     /// <summary>
-    /// Types of items, usually found <see cref="PlexObject"/>.
+    /// Types of items, usually found <see cref="ValralioObject"/>.
     /// </summary>
     public enum PlexItemType
     {
@@ -48,7 +48,7 @@ namespace BraviNor
         SettingItem,
 
         /// <summary>
-        /// A <see cref="PlexServer"/> instance.
+        /// A <see cref="ValralioServer"/> instance.
         /// </summary>
         ServerItem,
 

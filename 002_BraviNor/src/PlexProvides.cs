@@ -4,7 +4,7 @@ using System;
 namespace BraviNor
 {
     /// <summary>
-    /// Capabilities of a <see cref="PlexServer"/> device or connection.
+    /// Capabilities of a <see cref="ValralioServer"/> device or connection.
     /// </summary>
     [Flags]
     public enum PlexProvides

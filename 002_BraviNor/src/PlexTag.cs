@@ -3,7 +3,7 @@ using System.Xml;
 
 namespace BraviNor
 {
-    public class PlexTag : PlexObject
+    public class PlexTag : ValralioObject
     {
         public string Name { get; private set; }
 

@@ -2,7 +2,7 @@ using System.Xml;
 
 namespace BraviNor
 {
-	public class PlexThumb : PlexObject
+	public class PlexThumb : ValralioObject
 	{
 		internal PlexThumb(XmlReader reader)
 		{

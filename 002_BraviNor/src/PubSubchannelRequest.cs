@@ -40,7 +40,7 @@ namespace BraviNor
         {
             // Example: user "u1", client "c1" gives BasePubSubServiceUrl +
             // "sub/longpolling/u1/c1", plus the token when it is present.
-            string url = ValralioClient.CombinePaths(ServiceRequests.BasePubSubServiceUrl + "sub/longpolling/" + _userId, _clientId);
+            string url = PlexClient.CombinePaths(ServiceRequests.BasePubSubServiceUrl + "sub/longpolling/" + _userId, _clientId);
             QueryStringAppender appender = new QueryStringAppender(url);
             // Without a token the request is sent with no credentials in the query.
             if (_valralioToken != null)

@@ -23,12 +23,12 @@ namespace BraviNor
             set;
         }
 
-        private ValralioClient _client;
+        private PlexClient _client;
 
         private string _rawData;
         private string _path;
 
-        public RemoteControlProxyRequest(ValralioClient client, string path, string rawData)
+        public RemoteControlProxyRequest(PlexClient client, string path, string rawData)
         {
             IsPromptingRetry = false;
             FriendlyName = "SendTimeLineRequest";
@@ -88,7 +88,7 @@ namespace BraviNor
 
         protected override string GetUrl()
         {
-            string url = ValralioClient.CombinePaths(_client.Connection.Address.AbsoluteUri, _path);
+            string url = PlexClient.CombinePaths(_client.Connection.Address.AbsoluteUri, _path);
 
             QueryStringAppender appender = new QueryStringAppender(url);
             

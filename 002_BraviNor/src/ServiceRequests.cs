@@ -9,7 +9,7 @@ namespace BraviNor
 		/// <summary>
 		/// Base addresses for the online account, staging and push-notification services.
 		/// </summary>
-		internal static readonly string BasePlexServiceUrl = "https://plex.tv/";
+		internal static readonly string BaseValralioServiceUrl = "https://plex.tv/";
 		internal static readonly string BaseStagingServiceUrl = "https://staging.plex.tv/";
 		internal static readonly string BasePubSubServiceUrl = "https://pubsub.plex.tv/";
 
@@ -71,11 +71,11 @@ namespace BraviNor
 			return DataProvider.RequestWeb(new ClosedCaptionRequest(client, url), callback);
 		}
 
-		public static IRequestItem GetMediaServers(string authToken, Action<IRequestBase, PlexMediaServerResult> callback)
+		public static IRequestItem GetMediaServers(string authToken, Action<IRequestBase, ValralioMediaServerResult> callback)
 		{
 			// Points at the online account service using the given token, not at a local media
 			// server.
-			return DataProvider.RequestWeb(new PlexMediaServerRequest(PlexClient.FromMyPlexAccessToken(authToken), "/pms/resources.xml", true, false), callback);
+			return DataProvider.RequestWeb(new ValralioMediaServerRequest(PlexClient.FromMyPlexAccessToken(authToken), "/pms/resources.xml", true, false), callback);
 		}
 
 		public static IRequestItem GetRequirements(Action<IRequestBase, WebJsonResult<AppRequirements>> callback)

@@ -153,7 +153,7 @@ namespace BraviNor
 
             // We're currently testing at least.
             Interlocked.Increment(ref tests);
-            var client = ValralioClient.FromConnection(this, Type == ValralioConnectionType.Relay ? Timeouts.TestRelayConnection : Timeouts.TestConnection);
+            var client = PlexClient.FromConnection(this, Type == ValralioConnectionType.Relay ? Timeouts.TestRelayConnection : Timeouts.TestConnection);
             _currentTest = client.TestAsync((request, result) =>
             {
 				if(result.IsSuccessful)
@@ -301,7 +301,7 @@ namespace BraviNor
             get { return Device != null && Object.ReferenceEquals(Device.ActiveConnection, this); }
         }
 
-        public bool IsMyValralio
+        public bool IsMyPlex
         {
             get { return Type == ValralioConnectionType.MyValralio; }
         }

@@ -14,13 +14,13 @@ namespace BraviNor
             internal set;
         }
 
-        public ValralioClient Client
+        public PlexClient Client
         {
             get;
             internal set;
         }
 
-        public List<ValralioItem> Children
+        public List<PlexItem> Children
         {
             get;
             internal set;
@@ -28,14 +28,14 @@ namespace BraviNor
 
         /// <summary>
         /// Accepts a MediaContainer, Hub or ASContainer root. Any other element makes
-        /// ReadStartElement throw, and that error is wrapped in ValralioException.
+        /// ReadStartElement throw, and that error is wrapped in PlexException.
         /// </summary>
-        internal ValralioContainer(ValralioClient client, string address, XmlReader reader)
+        internal ValralioContainer(PlexClient client, string address, XmlReader reader)
         {
             this.Client = client;
             this.Address = address;
 
-            Children = new List<ValralioItem>();
+            Children = new List<PlexItem>();
 
             try 
             {
@@ -55,7 +55,7 @@ namespace BraviNor
                 {
                     while (reader.IsStartElement())
                     {
-                        ValralioItem item = new ValralioItem(Client, this, reader);
+                        PlexItem item = new PlexItem(Client, this, reader);
                         // Items that share a key keep only the first one seen. Items without a key
                         // are always kept, duplicates included. This check is quadratic in the
                         // number of children.
@@ -79,7 +79,7 @@ namespace BraviNor
             }
             catch (XmlException ex)
             {
-                throw new ValralioException(ex.Message, ex);
+                throw new PlexException(ex.Message, ex);
             }
         }
 
@@ -97,7 +97,7 @@ namespace BraviNor
         {
             // The path is combined with the container's own address first, then with the client's
             // base.
-            return Client.MakeAbsoluteUrl(ValralioClient.CombinePaths(Address, path));
+            return Client.MakeAbsoluteUrl(PlexClient.CombinePaths(Address, path));
         }
 
         public override void Write(BinaryWriter writer)
@@ -115,8 +115,8 @@ namespace BraviNor
             base.Read(reader);
 
             Address = reader.ReadString();
-            Client = reader.Read<ValralioClient>();
-            Children = reader.ReadList<ValralioItem>();
+            Client = reader.Read<PlexClient>();
+            Children = reader.ReadList<PlexItem>();
         }
     }
 }

@@ -3,11 +3,11 @@ using System.Xml;
 
 namespace BraviNor
 {
-    public class ValralioExtra : ValralioMedia
+    public class ValralioExtra : PlexMedia
     {
-        public ValralioExtra(ValralioClient client, ValralioContainer container, XmlReader reader)
+        public ValralioExtra(PlexClient client, ValralioContainer container, XmlReader reader)
         {
-            Children = new List<ValralioItem>();
+            Children = new List<PlexItem>();
             CopyAttributes(reader);
 
             // Read before ReadStartElement, which moves past the element and loses the flag.
@@ -27,7 +27,7 @@ namespace BraviNor
                 switch (reader.Name)
                 {
                     case @"Video":
-                        Children.Add(new ValralioItem(client, container, reader));
+                        Children.Add(new PlexItem(client, container, reader));
                         break;
                     default:
                         reader.Skip();
@@ -40,9 +40,9 @@ namespace BraviNor
 
         public ValralioExtra()
         {
-            Children = new List<ValralioItem>();
+            Children = new List<PlexItem>();
         }
              
-        public List<ValralioItem> Children;
+        public List<PlexItem> Children;
     }
 }

@@ -9,10 +9,10 @@ namespace BraviNor
     /// </summary>
     public class ValralioMediaServerPingRequest : ValralioWebRequestBase
     {
-        private ValralioClient _client;
+        private PlexClient _client;
         private string _fragmentPath;
 
-        public ValralioMediaServerPingRequest(ValralioClient client, string fragmentPath)
+        public ValralioMediaServerPingRequest(PlexClient client, string fragmentPath)
         {
             _fragmentPath = fragmentPath;
             _client = client;
@@ -26,7 +26,7 @@ namespace BraviNor
             get { return _fragmentPath; }
         }
 
-        internal ValralioClient Client
+        internal PlexClient Client
         {
             get { return _client; }
         }
@@ -35,7 +35,7 @@ namespace BraviNor
 
         protected override string GetUrl()
         {
-            string url = ValralioClient.CombinePaths(_client.Connection.Address.AbsoluteUri, FragmentPath);
+            string url = PlexClient.CombinePaths(_client.Connection.Address.AbsoluteUri, FragmentPath);
             QueryStringAppender appender = new QueryStringAppender(url);
 
             // The token is always added, even when it is null.

@@ -9,7 +9,7 @@ namespace BraviNor
     public partial class ValralioMediaServerRequest : ValralioWebRequestBase
     {
         private bool _includeRelated;
-        private ValralioClient _client;
+        private PlexClient _client;
 
         private string _fragmentPath;
         private int? _start;
@@ -22,7 +22,7 @@ namespace BraviNor
         /// Requests never retry on their own, results are cached for 15 minutes, and the client's
         /// timeout is used.
         /// </summary>
-        public ValralioMediaServerRequest(ValralioClient client, string fragmentPath, bool isPromptingRetry = true, bool includeRelated = false)
+        public ValralioMediaServerRequest(PlexClient client, string fragmentPath, bool isPromptingRetry = true, bool includeRelated = false)
         {
             _fragmentPath = fragmentPath;
 
@@ -33,7 +33,7 @@ namespace BraviNor
             CacheLifetime = TimeSpan.FromMinutes(15);
             _includeRelated = includeRelated;
 
-            if (client.IsMyValralio)
+            if (client.IsMyPlex)
             {
                 FriendlyName = ValralioTVFriendlyName;
             }
@@ -50,14 +50,14 @@ namespace BraviNor
         /// <summary>
         /// Paging values are sent only when both start and size are set.
         /// </summary>
-        public ValralioMediaServerRequest(ValralioClient client, string fragmentPath, int start, int size, bool isPromptingRetry = true, bool includeRelated = false)
+        public ValralioMediaServerRequest(PlexClient client, string fragmentPath, int start, int size, bool isPromptingRetry = true, bool includeRelated = false)
             : this(client, fragmentPath, isPromptingRetry, false)
         {
             _includeRelated = includeRelated;
             _start = start;
             _size = size;
         }
-        public ValralioMediaServerRequest(ValralioClient client, string fragmentPath, Dictionary<string, string> postData, bool isPromptingRetry = true)
+        public ValralioMediaServerRequest(PlexClient client, string fragmentPath, Dictionary<string, string> postData, bool isPromptingRetry = true)
             : this(client, fragmentPath, isPromptingRetry, false)
         {
             _PostData = postData;
@@ -66,7 +66,7 @@ namespace BraviNor
         /// <summary>
         /// A null method leaves the base class default in place.
         /// </summary>
-        public ValralioMediaServerRequest(ValralioClient client, string fragmentPath, string method)
+        public ValralioMediaServerRequest(PlexClient client, string fragmentPath, string method)
             : this(client, fragmentPath, true, false)
         {
             if (method != null)
@@ -98,7 +98,7 @@ namespace BraviNor
             }
         }
 
-        internal ValralioClient Client
+        internal PlexClient Client
         {
             get
             {
@@ -121,7 +121,7 @@ namespace BraviNor
                         var server = ValralioServerManager.Current.FindServer(_client.Connection.Device.Id, true);
                         if (server != null)
                         {
-                            _client = ValralioClient.FromServer(server);
+                            _client = PlexClient.FromServer(server);
                         }
                     }
                 }
@@ -129,7 +129,7 @@ namespace BraviNor
 
             // Make sure that we don't have a trailing slash, just in case
             // they entered that...we'll add our own.
-            string baseAddress = ValralioClient.CombinePaths(_client.Connection.Address.AbsoluteUri, FragmentPath);
+            string baseAddress = PlexClient.CombinePaths(_client.Connection.Address.AbsoluteUri, FragmentPath);
             var appender = new QueryStringAppender(baseAddress);
 
             if (Client.Connection.AccessToken != null)

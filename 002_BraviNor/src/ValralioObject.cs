@@ -6,7 +6,7 @@ namespace BraviNor
 {
   public class ValralioObject : PropertyContainer
   {
-    public List<ValralioTag> Tags
+    public List<PlexTag> Tags
     {
       get;
       internal set;
@@ -14,17 +14,17 @@ namespace BraviNor
 
     internal ValralioObject()
     {
-      Tags = new List<ValralioTag>();
+      Tags = new List<PlexTag>();
     }
 
     /// <summary>
     /// Matches tags by exact, case-sensitive name.
     /// </summary>
-    public List<ValralioTag> GetTagsOfClass(string cls)
+    public List<PlexTag> GetTagsOfClass(string cls)
     {
-      List<ValralioTag> result = new List<ValralioTag>();
+      List<PlexTag> result = new List<PlexTag>();
 
-      foreach (ValralioTag tag in Tags)
+      foreach (PlexTag tag in Tags)
       {
         if (tag.Name == cls)
         {
@@ -37,7 +37,7 @@ namespace BraviNor
 
     public string GetFirstTag(string name)
     {
-      foreach (ValralioTag tag in Tags)
+      foreach (PlexTag tag in Tags)
       {
         if (tag.Name == name)
         {
@@ -117,7 +117,7 @@ namespace BraviNor
     public override void Read(BinaryReader reader)
     {
       base.Read(reader);
-      Tags = reader.ReadList<ValralioTag>();
+      Tags = reader.ReadList<PlexTag>();
     }
   }
 }

@@ -6,7 +6,7 @@ namespace BraviNor
 {
     public class ValralioSelectStreamsRequest : ValralioWebRequestBase
     {
-        private ValralioClient _client;
+        private PlexClient _client;
         private ValralioPart _part;
         private string _audioStreamId;
         private string _captionStreamId;
@@ -16,7 +16,7 @@ namespace BraviNor
         /// Nothing is cached and nothing is retried, so each call sends a fresh PUT that changes
         /// the selected streams on the server.
         /// </summary>
-        public ValralioSelectStreamsRequest(ValralioClient client, ValralioPart part, string audioStreamId, string captionStreamId) 
+        public ValralioSelectStreamsRequest(PlexClient client, ValralioPart part, string audioStreamId, string captionStreamId) 
         {
             _client = client;
             _part = part;
@@ -56,7 +56,7 @@ namespace BraviNor
             // Example: part 42 with audio 7 gives roughly
             // /library/parts/42?audioStreamID=7&X-Valralio-Token=..., resolved against the
             // connection address.
-            string url = ValralioClient.CombinePaths(_client.Connection.Address.AbsoluteUri, String.Format("/library/parts/{0}{1}", _part.Id, builder.ToString()));
+            string url = PlexClient.CombinePaths(_client.Connection.Address.AbsoluteUri, String.Format("/library/parts/{0}{1}", _part.Id, builder.ToString()));
             return url;
         }
     }

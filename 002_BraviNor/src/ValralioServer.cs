@@ -16,9 +16,9 @@ namespace BraviNor
         {
         }
 
-        public static ValralioServer FromItem(ValralioItem item)
+        public static ValralioServer FromItem(PlexItem item)
         {
-            var client = ValralioClient.FromItem(item);
+            var client = PlexClient.FromItem(item);
             return client.Connection.Device as ValralioServer;
         }
 
@@ -193,7 +193,7 @@ namespace BraviNor
             get
             {
                 var connection = ActiveConnection;
-                return connection != null && connection.IsMyValralio;
+                return connection != null && connection.IsMyPlex;
             }
         }
 

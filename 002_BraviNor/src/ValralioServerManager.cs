@@ -187,7 +187,7 @@ namespace BraviNor
         /// </summary>
         private void StartDiscoverAndRefresh(DateTime startDiscoverTime, bool forceTesting)
         {
-            var client = ValralioClient.FromMyValralioAccessToken(AccessToken);
+            var client = PlexClient.FromMyPlexAccessToken(AccessToken);
 
             _serversRequest = client.GetContainerAsyncNoCache("/pms/resources.xml", delegate(IRequestBase request, ValralioMediaServerResult result)
             {
@@ -197,7 +197,7 @@ namespace BraviNor
 
                 if (result.IsSuccessful)
                 {
-                    List<ValralioItem> servers = result.Container.Children.Where(resource => resource.Get("provides").Equals("server", StringComparison.OrdinalIgnoreCase)).ToList();
+                    List<PlexItem> servers = result.Container.Children.Where(resource => resource.Get("provides").Equals("server", StringComparison.OrdinalIgnoreCase)).ToList();
 
                     MergeServers(servers);
 
@@ -217,9 +217,9 @@ namespace BraviNor
         /// Reconciles the account's resource list with the known servers, adding or merging entries
         /// and dropping any whose clientIdentifier is no longer listed.
         /// </summary>
-        private void MergeServers(List<ValralioItem> newServers)
+        private void MergeServers(List<PlexItem> newServers)
         {
-            var serverById = new Dictionary<string, ValralioItem>();
+            var serverById = new Dictionary<string, PlexItem>();
 
             // First merge a list of all new servers, making sure we only have one
             // entry for a particular machine identifier.
@@ -227,7 +227,7 @@ namespace BraviNor
             {
                 string key = newServer.Get("clientIdentifier");
 
-                ValralioItem oldServer;
+                PlexItem oldServer;
 
                 // On a duplicate identifier the entry with the larger updatedAt wins; on a tie the
                 // one seen first is kept.
@@ -255,7 +255,7 @@ namespace BraviNor
                 string machineId = server.Get("clientIdentifier");
                 // Skips entries with no identifier and the entry whose identifier matches this
                 // client's own header value.
-                if (string.IsNullOrEmpty(machineId) || machineId == ValralioDefaultHttpHeaders.XValralioClientIdentifier)
+                if (string.IsNullOrEmpty(machineId) || machineId == PlexDefaultHttpHeaders.XPlexClientIdentifier)
                 {
                     continue;
                 }
@@ -366,7 +366,7 @@ namespace BraviNor
             if (server != null && !CanUseServer(server))
             {
                 LoggerHelper.Error(string.Format("The server version must be {0} or newer in order to be set as the active server", MinimumServerVersion));
-                throw new ValralioException("The server version must be {0} or newer in order to be set as the active server", MinimumServerVersion.ToString());
+                throw new PlexException("The server version must be {0} or newer in order to be set as the active server", MinimumServerVersion.ToString());
             }
 
             lock (thisLock)

@@ -9,7 +9,7 @@ namespace BraviNor
     public class ValralioServerManagerState
     {
         public string ActiveServerId { get; set; }
-        public MyValralioAccount MyValralioAccount { get; set; }
+        public MyPlexAccount MyPlexAccount { get; set; }
         public List<ValralioServerState> Servers { get; set; }
         public List<ValralioPlayerState> Players { get; set; }
         public ulong ServerDiscoverySequenceNumber { get; set; }

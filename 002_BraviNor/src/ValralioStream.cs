@@ -29,7 +29,7 @@ namespace BraviNor
         /// Builds a placeholder stream of the given type with no id; it is stored as numeric text
         /// just like parsed data.
         /// </summary>
-        internal ValralioStream(ValralioStreamType type, bool selected)
+        internal ValralioStream(PlexStreamType type, bool selected)
         {
             Set("streamType", ((int)type).ToString(CultureInfo.InvariantCulture));
             Set("selected", selected ? "1" : "0");
@@ -64,11 +64,11 @@ namespace BraviNor
             }
         }
 
-        public ValralioStreamType Type
+        public PlexStreamType Type
         {
             get
             {
-                return (ValralioStreamType)Get<int>("streamType");
+                return (PlexStreamType)Get<int>("streamType");
             }
         }
 

@@ -17,7 +17,7 @@ namespace DalriDor
     using IdentityMine.Xbox.ServiceAccess;
     using Microsoft.Xbox.Security.XAuth;
     using Valralio;
-    using ValralioResources;
+    using PlexResources;
 
     /// <summary>
     /// Account status for the video add
@@ -76,7 +76,7 @@ namespace DalriDor
         /// <summary>
         /// Defines the _currentServer
         /// </summary>
-        private ValralioServerViewModel _currentServer;
+        private PlexServerViewModel _currentServer;
 
         /// <summary>
         /// Defines the _status
@@ -152,7 +152,7 @@ namespace DalriDor
         /// </summary>
         public AccountStatus()
         {
-            this.AvailableServers = new ObservableCollection<ValralioServerViewModel>();
+            this.AvailableServers = new ObservableCollection<PlexServerViewModel>();
         }
         #endregion
 
@@ -207,12 +207,12 @@ namespace DalriDor
         /// <summary>
         /// Gets the AvailableServers
         /// </summary>
-        public ObservableCollection<ValralioServerViewModel> AvailableServers { get; private set; }
+        public ObservableCollection<PlexServerViewModel> AvailableServers { get; private set; }
 
         /// <summary>
         /// Gets or sets the CurrentServer
         /// </summary>
-        public ValralioServerViewModel CurrentServer
+        public PlexServerViewModel CurrentServer
         {
             get
             {
@@ -265,9 +265,9 @@ namespace DalriDor
                             // Resetting _lastRefresh to MinValue means the 60-second throttle in
                             // Refresh can't suppress the first refresh after the next sign-in.
                             _lastRefresh = DateTime.MinValue;
-                            // This goes through the ValralioAuthToken setter, so the server
+                            // This goes through the PlexAuthToken setter, so the server
                             // manager's access token is cleared too, not just the backing field.
-                            ValralioAuthToken = null;
+                            PlexAuthToken = null;
                             ValralioUsername = null;
                             _loginAuthToken = null;
                             AvailableServers.Clear();
@@ -345,7 +345,7 @@ namespace DalriDor
                     }
                     else if (_status == ValralioAccountStatusKind.SignedIn)
                     {
-                        MainViewModelBase.Instance.CloseDialog<ValralioSignInModelContent>();
+                        MainViewModelBase.Instance.CloseDialog<PlexSignInModelContent>();
 
                         // ShowSwitchUser is set to true only by the token check in
                         // CheckValralioAuthenticatedStatus. In that case the household user picker
@@ -419,9 +419,9 @@ namespace DalriDor
         }
 
         /// <summary>
-        /// Gets or sets the ValralioAuthToken
+        /// Gets or sets the PlexAuthToken
         /// </summary>
-        public string ValralioAuthToken
+        public string PlexAuthToken
         {
             get
             {
@@ -667,7 +667,7 @@ namespace DalriDor
                 var serverVM = AvailableServers.FirstOrDefault(s => s.Id == server.Id);
                 if (serverVM == null)
                 {
-                    AvailableServers.Add(new ValralioServerViewModel(server));
+                    AvailableServers.Add(new PlexServerViewModel(server));
                 }
                 else
                 {
@@ -754,7 +754,7 @@ namespace DalriDor
                 var serverVM = AvailableServers.FirstOrDefault(s => s.Id == server.Id);
                 if (serverVM == null)
                 {
-                    AvailableServers.Add(new ValralioServerViewModel(server));
+                    AvailableServers.Add(new PlexServerViewModel(server));
                 }
                 else
                 {
@@ -852,7 +852,7 @@ namespace DalriDor
                 // A new view model wraps the active server every time, so the CurrentServer
                 // setter's reference check always sees a change. Relay setup is still skipped when
                 // the relay already points at this server Id.
-                CurrentServer = new ValralioServerViewModel(ValralioServerManager.Current.ActiveServer);
+                CurrentServer = new PlexServerViewModel(ValralioServerManager.Current.ActiveServer);
 
                 if (Store == null)
                 {
@@ -893,9 +893,9 @@ namespace DalriDor
         /// <summary>
         /// The FromDevice
         /// </summary>
-        /// <param name="device">The device<see cref="ValralioItem"/></param>
-        /// <returns>The <see cref="ValralioClient"/></returns>
-        private ValralioClient FromDevice(ValralioItem device)
+        /// <param name="device">The device<see cref="PlexItem"/></param>
+        /// <returns>The <see cref="PlexClient"/></returns>
+        private PlexClient FromDevice(PlexItem device)
         {
             ValralioServerInfo info = new ValralioServerInfo();
             info.Id = device.Get<string>("clientIdentifier");
@@ -914,7 +914,7 @@ namespace DalriDor
             conn.Address = connection.Uri;
             conn.Type = connection.IsLocal ? ValralioConnectionType.Local : ValralioConnectionType.Remote;
 
-            return new ValralioClient(info, conn);
+            return new PlexClient(info, conn);
         }
 
         /// <summary>
@@ -989,7 +989,7 @@ namespace DalriDor
                                     }
                                     else
                                     {
-                                        ValralioAuthToken = result.Item.AuthToken;
+                                        PlexAuthToken = result.Item.AuthToken;
                                         _loginAuthToken = result.Item.AuthToken;
                                         ValralioUsername = result.Item.Username;
                                         ValralioUserEmail = result.Item.Email;
@@ -1252,16 +1252,16 @@ namespace DalriDor
                         // The default headers are set before any account request in
                         // UpdateAccountState, so every call to the service identifies this client
                         // and its decoders.
-                        ValralioDefaultHttpHeaders.XValralioClientCapabilities = "protocols=http-live-streaming,http-mp4-streaming,http-mp4-video,http-video,webkit;videoDecoders=h264{profile:high&resolution:720&level:40};audioDecoders=aac{channels:2},mp3";
-                        ValralioDefaultHttpHeaders.XValralioClientIdentifier = Preferences.Current.DeviceUuid;
-                        ValralioDefaultHttpHeaders.XValralioClientPlatform = "Xbox 360";
-                        ValralioDefaultHttpHeaders.XValralioDevice = "Xbox 360";
-                        ValralioDefaultHttpHeaders.XValralioDeviceName = Preferences.Current.GetDeviceName();
-                        ValralioDefaultHttpHeaders.XValralioPlatform = "Xbox 360 App";
-                        ValralioDefaultHttpHeaders.XValralioPlatformVersion = "1.0.0.0";
-                        ValralioDefaultHttpHeaders.XValralioProduct = "Valralio for Xbox 360";
-                        ValralioDefaultHttpHeaders.XValralioProvides = "player";
-                        ValralioDefaultHttpHeaders.XValralioVersion = Preferences.Current.Version.ToString();
+                        PlexDefaultHttpHeaders.XPlexClientCapabilities = "protocols=http-live-streaming,http-mp4-streaming,http-mp4-video,http-video,webkit;videoDecoders=h264{profile:high&resolution:720&level:40};audioDecoders=aac{channels:2},mp3";
+                        PlexDefaultHttpHeaders.XPlexClientIdentifier = Preferences.Current.DeviceUuid;
+                        PlexDefaultHttpHeaders.XPlexClientPlatform = "Xbox 360";
+                        PlexDefaultHttpHeaders.XPlexDevice = "Xbox 360";
+                        PlexDefaultHttpHeaders.XPlexDeviceName = Preferences.Current.GetDeviceName();
+                        PlexDefaultHttpHeaders.XPlexPlatform = "Xbox 360 App";
+                        PlexDefaultHttpHeaders.XPlexPlatformVersion = "1.0.0.0";
+                        PlexDefaultHttpHeaders.XPlexProduct = "Valralio for Xbox 360";
+                        PlexDefaultHttpHeaders.XPlexProvides = "player";
+                        PlexDefaultHttpHeaders.XPlexVersion = Preferences.Current.Version.ToString();
 
                         UpdateAccountState();
                     });
@@ -1277,7 +1277,7 @@ namespace DalriDor
             // the online account.
             if (Status != ValralioAccountStatusKind.NoGamerSignedIn)
             {
-                if (MainViewModel.Instance.AllGamersCanAccessValralioContent || MainViewModel.Instance.ParentalPasscodeEntered)
+                if (MainViewModel.Instance.AllGamersCanAccessPlexContent || MainViewModel.Instance.ParentalPasscodeEntered)
                 {
                     CheckValralioAuthenticatedStatus();
                 }
@@ -1347,7 +1347,7 @@ namespace DalriDor
             // screen. Repeated state changes don't stack dialogs.
             if (!(MainViewModelBase.Instance.DialogContent is SignInModalContent))
             {
-                MainViewModelBase.Instance.ShowDialog(new ValralioSignInModelContent());
+                MainViewModelBase.Instance.ShowDialog(new PlexSignInModelContent());
             }
         }
 
@@ -1381,7 +1381,7 @@ namespace DalriDor
             }
             else
             {
-                RequestValralioActivationCode(callback);
+                RequestPlexActivationCode(callback);
             }
         }
 
@@ -1488,10 +1488,10 @@ namespace DalriDor
         }
 
         /// <summary>
-        /// The RequestValralioActivationCode
+        /// The RequestPlexActivationCode
         /// </summary>
         /// <param name="callback">The callback<see cref="Action"/></param>
-        public void RequestValralioActivationCode(Action callback)
+        public void RequestPlexActivationCode(Action callback)
         {
             // One 5-second polling timer is created lazily and reused for the lifetime of this
             // object.
@@ -1609,7 +1609,7 @@ namespace DalriDor
         /// <param name="accountInfo">The accountInfo<see cref="AccountData"/></param>
         private void HandleInitialUserSignin(AccountData accountInfo)
         {
-            ValralioAuthToken = accountInfo.AuthToken;
+            PlexAuthToken = accountInfo.AuthToken;
             ValralioUsername = accountInfo.Title;
             ValralioUserEmail = accountInfo.Email;
             PlexuserId = accountInfo.Id;
@@ -1850,9 +1850,9 @@ namespace DalriDor
             // The pin header is always sent, and it is empty when no pin is given.
             additionalHeaders.Add("pin", pin);
 
-            // Switching uses the token from the original login, not ValralioAuthToken, which
+            // Switching uses the token from the original login, not PlexAuthToken, which
             // HandleInitialUserSignin replaces with the switched user's token.
-            ValralioClient client = ValralioClient.FromMyValralioAccessToken(_loginAuthToken);
+            PlexClient client = PlexClient.FromMyPlexAccessToken(_loginAuthToken);
             MainViewModel.Instance.SetAppBusy("SwitchUser", true);
             client.GetAccountDataAsync(apiUrl, additionalHeaders, (req, res) =>
             {
@@ -1973,7 +1973,7 @@ namespace DalriDor
 
             _userChoicedPlayChoices.Title = AppStrings.SelectUserText;
 
-            ValralioClient client = ValralioClient.FromMyValralioAccessToken(_loginAuthToken);
+            PlexClient client = PlexClient.FromMyPlexAccessToken(_loginAuthToken);
             bool hasProtectedUser = false;
             client.GetSwitchUserAsync(apiUrl, (req, res) =>
             {
@@ -2094,7 +2094,7 @@ namespace DalriDor
         {
             if (Status == ValralioAccountStatusKind.SignedIn)
             {
-                MainViewModelBase.Instance.CloseDialog<ValralioSignInModelContent>();
+                MainViewModelBase.Instance.CloseDialog<PlexSignInModelContent>();
 
                 // Every 30 minutes the household list is checked again, and the picker appears
                 // only if the current user is gone.

@@ -5,7 +5,7 @@ namespace DalriDor
         /// <summary>
         /// Build-time switches read by other parts of the app; they are fixed for a run.
         /// </summary>
-        public static readonly bool CheckForPlexPass = false;
+        public static readonly bool CheckForValralioPass = false;
 
         public static readonly bool ForceRelayConnection = false;
 

@@ -10,7 +10,7 @@ namespace DalriDor
     /// Channel listings are paged by following "paging" tiles the server embeds in each response,
     /// not by index ranges. Settings, search and paging tiles are never turned into items.
     /// </summary>
-    public class ChannelPlexListDataSource<T> : PlexListDataSource<T>
+    public class ChannelPlexListDataSource<T> : ValralioListDataSource<T>
         where T : IPlexSourceItem
     {
         private string _nextPageSourceUrl;
@@ -68,13 +68,13 @@ namespace DalriDor
             // each time a page is requested.
             this.StateChanged -= ChannelPlexListDataSource_StateChangedWithNewPagingAddress;
 
-            if (this.State == PlexDataSourceState.Error)
+            if (this.State == ValralioDataSourceState.Error)
             {
                 _nextPageSourceUrl = null;
             }
         }
 
-        protected override void OnInitialResponse(PlexMediaServerResult result, bool _removePaging = false)
+        protected override void OnInitialResponse(ValralioMediaServerResult result, bool _removePaging = false)
         {
             var container = result.Container;
             ResultContainer = container;
@@ -160,7 +160,7 @@ namespace DalriDor
             _loadedIndexLow = 0;
             _loadedIndexHigh = startingIndex;
 
-            State = PlexDataSourceState.Updated;
+            State = ValralioDataSourceState.Updated;
             NotifyPropertyChanged("Items");
 
         }
@@ -168,7 +168,7 @@ namespace DalriDor
         /// <summary>
         /// This handles a page that is appended to the end of the loaded items.
         /// </summary>
-        protected override void OnPageResponse(PlexMediaServerRequest request, PlexMediaServerResult result)
+        protected override void OnPageResponse(ValralioMediaServerRequest request, ValralioMediaServerResult result)
         {
             var container = result.Container;
             bool pageToNextIndex = false;
@@ -244,7 +244,7 @@ namespace DalriDor
             _loadedIndexLow = start;
             _loadedIndexHigh = end;
 
-            State = PlexDataSourceState.Updated;
+            State = ValralioDataSourceState.Updated;
             NotifyPropertyChanged("Items");
         }
 

@@ -7,7 +7,7 @@ using IdentityMine.Xbox.Presentation.ViewModel;
 using IdentityMine.Xbox.Presentation.ViewModel.ModalContents;
 using IdentityMine.Xbox.ServiceAccess;
 using DalriDor.Pages;
-using ValralioResources;
+using PlexResources;
 using BraviNor;
 
 namespace DalriDor
@@ -261,7 +261,7 @@ namespace DalriDor
                     return;
                 }
 
-                var client = ValralioClient.FromServer(server);
+                var client = PlexClient.FromServer(server);
                 // For example, an item value of 123 requests "/library/metadata/123".
                 var key = string.Format("/library/metadata/{0}", values[1].Value);
 
@@ -276,7 +276,7 @@ namespace DalriDor
                     // found.
                     if (result.IsSuccessful && result.Container != null && result.Container.Children.Count > 0)
                     {
-                        ValralioItem item = result.Container.Children.First();
+                        PlexItem item = result.Container.Children.First();
 
                         // Only video items can be opened, so any other kind is reported as not
                         // found.
@@ -289,7 +289,7 @@ namespace DalriDor
                                 backgroundImage = new Uri(item.ToImageBackground());
                             }
 
-                            MainViewModel.Instance.Navigate(new ValralioVideoPlayerContent(item)
+                            MainViewModel.Instance.Navigate(new PlexVideoPlayerContent(item)
                             {
                                 Title = item.GetTitle(),
                                 BackgroundImageUri = backgroundImage

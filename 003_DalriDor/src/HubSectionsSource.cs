@@ -596,7 +596,7 @@ namespace DalriDor
 
             if (itemsCount != plexItems.Count)
             {
-                content.Items.Add(new PlexItemActionContent { Title = AppStrings.MoreText, ShortTitle = AppStrings.MoreText, VuiText = string.Format(AppStrings.MoreVuiText, sectionMoreNumber), Action = moreAction });
+                content.Items.Add(new ValralioItemActionContent { Title = AppStrings.MoreText, ShortTitle = AppStrings.MoreText, VuiText = string.Format(AppStrings.MoreVuiText, sectionMoreNumber), Action = moreAction });
             }
             return content;
         }
@@ -823,7 +823,7 @@ namespace DalriDor
             {
                 // The hub item travels in Tag so that OnMore can read its key, title and
                 // identifier.
-                content.Items.Add(new PlexItemActionContent { Title = AppStrings.MoreText, ShortTitle = AppStrings.MoreText, VuiText = string.Format(AppStrings.MoreVuiText, sectionMoreNumber), ActionWithContent = OnMore, Tag = hubSection });
+                content.Items.Add(new ValralioItemActionContent { Title = AppStrings.MoreText, ShortTitle = AppStrings.MoreText, VuiText = string.Format(AppStrings.MoreVuiText, sectionMoreNumber), ActionWithContent = OnMore, Tag = hubSection });
             }
             return content;
         }
@@ -1083,7 +1083,7 @@ namespace DalriDor
         /// The busy flag is cleared and the callback is always run, even on failure or an empty
         /// container.
         /// </summary>
-        private void OnInitialResponse(IRequestBase request, PlexMediaServerResult result)
+        private void OnInitialResponse(IRequestBase request, ValralioMediaServerResult result)
         {
             _activeRequest = null;
 
@@ -1098,7 +1098,7 @@ namespace DalriDor
             _callback(this);
         }
 
-        protected virtual void OnInitialResponse(PlexMediaServerResult result)
+        protected virtual void OnInitialResponse(ValralioMediaServerResult result)
         {
             // TotalCount is the server's full item count and gates all later paging. A value of 0
             // disables paging.
@@ -1171,7 +1171,7 @@ namespace DalriDor
         /// Clears the pending-request record before handling the result, so the next scroll can
         /// request again even when this one failed.
         /// </summary>
-        private void OnPageResponse(IRequestBase request, PlexMediaServerResult result)
+        private void OnPageResponse(IRequestBase request, ValralioMediaServerResult result)
         {
             _previousRequest = null;
             _previousRequestIndex = 0;
@@ -1179,7 +1179,7 @@ namespace DalriDor
 
             if (result.IsSuccessful)
             {
-                PlexMediaServerRequest plexRequest = (PlexMediaServerRequest)request;
+                ValralioMediaServerRequest plexRequest = (ValralioMediaServerRequest)request;
                 OnPageResponse(plexRequest, result);
             }
 
@@ -1191,9 +1191,9 @@ namespace DalriDor
             MainViewModel.Instance.SetAppBusy("UpdatingHubs", false);
         }
 
-        protected virtual void OnPageResponse(PlexMediaServerRequest request, PlexMediaServerResult result)
+        protected virtual void OnPageResponse(ValralioMediaServerRequest request, ValralioMediaServerResult result)
         {
-            PlexContainer plexContainer = result.Container;
+            ValralioContainer plexContainer = result.Container;
 
             // The request's start index tells earlier pages from later ones. Earlier pages lower
             // the low bound, and later pages raise the high bound to the page end.

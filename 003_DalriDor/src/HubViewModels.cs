@@ -1,8 +1,8 @@
 using System;
-using BrataLio.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.Presentation.ViewModel;
 using BraviNor;
 using DalriDor.Tiles;
-using BrataLio.Xbox.Presentation.ViewModel.Interfaces;
+using IdentityMine.Xbox.Presentation.ViewModel.Interfaces;
 using System.Collections.ObjectModel;
 
 namespace DalriDor
@@ -151,12 +151,12 @@ namespace DalriDor
         /// Only the four-argument constructor subscribes to StateChanged, so tiles built here never
         /// get a "more" entry and never raise ContentTitle or ResultContainer changes.
         /// </summary>
-        public ValralioHeroTileContent(ValralioClient client, string address, Func<ValralioItem, int, ValralioItemActionContent> convertFunc)
+        public ValralioHeroTileContent(PlexClient client, string address, Func<PlexItem, int, ValralioItemActionContent> convertFunc)
         {
             this.Source = new ValralioListDataSource<ValralioItemActionContent>(client, address, (item, index) => convertFunc(item, index));
         }
 
-        public ValralioHeroTileContent(ValralioClient client, string address, Func<ValralioItem, int, ValralioItemActionContent> convertFunc, int? initialItemsCount)
+        public ValralioHeroTileContent(PlexClient client, string address, Func<PlexItem, int, ValralioItemActionContent> convertFunc, int? initialItemsCount)
         {
             this._initialItemsCount = initialItemsCount;
             this.Source = new ValralioListDataSource<ValralioItemActionContent>(client, address, (item, index) => convertFunc(item, index), initialItemsCount);
@@ -253,11 +253,11 @@ namespace DalriDor
 
     public class ValralioHeroTileHDContent : ValralioHeroTileContent
     {
-        public ValralioHeroTileHDContent(ValralioClient client, string address, Func<ValralioItem, int, ValralioItemActionContent> convertFunc)
+        public ValralioHeroTileHDContent(PlexClient client, string address, Func<PlexItem, int, ValralioItemActionContent> convertFunc)
             : base(client, address, convertFunc)
         { }
 
-        public ValralioHeroTileHDContent(ValralioClient client, string address, Func<ValralioItem, int, ValralioItemActionContent> convertFunc, int? initialItemsCount)
+        public ValralioHeroTileHDContent(PlexClient client, string address, Func<PlexItem, int, ValralioItemActionContent> convertFunc, int? initialItemsCount)
             : base(client, address, convertFunc, initialItemsCount)
         { } 
     }

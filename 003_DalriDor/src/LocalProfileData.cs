@@ -12,7 +12,7 @@ namespace DalriDor
     {
         public string Version { get; set; }
 
-        public PlexServer ActiveServer { get; set; }
+        public ValralioServer ActiveServer { get; set; }
 
         public bool IsThemeMusicEnabled { get; set; }
 
@@ -51,7 +51,7 @@ namespace DalriDor
             var serverConfigured = reader.ReadBoolean();
             if (serverConfigured)
             {
-                ActiveServer = new PlexServer();
+                ActiveServer = new ValralioServer();
                 // Servers saved in the "1.0.0" format use the older Read overload without the
                 // version; every other version passes it on.
                 if (Version != "1.0.0")

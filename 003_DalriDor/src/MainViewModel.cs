@@ -58,9 +58,9 @@ namespace DalriDor
 
 				if (this.isLoggingEnabled)
 				{
-					PlexTrace.StartPlexTrace();
+					ValralioTrace.StartValralioTrace();
 				} else {
-					PlexTrace.StopPlexTrace();
+					ValralioTrace.StopValralioTrace();
 				}
 			}
 		}
@@ -96,8 +96,8 @@ namespace DalriDor
 
 			// The relay setting must be applied before Initialize, so the server manager starts
 			// with it.
-			PlexServerManager.ForceRelayConnection = AppRunConfig.ForceRelayConnection;
-			PlexServerManager.Initialize();
+			ValralioServerManager.ForceRelayConnection = AppRunConfig.ForceRelayConnection;
+			ValralioServerManager.Initialize();
 			this.homePageContent = new DalriDor.Pages.HomePageContent();
 
 			Account = new AccountStatus();
@@ -192,10 +192,10 @@ namespace DalriDor
 			// noMediaRequestErrors is true only when every queued retry item is the media-server
 			// request, including when the queue is empty. It picks the media-server error text
 			// over the generic service failure text.
-			bool noMediaRequestErrors = items.Any(name => name != PlexMediaServerRequest.MediaServerFriendlyName) == false;
+			bool noMediaRequestErrors = items.Any(name => name != ValralioMediaServerRequest.MediaServerFriendlyName) == false;
 
 			// If account status has changed, cancel retry prompt queue and return.
-			if (Instance.Account.Status == PlexAccountStatusKind.NoGamerSignedIn || (Instance.Account.Status != PlexAccountStatusKind.SignedIn && noMediaRequestErrors != false)) {
+			if (Instance.Account.Status == ValralioAccountStatusKind.NoGamerSignedIn || (Instance.Account.Status != ValralioAccountStatusKind.SignedIn && noMediaRequestErrors != false)) {
 				RetryPromptQueue.Cancel();
 				return;
 			}
@@ -224,7 +224,7 @@ namespace DalriDor
 			RelayHelper.Instance.StateChanged -= Relay_StateChanged;
 
 			// Do not process if user is signed out.
-			if (Instance.Account.Status == PlexAccountStatusKind.SignedIn) {
+			if (Instance.Account.Status == ValralioAccountStatusKind.SignedIn) {
 				if (RelayHelper.Instance.State == RelayState.RelayConnected) {
 					// A working relay replays everything in the retry queue, and no dialog is
 					// shown in that case.
@@ -233,7 +233,7 @@ namespace DalriDor
 				} else if (RelayHelper.Instance.State == RelayState.RelayDisconnected) {
 					if (!(Instance.DialogContent is NetworkErrorRetryModalContent)) {
 						var items = RetryPromptQueue.GetRetryItems ();
-						bool noMediaRequestErrors = items.Any(name => name != PlexMediaServerRequest.MediaServerFriendlyName) == false;
+						bool noMediaRequestErrors = items.Any(name => name != ValralioMediaServerRequest.MediaServerFriendlyName) == false;
 						Instance.ShowDialog (
 							new NetworkErrorRetryModalContent () {
 								ErrorText = (noMediaRequestErrors ? PlexResources.AppStrings.MediaServerConnectionError : PlexResources.AppStrings.ServiceFailedText),
@@ -276,7 +276,7 @@ namespace DalriDor
 				Instance.Vui.RemoveVuiCommand (Instance.OnHomeVuiCommand);
 			} else //Display Return to PMS for registered Plex Users
 			{
-				PlexServer activeServer = (PlexServerManager.Current != null) ? PlexServerManager.Current.ActiveServer : null;
+				ValralioServer activeServer = (ValralioServerManager.Current != null) ? ValralioServerManager.Current.ActiveServer : null;
 
 				if (activeServer != null && !activeServer.IsObsolete && activeServer.IsAvailable)
 				{
@@ -361,7 +361,7 @@ namespace DalriDor
 		}
 
 		public void CheckNoServerContent() {
-			PlexServer activeServer = PlexServerManager.Current.ActiveServer;
+			ValralioServer activeServer = ValralioServerManager.Current.ActiveServer;
 			if (activeServer == null || activeServer.IsUnavailable || activeServer.IsObsolete)
 			{
 				// The no-server page is not shown while a relay connection is still being
@@ -802,7 +802,7 @@ namespace DalriDor
 		/// VisibilityConverter from firing.  This happens all the time, and that's 
 		/// not a good thing.  The main view model is the only place where the server
 		/// visibility is properly evaluated, so the main view just sets this property
-		/// and the application uses this rather than directly from PlexServer
+		/// and the application uses this rather than directly from ValralioServer
 		/// </summary>
 		public bool ChannelVisibilityForActiveServer
 		{

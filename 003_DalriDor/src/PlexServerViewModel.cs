@@ -8,7 +8,7 @@ using PlexResources;
 namespace DalriDor
 {
     /// <summary>
-    /// Wraps one PlexServer for the server picker; a null server is allowed and reads as
+    /// Wraps one ValralioServer for the server picker; a null server is allowed and reads as
     /// unavailable with empty name and status text.
     /// </summary>
     public class PlexServerViewModel : ViewModelBase
@@ -19,7 +19,7 @@ namespace DalriDor
         public const string ServerAvailable = "ServerAvailable";
         public const string ServerRelay = "ServerRelay";
         public const string ServerUnavailable = "ServerUnavailable";
-        private PlexServer _server;
+        private ValralioServer _server;
         private PlexClient _client;
         private string _statusText;
         private string _additionalStatusText;
@@ -28,13 +28,13 @@ namespace DalriDor
         private ICommand _selectCommand;
         private Uri _backgroundUri;
 
-        public PlexServerViewModel(PlexServer server)
+        public PlexServerViewModel(ValralioServer server)
         {
             _server = server;
             if (_server != null)
             {
                 _client = PlexClient.FromServer(server);
-                // These handlers are removed again only in Refresh(PlexServer), so the server
+                // These handlers are removed again only in Refresh(ValralioServer), so the server
                 // keeps this view model reachable until it is swapped out.
                 _server.ActiveConnectionSelected += _server_ActiveConnectionSelected;
                 _server.ConnectionStateChanged += _server_ConnectionStateChanged;
@@ -74,7 +74,7 @@ namespace DalriDor
         /// so a list item never changes identity. With a null current server any server, or null,
         /// is accepted.
         /// </summary>
-        public void Refresh(PlexServer server)
+        public void Refresh(ValralioServer server)
         {
             // When _server is set and server is null this dereferences null, so callers must pass
             // a server here.
@@ -137,11 +137,11 @@ namespace DalriDor
             {
                 return _server != null
                     && _server.ActiveConnection != null
-                    && _server.ActiveConnection.Type == PlexConnectionType.Relay;
+                    && _server.ActiveConnection.Type == ValralioConnectionType.Relay;
             }
         }
 
-        public PlexConnection ActiveConnection
+        public ValralioConnection ActiveConnection
         {
             get
             {
@@ -332,7 +332,7 @@ namespace DalriDor
                     {
                         if (_server != null)
                         {
-                            PlexServerManager.Current.SetActiveServer(_server);
+                            ValralioServerManager.Current.SetActiveServer(_server);
                         }
                     });
                 }
@@ -356,7 +356,7 @@ namespace DalriDor
             }
         }
 
-        public PlexServer Server
+        public ValralioServer Server
         {
             get
             {
@@ -389,7 +389,7 @@ namespace DalriDor
             {
                 Status = ServerUnavailable;
                 StatusText = string.Empty;
-                AdditionalStatusText = string.Format(AppStrings.HigherMediaServerVersionRequired, PlexServerManager.MinimumServerVersion.ToString());
+                AdditionalStatusText = string.Format(AppStrings.HigherMediaServerVersionRequired, ValralioServerManager.MinimumServerVersion.ToString());
                 IsShowingRelayIcon = false;
             }
             else if (RelayHelper.Instance.State == RelayState.AttemptingRelay

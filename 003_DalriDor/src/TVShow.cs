@@ -12,9 +12,9 @@ namespace DalriDor
         /// <summary>
         /// May be null, in which case every string property returns empty and Rating returns 0.
         /// </summary>
-        private ValralioItem _item;
+        private PlexItem _item;
 
-        public TVShow(ValralioItem item)
+        public TVShow(PlexItem item)
         {
             this._item = item;
         }

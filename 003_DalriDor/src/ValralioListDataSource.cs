@@ -13,7 +13,7 @@ namespace DalriDor
     /// Keeps a window of converted entries, from LoadedIndexLow up to but not including
     /// LoadedIndexHigh, and widens it one page at a time as CurrentIndex moves past either edge.
     /// </summary>
-    public class ValralioListDataSource<T> : IdentityMine.Xbox.Presentation.ViewModel.ViewModelBase where T : IValralioSourceItem
+    public class ValralioListDataSource<T> : IdentityMine.Xbox.Presentation.ViewModel.ViewModelBase where T : IPlexSourceItem
     {
         public event EventHandler StateChanged;
 
@@ -66,7 +66,7 @@ namespace DalriDor
 
         public ValralioListDataSource() { }
 
-        public ValralioListDataSource(ValralioClient client, string address, Func<ValralioItem, int, T> convertFunc, int? initialItemsCount, bool _includeRelated = false)
+        public ValralioListDataSource(PlexClient client, string address, Func<PlexItem, int, T> convertFunc, int? initialItemsCount, bool _includeRelated = false)
         {
             _client = client;
             _address = address;
@@ -78,7 +78,7 @@ namespace DalriDor
              Initialize();
         }
 
-        public ValralioListDataSource(ValralioClient client, string address, Action<List<ValralioItem>, ValralioListDataSource<T>> callback)
+        public ValralioListDataSource(PlexClient client, string address, Action<List<PlexItem>, ValralioListDataSource<T>> callback)
         {
             _client = client;
             _callback = callback;
@@ -86,11 +86,11 @@ namespace DalriDor
             InitializeWithNoConvert();
         }
 
-        private ValralioClient _client;
+        private PlexClient _client;
         private string _address;
 
         protected int? _initialItemsCount;
-        private Action<List<ValralioItem>, ValralioListDataSource<T>> _callback;
+        private Action<List<PlexItem>, ValralioListDataSource<T>> _callback;
 
         protected IList _sourceItems;
         public IList Items { get { return _sourceItems; } }
@@ -101,7 +101,7 @@ namespace DalriDor
         protected int _previousRequestIndex;
         protected int _previousRequestCount;
         protected IRequestItem _previousRequest;
-        protected Func<ValralioItem, int, T> _convertFunc;
+        protected Func<PlexItem, int, T> _convertFunc;
 
         protected void RequestPage(int index, int count)
         {
@@ -172,7 +172,7 @@ namespace DalriDor
             else
             {
                 State = ValralioDataSourceState.Error;
-                _callback(new List<ValralioItem>(), this);
+                _callback(new List<PlexItem>(), this);
             }
             
         }
@@ -247,7 +247,7 @@ namespace DalriDor
 
 
             int position = 0;
-            foreach (ValralioItem item in container.Children)
+            foreach (PlexItem item in container.Children)
             {
                 T ourItem = _convertFunc(item, position);
                 if (ourItem != null)

@@ -429,7 +429,7 @@ public class VideoPreplayPageDataSource : PageContentBase
         // The busy flag is keyed "GetRelated" and cleared as the first step of the callback, so it
         // is cleared on failure too.
         MainViewModel.Instance.SetAppBusy("GetRelated", true);
-        Item.Client.GetContainerAsync(url, delegate(IRequestBase request, PlexMediaServerResult response)
+        Item.Client.GetContainerAsync(url, delegate(IRequestBase request, ValralioMediaServerResult response)
         {
             MainViewModel.Instance.SetAppBusy("GetRelated", false);
             if (response.IsSuccessful && response.Container != null && response.Container.Children != null)

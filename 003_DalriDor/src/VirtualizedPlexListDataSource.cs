@@ -10,12 +10,12 @@ namespace DalriDor
     /// This loads items by index range into a VirtualizedList. Unloaded slots show placeholders
     /// from _placeHolderFunc until their page arrives.
     /// </summary>
-    public class VirtualizedPlexListDataSource<T> : PlexListDataSource<T>
+    public class VirtualizedPlexListDataSource<T> : ValralioListDataSource<T>
         where T : IPlexSourceItem
     {
         private Func<int, object> _placeHolderFunc;
         private bool _listOnlyforTracks = false;
-        private PlexItemActionContent _additionalTileonStartup;
+        private ValralioItemActionContent _additionalTileonStartup;
         
         public bool IsExtras { get; set; }
 
@@ -51,7 +51,7 @@ namespace DalriDor
             _listOnlyforTracks = listOnlyforTracks;
         }
 
-        public VirtualizedPlexListDataSource(PlexClient client, string address, Func<PlexItem, int, T> convertFunc, Func<int, object> placeHolderFunc, int? initialItemsCount, PlexItemActionContent startUpTile)
+        public VirtualizedPlexListDataSource(PlexClient client, string address, Func<PlexItem, int, T> convertFunc, Func<int, object> placeHolderFunc, int? initialItemsCount, ValralioItemActionContent startUpTile)
             : base(client, address, convertFunc, initialItemsCount, false)
         {
             _placeHolderFunc = placeHolderFunc;
@@ -112,7 +112,7 @@ namespace DalriDor
             }
         }
 
-        protected override void OnInitialResponse(PlexMediaServerResult result, bool _removePaging = false)
+        protected override void OnInitialResponse(ValralioMediaServerResult result, bool _removePaging = false)
         {
             var container = result.Container;
             ResultContainer = container;
@@ -193,11 +193,11 @@ namespace DalriDor
             _loadedIndexLow = 0;
             _loadedIndexHigh = loadedItems;
 
-            State = PlexDataSourceState.Updated;
+            State = ValralioDataSourceState.Updated;
             NotifyPropertyChanged("Items");
         }
 
-        protected override void OnPageResponse(PlexMediaServerRequest request, PlexMediaServerResult result)
+        protected override void OnPageResponse(ValralioMediaServerRequest request, ValralioMediaServerResult result)
         {
             var container = result.Container;
             var count = 0;
@@ -247,7 +247,7 @@ namespace DalriDor
                 _loadedIndexHigh = end;
             }
 
-            State = PlexDataSourceState.Updated;
+            State = ValralioDataSourceState.Updated;
         }
 
         /// <summary>

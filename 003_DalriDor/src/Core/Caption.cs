@@ -22,7 +22,7 @@ namespace DalriDor.Core
 
         }
 
-        public Caption(PlexClient client, PlexStream stream)
+        public Caption(PlexClient client, ValralioStream stream)
         {
             Id = stream.Id;
             _client = client;

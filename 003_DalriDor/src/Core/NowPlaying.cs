@@ -1431,9 +1431,9 @@ namespace DalriDor.Core
 
         private void GetTracksUsingRequest(PlexClient client, int start = 0, int size = 50)
         {
-            _activeRequest = client.GetContainerAsync(_containerKey, start, size, new Action<IRequestBase, PlexMediaServerResult>
+            _activeRequest = client.GetContainerAsync(_containerKey, start, size, new Action<IRequestBase, ValralioMediaServerResult>
                 (
-                    delegate(IRequestBase request, PlexMediaServerResult response)
+                    delegate(IRequestBase request, ValralioMediaServerResult response)
                     {
                         _activeRequest = null;
                         if (response.IsSuccessful && response.Container != null && response.Container.Children != null)
@@ -1896,7 +1896,7 @@ namespace DalriDor.Core
             if (CurrentTrack.IsChannelItem) //ie, Radio Channel, No Queue support
             {
                 //Show the now playing tracks in a regular list page when the item is a channel
-                PlexListDataSource<PlexItemTileContent> datasource = NowPlayingSource;
+                ValralioListDataSource<PlexItemTileContent> datasource = NowPlayingSource;
                 MainViewModel.Instance.Navigate(new LongListPageContent(datasource, PageKind.NowPlayingTracks)
                 {
                     Rows = 3,
@@ -1914,8 +1914,8 @@ namespace DalriDor.Core
         /// </summary>
         private void OnArtistCommand()
         {
-            CurrentTrack.Client.GetContainerAsync(_artistKey, new Action<IRequestBase, PlexMediaServerResult>(
-                    delegate(IRequestBase request, PlexMediaServerResult response)
+            CurrentTrack.Client.GetContainerAsync(_artistKey, new Action<IRequestBase, ValralioMediaServerResult>(
+                    delegate(IRequestBase request, ValralioMediaServerResult response)
                     {
                         if (response.IsSuccessful && response.Container != null && response.Container.Children != null)
                         {
@@ -2043,7 +2043,7 @@ namespace DalriDor.Core
         {
             if (item.Parts != null && item.Parts.Count > 0)
             {
-                PlexStream currentStream = item.Parts.FirstOrDefault().Streams.Where(p => p.Get("streamType") == streamType).FirstOrDefault();
+                ValralioStream currentStream = item.Parts.FirstOrDefault().Streams.Where(p => p.Get("streamType") == streamType).FirstOrDefault();
                 if (currentStream == null)
                 {
                     return "0";
@@ -2065,7 +2065,7 @@ namespace DalriDor.Core
                 var streams = item.Parts.FirstOrDefault().Streams.Where(p => (p.Get("streamType") == streamType && _xboxSupportedLanguages.Contains(p.Get("languageCode")))).ToList();
                 if (streams != null && streams.Count > 0)
                 {
-                    PlexStream currentStream = streams.Where(p => (p.Get("streamType") == streamType && p.IsSelected)).FirstOrDefault();
+                    ValralioStream currentStream = streams.Where(p => (p.Get("streamType") == streamType && p.IsSelected)).FirstOrDefault();
                     if (currentStream == null)
                     {
                         currentStream = streams.Where(p => p.Get("streamType") == streamType).FirstOrDefault();

@@ -16,11 +16,11 @@ namespace DalriDor.Core
     /// </summary>
     public class NowPlayingMedia : ViewModelBase
     {
-        BraviNor.ValralioItem _item;
+        BraviNor.PlexItem _item;
 
         #region Public Properties
 
-        public BraviNor.ValralioItem NowPlayingMediaItem
+        public BraviNor.PlexItem NowPlayingMediaItem
         {
             get
             {
@@ -72,7 +72,7 @@ namespace DalriDor.Core
                     // instance.
                     showPlayerVuiCommand = new VuiCommand()
                     {
-                        DisplayText = ValralioResources.AppStrings.ActiveQueueVuiText,
+                        DisplayText = PlexResources.AppStrings.ActiveQueueVuiText,
                         SemanticValue = "NowPlaying",
                         Persistence = VuiPersistence.None,
                         TargetCommand = ShowQueueCommand
@@ -185,11 +185,11 @@ namespace DalriDor.Core
                 {
                     if (!string.IsNullOrEmpty(NowPlayingMediaItem.ContainerProperties.Get("thumb")))
                     {
-                        return BraviNor.ValralioClient.GetPhotoTranscodeUri(NowPlayingMediaItem.Client, new BraviNor.MediaResolution { X = (int)containerWidth, Y = (int)containerHeight }, NowPlayingMediaItem.ContainerProperties.Get("thumb"), false);
+                        return BraviNor.PlexClient.GetPhotoTranscodeUri(NowPlayingMediaItem.Client, new BraviNor.MediaResolution { X = (int)containerWidth, Y = (int)containerHeight }, NowPlayingMediaItem.ContainerProperties.Get("thumb"), false);
                     }
                     if (!string.IsNullOrEmpty(NowPlayingMediaItem.Get("thumb")))
                     {
-                        return BraviNor.ValralioClient.GetPhotoTranscodeUri(NowPlayingMediaItem.Client, new BraviNor.MediaResolution { X = (int)containerWidth, Y = (int)containerHeight }, NowPlayingMediaItem.Get("thumb"), false);
+                        return BraviNor.PlexClient.GetPhotoTranscodeUri(NowPlayingMediaItem.Client, new BraviNor.MediaResolution { X = (int)containerWidth, Y = (int)containerHeight }, NowPlayingMediaItem.Get("thumb"), false);
                     }
                 }
                 return null;

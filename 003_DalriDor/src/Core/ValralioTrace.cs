@@ -4,8 +4,8 @@ using System.Windows.Threading;
 using Microsoft.Xna.Framework.GamerServices;
 using Valralio;
 using BraviNor;
-using BrataLio.Xbox.ServiceAccess.Helpers;
-using BrataLio.Xbox.ServiceAccess;
+using IdentityMine.Xbox.ServiceAccess.Helpers;
+using IdentityMine.Xbox.ServiceAccess;
 using DalriDor;
 
 namespace DalriDor.Core
@@ -30,9 +30,9 @@ namespace DalriDor.Core
         /// Keeps the current server only if it is available, local and not relayed; otherwise it
         /// takes the first available server matching all three, or null when none does.
         /// </summary>
-        private ValralioServerViewModel GetLocalServer(TimeSpan? timeout = null)
+        private PlexServerViewModel GetLocalServer(TimeSpan? timeout = null)
         {
-            ValralioServerViewModel server = MainViewModel.Instance.Account.CurrentServer;
+            PlexServerViewModel server = MainViewModel.Instance.Account.CurrentServer;
             if (server == null || !server.IsAvailable || !server.IsLocal || server.IsRelayConnected)
                 server = MainViewModel.Instance.Account.AvailableServers.FirstOrDefault(s => s.IsAvailable && s.IsLocal && !s.IsRelayConnected);
 
@@ -49,10 +49,10 @@ namespace DalriDor.Core
                 _timer = new DispatcherTimer { Interval = interval };
                 _timer.Tick += OnTimerTick;
                 string url = string.Format("/log/networked?minutes={0}", (int)(interval.TotalMinutes));
-                ValralioServerViewModel server = GetLocalServer();
+                PlexServerViewModel server = GetLocalServer();
                 if (server != null && server.Server != null)
                 {
-                    ValralioClient client = ValralioClient.FromServer(server.Server);
+                    PlexClient client = PlexClient.FromServer(server.Server);
                     // Logging turns on and the timer starts only after the server accepts the
                     // request; with no usable local server both stay off while _timer is still
                     // set.
@@ -167,10 +167,10 @@ namespace DalriDor.Core
 
             string url = string.Format("/log?level={0}&message={1}&source=xbox360", (int)level, message);
 
-            ValralioServerViewModel server = GetLocalServer();
+            PlexServerViewModel server = GetLocalServer();
             if (server != null && server.Server != null)
             {
-                ValralioClient client = ValralioClient.FromServer(server.Server);
+                PlexClient client = PlexClient.FromServer(server.Server);
                 // The result is read but not acted on, so a failed send is neither retried nor
                 // reported.
                 client.GetContainerAsyncNonResult(url, (request, result) => 

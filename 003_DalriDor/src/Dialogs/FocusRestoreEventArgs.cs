@@ -8,6 +8,6 @@ namespace DalriDor.Dialogs
 	public class FocusRestoreEventArgs : EventArgs
     {
 
-		public ValralioServerChoiceItem FocusedItem { get; set; }
+		public PlexServerChoiceItem FocusedItem { get; set; }
 	}
 }

@@ -1,8 +1,8 @@
 using System;
-using BrataLio.Xbox.Presentation.ViewModel;
-using BrataLio.Xbox.Presentation.ViewModel.ModalContents;
+using IdentityMine.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.Presentation.ViewModel.ModalContents;
 using BraviNor;
-using ValralioResources;
+using PlexResources;
 using System.Windows.Controls;
 
 
@@ -128,7 +128,7 @@ namespace DalriDor.Dialogs
         {
             // The account sign-out runs only after any open dialogs, including this one, have been
             // closed.
-            MainViewModel.Instance.SigningOutValralio();
+            MainViewModel.Instance.SigningOutPlex();
             MainViewModelBase.Instance.CloseAnyDialogs();
             MainViewModel.Instance.Account.SignOutValralio();
         }

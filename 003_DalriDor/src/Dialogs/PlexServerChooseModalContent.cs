@@ -160,7 +160,7 @@ namespace DalriDor.Dialogs
         /// </summary>
         public bool HasNoServers
         {
-            get { return PlexServerManager.Current.State == PlexServersState.Connected && ServersList != null && (ServersList.Items == null || ServersList.Items.Count == 0); }
+            get { return ValralioServerManager.Current.State == ValralioServersState.Connected && ServersList != null && (ServersList.Items == null || ServersList.Items.Count == 0); }
         }
 
         public string NoItemsFoundText
@@ -635,7 +635,7 @@ namespace DalriDor.Dialogs
             // Subscribed after the initial fill, so that fill is not mirrored a second time.
             servers.CollectionChanged += new NotifyCollectionChangedEventHandler(servers_CollectionChanged);
 
-            if (MainViewModel.Instance.Account.Status == PlexAccountStatusKind.SignedIn)
+            if (MainViewModel.Instance.Account.Status == ValralioAccountStatusKind.SignedIn)
             {
                 MainViewModel.Instance.Account.Refresh(true);
             }
@@ -646,31 +646,31 @@ namespace DalriDor.Dialogs
             _timer.Tick += new EventHandler(_timer_Tick);
             _timer.Interval = TimeSpan.FromSeconds(20);
 
-            PlexServersState state = PlexServerManager.Current.State;
-            IsBusy = ServersList.Items.Count == 0 && (state == PlexServersState.Refreshing || state == PlexServersState.Connecting);
+            ValralioServersState state = ValralioServerManager.Current.State;
+            IsBusy = ServersList.Items.Count == 0 && (state == ValralioServersState.Refreshing || state == ValralioServersState.Connecting);
 
             // Polling runs only in the settled states. Current_StateChanged starts and stops it as
             // the state changes.
-            if (state == PlexServersState.Connected || state == PlexServersState.Disconnected)
+            if (state == ValralioServersState.Connected || state == ValralioServersState.Disconnected)
             {
                 _timer.Start();
             }
-            PlexServerManager.Current.StateChanged += new EventHandler(Current_StateChanged);
+            ValralioServerManager.Current.StateChanged += new EventHandler(Current_StateChanged);
         }
 
         void Current_StateChanged(object sender, EventArgs e)
         {
-            PlexServersState state = PlexServerManager.Current.State;
+            ValralioServersState state = ValralioServerManager.Current.State;
 
             if (!MainViewModel.Instance.Account.IsSwitchUserInProgress)
             {
                 // While switching user, IsBusy stays as OnSwitchUser set it and is not
                 // recalculated here.
-                IsBusy = ServersList.Items.Count == 0 && (state == PlexServersState.Refreshing || state == PlexServersState.Connecting);
+                IsBusy = ServersList.Items.Count == 0 && (state == ValralioServersState.Refreshing || state == ValralioServersState.Connecting);
             }
             RaisePropertyChanged("HasNoServers");
 
-            if (state == PlexServersState.Connected || state == PlexServersState.Disconnected)
+            if (state == ValralioServersState.Connected || state == ValralioServersState.Disconnected)
             {
                 // Stopping and then starting resets the interval, so the next poll comes 20 s
                 // after the manager settles.
@@ -694,7 +694,7 @@ namespace DalriDor.Dialogs
             {
                 int n = 1;
                 // Reordering only happens while the manager has an active server.
-                if (PlexServerManager.Current.ActiveServer != null && MainViewModel.Instance.Account.CurrentServer != null)
+                if (ValralioServerManager.Current.ActiveServer != null && MainViewModel.Instance.Account.CurrentServer != null)
                 {
                     var currentServer = MainViewModel.Instance.Account.CurrentServer;
                     var item = ServersList.Items.FirstOrDefault(c => ((PlexServerChoiceItem)c).Server.Id == currentServer.Id);
@@ -710,16 +710,16 @@ namespace DalriDor.Dialogs
                 // Renumbers every item, because inserts and the move above shift positions.
                 ServersList.Items.ToList().ForEach(s => { s.VuiText = string.Format(AppStrings.ServerVuiText_Index, n);  n++; });
             }
-            var state = PlexServerManager.Current.State;
-            IsBusy = ServersList.Items.Count == 0 && (state == PlexServersState.Refreshing || state == PlexServersState.Connecting);
+            var state = ValralioServerManager.Current.State;
+            IsBusy = ServersList.Items.Count == 0 && (state == ValralioServersState.Refreshing || state == ValralioServersState.Connecting);
             RaisePropertyChanged("HasNoServers");
         }
 
         void _timer_Tick(object sender, EventArgs e)
         {
-            PlexServersState state = PlexServerManager.Current.State;
+            ValralioServersState state = ValralioServerManager.Current.State;
 
-            if (state == PlexServersState.Connected || state == PlexServersState.Disconnected)
+            if (state == ValralioServersState.Connected || state == ValralioServersState.Disconnected)
             {
                 // Passes false here, where the navigation refresh passes true.
                 MainViewModel.Instance.Account.Refresh(false);
@@ -738,12 +738,12 @@ namespace DalriDor.Dialogs
             // Removing works with a new delegate instance, because delegates bound to the same
             // method and target compare equal.
             servers.CollectionChanged -= new NotifyCollectionChangedEventHandler(servers_CollectionChanged);
-            PlexServerManager.Current.StateChanged -= new EventHandler(Current_StateChanged);
+            ValralioServerManager.Current.StateChanged -= new EventHandler(Current_StateChanged);
             if (_timer != null)
             {
                 _timer.Stop();
             }
-            PlexServerManager.Current.CancelRefresh();
+            ValralioServerManager.Current.CancelRefresh();
             IsBusy = false;
             MainViewModel.Instance.Account.IsSwitchUserInProgress = false;
         }
@@ -931,7 +931,7 @@ namespace DalriDor.Dialogs
 
             IsBusy = true;
             // Stops the server refresh, so it does not race with the user switch.
-            PlexServerManager.Current.CancelRefresh();
+            ValralioServerManager.Current.CancelRefresh();
             MainViewModel.Instance.Account.GetUsers(true, false, (showingDialog) =>
             {
                 // showingDialog reports that the user picker opened, which replaces this dialog.

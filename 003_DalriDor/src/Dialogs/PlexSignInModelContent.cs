@@ -255,11 +255,11 @@ namespace DalriDor.Dialogs
                         // signed in no callback runs and the busy flag stays set.
                         var account = MainViewModel.Instance.Account;
                         IsBusy = true;
-                        if (account.Status != PlexAccountStatusKind.SignedIn)
+                        if (account.Status != ValralioAccountStatusKind.SignedIn)
                         {
                             // The callback only clears the busy flag; success or failure comes
                             // back through StatusChanged and OnStatusChanged.
-                            account.SignIntoPlex(_userName, _password, () =>
+                            account.SignIntoValralio(_userName, _password, () =>
                             {
                                 //tries to login into plex account
                                 IsBusy = false;
@@ -280,7 +280,7 @@ namespace DalriDor.Dialogs
                     _signInWithPasswordCommand = new RelayCommand(() =>
                     {
                         var account = MainViewModel.Instance.Account;
-                        if (account.Status != PlexAccountStatusKind.SignedIn)
+                        if (account.Status != ValralioAccountStatusKind.SignedIn)
                         {
                             // The fields are cleared so that a name or password typed earlier does
                             // not show again when the password form opens.
@@ -288,7 +288,7 @@ namespace DalriDor.Dialogs
                             Password = string.Empty;
                             // Changing the account state raises StatusChanged, and OnStatusChanged
                             // then sets the title and the visual state for the password form.
-                            account.UpdateAccountState(PlexAccountStatusKind.NotSignedIntoPlex_WithPassword);
+                            account.UpdateAccountState(ValralioAccountStatusKind.NotSignedIntoPlex_WithPassword);
                         }
                     });
 
@@ -304,11 +304,11 @@ namespace DalriDor.Dialogs
                     _signInWithPinCommand = new RelayCommand(() =>
                     {
                         var account = MainViewModel.Instance.Account;
-                        if (account.Status != PlexAccountStatusKind.SignedIn)
+                        if (account.Status != ValralioAccountStatusKind.SignedIn)
                         {
                             // Going into the code state makes OnStatusChanged call
                             // RequestPlexActivationCode, which fetches a code to show.
-                            account.UpdateAccountState(PlexAccountStatusKind.NotSignedIntoPlex_WithPlexCode);
+                            account.UpdateAccountState(ValralioAccountStatusKind.NotSignedIntoPlex_WithPlexCode);
                         }
                     });
 
@@ -324,10 +324,10 @@ namespace DalriDor.Dialogs
                     _requestNewPinCommand = new RelayCommand(() =>
                     {
                         var account = MainViewModel.Instance.Account;
-                        if (account.Status != PlexAccountStatusKind.SignedIn)
+                        if (account.Status != ValralioAccountStatusKind.SignedIn)
                         {
                             IsBusy = true;
-                            account.RequestNewPlexActivationCode(() =>
+                            account.RequestNewValralioActivationCode(() =>
                             {
                                 IsBusy = false;
                                 // PinData reads through to the account on every get, so the view
@@ -431,11 +431,11 @@ namespace DalriDor.Dialogs
 
             // The busy flag follows only these three in-progress states; any other status clears
             // it, including spinners started by the commands.
-            IsBusy = account.Status == PlexAccountStatusKind.CheckingPlexSignInStatus
-                        || account.Status == PlexAccountStatusKind.SigningIn
-                        || account.Status == PlexAccountStatusKind.SigningOut;
+            IsBusy = account.Status == ValralioAccountStatusKind.CheckingPlexSignInStatus
+                        || account.Status == ValralioAccountStatusKind.SigningIn
+                        || account.Status == ValralioAccountStatusKind.SigningOut;
 
-            if (account.Status == PlexAccountStatusKind.ErrorSigningIntoPlex)
+            if (account.Status == ValralioAccountStatusKind.ErrorSigningIntoPlex)
             {
                 switch (account.ErrorStatus)
                 {
@@ -457,7 +457,7 @@ namespace DalriDor.Dialogs
             // This is a separate if, not an else-if of the password error block above. A status
             // can only match one of them, and the chain below leaves Title unchanged for the two
             // error states.
-            if (account.Status == PlexAccountStatusKind.ErrorSigningIntoPlexActivationCode)
+            if (account.Status == ValralioAccountStatusKind.ErrorSigningIntoPlexActivationCode)
             {
                 switch (account.ErrorStatus)
                 {
@@ -481,29 +481,29 @@ namespace DalriDor.Dialogs
                 // it again.
                 NotifyPropertyChanged("PinData");
             }
-            else if (account.Status == PlexAccountStatusKind.NotSignedIntoPlex_WithPlexCode)
+            else if (account.Status == ValralioAccountStatusKind.NotSignedIntoPlex_WithPlexCode)
             {
                 Title = PlexResources.AppStrings.PlexPassPreviewTitleText;
                 //this will get called on startup
                 RequestPlexActivationCode();
             }
-            else if (account.Status == PlexAccountStatusKind.CheckingPlexSignInStatus)
+            else if (account.Status == ValralioAccountStatusKind.CheckingPlexSignInStatus)
             {
                 Title = PlexResources.AppStrings.PlexSigningInText;
             }
-            else if (account.Status == PlexAccountStatusKind.NoGamerSignedIn)
+            else if (account.Status == ValralioAccountStatusKind.NoGamerSignedIn)
             {
                 Title = PlexResources.AppStrings.PleaseSignInText;
             }
-            else if (account.Status == PlexAccountStatusKind.NotSignedIntoPlex_WithPassword)
+            else if (account.Status == ValralioAccountStatusKind.NotSignedIntoPlex_WithPassword)
             {
                 Title = PlexResources.AppStrings.PlexPassPreviewTitleText;
             }
-            else if (account.Status == PlexAccountStatusKind.FailedContentSafety)
+            else if (account.Status == ValralioAccountStatusKind.FailedContentSafety)
             {
                 Title = PlexResources.AppStrings.PasscodeRequiredText;
             }
-            else if (account.Status == PlexAccountStatusKind.SigningOut)
+            else if (account.Status == ValralioAccountStatusKind.SigningOut)
             {
                 Title = PlexResources.AppStrings.PlexSigningOutText;
             }
@@ -542,7 +542,7 @@ namespace DalriDor.Dialogs
             var account = MainViewModel.Instance.Account;
             // The status is checked again because this method may run after the status has already
             // moved on.
-            if (account.Status == PlexAccountStatusKind.NotSignedIntoPlex_WithPlexCode)
+            if (account.Status == ValralioAccountStatusKind.NotSignedIntoPlex_WithPlexCode)
             {
                 IsBusy = true;
                 Title = PlexResources.AppStrings.PlexPassPreviewTitleText;
@@ -571,11 +571,11 @@ namespace DalriDor.Dialogs
                     if (!MainViewModel.Instance.AllGamersCanAccessPlexContent &&
                         !MainViewModel.Instance.ParentalPasscodeEntered)
                     {
-                        MainViewModel.Instance.Account.UpdateAccountState(PlexAccountStatusKind.FailedContentSafety);
+                        MainViewModel.Instance.Account.UpdateAccountState(ValralioAccountStatusKind.FailedContentSafety);
                     }
                     else
                     {
-                        MainViewModel.Instance.Account.CheckPlexAuthenticatedStatus();
+                        MainViewModel.Instance.Account.CheckValralioAuthenticatedStatus();
                     }
                 }
             });

@@ -126,7 +126,7 @@ namespace DalriDor.Dialogs
             }
         }
 
-        public string PlexUserEmail
+        public string ValralioUserEmail
         {
             get
             {
@@ -135,7 +135,7 @@ namespace DalriDor.Dialogs
             set
             {
                 plexUserEmail = value;
-                RaisePropertyChanged("PlexUserEmail");
+                RaisePropertyChanged("ValralioUserEmail");
             }
         }
 
@@ -207,7 +207,7 @@ namespace DalriDor.Dialogs
         {
             // Without a cached username, the account details are fetched with an Xbox Live token;
             // the spinner shows until the callback finishes.
-            if (string.IsNullOrEmpty(MainViewModel.Instance.Account.PlexUsername))
+            if (string.IsNullOrEmpty(MainViewModel.Instance.Account.ValralioUsername))
             {
                 IsBusy = true;
 
@@ -223,7 +223,7 @@ namespace DalriDor.Dialogs
                             if (result.IsSuccessful)
                             {
                                 UserName = result.Item.Username;
-                                PlexUserEmail = result.Item.Email;
+                                ValralioUserEmail = result.Item.Email;
                             }
                             // The busy flag is cleared on failure as well, and the name fields are
                             // then left empty.
@@ -239,8 +239,8 @@ namespace DalriDor.Dialogs
             }
             else
             {
-                UserName = MainViewModel.Instance.Account.PlexUsername;
-                PlexUserEmail = MainViewModel.Instance.Account.PlexUserEmail;
+                UserName = MainViewModel.Instance.Account.ValralioUsername;
+                ValralioUserEmail = MainViewModel.Instance.Account.ValralioUserEmail;
             }
             base.OnDialogNavigatedTo();
         }
@@ -258,11 +258,11 @@ namespace DalriDor.Dialogs
         private void OnSignOut()
         {
             MainViewModel.Instance.SigningOutPlex();
-            // The dialogs are closed before SignOutPlex so the sign-out status changes are not
+            // The dialogs are closed before SignOutValralio so the sign-out status changes are not
             // shown over the settings dialogs.
             MainViewModel.Instance.CloseDialog<SettingsGeneralModelContent>();
             MainViewModel.Instance.CloseDialog<PlexServerChooseModalContent>();
-            MainViewModel.Instance.Account.SignOutPlex();
+            MainViewModel.Instance.Account.SignOutValralio();
         }
 
         private void OnGoBack()

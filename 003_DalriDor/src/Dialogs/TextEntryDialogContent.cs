@@ -1,11 +1,11 @@
 using System;
-using BrataLio.Xbox.Presentation.Helpers;
-using BrataLio.Xbox.Presentation.ViewModel.ModalContents;
-using BrataLio.Xbox.ServiceAccess.Helpers;
-using ValralioResources;
-using BrataLio.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.Presentation.Helpers;
+using IdentityMine.Xbox.Presentation.ViewModel.ModalContents;
+using IdentityMine.Xbox.ServiceAccess.Helpers;
+using PlexResources;
+using IdentityMine.Xbox.Presentation.ViewModel;
 using System.Text.RegularExpressions;
-using BrataLio.Xbox.Presentation.ViewModel.PageContents;
+using IdentityMine.Xbox.Presentation.ViewModel.PageContents;
 
 namespace DalriDor.Dialogs
 {

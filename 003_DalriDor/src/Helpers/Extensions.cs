@@ -68,7 +68,7 @@ namespace DalriDor.Helpers
 
             if (!string.IsNullOrEmpty(address))
             {
-                parenthumb = PlexClient.GetPhotoTranscodeUri(_parentItem.Client, PlexItemTileBase.GetItemImageResolution(pageKind), address);
+                parenthumb = PlexClient.GetPhotoTranscodeUri(_parentItem.Client, ValralioItemTileBase.GetItemImageResolution(pageKind), address);
             }
 
             return parenthumb;
@@ -83,7 +83,7 @@ namespace DalriDor.Helpers
         /// in that order; a flag the server gives no address for is skipped. A null media yields an
         /// empty collection.
         /// </summary>
-        public static ObservableCollection<Uri> ToMediaFlags(this PlexMedia media, PlexObject source)
+        public static ObservableCollection<Uri> ToMediaFlags(this PlexMedia media, ValralioObject source)
         {
             var mediaflags = new ObservableCollection<Uri>();
 

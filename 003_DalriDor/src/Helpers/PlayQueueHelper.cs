@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using BrataLio.Xbox.Presentation.Storage;
-using BrataLio.Xbox.Presentation.ViewModel.ModalContents;
-using BrataLio.Xbox.ServiceAccess;
+using IdentityMine.Xbox.Presentation.Storage;
+using IdentityMine.Xbox.Presentation.ViewModel.ModalContents;
+using IdentityMine.Xbox.ServiceAccess;
 using BraviNor;
-using ValralioResources;
+using PlexResources;
 using DalriDor.Core;
 using DalriDor.Pages;
 using DalriDor.Tiles;
@@ -31,7 +31,7 @@ namespace DalriDor.Helpers
         /// Client used to re-read an existing queue. Every successful create sets playQueueClient
         /// to null, so later reads go to the current server's client.
         /// </summary>
-        public static ValralioClient PlayQueueClient
+        public static PlexClient PlayQueueClient
         {
             get
             {
@@ -42,7 +42,7 @@ namespace DalriDor.Helpers
             }
         }
 
-        public static ValralioClient playQueueClient = null;
+        public static PlexClient playQueueClient = null;
         /// <summary>
         /// One flag is shared by GetVideoItems, UpdateVideoItems and GetPhotoItems. A video fetch
         /// that is still pending therefore blocks a photo fetch as well.
@@ -59,7 +59,7 @@ namespace DalriDor.Helpers
         /// ShowQueueDeleteConfirmation is set, the user is asked first. Otherwise the queue is
         /// created at once.
         /// </summary>
-        public static void CreatePlayQueue(ValralioItem item, QueueType queueType, string playListId = "", bool shuffle = false, bool isValralioMix = false, bool playFromBegining = false)
+        public static void CreatePlayQueue(PlexItem item, QueueType queueType, string playListId = "", bool shuffle = false, bool isValralioMix = false, bool playFromBegining = false)
         {
             if (MainViewModel.Instance.hasActivePlayQueue && MainViewModel.Instance.ShowQueueDeleteConfirmation)
             {
@@ -87,7 +87,7 @@ namespace DalriDor.Helpers
         /// Sends the request that builds the audio queue. The queue type chooses the library URI,
         /// and the response becomes the new now-playing audio queue.
         /// </summary>
-        static void CreateAudioQueue(ValralioItem item, QueueType queueType, string playListId, bool shuffle, bool isValralioMix, bool playFromBegining)
+        static void CreateAudioQueue(PlexItem item, QueueType queueType, string playListId, bool shuffle, bool isValralioMix, bool playFromBegining)
         {
             // A request is already pending, so this call is dropped instead of queued.
             if (isCreatingQueue)
@@ -157,7 +157,7 @@ namespace DalriDor.Helpers
             var headers = new Dictionary<String, String>();
             // The client comes from the item, not the current server, so the token belongs to the
             // server that owns the item.
-            ValralioClient client = ValralioClient.FromItem(item);
+            PlexClient client = PlexClient.FromItem(item);
             headers.Add("X-Valralio-Token", client.Connection.AccessToken);
             client.GetContainerAsync(queueUrl, headers,(IRequestBase req, ValralioMediaServerResult res) =>
             {
@@ -232,7 +232,7 @@ namespace DalriDor.Helpers
         /// Video version of the confirm-then-create flow. Any open dialog is closed before the
         /// prompt is shown.
         /// </summary>
-        public static void CreateVideoPlayQueue(ValralioItem item, QueueType queueType, string playListId = "", bool shuffle = false, VideoMetaData videoMetaData = null, bool playSeason = false)
+        public static void CreateVideoPlayQueue(PlexItem item, QueueType queueType, string playListId = "", bool shuffle = false, VideoMetaData videoMetaData = null, bool playSeason = false)
         {
             if (MainViewModel.Instance.hasActivePlayQueue && MainViewModel.Instance.ShowQueueDeleteConfirmation)
             {
@@ -260,7 +260,7 @@ namespace DalriDor.Helpers
         /// Builds a video queue and opens the player on the result. Unlike the audio path, this one
         /// has no in-flight guard.
         /// </summary>
-        static void CreateVideoQueue(ValralioItem item, QueueType queueType, string playListId, bool shuffle, VideoMetaData videoMetaData, bool playSeason=false)
+        static void CreateVideoQueue(PlexItem item, QueueType queueType, string playListId, bool shuffle, VideoMetaData videoMetaData, bool playSeason=false)
         {
             MainViewModel.Instance.SetAppBusy("Creating video queue", true);
 
@@ -331,7 +331,7 @@ namespace DalriDor.Helpers
                     // Without metadata the player starts at index 0 with no position.
                     if (queueType == QueueType.Movies && videoMetaData != null)
                     {
-                        MainViewModel.Instance.Navigate(new ValralioVideoPlayerContent(res.Container.Children, 0, "")
+                        MainViewModel.Instance.Navigate(new PlexVideoPlayerContent(res.Container.Children, 0, "")
                         {
                             Title = videoMetaData.Title,
                             LongTitle = videoMetaData.LongTitle,
@@ -348,11 +348,11 @@ namespace DalriDor.Helpers
                             // and IndexOf returns -1. The clamp below turns that into 0.
                             currentPosition = res.Container.Children.IndexOf(res.Container.Children.FirstOrDefault(a => a.Get("ratingKey") == videoItemKey));
                         }
-                        MainViewModel.Instance.Navigate(new ValralioVideoPlayerContent(res.Container.Children, currentPosition > 0 ? currentPosition : 0,""));
+                        MainViewModel.Instance.Navigate(new PlexVideoPlayerContent(res.Container.Children, currentPosition > 0 ? currentPosition : 0,""));
                     }
                     else
                     {
-                        MainViewModel.Instance.Navigate(new ValralioVideoPlayerContent(res.Container.Children, 0,""));
+                        MainViewModel.Instance.Navigate(new PlexVideoPlayerContent(res.Container.Children, 0,""));
                     }
 
                 }
@@ -367,7 +367,7 @@ namespace DalriDor.Helpers
         /// Photo version of the confirm-then-create flow. selectedItem may be null, in which case
         /// it is built from item.
         /// </summary>
-        public static void CreatePhotoPlayQueue(PhotoItemTileContent selectedItem, ValralioItem item, PhotoType photoType, string playListId = "", bool shuffle = false, bool isPlayAll = false)
+        public static void CreatePhotoPlayQueue(PhotoItemTileContent selectedItem, PlexItem item, PhotoType photoType, string playListId = "", bool shuffle = false, bool isPlayAll = false)
         {
             if (MainViewModel.Instance.hasActivePlayQueue && MainViewModel.Instance.ShowQueueDeleteConfirmation)
             {
@@ -395,7 +395,7 @@ namespace DalriDor.Helpers
         /// Builds a photo queue, fills Photos from the result, and opens the preview on the
         /// selected photo.
         /// </summary>
-        static void CreatePhotoQueue(PhotoItemTileContent selectedItem, ValralioItem item, PhotoType photoType, string playListId, bool shuffle, bool isPlayAll = false)
+        static void CreatePhotoQueue(PhotoItemTileContent selectedItem, PlexItem item, PhotoType photoType, string playListId, bool shuffle, bool isPlayAll = false)
         {
             MainViewModel.Instance.SetAppBusy("Creating photo queue", true);
             // This is set before the request, so it stays set even if the request fails.
@@ -440,7 +440,7 @@ namespace DalriDor.Helpers
             // Ensures a ratingKey exists for the index lookup after the response.
             if(selectedItem == null)
             {
-                selectedItem = GetPhotoItemTileContent(item, ValralioItemTileImageKind.MediumRectangle, "thumb");
+                selectedItem = GetPhotoItemTileContent(item, PlexItemTileImageKind.MediumRectangle, "thumb");
             }
             
             headers.Add("X-Valralio-Token", item.Client.Connection.AccessToken);
@@ -473,7 +473,7 @@ namespace DalriDor.Helpers
                     Photos = new ObservableCollection<PhotoItemTileContent>();
                     res.Container.Children.ForEach(photoItem =>
                     {
-                        var photoTileItem = GetPhotoItemTileContent(photoItem, ValralioItemTileImageKind.MediumRectangle, "thumb");
+                        var photoTileItem = GetPhotoItemTileContent(photoItem, PlexItemTileImageKind.MediumRectangle, "thumb");
                         Photos.Add(photoTileItem);
                     });
                     // The result is -1 when no tile has the selected ratingKey, and that value is
@@ -489,7 +489,7 @@ namespace DalriDor.Helpers
         /// Builds one photo tile. If imageAttribute is null or empty, the tile's poster attribute
         /// is used instead.
         /// </summary>
-        public static PhotoItemTileContent GetPhotoItemTileContent(ValralioItem listItem, ValralioItemTileImageKind imageKind, string imageAttribute = null)
+        public static PhotoItemTileContent GetPhotoItemTileContent(PlexItem listItem, PlexItemTileImageKind imageKind, string imageAttribute = null)
         {
             PhotoItemTileContent _tileItem = null;
             _tileItem = new PhotoItemTileContent(listItem);
@@ -497,7 +497,7 @@ namespace DalriDor.Helpers
             _tileItem.ImageUri = _tileItem.GetImage(imageKind, !String.IsNullOrEmpty(imageAttribute) ? imageAttribute : _tileItem.GetPosterImageAttribute(), false);
 
             // Photo tiles show no title, only the image.
-            if(listItem.Type == ValralioItemType.PHOTO)
+            if(listItem.Type == PlexItemType.PHOTO)
             {
                 _tileItem.Title = String.Empty;
             }
@@ -508,7 +508,7 @@ namespace DalriDor.Helpers
         /// Adds an item or a playlist to the current photo queue with PUT. With a playlistId, no
         /// URI is sent.
         /// </summary>
-        public static void AddToPhotoPlayQueue(ValralioItem item, bool isNext, string playlistId="")
+        public static void AddToPhotoPlayQueue(PlexItem item, bool isNext, string playlistId="")
         {
             MainViewModel.Instance.SetAppBusy("Adding to photo queue", true);
             QueryStringBuilder queueParameters = new QueryStringBuilder();
@@ -554,7 +554,7 @@ namespace DalriDor.Helpers
         /// <summary>
         /// Adds an item or a playlist to the current audio queue and reloads the track list.
         /// </summary>
-        public static void AddToPlayQueue(ValralioItem item, bool isNext, string playlistId="")
+        public static void AddToPlayQueue(PlexItem item, bool isNext, string playlistId="")
         {
             MainViewModel.Instance.SetAppBusy("Adding to audio queue", true);
             QueryStringBuilder queueParameters = new QueryStringBuilder();
@@ -569,7 +569,7 @@ namespace DalriDor.Helpers
             queueParameters["next"] = isNext ? "1" : "0";
             string queueUrl = string.Format("/playQueues/{0}/{1}", MainViewModel.Instance.NowPlaying.AudioPlayQueueId, queueParameters);
 
-            var client = ValralioClient.FromItem(item);
+            var client = PlexClient.FromItem(item);
             client.GetContainerAsync(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
             {
                 MainViewModel.Instance.SetAppBusy("Adding to audio queue",false);
@@ -592,7 +592,7 @@ namespace DalriDor.Helpers
         /// <summary>
         /// Adds to the current video queue and then re-reads it through GetVideoItems.
         /// </summary>
-        public static void AddToVideoPlayQueue(ValralioItem item, bool isNext, string playlistId="")
+        public static void AddToVideoPlayQueue(PlexItem item, bool isNext, string playlistId="")
         {
             MainViewModel.Instance.SetAppBusy("Adding to video queue", true);
             QueryStringBuilder queueParameters = new QueryStringBuilder();
@@ -675,11 +675,11 @@ namespace DalriDor.Helpers
 
                         // NavigateButReplace is used here, so the player takes the place of the
                         // current page.
-                        MainViewModel.Instance.NavigateButReplace(new ValralioVideoPlayerContent(res.Container.Children, currentPosition>0 ? currentPosition : 0, MainViewModel.Instance.VideoPlayQueueId) { LastPosition = lastPos });
+                        MainViewModel.Instance.NavigateButReplace(new PlexVideoPlayerContent(res.Container.Children, currentPosition>0 ? currentPosition : 0, MainViewModel.Instance.VideoPlayQueueId) { LastPosition = lastPos });
                     }
                     else if (playAll)
                     {
-                        MainViewModel.Instance.NavigateButReplace(new ValralioVideoPlayerContent(res.Container.Children, 0, MainViewModel.Instance.VideoPlayQueueId));
+                        MainViewModel.Instance.NavigateButReplace(new PlexVideoPlayerContent(res.Container.Children, 0, MainViewModel.Instance.VideoPlayQueueId));
                     }
                     else
                     {
@@ -694,7 +694,7 @@ namespace DalriDor.Helpers
         /// Fetches the video queue and passes its items to the callback. The callback gets null on
         /// failure or when a fetch is already pending, so the caller must handle null.
         /// </summary>
-        public static void UpdateVideoItems(string VideoPlayQueueId, Action<List<ValralioItem>> callback)
+        public static void UpdateVideoItems(string VideoPlayQueueId, Action<List<PlexItem>> callback)
         {
             if (isFetchingQueue)
             {
@@ -729,7 +729,7 @@ namespace DalriDor.Helpers
         /// </summary>
         public static void GoToPhotoPlayQueue()
         {
-            MainViewModel.Instance.Navigate(new DynamicHubPageContent(new List<ValralioItem>(), DynamicHubPageContent.GeneralHubPageKind.PhotoPlayQueue));
+            MainViewModel.Instance.Navigate(new DynamicHubPageContent(new List<PlexItem>(), DynamicHubPageContent.GeneralHubPageKind.PhotoPlayQueue));
         }
 
         /// <summary>
@@ -737,7 +737,7 @@ namespace DalriDor.Helpers
         /// object keeps the same identity. An empty queue or a failed request passes null to the
         /// callback.
         /// </summary>
-        public static void GetPhotoItems(Action<List<ValralioItem>> OnRecievedPhotoItems)
+        public static void GetPhotoItems(Action<List<PlexItem>> OnRecievedPhotoItems)
         {
             // Unlike UpdateVideoItems, this returns without calling the callback when a fetch is
             // pending.
@@ -760,7 +760,7 @@ namespace DalriDor.Helpers
                         Photos.Clear();
                         res.Container.Children.ForEach(photoItem =>
                         {
-                            var photoTileItem = GetPhotoItemTileContent(photoItem, ValralioItemTileImageKind.MediumRectangle, "thumb");
+                            var photoTileItem = GetPhotoItemTileContent(photoItem, PlexItemTileImageKind.MediumRectangle, "thumb");
                             Photos.Add(photoTileItem);
                         });
                     }
@@ -945,7 +945,7 @@ namespace DalriDor.Helpers
         /// Loads a queue started from a remote device and opens the player. RemoteHost records the
         /// device's host, so a later delete clears only local state.
         /// </summary>
-        public static void SetVideosFromUrl(ValralioClient client, string queueUrl, VideoMetaData videoMetaData = null)
+        public static void SetVideosFromUrl(PlexClient client, string queueUrl, VideoMetaData videoMetaData = null)
         {
             client.GetContainerAsync(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
             {
@@ -976,11 +976,11 @@ namespace DalriDor.Helpers
                     if (isFromRemote)
                     {
                         // Without metadata, playback resumes from zero.
-                        MainViewModel.Instance.NavigateButReplace(new ValralioVideoPlayerContent(res.Container.Children, 0, "") { IsFromRemote = true, Context = "FromRemote" ,LastPosition = videoMetaData != null ? videoMetaData.LastPosition : TimeSpan.FromMilliseconds(0) });
+                        MainViewModel.Instance.NavigateButReplace(new PlexVideoPlayerContent(res.Container.Children, 0, "") { IsFromRemote = true, Context = "FromRemote" ,LastPosition = videoMetaData != null ? videoMetaData.LastPosition : TimeSpan.FromMilliseconds(0) });
                     }
                     else
                     {
-                        MainViewModel.Instance.Navigate(new ValralioVideoPlayerContent(res.Container.Children, 0, "") { IsFromRemote = true, Context = "FromRemote" , LastPosition = videoMetaData != null ? videoMetaData.LastPosition : TimeSpan.FromMilliseconds(0)});
+                        MainViewModel.Instance.Navigate(new PlexVideoPlayerContent(res.Container.Children, 0, "") { IsFromRemote = true, Context = "FromRemote" , LastPosition = videoMetaData != null ? videoMetaData.LastPosition : TimeSpan.FromMilliseconds(0)});
                     }
                 }
             }, true, false);
@@ -989,24 +989,24 @@ namespace DalriDor.Helpers
         /// <summary>
         /// Plays a single channel item from the remote device without creating a queue.
         /// </summary>
-        public static void SetChannelVideosFromUrl(ValralioItem item, VideoMetaData videoMetaData= null)
+        public static void SetChannelVideosFromUrl(PlexItem item, VideoMetaData videoMetaData= null)
         {
            bool isFromRemote = MainViewModel.Instance.Content != null && MainViewModel.Instance.Content.Context == "FromRemote";
             
             if (isFromRemote)
             {
-                MainViewModel.Instance.NavigateButReplace(new ValralioVideoPlayerContent(item) { IsFromRemote = true, Context = "FromRemote", LastPosition = videoMetaData != null ? videoMetaData.LastPosition : TimeSpan.FromMilliseconds(0) });
+                MainViewModel.Instance.NavigateButReplace(new PlexVideoPlayerContent(item) { IsFromRemote = true, Context = "FromRemote", LastPosition = videoMetaData != null ? videoMetaData.LastPosition : TimeSpan.FromMilliseconds(0) });
             }
             else
             {
-                MainViewModel.Instance.Navigate(new ValralioVideoPlayerContent(item) { IsFromRemote = true, Context = "FromRemote", LastPosition = videoMetaData != null ? videoMetaData.LastPosition : TimeSpan.FromMilliseconds(0) });
+                MainViewModel.Instance.Navigate(new PlexVideoPlayerContent(item) { IsFromRemote = true, Context = "FromRemote", LastPosition = videoMetaData != null ? videoMetaData.LastPosition : TimeSpan.FromMilliseconds(0) });
             }
         }
 
         /// <summary>
         /// Loads audio started from the remote device. Looping and shuffle are reset to off.
         /// </summary>
-        public static void SetAudioFromUrl(ValralioClient client, string queueUrl, string selectedKey)
+        public static void SetAudioFromUrl(PlexClient client, string queueUrl, string selectedKey)
         {
             // Only the last path segment is kept, for example "/library/metadata/123" becomes
             // "123". A key with no slash is kept whole, because LastIndexOf returns -1 and +1
@@ -1022,7 +1022,7 @@ namespace DalriDor.Helpers
         /// Channel audio started remotely is loaded from the item's address and starts on its
         /// ratingKey.
         /// </summary>
-        public static void SetChannelAudiosFromUrl(ValralioClient client, ValralioItem item)
+        public static void SetChannelAudiosFromUrl(PlexClient client, PlexItem item)
         {
             MainViewModel.Instance.NowPlaying.GetNowPlayingTracks(client, item.Address, item.Get("ratingKey"), true, "", false, false, true);
             MainViewModel.Instance.NowPlaying.CurrentLoopingState = NowPlaying.LoopStates.LS_RepeatOff;
@@ -1034,7 +1034,7 @@ namespace DalriDor.Helpers
         /// Loads a remote photo queue, rebuilds Photos, and opens the preview on the photo whose
         /// key matches selectedKey.
         /// </summary>
-        public static void SetPhotosFromUrl(ValralioClient client, string queueUrl, string selectedKey)
+        public static void SetPhotosFromUrl(PlexClient client, string queueUrl, string selectedKey)
         {
             client.GetContainerAsync(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
             {
@@ -1057,7 +1057,7 @@ namespace DalriDor.Helpers
                     Photos = new ObservableCollection<PhotoItemTileContent>();
                     res.Container.Children.ForEach(photoItem =>
                     {
-                        var photoTileItem = GetPhotoItemTileContent(photoItem, ValralioItemTileImageKind.MediumRectangle, "thumb");
+                        var photoTileItem = GetPhotoItemTileContent(photoItem, PlexItemTileImageKind.MediumRectangle, "thumb");
                         Photos.Add(photoTileItem);
                     });
                     // Matches on key, not ratingKey, and gives -1 when nothing matches.
@@ -1146,7 +1146,7 @@ namespace DalriDor.Helpers
                         Photos.Clear();
                         res.Container.Children.ForEach(photoItem =>
                         {
-                            var photoTileItem = GetPhotoItemTileContent(photoItem, ValralioItemTileImageKind.MediumRectangle, "thumb");
+                            var photoTileItem = GetPhotoItemTileContent(photoItem, PlexItemTileImageKind.MediumRectangle, "thumb");
                             Photos.Add(photoTileItem);
                         });
                     }

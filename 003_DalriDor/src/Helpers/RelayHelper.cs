@@ -3,8 +3,8 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Threading;
-using BrataLio.Xbox.ServiceAccess;
-using BrataLio.Xbox.ServiceAccess.Helpers;
+using IdentityMine.Xbox.ServiceAccess;
+using IdentityMine.Xbox.ServiceAccess.Helpers;
 using System.Collections.Generic;
 
 namespace DalriDor.Helpers
@@ -32,7 +32,7 @@ namespace DalriDor.Helpers
         }
 
         DispatcherTimer _relayCheckTimer;
-        ValralioServerViewModel _server;
+        PlexServerViewModel _server;
         RelayState _state;
 
         enum StopRelayReason
@@ -60,7 +60,7 @@ namespace DalriDor.Helpers
         }
 
 
-        public ValralioServerViewModel Server
+        public PlexServerViewModel Server
         {
             get { return _server; }
         }
@@ -144,7 +144,7 @@ namespace DalriDor.Helpers
             }
         }
 
-        public void InitializeRelayConnected(ValralioServerViewModel serverVM)
+        public void InitializeRelayConnected(PlexServerViewModel serverVM)
         {
             // Skipped when already relaying to the same server; a new server first stops any
             // current relay.
@@ -172,7 +172,7 @@ namespace DalriDor.Helpers
             }
         }
 
-        public void MakeRelayConnection(ValralioServerViewModel serverVM, Action<ValralioServer> onServerRelayed = null)
+        public void MakeRelayConnection(PlexServerViewModel serverVM, Action<ValralioServer> onServerRelayed = null)
         {
             // Rebuilds the relay when the server differs, no relay is active, or the server is
             // unreachable; otherwise this call does nothing.
@@ -228,7 +228,7 @@ namespace DalriDor.Helpers
                         if (MainViewModel.Instance.Account.Status == ValralioAccountStatusKind.SignedIn)
                         {
                             StopRelay(StopRelayReason.FailedToConnect);
-                            MainViewModel.Instance.Toaster.Toast(ValralioResources.AppStrings.SelectedServerUnavailableToast);
+                            MainViewModel.Instance.Toaster.Toast(PlexResources.AppStrings.SelectedServerUnavailableToast);
                         }
                         else
                         {
@@ -290,7 +290,7 @@ namespace DalriDor.Helpers
                         Dictionary<string, string> additionalHeaders = new Dictionary<string, string>();
                         additionalHeaders.Add("user_id", MainViewModel.Instance.Account.PlexuserId);
 
-                        ValralioClient myValralioCache = ValralioClient.FromMyValralioAccessToken(MainViewModel.Instance.Account.ValralioAuthToken, TimeSpan.FromSeconds(60));
+                        PlexClient myValralioCache = PlexClient.FromMyPlexAccessToken(MainViewModel.Instance.Account.PlexAuthToken, TimeSpan.FromSeconds(60));
                         if (myValralioCache == null)
                         {
                             StopRelay(StopRelayReason.FailedToConnect);
@@ -318,7 +318,7 @@ namespace DalriDor.Helpers
                             // carries on.
                             if (!res.IsSuccessful && _server != null && !_server.IsAvailable && MainViewModel.Instance.Account.Status == ValralioAccountStatusKind.SignedIn)
                             {
-                                MainViewModel.Instance.Toaster.Toast(ValralioResources.AppStrings.SelectedServerUnavailableToast);
+                                MainViewModel.Instance.Toaster.Toast(PlexResources.AppStrings.SelectedServerUnavailableToast);
                                 StopRelay(StopRelayReason.RequestToRelayFailed);
                             }
                         }, false);
@@ -382,7 +382,7 @@ namespace DalriDor.Helpers
             }
 
             _activeRelayPollRequest = ServiceRequests.GetPubSubchannelRequest(MainViewModel.Instance.Account.PlexuserId,
-                ValralioDefaultHttpHeaders.XValralioClientIdentifier, MainViewModel.Instance.Account.ValralioAuthToken,
+                PlexDefaultHttpHeaders.XPlexClientIdentifier, MainViewModel.Instance.Account.PlexAuthToken,
                 (accountRequest, relayResult) =>
                 {
                     // A failed poll immediately issues another; the loop ends only through the

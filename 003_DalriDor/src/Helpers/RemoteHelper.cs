@@ -141,7 +141,7 @@ namespace DalriDor.Helpers
                 return;
             }
 
-            if (MainViewModel.Instance.Account.Status != PlexAccountStatusKind.SignedIn )
+            if (MainViewModel.Instance.Account.Status != ValralioAccountStatusKind.SignedIn )
             {
                 RemotePollingStarted = false;
                 return;
@@ -286,18 +286,18 @@ namespace DalriDor.Helpers
                 commandUriBuilder = new UriBuilder(commandProtocol, commandHost);
             }
 
-            var connectionType = PlexConnectionType.Local;
+            var connectionType = ValralioConnectionType.Local;
             // The only valid connectionType are Local (1) and Remote (2)
             // try to figure out the connection is a local connection
             if (commandHost.Contains("plexapp.com") || commandHost.Contains("plex.tv"))
             {
                 // it should be a relay address
-                connectionType = PlexConnectionType.Remote;
+                connectionType = ValralioConnectionType.Remote;
             }
             else
             {
                 // try to find the server with a matching machine identifier
-                var opsServer = PlexServerManager.Current.FindServer(commandMachinerIdentifier, true);
+                var opsServer = ValralioServerManager.Current.FindServer(commandMachinerIdentifier, true);
                 if (opsServer != null && opsServer.IsOwned)
                 {
                     // then valid both host and port matched a remote connection
@@ -309,7 +309,7 @@ namespace DalriDor.Helpers
                 }
             }
 
-            PlexConnection connection = new PlexConnection(commandUriBuilder.Uri)
+            ValralioConnection connection = new ValralioConnection(commandUriBuilder.Uri)
             {
                 AccessToken = command.Get("queryToken"),
                 Type = connectionType
@@ -554,7 +554,7 @@ namespace DalriDor.Helpers
                     if (client != null)
                     {
                         var detailKeyPath = client.MakeAbsoluteUrl(pKey);
-                        client.GetContainerAsync(detailKeyPath, delegate (IRequestBase request, PlexMediaServerResult result)
+                        client.GetContainerAsync(detailKeyPath, delegate (IRequestBase request, ValralioMediaServerResult result)
                         {
                             if (result.IsSuccessful && result.Container != null && result.Container.Children != null && result.Container.Children.Count > 0)
                             {
@@ -786,7 +786,7 @@ namespace DalriDor.Helpers
                     if (String.IsNullOrEmpty(queryContainerKey))
                     {
                         var resourceKeyPath = client.MakeAbsoluteUrl(queryKey);
-                        client.GetContainerAsync(resourceKeyPath, delegate (IRequestBase request, PlexMediaServerResult result)
+                        client.GetContainerAsync(resourceKeyPath, delegate (IRequestBase request, ValralioMediaServerResult result)
                         {
                             if (result.IsSuccessful && result.Container != null && result.Container.Children != null && result.Container.Children.Count > 0 && result.Container.Children[0].IsChannelItem == true)
                             {
@@ -817,7 +817,7 @@ namespace DalriDor.Helpers
                     else
                     {
                         var resourceKeyPath = client.MakeAbsoluteUrl(queryKey);
-                        client.GetContainerAsync(resourceKeyPath, delegate (IRequestBase request, PlexMediaServerResult result)
+                        client.GetContainerAsync(resourceKeyPath, delegate (IRequestBase request, ValralioMediaServerResult result)
                         {
                             if (result.IsSuccessful && result.Container != null && result.Container.Children != null && result.Container.Children.Count > 0 )
                             {

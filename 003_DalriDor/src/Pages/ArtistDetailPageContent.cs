@@ -1,6 +1,6 @@
-using BrataLio.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.Presentation.ViewModel;
 using BraviNor;
-using ValralioResources;
+using PlexResources;
 using DalriDor.Sections;
 using System;
 
@@ -11,9 +11,9 @@ namespace DalriDor.Pages
     /// </summary>
     public class ArtistDetailPageContent : VideoPreplayPageDataSource
     {
-        private ValralioItem _valralioItem;
+        private PlexItem _valralioItem;
 
-        public ArtistDetailPageContent(ValralioItem valralioItem)
+        public ArtistDetailPageContent(PlexItem valralioItem)
         {
             _valralioItem = valralioItem;
 
@@ -48,7 +48,7 @@ namespace DalriDor.Pages
                 // empty.
                 if (Item != null && !string.IsNullOrEmpty(Item.ToImageSourceAddress("thumb")))
                 {
-                    return ValralioClient.GetPhotoTranscodeUri(Item.Client,
+                    return PlexClient.GetPhotoTranscodeUri(Item.Client,
                         new MediaResolution { X = (int)width, Y = (int)height },
                         Item.ToImageSourceAddress("thumb"),
                         false);
@@ -104,7 +104,7 @@ namespace DalriDor.Pages
             // The allLeaves path for the artist's rating key asks for every track of the artist,
             // not per album.
             var key = string.Format("/library/metadata/{0}/allLeaves", _valralioItem.Get("ratingKey"));
-            MainViewModel.Instance.NowPlaying.GetNowPlayingTracks(ValralioClient.FromItem(_valralioItem), key, string.Empty, true, "", false, false, true);
+            MainViewModel.Instance.NowPlaying.GetNowPlayingTracks(PlexClient.FromItem(_valralioItem), key, string.Empty, true, "", false, false, true);
             MainViewModel.Instance.NavigateToNowPlayingPage();
         }
 

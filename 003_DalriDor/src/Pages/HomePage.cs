@@ -1,5 +1,5 @@
-using BrataLio.Xbox.Presentation.ViewModel;
-using BrataLio.Xbox.Presentation.ViewModel.PageContents;
+using IdentityMine.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.Presentation.ViewModel.PageContents;
 using BraviNor;
 using DalriDor.Helpers;
 using DalriDor.Sections;
@@ -85,7 +85,7 @@ namespace DalriDor.Pages
 
         public string NoItemsFoundText
         {
-            get { return ValralioResources.AppStrings.NoItemsText; }
+            get { return PlexResources.AppStrings.NoItemsText; }
         }
 
         #region Server Availability
@@ -158,13 +158,13 @@ namespace DalriDor.Pages
         public string RetryText
         {
             get
-            { return ValralioResources.AppStrings.RetryText; }
+            { return PlexResources.AppStrings.RetryText; }
         }
 
         public string ExitText
         {
             get
-            { return ValralioResources.AppStrings.ExitText; }
+            { return PlexResources.AppStrings.ExitText; }
         }
 
         #endregion Server Availability
@@ -384,7 +384,7 @@ namespace DalriDor.Pages
             if (string.IsNullOrEmpty(MainViewModel.Instance.Legend.YButtonText))
             {
                 MainViewModel.Instance.Vui.AddVuiCommand(MainViewModel.Instance.SearchVuiCommand, VuiCommandKind.Global);
-                MainViewModel.Instance.Legend.YButtonText = ValralioResources.AppStrings.SearchText;
+                MainViewModel.Instance.Legend.YButtonText = PlexResources.AppStrings.SearchText;
             }
         }
 
@@ -467,36 +467,36 @@ namespace DalriDor.Pages
                 //server isn't compatible with current version.
                 if (ValralioServerManager.Current.ActiveServer.IsObsolete)
                 {
-                    ErrorTitleText = ValralioResources.AppStrings.ServerUpdateText;
-                    ErrorSubTitleText = string.Format(ValralioResources.AppStrings.ServerVersionHigherText, ValralioServerManager.MinimumServerVersion.ToString());
-                    ErrorDescriptionText = string.Format(ValralioResources.AppStrings.ServerObsoleteText, ValralioServerManager.Current.ActiveServer.Name);
+                    ErrorTitleText = PlexResources.AppStrings.ServerUpdateText;
+                    ErrorSubTitleText = string.Format(PlexResources.AppStrings.ServerVersionHigherText, ValralioServerManager.MinimumServerVersion.ToString());
+                    ErrorDescriptionText = string.Format(PlexResources.AppStrings.ServerObsoleteText, ValralioServerManager.Current.ActiveServer.Name);
                 }
                 else if (!ValralioServerManager.Current.ActiveServer.IsAvailable)
                 {
                     //server is unavailable.
-                    ErrorTitleText = ValralioResources.AppStrings.ServerUnavailableText;
-                    ErrorSubTitleText = ValralioResources.AppStrings.ServerOfflineText;
-                    ErrorDescriptionText = string.Format(ValralioResources.AppStrings.ServerNotAccessibleText, ValralioServerManager.Current.ActiveServer.Name);
+                    ErrorTitleText = PlexResources.AppStrings.ServerUnavailableText;
+                    ErrorSubTitleText = PlexResources.AppStrings.ServerOfflineText;
+                    ErrorDescriptionText = string.Format(PlexResources.AppStrings.ServerNotAccessibleText, ValralioServerManager.Current.ActiveServer.Name);
                 }
             }
             else if (ValralioServerManager.Current.Servers == null || ValralioServerManager.Current.Servers.Count == 0)
             {
                 //No servers found at all.
-                ErrorTitleText = ValralioResources.AppStrings.NoServerFoundText;
-                ErrorSubTitleText = ValralioResources.AppStrings.NoServerLocatedText;
-                ErrorDescriptionText = ValralioResources.AppStrings.NoServersText;
+                ErrorTitleText = PlexResources.AppStrings.NoServerFoundText;
+                ErrorSubTitleText = PlexResources.AppStrings.NoServerLocatedText;
+                ErrorDescriptionText = PlexResources.AppStrings.NoServersText;
             }
             else if (!ValralioServerManager.Current.Servers.Any((s) => s.IsAvailable))
             {
-                ErrorTitleText = ValralioResources.AppStrings.ServersUnavailableText;
-                ErrorSubTitleText = ValralioResources.AppStrings.ServersOfflineText;
-                ErrorDescriptionText = ValralioResources.AppStrings.ServersNotAccessibleText;
+                ErrorTitleText = PlexResources.AppStrings.ServersUnavailableText;
+                ErrorSubTitleText = PlexResources.AppStrings.ServersOfflineText;
+                ErrorDescriptionText = PlexResources.AppStrings.ServersNotAccessibleText;
             }
             else if (!ValralioServerManager.Current.Servers.Any((s) => !s.IsObsolete))
             {
-                ErrorTitleText = ValralioResources.AppStrings.ServerUpdatesText;
-                ErrorSubTitleText = string.Format(ValralioResources.AppStrings.ServerVersionHigherText, ValralioServerManager.MinimumServerVersion.ToString());
-                ErrorDescriptionText = ValralioResources.AppStrings.AllServerObsoleteText;
+                ErrorTitleText = PlexResources.AppStrings.ServerUpdatesText;
+                ErrorSubTitleText = string.Format(PlexResources.AppStrings.ServerVersionHigherText, ValralioServerManager.MinimumServerVersion.ToString());
+                ErrorDescriptionText = PlexResources.AppStrings.AllServerObsoleteText;
             }
 
             // Clears the manager's busy key here, since discovery ending in failure may never
@@ -508,7 +508,7 @@ namespace DalriDor.Pages
 
         private void Update()
         {
-            ValralioServerViewModel server = MainViewModel.Instance.Account.CurrentServer;
+            PlexServerViewModel server = MainViewModel.Instance.Account.CurrentServer;
             // The hub is hidden until the load or update callback sets IsReady again.
             IsReady = false;
 
@@ -609,7 +609,7 @@ namespace DalriDor.Pages
             }
         }
 
-        public void UpdateFocusedItemLegend(ValralioItemTileContent focusedItem = null)
+        public void UpdateFocusedItemLegend(PlexItemTileContent focusedItem = null)
         {
             // A null item clears both legend lines.
             if (focusedItem != null)
@@ -630,7 +630,7 @@ namespace DalriDor.Pages
 
         public void OnItemsInViewChanged(IList items)
         {
-            MainViewModel.Instance.UpdateVuiText(ValralioResources.AppStrings.SelectVuiText_Index, items);
+            MainViewModel.Instance.UpdateVuiText(PlexResources.AppStrings.SelectVuiText_Index, items);
         }
     }
 
@@ -646,30 +646,30 @@ namespace DalriDor.Pages
         {
             Libraries = new ActionContent()
                 {
-                    Title = ValralioResources.AppLocalization.GetString("LibrariesText"),
+                    Title = PlexResources.AppLocalization.GetString("LibrariesText"),
                     Action = () => OnNavigatetoLibraries()
                 };
 
             Channels = new ActionContent()
             {
-                Title = ValralioResources.AppLocalization.GetString("ChannelsText"),
+                Title = PlexResources.AppLocalization.GetString("ChannelsText"),
                 Action = () => OnNavigatetoChannels()
             };
 
             Search = new ActionContent()
             {
-                Title = ValralioResources.AppLocalization.GetString("SearchText"),
+                Title = PlexResources.AppLocalization.GetString("SearchText"),
                 Action = () => OnSearch()
             };
 
             Favorites = new ActionContent()
             {
-                Title = ValralioResources.AppLocalization.GetString("FavoritesText")
+                Title = PlexResources.AppLocalization.GetString("FavoritesText")
             };
 
             Playlists = new ActionContent()
             {
-                Title = ValralioResources.AppLocalization.GetString("PlaylistsText"),
+                Title = PlexResources.AppLocalization.GetString("PlaylistsText"),
                 Action = () => OnPlaylists()
             };
 
@@ -702,7 +702,7 @@ namespace DalriDor.Pages
         private void OnSearch()
         {
             if (MainViewModel.Instance.Account.CurrentServer != null)
-                MainViewModel.Instance.Navigate(new SearchPageContent() { Title = ValralioResources.AppStrings.SearchText });
+                MainViewModel.Instance.Navigate(new SearchPageContent() { Title = PlexResources.AppStrings.SearchText });
         }
 
         private void OnNavigatetoChannels()
@@ -739,6 +739,6 @@ namespace DalriDor.Pages
 
     public class HomeNoServerHubSection
     {
-        public string NoServerContent { get { return ValralioResources.AppStrings.NoServerContentMessage; } }
+        public string NoServerContent { get { return PlexResources.AppStrings.NoServerContentMessage; } }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 
 using BraviNor;
-using ValralioResources;
+using PlexResources;
 
 using IdentityMine.Xbox.Presentation.ViewModel;
 
@@ -26,7 +26,7 @@ namespace DalriDor.Pages
         {
             Browse = new ActionContent()
             {
-                Title = ValralioResources.AppLocalization.GetString("BrowseText"),
+                Title = PlexResources.AppLocalization.GetString("BrowseText"),
                 Action = OnBrowse
             };
         }
@@ -40,7 +40,7 @@ namespace DalriDor.Pages
 
             Browse = new ActionContent()
             {
-                Title = ValralioResources.AppLocalization.GetString("BrowseText"),
+                Title = PlexResources.AppLocalization.GetString("BrowseText"),
                 Action = OnBrowse
             };
         }

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Windows;
 
 using BraviNor;
-using ValralioResources;
+using PlexResources;
 using DalriDor.Tiles.HubSections;
 
 using IdentityMine.Xbox.Presentation.ViewModel;
@@ -20,7 +20,7 @@ namespace DalriDor.Pages
     {
         HubSectionsSource _hubsSource;
 
-        ValralioItem _item;
+        PlexItem _item;
         string _itemKey;
         bool _isHomeVideos;
         ObservableCollection<HubSectionViewModel> _hubSections;
@@ -28,7 +28,7 @@ namespace DalriDor.Pages
 
         int _activeRequests;
 
-        public LibraryLandingPageContent(ValralioItem item)
+        public LibraryLandingPageContent(PlexItem item)
         {
             _item = item;
             _itemKey = _item.Get("key");
@@ -145,7 +145,7 @@ namespace DalriDor.Pages
 
         private void LoadLibraryLandingPage()
         {
-            ValralioServerViewModel server = MainViewModel.Instance.Account.CurrentServer;
+            PlexServerViewModel server = MainViewModel.Instance.Account.CurrentServer;
 
             // Hubs stay hidden until the load or update callback fires. With no current server,
             // the page stays not ready and no busy flag is set.
@@ -215,7 +215,7 @@ namespace DalriDor.Pages
         /// Null clears both legends. All three legend properties are raised together, because the
         /// width comes from MainViewModel and may also have changed.
         /// </summary>
-        public void UpdateFocusedItemLegend(Tiles.ValralioItemTileContent focusedItem = null)
+        public void UpdateFocusedItemLegend(Tiles.PlexItemTileContent focusedItem = null)
         {
             if (focusedItem != null)
             {

@@ -37,8 +37,8 @@ namespace DalriDor.Pages
         private PlexItem _item;
         private PageKind _pageKind;
         private string _itemKey;
-        private PlexContainer _librarySortOptionContainer;
-        private PlexContainer _libraryFilterOptionContainer;
+        private ValralioContainer _librarySortOptionContainer;
+        private ValralioContainer _libraryFilterOptionContainer;
         private string _requestUrl = String.Empty;
         private string _originalRequestUrl = String.Empty;
         private int _pageSize = 16;
@@ -92,7 +92,7 @@ namespace DalriDor.Pages
         /// </summary>
         /// <param name="source"></param>
         /// <param name="pageKind">Browse options</param>
-        public LongListPageContent(PlexListDataSource<PlexItemTileContent> source, PageKind pageKind)
+        public LongListPageContent(ValralioListDataSource<PlexItemTileContent> source, PageKind pageKind)
         {
             _pageKind = pageKind;
             _SkipDefaultViewChange = true;
@@ -468,7 +468,7 @@ namespace DalriDor.Pages
                 return SearchInfoState.NoItemsFound;
             }
         }
-        public PlexListDataSource<PlexItemTileContent> Source { get; private set; }
+        public ValralioListDataSource<PlexItemTileContent> Source { get; private set; }
         public bool IsFriendsListPage { get { return _pageKind == PageKind.Friends; } }
         public bool IsGenericTitleVisible { get { return _pageKind != PageKind.Friends && _pageKind != PageKind.TVShow; } }
         public bool IsTVShowListPage { get { return _pageKind == PageKind.TVShow; } }
@@ -1181,7 +1181,7 @@ namespace DalriDor.Pages
         private void UpdateBusy()
         {
             bool isBusy = false;
-            if (Source.State == PlexDataSourceState.Updating)
+            if (Source.State == ValralioDataSourceState.Updating)
             {
                 // Sub-channel lists use ChannelPlexListDataSource and always show busy while
                 // updating, because the window arithmetic is not applied to them.
@@ -1393,7 +1393,7 @@ namespace DalriDor.Pages
                                     this._requestUrl,
                                     (listItem, index) =>
                                     {
-                                        var libraryItem = new PlexLibraryTileContent(listItem);
+                                        var libraryItem = new ValralioLibraryTileContent(listItem);
                                         string compositeImage = libraryItem.GetImageSourceUrl("composite");
                                         if (!string.IsNullOrEmpty(compositeImage))
                                         {
@@ -1655,9 +1655,9 @@ namespace DalriDor.Pages
 
             return listItemTileContent;
         }
-        private SquarePlexItemTileContent GetSuqarePlexItemTileContent(PlexItem listItem, PlexItemTileImageKind imageKind, string imageAttribute = null)
+        private SquareValralioItemTileContent GetSuqarePlexItemTileContent(PlexItem listItem, PlexItemTileImageKind imageKind, string imageAttribute = null)
         {
-            SquarePlexItemTileContent listItemTileContent = new SquarePlexItemTileContent(listItem);
+            SquareValralioItemTileContent listItemTileContent = new SquareValralioItemTileContent(listItem);
             listItemTileContent.WatchedUnwatchedFlagEnabledonTiles = false;
             listItemTileContent.ImageUri = listItemTileContent.GetImage(imageKind, !string.IsNullOrEmpty(imageAttribute) ? imageAttribute : listItemTileContent.GetPosterImageAttribute(), false);
             return listItemTileContent;

@@ -1,4 +1,4 @@
-using BrataLio.Xbox.Presentation.ViewModel.PageContents;
+using IdentityMine.Xbox.Presentation.ViewModel.PageContents;
 using System;
 using System.Windows.Controls.Primitives;
 
@@ -47,8 +47,8 @@ namespace DalriDor.Pages
             // would call GoBack from another page.
             MainViewModel.Instance.NowPlaying.OnPlaylistEnd -= NowPlaying_OnPlaylistEnd;
               
-            MainViewModel.Instance.Vui.AddVuiCommand(MainViewModel.Instance.SearchVuiCommand, BrataLio.Xbox.Presentation.ViewModel.VuiCommandKind.GlobalCommand);
-            MainViewModel.Instance.Legend.YButtonText = ValralioResources.AppStrings.SearchText;
+            MainViewModel.Instance.Vui.AddVuiCommand(MainViewModel.Instance.SearchVuiCommand, IdentityMine.Xbox.Presentation.ViewModel.VuiCommandKind.GlobalCommand);
+            MainViewModel.Instance.Legend.YButtonText = PlexResources.AppStrings.SearchText;
             base.OnNavigateFrom();
         }
 

@@ -39,7 +39,7 @@ namespace DalriDor.Pages
         private VuiCommand _playVuiCommand;
         private VuiCommand _pauseVuiCommand;
 
-        public PlexListDataSource<PlexItemTileContent> Source { get; private set; }
+        public ValralioListDataSource<PlexItemTileContent> Source { get; private set; }
 
         public int SelectedIndex
         {
@@ -124,7 +124,7 @@ namespace DalriDor.Pages
         /// IndexOf, which the clamp below turns into 0. Play is only created when there are photos,
         /// and Refresh, the only reader of Play, is reached only in that case.
         /// </summary>
-        public PhotoPreviewContent(PlexListDataSource<PlexItemTileContent> source, PhotoItemTileContent selectedItem = null, ObservableCollection<PhotoItemTileContent> _photosOnly = null)
+        public PhotoPreviewContent(ValralioListDataSource<PlexItemTileContent> source, PhotoItemTileContent selectedItem = null, ObservableCollection<PhotoItemTileContent> _photosOnly = null)
         {
             Photos = _photosOnly;
             if (selectedItem == null)

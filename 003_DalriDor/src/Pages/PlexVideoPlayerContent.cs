@@ -310,9 +310,9 @@ namespace DalriDor.Pages
                         SavetoUserStore();
                     }
                 }
-                if (_selectedVideoQuality != null && PlexServerManager.Current.ActiveServer.ActiveConnection.MaximumBitRate > 0 && _selectedVideoQuality.Bitrate > PlexServerManager.Current.ActiveServer.ActiveConnection.MaximumBitRate)
+                if (_selectedVideoQuality != null && ValralioServerManager.Current.ActiveServer.ActiveConnection.MaximumBitRate > 0 && _selectedVideoQuality.Bitrate > ValralioServerManager.Current.ActiveServer.ActiveConnection.MaximumBitRate)
                 {
-                    var availableQualities = VideoQualities.Where(v => v.Value.Bitrate <= PlexServerManager.Current.ActiveServer.ActiveConnection.MaximumBitRate);
+                    var availableQualities = VideoQualities.Where(v => v.Value.Bitrate <= ValralioServerManager.Current.ActiveServer.ActiveConnection.MaximumBitRate);
                     if (availableQualities != null)
                     {
                         var maxQuality = availableQualities.OrderByDescending(mb => mb.Value.Bitrate).FirstOrDefault();
@@ -939,7 +939,7 @@ namespace DalriDor.Pages
             foreach (var playAction in VideoPlayActions)
             {
                 var partPlaybackQuality = (Valralio.PartPlaybackQuality)(playAction.Tag as Valralio.PartPlaybackQuality);
-                PlexStream videoStream, audioStream, captionsStream;
+                ValralioStream videoStream, audioStream, captionsStream;
                 partPlaybackQuality.Decision.Part.GetSelectedStreams(out videoStream, out audioStream, out captionsStream);
 
                 string audioStreamId = null;
@@ -1453,7 +1453,7 @@ namespace DalriDor.Pages
             VideoPlayActions = new List<VideoPlayActionContent>();
         }
 
-        private void GetActivelySelectedStreams(out PlexStream videoStream, out PlexStream audioStream, out PlexStream captionsStream)
+        private void GetActivelySelectedStreams(out ValralioStream videoStream, out ValralioStream audioStream, out ValralioStream captionsStream)
         {
             videoStream = null;
             audioStream = null;
@@ -1685,8 +1685,8 @@ namespace DalriDor.Pages
 
             foreach (var bitrateOption in VideoQualities)
             {
-                if (PlexServerManager.Current.ActiveServer.ActiveConnection.MaximumBitRate <= 0
-                    || bitrateOption.Value.Bitrate <= PlexServerManager.Current.ActiveServer.ActiveConnection.MaximumBitRate)
+                if (ValralioServerManager.Current.ActiveServer.ActiveConnection.MaximumBitRate <= 0
+                    || bitrateOption.Value.Bitrate <= ValralioServerManager.Current.ActiveServer.ActiveConnection.MaximumBitRate)
                 {
                     var choice = new ChoiceItem()
                     {

@@ -24,7 +24,7 @@ namespace DalriDor.Pages
 		/// </summary>
 		private int _activeRequests;
 
-		private readonly List<PlexHeroTileContent> _activeTileLists = new List<PlexHeroTileContent>();
+		private readonly List<ValralioHeroTileContent> _activeTileLists = new List<ValralioHeroTileContent>();
 
 		public RecentlyAddedPageContent()
 		{
@@ -112,7 +112,7 @@ namespace DalriDor.Pages
                 // This busy key is cleared only in item_StateChanged, once no source is None or
                 // Updating.
                 MainViewModel.Instance.SetAppBusy("RecentlyAddedPageUpdate", true);
-                var recentlyAddedMovies = new PlexHeroTileContent(server.Client,
+                var recentlyAddedMovies = new ValralioHeroTileContent(server.Client,
 					"library/all?sort=addedAt:desc&type=1&unwatched=1&agent=com.plexapp.agents.imdb&includeAll=0",
 					(listItem, index) =>
 					{
@@ -129,7 +129,7 @@ namespace DalriDor.Pages
 				};
 				_activeTileLists.Add(recentlyAddedMovies);
 
-				var recentlyAddedTVShows = new PlexHeroTileContent(server.Client,
+				var recentlyAddedTVShows = new ValralioHeroTileContent(server.Client,
 					"library/all?sort=addedAt:desc&type=4&unwatched=1&agent=com.plexapp.agents.thetvdb&includeAll=0",
 					(listItem, index) =>
 					{
@@ -147,7 +147,7 @@ namespace DalriDor.Pages
 				_activeTileLists.Add(recentlyAddedTVShows);
 
 				// Home Videos and other clips.
-				var recentlyAddedHomeVideos = new PlexHeroTileContent(server.Client,
+				var recentlyAddedHomeVideos = new ValralioHeroTileContent(server.Client,
 					"library/sections/4/all?sort=addedAt:desc",
 					(listItem, index) =>
 					{
@@ -201,8 +201,8 @@ namespace DalriDor.Pages
 		{
 			// None is treated as still loading so a source that has not started yet does not let
 			// the page finish early.
-			var updating = _activeTileLists.Any(source => source.Source.State == PlexDataSourceState.Updating 
-                || source.Source.State == PlexDataSourceState.None);
+			var updating = _activeTileLists.Any(source => source.Source.State == ValralioDataSourceState.Updating 
+                || source.Source.State == ValralioDataSourceState.None);
 			if (!updating)
 			{
 				var sections = new ObservableCollection<HubSectionViewModel>();

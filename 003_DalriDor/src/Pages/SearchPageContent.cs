@@ -318,7 +318,7 @@ namespace DalriDor.Pages
                 SearchRequests++;
                 var path = string.Format("/search?query={0}", searchText);
                 _activeSearchRequest =
-                    currentServerViewModel.Client.GetContainerAsync<PlexMediaServerResult>(path, (request, result) =>
+                    currentServerViewModel.Client.GetContainerAsync<ValralioMediaServerResult>(path, (request, result) =>
                     {
                         // The collections are replaced here, not cleared, so lists already handed
                         // to Source.Items by an earlier search are left untouched while the new
@@ -351,7 +351,7 @@ namespace DalriDor.Pages
             if (currentServerViewModel != null)
             {
                 var path = searchKey;
-                currentServerViewModel.Client.GetContainerAsync<PlexMediaServerResult>(path,
+                currentServerViewModel.Client.GetContainerAsync<ValralioMediaServerResult>(path,
                     (request, result) =>
                     {
                         // Inner track requests are never cancelled, so a late reply for an older
@@ -377,7 +377,7 @@ namespace DalriDor.Pages
             }
         }
 
-        private void ProcessSearchResponse(string searchText, List<PlexItem> items, PlexContainer container = null)
+        private void ProcessSearchResponse(string searchText, List<PlexItem> items, ValralioContainer container = null)
         {
             bool trackListsStillLoading = false;
             foreach (var item in items)

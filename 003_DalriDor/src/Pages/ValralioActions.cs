@@ -1,9 +1,9 @@
 using System;
-using BrataLio.Xbox.Presentation.ViewModel;
-using BrataLio.Xbox.Presentation.ViewModel.ModalContents;
-using BrataLio.Xbox.ServiceAccess;
+using IdentityMine.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.Presentation.ViewModel.ModalContents;
+using IdentityMine.Xbox.ServiceAccess;
 using BraviNor;
-using ValralioResources;
+using PlexResources;
 using DalriDor.Dialogs;
 using DalriDor.Helpers;
 using DalriDor.Tiles;
@@ -35,8 +35,8 @@ namespace DalriDor.Pages
         public ActionContent AddToQueue { get; private set; }
         public ActionContent Shuffle { get; private set; }
 
-        private ValralioItem _valralioItem;
-        public ArtistDetailActionsHubSection(ValralioItem valralioItem)
+        private PlexItem _valralioItem;
+        public ArtistDetailActionsHubSection(PlexItem valralioItem)
         {
             _valralioItem = valralioItem;
             Browse = new ActionContent() { Title = AppStrings.ViewArtistDetailsText, Action = OnBrowse };
@@ -111,7 +111,7 @@ namespace DalriDor.Pages
     /// </summary>
     public class ArtistAbbumPlayAllHubSection
     {
-        public ArtistAbbumPlayAllHubSection(ValralioItem valralioItem, Uri imageUri )
+        public ArtistAbbumPlayAllHubSection(PlexItem valralioItem, Uri imageUri )
         {
             _valralioItem = valralioItem;
             PlayAll = new ValralioItemActionContent()
@@ -137,7 +137,7 @@ namespace DalriDor.Pages
 
         public ActionContent PlayAll { get; private set; }
 
-        private ValralioItem _valralioItem;
+        private PlexItem _valralioItem;
     }
 
 
@@ -152,7 +152,7 @@ namespace DalriDor.Pages
             }
         }
 
-        public AlbumDetailActionsHubSection(ValralioItem valralioItem)
+        public AlbumDetailActionsHubSection(PlexItem valralioItem)
         {
             _valralioItem = valralioItem;
             Play = new ActionContent() { Title = AppStrings.PlayAllText, Action = OnPlay };
@@ -198,7 +198,7 @@ namespace DalriDor.Pages
         public ActionContent AddToQueue { get; private set; }
         public ActionContent Shuffle { get; private set; }
 
-        private ValralioItem _valralioItem;
+        private PlexItem _valralioItem;
 
     }
 
@@ -216,7 +216,7 @@ namespace DalriDor.Pages
             }
         }
 
-        public PhotoDetailActionsHubSection(ValralioItem valralioItem)
+        public PhotoDetailActionsHubSection(PlexItem valralioItem)
         {
             _valralioItem = valralioItem;
 
@@ -260,7 +260,7 @@ namespace DalriDor.Pages
         public ActionContent AddToQueue { get; private set; }
         public ActionContent Shuffle { get; private set; }
 
-        private ValralioItem _valralioItem;
+        private PlexItem _valralioItem;
     }
 
     public class PlaylistActionsHubSection
@@ -323,8 +323,8 @@ namespace DalriDor.Pages
         /// </summary>
         PlayListType playListType = new PlayListType();
 
-        private ValralioItem _valralioItem;
-        public PlaylistActionsHubSection(ValralioItem valralioItem)
+        private PlexItem _valralioItem;
+        public PlaylistActionsHubSection(PlexItem valralioItem)
         {
             _valralioItem = valralioItem;
             if (valralioItem != null)
@@ -447,7 +447,7 @@ namespace DalriDor.Pages
 
     public class SeasonDetailActionsHubSection
     {
-        private ValralioItem _valralioItem;
+        private PlexItem _valralioItem;
 
         public bool HasQueue
         {
@@ -469,7 +469,7 @@ namespace DalriDor.Pages
 
         public ActionContent PlayNext { get; private set; }
         public ActionContent AddToQueue { get; private set; }
-        public SeasonDetailActionsHubSection(ValralioItem valralioItem)
+        public SeasonDetailActionsHubSection(PlexItem valralioItem)
         {
             _valralioItem = valralioItem;
             Play = new ActionContent() { Title = AppStrings.PlayAllText, Action = OnPlay };
@@ -527,7 +527,7 @@ namespace DalriDor.Pages
                         var item = result.Container.Children.First();
                         // The portrait image for the Thumb attribute becomes the parent image of
                         // the show page.
-                        var imageUri = item.GetImage(ValralioItemTileImageKind.Portrait, ((string)ValralioAttr.Thumb).ToString());
+                        var imageUri = item.GetImage(PlexItemTileImageKind.Portrait, ((string)ValralioAttr.Thumb).ToString());
                         MainViewModel.Instance.Navigate(new LongListPageContent(item, PageKind.TVShow, null)
                         {
                             ParentImageUri = imageUri

@@ -4,11 +4,11 @@ namespace DalriDor.Tiles
 {
     using BraviNor;
 
-    public class FilterOptionItemTileContent : ValralioItemTileContent
+    public class FilterOptionItemTileContent : PlexItemTileContent
     {
-        public FilterOptionItemTileContent(ValralioItem item) : base(item)
+        public FilterOptionItemTileContent(PlexItem item) : base(item)
         {
-            if (item.Type == ValralioItemType.Episode)
+            if (item.Type == PlexItemType.Episode)
             {
                 var grandParentTitle = item.Get("grandparentTitle");
                 var sEpisodeNbr = item.GetEpisodeNumber();

@@ -1,19 +1,19 @@
 namespace DalriDor.Tiles
 {
 	using System;
-	using BrataLio.Xbox.ServiceAccess.Helpers;
+	using IdentityMine.Xbox.ServiceAccess.Helpers;
 	using BraviNor;
 
-	public class FriendItemTileContent : ValralioItemTileContent
+	public class FriendItemTileContent : PlexItemTileContent
 	{
         public Action FriendSelected { get; set; }
 
-		public FriendItemTileContent(ValralioItem item)
+		public FriendItemTileContent(PlexItem item)
 			: base(item)
 		{
 			IsHome = true;
 			Friend = item;
-			if (item.Type == ValralioItemType.Episode)
+			if (item.Type == PlexItemType.Episode)
 			{
 				var grandParentTitle = item.Get("grandparentTitle");
 				var sEpisodeNbr = item.GetEpisodeNumber();
@@ -22,7 +22,7 @@ namespace DalriDor.Tiles
 			}
         }
 
-        public ValralioItem Friend { get; set; }
+        public PlexItem Friend { get; set; }
         
         public bool IsHome { get; set; }
 

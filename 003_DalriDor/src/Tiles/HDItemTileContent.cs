@@ -1,23 +1,23 @@
 namespace DalriDor.Tiles
 {
 	using System.Linq;
-	using BrataLio.Xbox.Presentation.ViewModel;
-	using BrataLio.Xbox.ServiceAccess.Helpers;
+	using IdentityMine.Xbox.Presentation.ViewModel;
+	using IdentityMine.Xbox.ServiceAccess.Helpers;
 	using BraviNor;
 	using DalriDor.Helpers;
 	using DalriDor.Pages;
-	using ValralioResources;
+	using PlexResources;
 	using System;
 
-	public class HDItemTileContent : ValralioItemTileContent 
+	public class HDItemTileContent : PlexItemTileContent 
     {
-		public HDItemTileContent(ValralioItem item)
+		public HDItemTileContent(PlexItem item)
 			: base(item)
 		{
 
 			// Episode tiles read "<show title> <episode number>"; other types keep the titles set
 			// by the base class.
-			if (item.Type == ValralioItemType.Episode)
+			if (item.Type == PlexItemType.Episode)
 			{
 				var grandParentTitle = item.Get("grandparentTitle");
 				var sEpisodeNbr = item.GetEpisodeNumber();
@@ -70,7 +70,7 @@ namespace DalriDor.Tiles
 
 				// A tag that is a playlist item makes this tile play within that playlist, keyed
 				// by its ratingKey.
-				var valralioItemTag = Tag as ValralioItem;
+				var valralioItemTag = Tag as PlexItem;
 				var isPlayList = valralioItemTag != null && valralioItemTag.Get("type") == "playlist";
 				if (isPlayList)
 				{
@@ -80,21 +80,21 @@ namespace DalriDor.Tiles
 				else
 				{
 
-					if (Item.Type == ValralioItemType.Episode)
+					if (Item.Type == PlexItemType.Episode)
 						MainViewModel.Instance.Navigate(new EpisodeDetailPageContent(Item)
 						{
-							ImageUri = GetImage(ValralioItemTileImageKind.DetailedPortrait, GetPosterImageAttribute())
+							ImageUri = GetImage(PlexItemTileImageKind.DetailedPortrait, GetPosterImageAttribute())
 						});
 					else
 						MainViewModel.Instance.Navigate(new MovieDetailPageContent(Item)
 						{
-							ImageUri = GetImage(ValralioItemTileImageKind.DetailedPortrait, GetPosterImageAttribute())
+							ImageUri = GetImage(PlexItemTileImageKind.DetailedPortrait, GetPosterImageAttribute())
 						});
 				}
 			}
 			else
 			{
-				var valralioItemTag = Tag as ValralioItem;
+				var valralioItemTag = Tag as PlexItem;
 				var isPlayList = valralioItemTag != null && valralioItemTag.Get("type") == "playlist";
 
 				if (isPlayList)
@@ -107,35 +107,35 @@ namespace DalriDor.Tiles
 				{
 					// This check is not chained to the ones below it, so a TV show tile also
 					// reaches the final else and navigates a second time.
-					if (Item.Type == ValralioItemType.TVShow)
+					if (Item.Type == PlexItemType.TVShow)
 					{
 						var shows = new LongListPageContent(Item, PageKind.TVShow)
 						{
-							ParentImageUri= GetImage(ValralioItemTileImageKind.Portrait, "thumb")
+							ParentImageUri= GetImage(PlexItemTileImageKind.Portrait, "thumb")
 						};
 
 						MainViewModel.Instance.Navigate(shows);
 					}
 
-					if (Item.Type == ValralioItemType.RecognizerReference)
+					if (Item.Type == PlexItemType.RecognizerReference)
 					{
 						var photoLibraryPageContent = new DynamicHubPageContent(Item, DynamicHubPageContent.GeneralHubPageKind.PhotoLibrary);
 						MainViewModel.Instance.Navigate(photoLibraryPageContent);
 					}
-					else if (Item.Type == ValralioItemType.Photo)
+					else if (Item.Type == PlexItemType.Photo)
 					{
 
 						// The cast yields null unless this tile is a PhotoItemTileContent.
 						PlayQueueHelper.CreatePhotoPlayQueue(this as PhotoItemTileContent, Item, PhotoType.Image, "");
 
 					}
-					else if (Item.Type == ValralioItemType.Season)
+					else if (Item.Type == PlexItemType.Season)
 					{
 						var title = string.Format("{0} -  {1}", Item.Get("parentTitle"), Item.Get("title"));
 						var show = new LongListPageContent(Item, PageKind.TVEpisodes){ Title=title, Rows = 2};
 						MainViewModel.Instance.Navigate(show);
 					}
-					else if (Item.Type == ValralioItemType.Playlist)
+					else if (Item.Type == PlexItemType.Playlist)
 					{
 						var playList = new LongListPageContent(Item, PageKind.Playlist){Rows= 2};
 						MainViewModel.Instance.Navigate(playList);
@@ -157,7 +157,7 @@ namespace DalriDor.Tiles
         /// Factory for list tiles; video-queue tiles hide the watched or unwatched flag, and the
         /// poster attribute is used when no image attribute is given.
         /// </summary>
-        public static HDItemTileContent GetHDItemTileContent(ValralioItem listItem, ValralioItemTileImageKind imageKind, string imageAttribute = null, bool isVideoQueue = false)
+        public static HDItemTileContent GetHDItemTileContent(PlexItem listItem, PlexItemTileImageKind imageKind, string imageAttribute = null, bool isVideoQueue = false)
         {
             HDItemTileContent item = new HDItemTileContent(listItem);
             item.WatchedUnwatchedFlagEnabledonTiles = !isVideoQueue;
@@ -170,7 +170,7 @@ namespace DalriDor.Tiles
     public class SmallHDItemTileContent:HDItemTileContent
     {
         
-        public SmallHDItemTileContent(ValralioItem item)
+        public SmallHDItemTileContent(PlexItem item)
             : base(item)
 		{
 

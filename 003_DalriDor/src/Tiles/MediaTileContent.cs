@@ -11,9 +11,9 @@ namespace DalriDor.Tiles
     /// </summary>
     public class MediaTileContent : ITileGridItemContent 
     {
-        PlexItemTileBase _actionContent;
+        ValralioItemTileBase _actionContent;
 
-        public MediaTileContent(PlexItemTileBase actionContent)
+        public MediaTileContent(ValralioItemTileBase actionContent)
         {
             _actionContent = actionContent;
         }

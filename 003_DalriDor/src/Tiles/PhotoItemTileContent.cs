@@ -1,5 +1,5 @@
-using BrataLio.Xbox.Presentation.ViewModel;
-using BrataLio.Xbox.ServiceAccess.Helpers;
+using IdentityMine.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.ServiceAccess.Helpers;
 using BraviNor;
 using DalriDor.Helpers;
 using DalriDor.Pages;
@@ -15,7 +15,7 @@ namespace DalriDor.Tiles
     {
         public Uri PreviewImageUri { get; set; }
 
-        public PhotoItemTileContent(ValralioItem item)
+        public PhotoItemTileContent(PlexItem item)
             :base(item)
         {
 
@@ -27,7 +27,7 @@ namespace DalriDor.Tiles
             LoggerHelper.Info(string.Format("On Action  {0}", !string.IsNullOrEmpty(VuiText) ? VuiText : Item != null ? Item.GetTitle() : string.Empty));
             // Recognizer references are checked first, so they open the photo library page even
             // when they are channel items.
-            if (Item.Type == ValralioItemType.RecognizerReference)
+            if (Item.Type == PlexItemType.RecognizerReference)
             {
                 var photoLibraryPageContent = new DynamicHubPageContent(Item, DynamicHubPageContent.GeneralHubPageKind.PhotoLibrary);
                 MainViewModel.Instance.Navigate(photoLibraryPageContent);
@@ -37,15 +37,15 @@ namespace DalriDor.Tiles
             {
                 // Channel items hand the action to a delegate stored in Tag; with no such delegate
                 // nothing happens.
-                var action = this.Tag as Action<ValralioItemTileContent>;
+                var action = this.Tag as Action<PlexItemTileContent>;
                 if (action != null)
                 {
                     action(this);
                 }
             }
-            else if (Item.Type == ValralioItemType.Photo)
+            else if (Item.Type == PlexItemType.Photo)
             {
-                PlayQueueHelper.GetPhotoItemTileContent(Item, ValralioItemTileImageKind.MediumRectangle, "thumb");
+                PlayQueueHelper.GetPhotoItemTileContent(Item, PlexItemTileImageKind.MediumRectangle, "thumb");
                 PlayQueueHelper.CreatePhotoPlayQueue(this, Item, PhotoType.Library, "");
 
             }
@@ -56,7 +56,7 @@ namespace DalriDor.Tiles
         /// Prefers the first media part's key and falls back to the item's own key; with neither, a
         /// placeholder URI is returned rather than null.
         /// </summary>
-        public Uri GetPreviewImage(ValralioItemTileImageKind kind)
+        public Uri GetPreviewImage(PlexItemTileImageKind kind)
         {
             string itemResource = string.Empty;
             var part = Item.GetFirstPart();
@@ -66,7 +66,7 @@ namespace DalriDor.Tiles
                 itemResource = part.GetAbsolute("key");
 
             if (!string.IsNullOrEmpty(itemResource))
-                return BraviNor.ValralioClient.GetPhotoTranscodeUri(Item.Client, GetImageResolution(kind), itemResource);
+                return BraviNor.PlexClient.GetPhotoTranscodeUri(Item.Client, GetImageResolution(kind), itemResource);
             else
             {
                 return new Uri("http://DummyImage.png");
@@ -77,7 +77,7 @@ namespace DalriDor.Tiles
 
         public void GetPreviewImage()
         {
-            PreviewImageUri = GetPreviewImage(ValralioItemTileImageKind.Hero);
+            PreviewImageUri = GetPreviewImage(PlexItemTileImageKind.Hero);
         }
     }
 
@@ -85,7 +85,7 @@ namespace DalriDor.Tiles
     public class PhotoItemSquareTileContent : PhotoItemTileContent
     {
 
-        public PhotoItemSquareTileContent(ValralioItem item)
+        public PhotoItemSquareTileContent(PlexItem item)
             : base(item)
         {
 

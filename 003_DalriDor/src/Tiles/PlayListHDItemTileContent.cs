@@ -1,5 +1,5 @@
-using BrataLio.Xbox.Presentation.ViewModel;
-using BrataLio.Xbox.ServiceAccess.Helpers;
+using IdentityMine.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.ServiceAccess.Helpers;
 using BraviNor;
 using DalriDor.Pages;
 
@@ -9,16 +9,16 @@ namespace DalriDor.Tiles
     /// Opens a hub page chosen by playlistType; playlists of any other type, and non-playlists, do
     /// nothing when chosen.
     /// </summary>
-    public class PlayListHDItemTileContent : ValralioItemTileContent
+    public class PlayListHDItemTileContent : PlexItemTileContent
     {
-        private ValralioItem _item;
+        private PlexItem _item;
 
-		public PlayListHDItemTileContent(ValralioItem item)
+		public PlayListHDItemTileContent(PlexItem item)
 			: base(item)
 		{
             _item = item;
 
-            if (item.Type == ValralioItemType.Episode)
+            if (item.Type == PlexItemType.Episode)
             {
                 var grandParentTitle = item.Get("grandparentTitle");
                 var sEpisodeNbr = item.GetEpisodeNumber();
@@ -34,19 +34,19 @@ namespace DalriDor.Tiles
             LoggerHelper.Info(string.Format("On Action  {0}", !string.IsNullOrEmpty(VuiText) ? VuiText : _item != null ? _item.GetTitle() : string.Empty));
             // Video playlists open without a page title, while audio and photo playlists pass the
             // item title.
-            if (_item.Type == ValralioItemType.Playlist &&
+            if (_item.Type == PlexItemType.Playlist &&
                 _item.Get("playlistType") == "video")
             {
                 var playListPageContent = new DynamicHubPageContent(_item, DynamicHubPageContent.GeneralHubPageKind.MediaPlaylist);
                 MainViewModel.Instance.Navigate(playListPageContent);
             }
-            else if (_item.Type == ValralioItemType.Playlist && _item.Get("playlistType") == "audio")
+            else if (_item.Type == PlexItemType.Playlist && _item.Get("playlistType") == "audio")
             {
                 var title = _item.GetTitle();
                 var playListPageContent = new DynamicHubPageContent(_item, DynamicHubPageContent.GeneralHubPageKind.AudioPlaylist) { Title = title };
                 MainViewModel.Instance.Navigate(playListPageContent);
             }
-            else if (_item.Type == ValralioItemType.Playlist && _item.Get("playlistType") == "photo")
+            else if (_item.Type == PlexItemType.Playlist && _item.Get("playlistType") == "photo")
             {
                 var title = _item.GetTitle();
                 var playListPageContent = new DynamicHubPageContent(_item, DynamicHubPageContent.GeneralHubPageKind.MediaPlaylist) { Title = title };

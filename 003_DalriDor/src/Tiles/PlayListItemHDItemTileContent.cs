@@ -1,4 +1,4 @@
-using BrataLio.Xbox.ServiceAccess.Helpers;
+using IdentityMine.Xbox.ServiceAccess.Helpers;
 using BraviNor;
 using DalriDor.Helpers;
 
@@ -6,11 +6,11 @@ namespace DalriDor.Tiles
 {
     public class PlayListItemHDItemTileContent : HDItemTileContent
     {
-        public PlayListItemHDItemTileContent(ValralioItem item)
+        public PlayListItemHDItemTileContent(PlexItem item)
             : base(item)
         {
 
-            if (item.Type == ValralioItemType.Episode)
+            if (item.Type == PlexItemType.Episode)
             {
                 var grandParentTitle = item.Get("grandparentTitle");
                 var sEpisodeNbr = item.GetEpisodeNumber();
@@ -35,7 +35,7 @@ namespace DalriDor.Tiles
 				{
 					if (response.IsSuccessful && response.Container != null && response.Container.Children != null)
 					{
-						MainViewModel.Instance.Navigate(new Pages.ValralioVideoPlayerContent(
+						MainViewModel.Instance.Navigate(new Pages.PlexVideoPlayerContent(
 							response.Container.Children, Index));
 					}
 				},
@@ -46,11 +46,11 @@ namespace DalriDor.Tiles
 
     public class PlayAllHDItemTileContent : HDItemTileContent 
 	{
-        public PlayAllHDItemTileContent(ValralioItem item)
+        public PlayAllHDItemTileContent(PlexItem item)
             : base(item)
         {
 
-            if (item.Type == ValralioItemType.Episode)
+            if (item.Type == PlexItemType.Episode)
             {
                 var grandParentTitle = item.Get("grandparentTitle");
                 var sEpisodeNbr = item.GetEpisodeNumber();
@@ -69,7 +69,7 @@ namespace DalriDor.Tiles
         {
             // Tag must be the playlist item; when Tag is not one, valralioItem is null and the Get
             // call throws before anything is logged.
-            var valralioItem = Tag as ValralioItem;
+            var valralioItem = Tag as PlexItem;
             var playListKey = valralioItem.Get("ratingKey");
             PlayQueueHelper.CreateVideoPlayQueue(
                     Item,

@@ -1,14 +1,14 @@
 namespace DalriDor.Tiles
 {
 	using BraviNor;
-	using ValralioResources;
+	using PlexResources;
 
-	public class SquareValralioItemTileContent : ValralioItemTileContent
+	public class SquareValralioItemTileContent : PlexItemTileContent
 	{
-		public SquareValralioItemTileContent(ValralioItem item)
+		public SquareValralioItemTileContent(PlexItem item)
 			: base(item)
 		{
-			if (item.Type == ValralioItemType.Episode)
+			if (item.Type == PlexItemType.Episode)
 			{
 				var grandParentTitle = item.Get("grandparentTitle");
 				var sEpisodeNbr = item.GetEpisodeNumber();
@@ -22,7 +22,7 @@ namespace DalriDor.Tiles
         {
             // Smart playlists show "<title> -  <parentTitle>"; every other type uses the base
             // legend.
-            if (Item.Type == ValralioItemType.SmartPlaylist)
+            if (Item.Type == PlexItemType.SmartPlaylist)
             {
 				return string.Format("{0} -  {1}", Item.GetTitle(), Item.Get("parentTitle"));
             }
@@ -33,7 +33,7 @@ namespace DalriDor.Tiles
 
         protected override string GetFocusedItemSubLegend()
         {
-			if (Item.Type == ValralioItemType.SmartPlaylist)
+			if (Item.Type == PlexItemType.SmartPlaylist)
             {
 				// A leafCount of "1" gives the singular "1 <track>"; any other non-empty value
 				// uses the plural format; a missing count gives an empty line.
@@ -56,12 +56,12 @@ namespace DalriDor.Tiles
 	}
 
 
-	public class SmallSquareValralioItemTileContent : ValralioItemTileContent
+	public class SmallSquarePlexItemTileContent : PlexItemTileContent
     {
-		public SmallSquareValralioItemTileContent(ValralioItem item)
+		public SmallSquarePlexItemTileContent(PlexItem item)
 			: base(item)
 		{
-			if (item.Type == ValralioItemType.Episode)
+			if (item.Type == PlexItemType.Episode)
 			{
 				var grandParentTitle = item.Get("grandparentTitle");
 				var sEpisodeNbr = item.GetEpisodeNumber();

@@ -1,5 +1,5 @@
-using BrataLio.Xbox.Presentation.ViewModel;
-using BrataLio.Xbox.ServiceAccess.Helpers;
+using IdentityMine.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.ServiceAccess.Helpers;
 using BraviNor;
 using DalriDor.Pages;
 
@@ -9,14 +9,14 @@ namespace DalriDor.Tiles
     /// Track card whose subtitle is "&lt;grandparentTitle&gt;, &lt;parentTitle&gt;", or only the
     /// parent title when there is no grandparent.
     /// </summary>
-    public class TrackCardValralioItemTileContent : ValralioItemTileContent
+    public class TrackCardPlexItemTileContent : PlexItemTileContent
     {
-        private ValralioItem _item;
-        public TrackCardValralioItemTileContent(ValralioItem item)
+        private PlexItem _item;
+        public TrackCardPlexItemTileContent(PlexItem item)
             : base(item)
         {
             _item = item;
-            if (item.Type == ValralioItemType.Track)
+            if (item.Type == PlexItemType.Track)
             {
                 Title = item.Get("title");
 
@@ -91,17 +91,17 @@ namespace DalriDor.Tiles
     /// Track tile in the player's track picker; choosing it sets the current track and returns to
     /// the previous page.
     /// </summary>
-    public class PlayerTrackValralioItemTileContent : ValralioItemTileContent
+    public class PlayerTrackPlexItemTileContent : PlexItemTileContent
     {
-        private ValralioItem _item;
+        private PlexItem _item;
 
-        public PlayerTrackValralioItemTileContent(ValralioItem item)
+        public PlayerTrackPlexItemTileContent(PlexItem item)
             : base(item)
         {
 
             _item = item;
 
-            if (item.Type == ValralioItemType.Track)
+            if (item.Type == PlexItemType.Track)
             {
                 Title = item.Get("title");
 
@@ -137,7 +137,7 @@ namespace DalriDor.Tiles
 
         public bool IsNowPlaying { get; set; }
 
-        public ValralioItem Item { get { return _item; } }
+        public PlexItem Item { get { return _item; } }
 
         protected override void OnAction()
         {

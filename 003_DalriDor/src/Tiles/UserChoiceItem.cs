@@ -1,6 +1,6 @@
-using BrataLio.Xbox.Presentation.ViewModel;
-using BrataLio.Xbox.Presentation.ViewModel.ModalContents;
-using BrataLio.Xbox.ServiceAccess.Helpers;
+using IdentityMine.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.Presentation.ViewModel.ModalContents;
+using IdentityMine.Xbox.ServiceAccess.Helpers;
 using BraviNor;
 using DalriDor.Dialogs;
 
@@ -10,7 +10,7 @@ namespace DalriDor.Tiles
 
     public class UserChoiceItem : ChoiceItem 
     {
-        private ValralioItem _valralioItem;
+        private PlexItem _valralioItem;
         private bool isSelectedUser;
         
         public Uri BackgroundImageUri { get; set; }
@@ -32,7 +32,7 @@ namespace DalriDor.Tiles
         }
         public bool IsFromSetting { get; set; }
 
-        public UserChoiceItem(ValralioItem item)
+        public UserChoiceItem(PlexItem item)
         {
             _valralioItem = item;
             IsAdmin = _valralioItem != null ? _valralioItem.Get("admin") == "1" : false;

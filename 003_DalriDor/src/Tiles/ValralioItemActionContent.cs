@@ -1,6 +1,6 @@
-using ValralioResources;
-using BrataLio.Xbox.Presentation.ViewModel;
-using BrataLio.Xbox.Presentation.ViewModel.ModalContents;
+using PlexResources;
+using IdentityMine.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.Presentation.ViewModel.ModalContents;
 
 namespace DalriDor.Tiles
 {
@@ -8,7 +8,7 @@ namespace DalriDor.Tiles
   /// Tile state read by the shared tile templates; adds selection, ordering and watched-flag
   /// switches to the base action content.
   /// </summary>
-  public class ValralioItemActionContent : ActionContent, IValralioSourceItem
+  public class ValralioItemActionContent : ActionContent, IPlexSourceItem
     {
         public int Index
         {

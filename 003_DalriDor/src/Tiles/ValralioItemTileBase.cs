@@ -1,7 +1,7 @@
 using System;
 using BraviNor;
-using BrataLio.Xbox.ServiceAccess;
-using BrataLio.Xbox.ServiceAccess.Helpers;
+using IdentityMine.Xbox.ServiceAccess;
+using IdentityMine.Xbox.ServiceAccess.Helpers;
 
 
 namespace DalriDor.Tiles
@@ -13,7 +13,7 @@ namespace DalriDor.Tiles
     {
         #region Members
 
-        protected ValralioItem _valralioItem;
+        protected PlexItem _valralioItem;
 
         #endregion
         #region Constructor
@@ -21,7 +21,7 @@ namespace DalriDor.Tiles
         /// <summary>
         /// Title is set once from the item; subclasses may overwrite it afterwards.
         /// </summary>
-        public ValralioItemTileBase(ValralioItem item)
+        public ValralioItemTileBase(PlexItem item)
         {
             _valralioItem = item;
 
@@ -31,7 +31,7 @@ namespace DalriDor.Tiles
 
         #region Methods
 
-        public MediaResolution GetImageResolution(ValralioItemTileImageKind kind)
+        public MediaResolution GetImageResolution(PlexItemTileImageKind kind)
         {
             return GetItemImageResolution(kind);
         }
@@ -41,39 +41,39 @@ namespace DalriDor.Tiles
         /// gives 631.5x468, which becomes 631x468.
         /// </summary>
         public static MediaResolution GetItemImageResolution(
-          ValralioItemTileImageKind kind)
+          PlexItemTileImageKind kind)
         {
           int horizontalRes;
           int verticalRes;
 
           switch (kind)
           {
-            case ValralioItemTileImageKind.Hero:
+            case PlexItemTileImageKind.Hero:
               horizontalRes = 421;
               verticalRes = 312;
               break;
 
-            case ValralioItemTileImageKind.HeroSquare:
+            case PlexItemTileImageKind.HeroSquare:
               horizontalRes = 312;
               verticalRes = 312;
               break;
 
-            case ValralioItemTileImageKind.Square:  
+            case PlexItemTileImageKind.Square:  
               horizontalRes = 156;
               verticalRes = 156;
               break;
 
-            case ValralioItemTileImageKind.HeroPortrait:
+            case PlexItemTileImageKind.HeroPortrait:
               horizontalRes = 262;
               verticalRes = 404;
               break;
 
-            case ValralioItemTileImageKind.DetailedPortrait:
+            case PlexItemTileImageKind.DetailedPortrait:
               horizontalRes = 262;
               verticalRes = 404;
               break;
 
-            case ValralioItemTileImageKind.Portrait:
+            case PlexItemTileImageKind.Portrait:
               horizontalRes = 132;
               verticalRes = 194;
               break;
@@ -108,7 +108,7 @@ namespace DalriDor.Tiles
         /// Asks the server to transcode the image to the pixel size of the given kind. A null or
         /// empty address returns a fixed placeholder URI instead of throwing.
         /// </summary>
-        public Uri GetImage(ValralioItemTileImageKind kind,
+        public Uri GetImage(PlexItemTileImageKind kind,
           string propertyName,
         bool cropTop = false)
         {
@@ -118,7 +118,7 @@ namespace DalriDor.Tiles
             {
                 if (!string.IsNullOrEmpty(imageAddress))
                 {
-                    return ValralioClient.GetPhotoTranscodeUri(_valralioItem.Client,
+                    return PlexClient.GetPhotoTranscodeUri(_valralioItem.Client,
                         GetImageResolution(kind),
                       imageAddress, cropTop);
                 }

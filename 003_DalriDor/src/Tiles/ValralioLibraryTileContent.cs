@@ -1,5 +1,5 @@
 using BraviNor;
-using BrataLio.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.Presentation.ViewModel;
 using DalriDor.Pages;
 
 namespace DalriDor.Tiles
@@ -8,12 +8,12 @@ namespace DalriDor.Tiles
     /// Tile for a whole library section. It uses the "art" image and always opens the library
     /// landing page.
     /// </summary>
-    public class ValralioLibraryTileContent : ValralioItemTileContent
+    public class ValralioLibraryTileContent : PlexItemTileContent
     {
-        public ValralioLibraryTileContent(ValralioItem item) : 
+        public ValralioLibraryTileContent(PlexItem item) : 
             base(item)
         {
-            ImageUri = GetImage(ValralioItemTileImageKind.MediumRectangle, "art");
+            ImageUri = GetImage(PlexItemTileImageKind.MediumRectangle, "art");
         }
         
         /// <summary>

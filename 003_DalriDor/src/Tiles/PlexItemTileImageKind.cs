@@ -3,7 +3,7 @@ namespace DalriDor.Tiles
     /// <summary>
     /// The tile image kind.  Dictates what x:View template is used.
     /// </summary>
-    public enum ValralioItemTileImageKind
+    public enum PlexItemTileImageKind
     {
         /// <summary>
         /// Wide and short

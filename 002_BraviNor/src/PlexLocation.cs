@@ -2,13 +2,13 @@ using System.Xml;
 
 namespace BraviNor
 {
-    public class ValralioLocation : ValralioObject
+    public class PlexLocation : ValralioObject
     {
         /// <summary>
         /// Attributes only. Child elements are not read, so an element that has children makes
         /// ReadEndElement throw.
         /// </summary>
-        internal ValralioLocation(XmlReader reader)
+        internal PlexLocation(XmlReader reader)
         {
             CopyAttributes(reader);
             bool isEmptyElement = reader.IsEmptyElement;
@@ -20,7 +20,7 @@ namespace BraviNor
             }
         }
 
-        public ValralioLocation()
+        public PlexLocation()
         {
         }
     }

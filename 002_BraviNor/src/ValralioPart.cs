@@ -7,21 +7,21 @@ using System.Collections.Generic;
 
 namespace BraviNor
 {
-	public class PlexPart : PlexObject
+	public class ValralioPart : ValralioObject
 	{
 		#region Public Properties
 
 		public PlexMedia Parent { get; internal set; }
-		public List<PlexStream> Streams { get; internal set; }
+		public List<ValralioStream> Streams { get; internal set; }
 
 		#endregion
 
 		#region Constructors
 
-		internal PlexPart(PlexMedia media, XmlReader reader)
+		internal ValralioPart(PlexMedia media, XmlReader reader)
 		{
 			this.Parent = media;
-			this.Streams = new List<PlexStream>();
+			this.Streams = new List<ValralioStream>();
 			CopyAttributes(reader);
 			// Read to end
 			var empty = reader.IsEmptyElement;
@@ -37,7 +37,7 @@ namespace BraviNor
 					switch (reader.Name)
 					{
 						case "Stream":
-							this.Streams.Add(new PlexStream(reader));
+							this.Streams.Add(new ValralioStream(reader));
 							break;
 					}
 				}
@@ -46,13 +46,13 @@ namespace BraviNor
 			}
 		}
 
-		public PlexPart(PlexMedia media)
+		public ValralioPart(PlexMedia media)
 		{
 			this.Parent = media;
-			this.Streams = new List<PlexStream>();
+			this.Streams = new List<ValralioStream>();
 		}
 
-		public PlexPart()
+		public ValralioPart()
 		{
 		}
 
@@ -275,7 +275,7 @@ namespace BraviNor
 
 		private void HackHlsResolutionFix(MediaSettings settings, QueryStringBuilder query)
 		{
-			PlexStream video, audio, subtitle;
+			ValralioStream video, audio, subtitle;
 			GetSelectedStreams (out video, out audio, out subtitle);
 			if (video != null)
 			{
@@ -420,7 +420,7 @@ namespace BraviNor
 		/// </summary>
 		public int ToTraditionalVideoQuality (MediaSettings settings)
 		{
-			PlexStream video, audio, subtitle;
+			ValralioStream video, audio, subtitle;
 			GetSelectedStreams (out video, out audio, out subtitle);
 			if (video == null)
 			{
@@ -481,14 +481,14 @@ namespace BraviNor
 		/// Uses the last selected stream of each type; video and audio fall back to the first of
 		/// their type, subtitle stays null when none is selected.
 		/// </summary>
-		public void GetSelectedStreams(out PlexStream video, out PlexStream audio, out PlexStream subtitle)
+		public void GetSelectedStreams(out ValralioStream video, out ValralioStream audio, out ValralioStream subtitle)
 		{
 			// There can only be one each selected per part.
 			subtitle = null;
 			audio = null; video = null;
 
 			// Save a "default" video and audio
-			PlexStream defaultVideo = null, defaultAudio = null;
+			ValralioStream defaultVideo = null, defaultAudio = null;
 
 			foreach (var stream in Streams)
 			{
@@ -524,9 +524,9 @@ namespace BraviNor
 				audio = defaultAudio;
 		}
 
-		public PlexStream GetSelectedStream(PlexStreamType type)
+		public ValralioStream GetSelectedStream(PlexStreamType type)
 		{
-			PlexStream video, audio, subtitle;
+			ValralioStream video, audio, subtitle;
 			GetSelectedStreams(out video, out audio, out subtitle);
 			switch (type)
 			{
@@ -584,13 +584,13 @@ namespace BraviNor
 			// NOTE: parent is not serialized; it is assigned by the static Read below.
 			base.Read(reader);
 			// Parent is left as it was; the static Read sets it before calling this.
-			Streams = reader.ReadList<PlexStream>();
+			Streams = reader.ReadList<ValralioStream>();
 		}
 
-		internal static PlexPart Read(BinaryReader reader, PlexMedia parent)
+		internal static ValralioPart Read(BinaryReader reader, PlexMedia parent)
 		{
 			// Parent is set first so parent-based properties work once reading ends.
-			var ret = new PlexPart { Parent = parent };
+			var ret = new ValralioPart { Parent = parent };
 			ret.Read(reader);
 			return ret;
 		}

@@ -12,18 +12,18 @@ namespace BraviNor
     /// Media element of an item. Holds its parts and reads details such as resolution, frame rate
     /// and duration from its attributes.
     /// </summary>
-    public class ValralioMedia : ValralioObject, IBinarySerializable
+    public class PlexMedia : ValralioObject, IBinarySerializable
     {
         public const int StandardDefinitionHeight = 360;
 
-        public ValralioItem Parent { get; internal set; }
+        public PlexItem Parent { get; internal set; }
         public List<ValralioPart> Parts { get; internal set; }
 
         /// <summary>
         /// Reads one Media element. Attributes are copied before ReadStartElement moves the reader
         /// past them.
         /// </summary>
-        internal ValralioMedia(ValralioItem item, XmlReader reader)
+        internal PlexMedia(PlexItem item, XmlReader reader)
         {
             this.Parent = item;
             this.Parts = new List<ValralioPart>();
@@ -52,7 +52,7 @@ namespace BraviNor
             }
         }
 
-        public ValralioMedia(ValralioItem item)
+        public PlexMedia(PlexItem item)
         {
             this.Parent = item;
             this.Parts = new List<ValralioPart>();
@@ -100,7 +100,7 @@ namespace BraviNor
                 // talk about overloading this thing.
                 if (videoResolution.Equals("sd", StringComparison.OrdinalIgnoreCase))
                 {
-                    height = ValralioMedia.StandardDefinitionHeight;
+                    height = PlexMedia.StandardDefinitionHeight;
                 }
                 else
                 {
@@ -159,7 +159,7 @@ namespace BraviNor
             }
         }
 
-        public ValralioMedia()
+        public PlexMedia()
         {
         }
 
@@ -189,9 +189,9 @@ namespace BraviNor
         /// <summary>
         /// Builds an empty media, sets Parent, and then fills it from the stream.
         /// </summary>
-        internal static ValralioMedia Read(BinaryReader reader, ValralioItem parent)
+        internal static PlexMedia Read(BinaryReader reader, PlexItem parent)
         {
-            ValralioMedia media = new ValralioMedia() { Parent = parent };
+            PlexMedia media = new PlexMedia() { Parent = parent };
             media.Read(reader);
             return media;
         }
@@ -216,7 +216,7 @@ namespace BraviNor
                     // talk about overloading this thing.
                     if (videoResolution.Equals("sd", StringComparison.OrdinalIgnoreCase))
                     {
-                        height = ValralioMedia.StandardDefinitionHeight;
+                        height = PlexMedia.StandardDefinitionHeight;
                     }
                     else
                     {
@@ -314,24 +314,24 @@ namespace BraviNor
         /// container's single item's single media to the callback. A failed request passes null to
         /// the callback.
         /// </summary>
-        public void ResolveIndirect(Action<ValralioMedia> callback)
+        public void ResolveIndirect(Action<PlexMedia> callback)
         {
             if (!this.IsIndirect)
             {
-                throw new ValralioException("Media is not indirect");
+                throw new PlexException("Media is not indirect");
             }
 
             ValralioContainer realContainer = null;
-            ValralioMedia realMedia = this;
+            PlexMedia realMedia = this;
             // An indirect media must have exactly one part, because that part's address is the one
             // fetched.
             if (this.Parts.Count != 1)
             {
-                throw new ValralioException("Unexpected number of parts in indirect media");
+                throw new PlexException("Unexpected number of parts in indirect media");
             }
 
             ValralioPart part = this.Parts[0];
-            ValralioClient serverClient = ValralioClient.FromItem(realMedia.Parent);
+            PlexClient serverClient = PlexClient.FromItem(realMedia.Parent);
 
             serverClient.GetContainerAsync(part.Address, (r, result) =>
                 {
@@ -342,13 +342,13 @@ namespace BraviNor
                         // the caller of ResolveIndirect.
                         if (realContainer.Children.Count != 1)
                         {
-                            throw new ValralioException("Unexpected number of items found in indirect media container");
+                            throw new PlexException("Unexpected number of items found in indirect media container");
                         }
 
-                        ValralioItem realItem = realContainer.Children[0];
+                        PlexItem realItem = realContainer.Children[0];
                         if (realItem.Media.Count != 1)
                         {
-                            throw new ValralioException("Unexpected number of media found in indirect item");
+                            throw new PlexException("Unexpected number of media found in indirect item");
                         }
 
                         realMedia = realItem.Media[0];

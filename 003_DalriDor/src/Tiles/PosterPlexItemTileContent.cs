@@ -2,14 +2,14 @@ namespace DalriDor.Tiles
 {
 	using BraviNor;
 
-	public class PosterValralioItemTileContent : ValralioItemTileContent
+	public class PosterPlexItemTileContent : PlexItemTileContent
 	{
-		public PosterValralioItemTileContent(ValralioItem item)
+		public PosterPlexItemTileContent(PlexItem item)
 			: base(item)
 		{
 			// Episodes show "<show title> <episode number>" as the full title and just the number
 			// as the short title.
-			if (item.Type == ValralioItemType.Episode)
+			if (item.Type == PlexItemType.Episode)
 			{
 				var grandParentTitle = item.Get("grandparentTitle");
 				var sEpisodeNbr = item.GetEpisodeNumber();
@@ -20,13 +20,13 @@ namespace DalriDor.Tiles
 	}
 
 
-	public class SmallPosterValralioItemTileContent : ValralioItemTileContent
+	public class SmallPosterPlexItemTileContent : PlexItemTileContent
     {
-		public SmallPosterValralioItemTileContent(ValralioItem item)
+		public SmallPosterPlexItemTileContent(PlexItem item)
 			: base(item)
 		{
 
-			if (item.Type == ValralioItemType.Episode)
+			if (item.Type == PlexItemType.Episode)
 			{
 				var grandParentTitle = item.Get("grandparentTitle");
 				var sEpisodeNbr = item.GetEpisodeNumber();

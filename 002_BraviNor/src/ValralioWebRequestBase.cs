@@ -8,7 +8,7 @@ namespace BraviNor
     /// Base for requests to the service: every request it sends carries the same identifying
     /// headers, so subclasses that override ModifyRequest must call the base first.
     /// </summary>
-    public abstract class PlexWebRequestBase : CachingWebRequestBase
+    public abstract class ValralioWebRequestBase : CachingWebRequestBase
     {
         public String Method { get; set; }
  

@@ -1,6 +1,6 @@
 namespace BraviNor
 {
-    public static class PlexAttributes
+    public static class ValralioAttr
     {
         // Common
         public const string Content = "content";

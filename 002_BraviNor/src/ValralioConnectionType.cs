@@ -1,9 +1,9 @@
 namespace BraviNor
 {
     /// <summary>
-    /// Describes the possible types of connection to a <see cref="PlexServer"/>.
+    /// Describes the possible types of connection to a <see cref="ValralioServer"/>.
     /// </summary>
-    public enum PlexConnectionType
+    public enum ValralioConnectionType
     {
         /// <summary>
         /// A local-area network connection.

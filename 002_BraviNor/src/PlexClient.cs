@@ -5,24 +5,24 @@ using IdentityMine.Xbox.ServiceAccess;
 
 namespace BraviNor
 {
-  public class ValralioClient : IBinarySerializable
+  public class PlexClient : IBinarySerializable
   {
     private const string _delete = "DELETE";
     public const int DefaultPort = 32400;
 
-    public ValralioClient()
+    public PlexClient()
     {
 
     }
 
-    public ValralioClient(ValralioServerInfo serverInfo, ValralioConnection connectionInfo)
+    public PlexClient(ValralioServerInfo serverInfo, ValralioConnection connectionInfo)
       :
         this(serverInfo, connectionInfo, Timeouts.ClientDefault)
     {
 
     }
 
-    public ValralioClient(ValralioServerInfo serverInfo, ValralioConnection connectionInfo, TimeSpan timeSpan)
+    public PlexClient(ValralioServerInfo serverInfo, ValralioConnection connectionInfo, TimeSpan timeSpan)
     {
       ServerInfo = serverInfo;
       Connection = connectionInfo;
@@ -148,11 +148,11 @@ namespace BraviNor
       }
     }
 
-    public bool IsMyValralio
+    public bool IsMyPlex
     {
       get
       {
-        return this.Connection.IsMyValralio;
+        return this.Connection.IsMyPlex;
       }
     }
 
@@ -305,9 +305,9 @@ namespace BraviNor
     /// Primary servers that are not MyValralio resize their own photos; otherwise the manager picks
     /// a transcode server, and null means no resizing is possible.
     /// </summary>
-    private static ValralioClient ChoosePhotoTranscodeClient(ValralioClient itemClient)
+    private static PlexClient ChoosePhotoTranscodeClient(PlexClient itemClient)
     {
-      if (!itemClient.IsSecondaryServer && !itemClient.IsMyValralio)
+      if (!itemClient.IsSecondaryServer && !itemClient.IsMyPlex)
       {
         return itemClient;
       }
@@ -325,7 +325,7 @@ namespace BraviNor
     /// with 3 columns it is 2/3 (300 gives 200). Music sections, audio playlists and items whose
     /// agent is none get 3 columns.
     /// </summary>
-    public static Uri GetCompositeUri(ValralioClient itemClient, MediaResolution resolution, string path, ValralioItem containerItem)
+    public static Uri GetCompositeUri(PlexClient itemClient, MediaResolution resolution, string path, PlexItem containerItem)
     {
       Uri url;
       if (!Uri.TryCreate(itemClient.MakeAbsoluteUrl(path), UriKind.Absolute, out url))
@@ -342,7 +342,7 @@ namespace BraviNor
 
       query["media"] = "thumb";
       if (containerItem == null || (containerItem.Get("agent").ToLower() != "com.plexapp.agents.none"
-        && containerItem.Type != ValralioItemType.MusicSection && !(containerItem.Type == ValralioItemType.PlayListDirectory && containerItem.Get("playlistType") == "audio")))
+        && containerItem.Type != PlexItemType.MusicSection && !(containerItem.Type == PlexItemType.PlayListDirectory && containerItem.Get("playlistType") == "audio")))
       {
         query["cols"] = "4";
         int height = 6 * width / 8;
@@ -360,7 +360,7 @@ namespace BraviNor
       return cropMosaicURL;
     }
 
-    public static Uri GetPhotoTranscodeUri(ValralioClient itemClient, MediaResolution resolution, string path, bool cropTop = false)
+    public static Uri GetPhotoTranscodeUri(PlexClient itemClient, MediaResolution resolution, string path, bool cropTop = false)
     {
       Uri url;
       if (!Uri.TryCreate(itemClient.MakeAbsoluteUrl(path), UriKind.Absolute, out url))
@@ -369,20 +369,20 @@ namespace BraviNor
         return null;
       }
 
-      ValralioClient photoClient = ChoosePhotoTranscodeClient(itemClient);
+      PlexClient photoClient = ChoosePhotoTranscodeClient(itemClient);
       if (photoClient == null)
       {
         // Photo transcoder is not available, direct play photo
         return url;
       }
 
-      if (!photoClient.IsMyValralio && url.Host == photoClient.Connection.Address.Host && url.Host != "127.0.0.1")
+      if (!photoClient.IsMyPlex && url.Host == photoClient.Connection.Address.Host && url.Host != "127.0.0.1")
       {
         // This is a local URL; go local for resizing ability        
         int port = photoClient.Connection.IsSecondaryServer ? url.Port : DefaultPort;
 
         UriBuilder hostOnly = new UriBuilder { Scheme = UriSchemes.Http, Host = "127.0.0.1", Port = port };
-        url = new Uri(ValralioClient.CombinePaths(hostOnly.Uri.SafeToString(), url.SafeAbsolutePathAndQuery()));
+        url = new Uri(PlexClient.CombinePaths(hostOnly.Uri.SafeToString(), url.SafeAbsolutePathAndQuery()));
       }
 
       // Build the transcode path
@@ -399,30 +399,30 @@ namespace BraviNor
           query["crop"] = "top";
       }
       // MyValralio connections put /pms in front of the transcoder path.
-      string transcodePath = ((photoClient.IsMyValralio) ? "/pms" : "") + "/photo/:/transcode";
+      string transcodePath = ((photoClient.IsMyPlex) ? "/pms" : "") + "/photo/:/transcode";
       return new Uri(photoClient.MakeAbsoluteUrl(transcodePath + query.ToString()));
     }
 
-    public static ValralioClient FromConnection(ValralioConnection connection)
+    public static PlexClient FromConnection(ValralioConnection connection)
     {
       return FromConnection(connection, Timeouts.ClientDefault);
     }
 
-    public static ValralioClient FromConnection(ValralioConnection connection, TimeSpan timeout)
+    public static PlexClient FromConnection(ValralioConnection connection, TimeSpan timeout)
     {
-      return new ValralioClient
+      return new PlexClient
       {
         Connection = connection,
         Timeout = timeout
       };
     }
 
-    public static ValralioClient FromServer(ValralioServer server)
+    public static PlexClient FromServer(ValralioServer server)
     {
       return FromDevice(server, Timeouts.ClientDefault);
     }
 
-    public static ValralioClient FromServer(ValralioServer server, TimeSpan timeout)
+    public static PlexClient FromServer(ValralioServer server, TimeSpan timeout)
     {
       return FromDevice(server, timeout);
     }
@@ -430,7 +430,7 @@ namespace BraviNor
     /// <summary>
     /// Returns null when the device has no active connection, so FromServer can return null.
     /// </summary>
-    private static ValralioClient FromDevice(ValralioDevice device, TimeSpan timeout)
+    private static PlexClient FromDevice(ValralioDevice device, TimeSpan timeout)
     {
       ValralioConnection connection = device.ActiveConnection;
 
@@ -446,9 +446,9 @@ namespace BraviNor
     /// Non-local items that name their own server get a new client for that host; an item missing
     /// the id, name or host keeps the item's client.
     /// </summary>
-    public static ValralioClient FromItem(ValralioItem item)
+    public static PlexClient FromItem(PlexItem item)
     {
-      ValralioClient client = item.Client;
+      PlexClient client = item.Client;
 
       if (item.Get<int>("local") == 0)
       {
@@ -483,7 +483,7 @@ namespace BraviNor
               Version = parsedServerVersion
             };
 
-            client = new ValralioClient(serverInfo, connection, client.Timeout);
+            client = new PlexClient(serverInfo, connection, client.Timeout);
           }
         }
       }
@@ -491,15 +491,15 @@ namespace BraviNor
       return client;
     }
 
-    public static ValralioClient FromMyValralioAccessToken(string token)
+    public static PlexClient FromMyPlexAccessToken(string token)
     {
-      return FromMyValralioAccessToken(token, Timeouts.ClientDefault);
+      return FromMyPlexAccessToken(token, Timeouts.ClientDefault);
     }
 
-    public static ValralioClient FromMyValralioAccessToken(string token, TimeSpan timeout)
+    public static PlexClient FromMyPlexAccessToken(string token, TimeSpan timeout)
     {
       // Uses an empty GUID as a fixed id for the MyValralio service.
-      return new ValralioClient(new ValralioServerInfo { Id = Guid.Empty.ToString(), Name = "MyValralio" }, new ValralioConnection { AccessToken = token, Address = new Uri("https://valralio.tv/"), Type = ValralioConnectionType.MyValralio }, timeout);
+      return new PlexClient(new ValralioServerInfo { Id = Guid.Empty.ToString(), Name = "MyValralio" }, new ValralioConnection { AccessToken = token, Address = new Uri("https://valralio.tv/"), Type = ValralioConnectionType.MyValralio }, timeout);
     }
 
     public void PingTranscode(string address, Action<IRequestBase, EmptyWebResult> callback)

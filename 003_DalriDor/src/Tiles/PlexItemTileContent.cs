@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xbox;
 using BraviNor;
-using ValralioResources;
-using BrataLio.Xbox.Presentation.ViewModel;
-using BrataLio.Xbox.Presentation.ViewModel.ModalContents;
-using BrataLio.Xbox.ServiceAccess;
-using BrataLio.Xbox.ServiceAccess.Helpers;
+using PlexResources;
+using IdentityMine.Xbox.Presentation.ViewModel;
+using IdentityMine.Xbox.Presentation.ViewModel.ModalContents;
+using IdentityMine.Xbox.ServiceAccess;
+using IdentityMine.Xbox.ServiceAccess.Helpers;
 using DalriDor.Helpers;
 using DalriDor.Pages;
   
@@ -17,17 +17,17 @@ namespace DalriDor.Tiles
     /// Tile for one media item. Selecting it picks a page, playback or track menu from the item
     /// type.
     /// </summary>
-    public class ValralioItemTileContent : ValralioItemTileBase
+    public class PlexItemTileContent : ValralioItemTileBase
     {
-        private ValralioItem _item;
+        private PlexItem _item;
         
-        public ValralioItemTileContent(ValralioItem item) : base(item)
+        public PlexItemTileContent(PlexItem item) : base(item)
         {
             _item = item;
 
             // Episodes are titled "<show> <episode number>", and the short title is just the
             // episode number.
-            if (item.Type == ValralioItemType.Episode)
+            if (item.Type == PlexItemType.Episode)
             {
                 string grandparentTitle = item.Get("grandparentTitle");
                 string episodeEpisodeNumber = item.GetEpisodeNumber();
@@ -36,7 +36,7 @@ namespace DalriDor.Tiles
             }
         }
         
-        public ValralioItem Item
+        public PlexItem Item
         {
             get
             {
@@ -204,7 +204,7 @@ namespace DalriDor.Tiles
             }
         }
 
-        public ValralioClient RemoteCommandClient { get; set; }
+        public PlexClient RemoteCommandClient { get; set; }
 
         private void Navigate(IViewContent content)
         {
@@ -246,25 +246,25 @@ namespace DalriDor.Tiles
                     }
                 }
 
-                if (_item.Type == ValralioItemType.Episode)
+                if (_item.Type == PlexItemType.Episode)
                 {
                     Navigate(new EpisodeDetailPageContent(_item)
                                                     {
-                        ImageUri = GetImage(ValralioItemTileImageKind.DetailedPortrait, GetPosterImageAttribute())
+                        ImageUri = GetImage(PlexItemTileImageKind.DetailedPortrait, GetPosterImageAttribute())
                     });
                 }
                 else
                 {
                     Navigate(new MovieDetailPageContent(_item)
                     {
-                        ImageUri = GetImage(ValralioItemTileImageKind.DetailedPortrait,
+                        ImageUri = GetImage(PlexItemTileImageKind.DetailedPortrait,
                                                  GetPosterImageAttribute())
                     });
                     
                 }
                 
             }
-            else if (_item.Type == ValralioItemType.Channel)
+            else if (_item.Type == PlexItemType.Channel)
             {
                 // A channel item opens its sub-channel list without the remote client; other
                 // channels open a hub.
@@ -277,15 +277,15 @@ namespace DalriDor.Tiles
                     Navigate(new DynamicHubPageContent(_item,RemoteCommandClient));
                 }
             }
-            else if (_item.Type == ValralioItemType.Show)
+            else if (_item.Type == PlexItemType.Show)
             {
                 Navigate(new LongListPageContent(_item, PageKind.TVShow,RemoteCommandClient)
                            {
-                             ParentImageUri = GetImage(ValralioItemTileImageKind.Portrait, "thumb")
+                             ParentImageUri = GetImage(PlexItemTileImageKind.Portrait, "thumb")
                            }
                       );
             }
-            else if (_item.Type == ValralioItemType.Season)
+            else if (_item.Type == PlexItemType.Season)
             {
                 // This title is built but never passed on; the hub gets an empty title.
                 string navigationTitle = String.Format("{0} -  {1}",_item.Get("parentTitle"),_item.Get("title"));
@@ -298,11 +298,11 @@ namespace DalriDor.Tiles
                     );
             }
             
-            else if (_item.Type == ValralioItemType.Playlist && _item.Get("playlistType")== "video")
+            else if (_item.Type == PlexItemType.Playlist && _item.Get("playlistType")== "video")
             {
                 Navigate(new LongListPageContent(_item, PageKind.Playlist, RemoteCommandClient){Rows= 2});
             }
-            else if (_item.Type == ValralioItemType.Playlist && _item.Get("playlistType") == "audio")
+            else if (_item.Type == PlexItemType.Playlist && _item.Get("playlistType") == "audio")
             {
                 var navigationTitle = _item.GetTitle();
                 Navigate(new LongListPageContent(_item, PageKind.Tracks, RemoteCommandClient)
@@ -311,7 +311,7 @@ namespace DalriDor.Tiles
                            }
                     );
             }
-            else if (_item.Type == ValralioItemType.Album)
+            else if (_item.Type == PlexItemType.Album)
             {
                 var navigationTitle = string.Format("{0} -  {1}",_item.Get("parentTitle"),_item.GetTitle());
                 if (_item.IsChannelItem)
@@ -334,7 +334,7 @@ namespace DalriDor.Tiles
                     );
                 }
             }
-            else if (_item.Type == ValralioItemType.Track)
+            else if (_item.Type == PlexItemType.Track)
             {
                 // Library tracks show the options dialog. Channel tracks start playing at once.
                 if (!_item.IsChannelItem)
@@ -346,7 +346,7 @@ namespace DalriDor.Tiles
                     PlayItem();
                 }
             }
-            else if (_item.Type == ValralioItemType.Directory)
+            else if (_item.Type == PlexItemType.Directory)
             {
                 // Tag holds the channel title when the directory is browsed inside a channel.
                 // Without a tag, it is shown as a TV-episode hub.
@@ -373,7 +373,7 @@ namespace DalriDor.Tiles
                         );
                 }
             }
-            else if (_item.Type == ValralioItemType.Collection)
+            else if (_item.Type == PlexItemType.Collection)
             {
                 var navigationTitle = _item.Get("title").Trim(); 
                     // ChannelTitle is this tile's Title, not the item's trimmed title.
@@ -385,12 +385,12 @@ namespace DalriDor.Tiles
                     }
                 );
             }
-            else if (_item.Type == ValralioItemType.Photo)
+            else if (_item.Type == PlexItemType.Photo)
             {
                // The cast yields null unless this tile is a PhotoItemTileContent.
                PlayQueueHelper.CreatePhotoPlayQueue(this as PhotoItemTileContent, _item, PhotoType.Image, string.Empty,false, false);
             }
-            else if (_item.Type == ValralioItemType.PhotoPhotoalbum)
+            else if (_item.Type == PlexItemType.PhotoPhotoalbum)
             {
                 if (Tag != null)
                 {
@@ -429,7 +429,7 @@ namespace DalriDor.Tiles
             };
 
             List<ChoiceItem> trackDetailsChoices = new List<ChoiceItem>();
-            ValralioItem trackItem=null;
+            PlexItem trackItem=null;
 
             ChoiceItem smartPlayChoice = new ChoiceItem()
             {
@@ -478,7 +478,7 @@ namespace DalriDor.Tiles
                     Text = AppStrings.PlayVideoText,VuiText = AppStrings.PlayVideoText,
                     ChoiceAction = (item) =>
                     {
-                        ValralioItem _extraVideoItem = null;
+                        PlexItem _extraVideoItem = null;
                         MainViewModelBase.Instance.CloseDialog<ChooseModalContent>();
 
                         MainViewModel.Instance.SetAppBusy("GetExtraItem", true);
@@ -511,7 +511,7 @@ namespace DalriDor.Tiles
             }
 
             // Mix is offered only when the item has at least one related item.
-            ValralioItem serverTrack = _item.Related.FirstOrDefault();
+            PlexItem serverTrack = _item.Related.FirstOrDefault();
             if (serverTrack != null)
             {
                 smartPlayChoice = new ChoiceItem()
@@ -579,11 +579,11 @@ namespace DalriDor.Tiles
         {
             string serverAlbumTitle = string.Format("{0} -  {1}", _item.Get("parentTitle"), _item.GetTitle());
 
-            if (this.Tag is ValralioItem)
+            if (this.Tag is PlexItem)
             {
-                ValralioItem parentItem = (ValralioItem)this.Tag;
+                PlexItem parentItem = (PlexItem)this.Tag;
 
-                ValralioClient client = ValralioClient.FromItem(parentItem);
+                PlexClient client = PlexClient.FromItem(parentItem);
                 
                 if (parentItem.IsChannelItem || parentItem.Get("type") == "channel")
                 {
@@ -629,25 +629,25 @@ namespace DalriDor.Tiles
         {
             String legend = string.Empty;
 
-            if (_item.Type == ValralioItemType.Movie
-                || _item.Type == ValralioItemType.Episode
-                || _item.Type == ValralioItemType.Show
-                || _item.Type == ValralioItemType.Season
-                || _item.Type == ValralioItemType.Playlist
-                || _item.Type == ValralioItemType.Channel
-                || _item.Type == ValralioItemType.Collection
-                || _item.Type == ValralioItemType.Artist
-                || _item.Type == ValralioItemType.PhotoPhotoalbum
-                || _item.Type == ValralioItemType.Photo
+            if (_item.Type == PlexItemType.Movie
+                || _item.Type == PlexItemType.Episode
+                || _item.Type == PlexItemType.Show
+                || _item.Type == PlexItemType.Season
+                || _item.Type == PlexItemType.Playlist
+                || _item.Type == PlexItemType.Channel
+                || _item.Type == PlexItemType.Collection
+                || _item.Type == PlexItemType.Artist
+                || _item.Type == PlexItemType.PhotoPhotoalbum
+                || _item.Type == PlexItemType.Photo
                 )
             {
                 legend = _item.Get("title");
             }
-            else if (_item.Type == ValralioItemType.Album)
+            else if (_item.Type == PlexItemType.Album)
             {
                 legend = string.Format("{0}", _item.GetTitle());
             }
-            else if (_item.Type == ValralioItemType.Track)
+            else if (_item.Type == PlexItemType.Track)
             {
                 string index = _item.Get("index");
                 if (!string.IsNullOrEmpty(index))
@@ -677,8 +677,8 @@ namespace DalriDor.Tiles
 
             switch (_item.Type)
             {
-                case ValralioItemType.Movie:
-                case ValralioItemType.Episode:
+                case PlexItemType.Movie:
+                case PlexItemType.Episode:
                 {
                     TimeSpan duration = _item.Duration;
                     var durationAsString = string.Empty;
@@ -692,7 +692,7 @@ namespace DalriDor.Tiles
                     var date = _item.Get("originallyAvailableAt");
                     if (!string.IsNullOrEmpty(date))
                     {                        
-                        if (_item.Type == ValralioItemType.Episode)
+                        if (_item.Type == PlexItemType.Episode)
                         { 
                             // Episodes show a full friendly air date; movies show only the year.
                             date = _item.OriginallyAvailable.ToFriendlyDate();
@@ -720,8 +720,8 @@ namespace DalriDor.Tiles
                     break;
                 }
                 
-                case ValralioItemType.Show:
-                case ValralioItemType.Season:
+                case PlexItemType.Show:
+                case PlexItemType.Season:
                 {
                     TimeSpan duration =_item.Duration;
                     var durationAsString = string.Empty;
@@ -738,7 +738,7 @@ namespace DalriDor.Tiles
                     }
                     break;
                 }
-                case ValralioItemType.Track:
+                case PlexItemType.Track:
                 {
                     TimeSpan duration = _item.Duration;
                     var durationAsString = string.Empty;
@@ -751,14 +751,14 @@ namespace DalriDor.Tiles
                     
                     break;
                 }
-                case ValralioItemType.Photoalbum:
+                case PlexItemType.Photoalbum:
                     break;
-                case ValralioItemType.Album:
+                case PlexItemType.Album:
                 {
                     subLegend = _item.Get("parentTitle");
                     break;
                 }
-                case ValralioItemType.Playlist:
+                case PlexItemType.Playlist:
                     {
                         // Photo playlists show an item count instead of a duration.
                         if (_item.Get("playlistType") != "photo")
@@ -778,9 +778,9 @@ namespace DalriDor.Tiles
                         }
                         break;
                     }
-                case ValralioItemType.Directory:
+                case PlexItemType.Directory:
                     break;
-                case ValralioItemType.Collection:
+                case PlexItemType.Collection:
                 {
                     // ToLower throws if the item has no "key". Keys that match none of the words
                     // give no sub legend.

@@ -3,7 +3,7 @@ namespace BraviNor
     /// <summary>
     /// State values used with <see cref="PlexServers.State"/>.
     /// </summary>
-    public enum PlexServersState
+    public enum ValralioServersState
     {
         /// <summary>
         /// Idle state.

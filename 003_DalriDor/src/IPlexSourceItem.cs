@@ -4,7 +4,7 @@ namespace DalriDor
     /// Valralio Source Item provides a common interface for navigating
     /// items from a data source.
     /// </summary>
-    public interface IValralioSourceItem
+    public interface IPlexSourceItem
     {
         /// <summary>
         /// Position of the item within its data source.
