@@ -202,7 +202,7 @@ namespace Valralio
 			prefs.Add(Names.DisplayMainPageShared, new Preference<bool>() { Properties = local, DefaultValue = true });
 			prefs.Add(Names.QueueDefaultFilter, new Preference<int>() { Properties = local, DefaultValue = (int)ItemWatchedStatusFilter.Unwatched });
 			prefs.Add(Names.RecommendedDefaultFilter, new Preference<int>() { Properties = local, DefaultValue = (int)ItemWatchedStatusFilter.Unwatched });
-			prefs.Add(Names.RateReminder, new Preference<int>() { Properties = local, DefaultValue = (int)RateReminder.DaysLater });
+			prefs.Add(Names.RateReminder, new Preference<int>() { Properties = local, DefaultValue = (int)RateReminder.Later });
 			prefs.Add(Names.RateReminderLaunchCount, new Preference<int>() { Properties = local, DefaultValue = 0 });
 			prefs.Add(Names.RateReminderLaunchDate, new Preference<string>() { Properties = local, DefaultValue = string.Empty });
 			prefs.Add(Names.NavigateLibrarySectionsDirectly, new Preference<bool>() { Properties = local, DefaultValue = false });

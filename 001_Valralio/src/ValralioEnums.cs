@@ -20,6 +20,12 @@ namespace Valralio
         Q12Mbps1080p = 11,
         Q20Mbps1080p = 12,
         Q200Mbps1080p = 13,
+
+        /// <summary>
+        /// The highest preset, shown under the name "Maximum".
+        /// </summary>
+        Maximum = Q200Mbps1080p,
+
         Q512Kbps320p = 14,
         Q720Kbps480p = 15,
         Q1Mbps480p = 16,

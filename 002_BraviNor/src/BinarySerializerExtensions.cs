@@ -104,6 +104,37 @@ namespace BraviNor
       return ReadList<List<T>, T>(reader, factory);
     }
 
+    /// <summary>
+    /// Reads the count written by WriteList, then each item through the factory, or through a new
+    /// T and its Read when there is no factory.
+    /// </summary>
+    public static TList ReadList<TList, T>(this BinaryReader reader, ItemFactory<T> factory = null)
+      where TList : IList<T>, new()
+      where T : IBinarySerializable, new()
+    {
+      int count = reader.ReadInt32();
+      TList list = new TList();
+
+      for (int i = 0; i < count; i++)
+      {
+        T item;
+
+        if (factory != null)
+        {
+          item = factory(reader);
+        }
+        else
+        {
+          item = new T();
+          item.Read(reader);
+        }
+
+        list.Add(item);
+      }
+
+      return list;
+    }
+
     public static void WriteDictionary(this BinaryWriter writer, Dictionary<string, string> dictionary)
     {
       if (dictionary != null)

@@ -18,7 +18,13 @@ namespace BraviNor
         /// <summary>
         /// The connection was discovered from the MyPlex API.
         /// </summary>
-        MyPlex,
+        MyValralio,
+
+        /// <summary>
+        /// The connection is a fixed local address; it is preferred over other connections of
+        /// the same type.
+        /// </summary>
+        LocalHardcoded,
 
         /// <summary>
         /// The connection was discovered from walking the media server mesh.

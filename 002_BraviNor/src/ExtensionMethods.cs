@@ -193,7 +193,7 @@ namespace BraviNor
             {
                 case ValralioConnectionType.Local: return "local";
                 case ValralioConnectionType.Remote: return "remote";
-                case ValralioConnectionType.MyPlex: return "online";
+                case ValralioConnectionType.MyValralio: return "online";
                 default: return String.Empty;
             }
         }
@@ -219,7 +219,7 @@ namespace BraviNor
             {
                 case ConnectionOrigin.Discovered: return "discovered";
                 case ConnectionOrigin.Manual: return "manual";
-                case ConnectionOrigin.MyPlex: return "online";
+                case ConnectionOrigin.MyValralio: return "online";
                 default: return String.Empty;
             }
         }

@@ -77,6 +77,28 @@ namespace BraviNor
     }
 
     /// <summary>
+    /// With cache false the reply is neither read from nor kept in the cache. Indirect media in
+    /// the reply are not expanded here (PlexMedia.ResolveIndirect resolves one media at a time),
+    /// so expandIndirect must be false. isPromptingRetry comes last so that this overload differs
+    /// from the (path, callback, isPromptingRetry, includeRelated) one.
+    /// </summary>
+    public IRequestItem GetContainerAsync(string path, Action<IRequestBase, ValralioMediaServerResult> callback, bool cache, bool expandIndirect, bool isPromptingRetry = true)
+    {
+      if (expandIndirect)
+      {
+        throw new ArgumentException("Expanding indirect media is not supported.", "expandIndirect");
+      }
+
+      var request = new ValralioMediaServerRequest(this, path, isPromptingRetry, false);
+      if (!cache)
+      {
+        request.CacheLifetime = TimeSpan.Zero;
+      }
+
+      return DataProvider.RequestWeb(request, callback);
+    }
+
+    /// <summary>
     /// Any non-empty friendlyName is replaced by a fixed request name; the value passed in is not
     /// forwarded.
     /// </summary>
@@ -499,7 +521,7 @@ namespace BraviNor
     public static PlexClient FromMyPlexAccessToken(string token, TimeSpan timeout)
     {
       // Uses an empty GUID as a fixed id for the MyValralio service.
-      return new PlexClient(new ValralioServerInfo { Id = Guid.Empty.ToString(), Name = "MyValralio" }, new ValralioConnection { AccessToken = token, Address = new Uri("https://valralio.tv/"), Type = ValralioConnectionType.MyValralio }, timeout);
+      return new PlexClient(new ValralioServerInfo { Id = Guid.Empty.ToString(), Name = "MyValralio" }, new ValralioConnection { AccessToken = token, Address = new Uri(Environment.GetEnvironmentVariable("VALRALIO_SERVICE_URL") ?? "https://valralio.tv/"), Type = ValralioConnectionType.MyValralio }, timeout);
     }
 
     public void PingTranscode(string address, Action<IRequestBase, EmptyWebResult> callback)

@@ -9,9 +9,9 @@ namespace BraviNor
 		/// <summary>
 		/// Base addresses for the online account, staging and push-notification services.
 		/// </summary>
-		internal static readonly string BaseValralioServiceUrl = "https://plex.tv/";
-		internal static readonly string BaseStagingServiceUrl = "https://staging.plex.tv/";
-		internal static readonly string BasePubSubServiceUrl = "https://pubsub.plex.tv/";
+		internal static readonly string BaseValralioServiceUrl = Environment.GetEnvironmentVariable("VALRALIO_SERVICE_URL") ?? "https://plex.tv/";
+		internal static readonly string BaseStagingServiceUrl = Environment.GetEnvironmentVariable("VALRALIO_SERVICE_URL") ?? "https://staging.plex.tv/";
+		internal static readonly string BasePubSubServiceUrl = Environment.GetEnvironmentVariable("VALRALIO_SERVICE_URL") ?? "https://pubsub.plex.tv/";
 
 		public static IRequestItem Login(XAuthToken appOwnerToken, string username, string password,
 			Action<IRequestBase, WebXmlResult<AccountData>> callback)

@@ -236,7 +236,7 @@ namespace BraviNor
                 {
                     // Re-elects the device's active connection when this one becomes usable but
                     // isn't active, or stops being usable while active.
-                    Device?.ChooseActiveConnectionNoTest(ValralioServerManager.PreferLocalConnections(), sendEvent: true);
+                    Device?.ChooseActiveConnectionNoTest(ValralioServerManager.PreferLocalConnections(), canKeepActive: true);
                 }
 
                 // Only a real Available result with server data is passed on; Unavailable and

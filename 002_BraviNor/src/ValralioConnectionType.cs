@@ -18,11 +18,16 @@ namespace BraviNor
         /// <summary>
         /// A connection to the server through MyPlex
         /// </summary>
-        MyPlex,
+        MyValralio,
 
         /// <summary>
         /// A relay connection
         /// </summary>
         Relay,
+
+        /// <summary>
+        /// A connection whose type is not known, such as one taken from an item without a token.
+        /// </summary>
+        NotSpecified,
     }
 }

@@ -125,7 +125,7 @@ namespace BraviNor
                     {
                         // Any connection with a known state, even unavailable, means the server
                         // counts as tested; an empty list counts as untested.
-                        if (connection.State != ConnectionState.Unknown)
+                        if (connection.State != ConnectionState.Untested)
                             return false;
                     }
                 }

@@ -112,7 +112,7 @@ namespace BraviNor
             
             // The status starts as InProgress only if that is the enum's default value; after
             // completion, Dispose does nothing.
-            if (_status == ServersTestStatus.InProgress)
+            if (_status == ServersTestStatus.Testing)
             {
                 _status = ServersTestStatus.Aborted;
                 

@@ -1,0 +1,13 @@
+// Stand-in for the console framework's HttpUtility (IdentityMine.Xbox.ServiceAccess.Helpers).
+using System.Net;
+
+namespace IdentityMine.Xbox.ServiceAccess.Helpers
+{
+    public static class HttpUtility
+    {
+        public static string HtmlDecode(string html)
+        {
+            return WebUtility.HtmlDecode(html);
+        }
+    }
+}

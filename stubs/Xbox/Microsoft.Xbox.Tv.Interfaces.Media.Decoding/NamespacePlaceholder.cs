@@ -1,0 +1,10 @@
+// Stand-in for the console's Microsoft.Xbox.Tv.Interfaces.Media.Decoding namespace: imported by the code, nothing in it used.
+namespace Microsoft.Xbox.Tv.Interfaces.Media.Decoding
+{
+    /// <summary>
+    /// Placeholder so that the imported namespace exists.
+    /// </summary>
+    internal static class NamespacePlaceholder
+    {
+    }
+}

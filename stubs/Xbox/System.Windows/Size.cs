@@ -1,0 +1,17 @@
+// Stand-in for the Silverlight Size structure.
+namespace System.Windows
+{
+    public struct Size
+    {
+        public Size(double width, double height)
+            : this()
+        {
+            Width = width;
+            Height = height;
+        }
+
+        public double Width { get; set; }
+
+        public double Height { get; set; }
+    }
+}
