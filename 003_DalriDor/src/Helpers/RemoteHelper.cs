@@ -22,6 +22,7 @@ using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
 using System.Windows.Controls;
 using Hub = IdentityMine.Xbox.Presentation.Controls.Hub;
+using Rune = Microsoft.Xbox.Controls.Rune;
 
 namespace DalriDor.Helpers
 {
