@@ -21,6 +21,11 @@ namespace BraviNor
         Unavailable,
 
         /// <summary>
+        /// The connection could not be reached; read by the app, no test sets it.
+        /// </summary>
+        Unreachable,
+
+        /// <summary>
         /// The connection received an unauthorized response.
         /// </summary>
         Unauthorized

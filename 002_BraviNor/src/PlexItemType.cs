@@ -182,6 +182,14 @@ namespace BraviNor
         /// </summary>
         Device,
 
+        /// <summary>
+        /// Kinds the app's tiles test for; GetItemType never gives them.
+        /// </summary>
+        Collection,
+        RecognizerReference,
+        SmartPlaylist,
+        Video,
+
         Command
     }
 }

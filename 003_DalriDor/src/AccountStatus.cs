@@ -603,7 +603,7 @@ namespace DalriDor
             // The app is marked busy only while there is no active server, servers exist, and the
             // manager is still finding one or idle. Any other combination clears the busy flag.
             if (manager.ActiveServer == null &&
-                (manager.State == ValralioServersState.FindingBestServer || manager.State == ValralioServersState.Idle))
+                (manager.State == ValralioServersState.Testing || manager.State == ValralioServersState.None))
             {
                 if (ValralioServerManager.Current.Servers != null && ValralioServerManager.Current.Servers.Count > 0)
                 {
@@ -692,9 +692,9 @@ namespace DalriDor
             // can't equal both Idle and FindingBestServer, the inner test is always true, so in
             // practice a refresh proceeds only in the RefreshingServerConnectionList state.
             if (DateTime.UtcNow - _lastRefresh < TimeSpan.FromSeconds(60) 
-                || (state != ValralioServersState.RefreshingServerConnectionList 
-                && (state != ValralioServersState.Idle 
-                || state != ValralioServersState.FindingBestServer)))
+                || (state != ValralioServersState.Refreshing 
+                && (state != ValralioServersState.None 
+                || state != ValralioServersState.Testing)))
             {
                 return;
             }
@@ -1461,17 +1461,17 @@ namespace DalriDor
                             (request, result) =>
                             {
                                 bool? success = null;
-                                // Purchased maps to true, OnTrial to false, and anything else, or
+                                // Purchased maps to true, NotPurchased to false, and anything else, or
                                 // no token at all, to null.
                                 switch (result.PurchaseState)
                                 {
                                     case AppPurchaseState.Purchased:
                                         success = true;
                                         break;
-                                    case AppPurchaseState.OnTrial:
+                                    case AppPurchaseState.NotPurchased:
                                         success = false;
                                         break;
-                                    case AppPurchaseState.Unknown:
+                                    case AppPurchaseState.ErrorChecking:
                                     default:
                                         success = null;
                                         break;
@@ -1871,9 +1871,9 @@ namespace DalriDor
                     ValralioServerManager.Current.CancelRefresh();
                     var state = ValralioServerManager.Current.State;
                     if (DateTime.UtcNow - _lastRefresh < TimeSpan.FromSeconds(60)
-                        || (state != ValralioServersState.RefreshingServerConnectionList
-                        && (state != ValralioServersState.Idle
-                        || state != ValralioServersState.FindingBestServer)))
+                        || (state != ValralioServersState.Refreshing
+                        && (state != ValralioServersState.None
+                        || state != ValralioServersState.Testing)))
                     {
                         DispatcherTimerHelper.On(TimeSpan.FromSeconds(5), () =>
                         {

@@ -305,7 +305,7 @@ namespace DalriDor
                         NotifyFailedDeepLink();
                     }
 
-                }, continueOnError: false, suppressDialogErrorMessages: false);
+                }, isPromptingRetry: true);
             }
             catch
             {

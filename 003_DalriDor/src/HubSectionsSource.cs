@@ -66,6 +66,14 @@ namespace DalriDor
             }
         }
 
+        /// <summary>
+        /// The home hubs: the same as a null section key.
+        /// </summary>
+        public HubSectionsSource(PlexServerViewModel server)
+            : this(server, null)
+        {
+        }
+
         public HubSectionsSource()
         {
 
@@ -274,7 +282,7 @@ namespace DalriDor
                 if (response.IsSuccessful && response.Container != null && response.Container.Children != null)
                 {
                     // Only album children are kept. The other child types are dropped.
-                    var hubsItems = response.Container.Children.Where(p => p.Type == PlexItemType.Album).ToList();
+                    var hubsItems = response.Container.Children.Where(p => p.Type == PlexItemType.AlbumDirectory).ToList();
 
                     if (hubsItems != null)
                     {
@@ -454,7 +462,7 @@ namespace DalriDor
             HeroTileHDAlbumContent content = null;
 
             var isPlaylist = _item != null && _item.Get("type") == "playlist";
-            if ((_item != null && _item.Type == PlexItemType.Album) || (_item != null && isAudioPlayList == true))
+            if ((_item != null && _item.Type == PlexItemType.AlbumDirectory) || (_item != null && isAudioPlayList == true))
             {
                 content = GetMusicHubSectionTileContent(items, sectionMoreNumber, isPlaylist);
             }
@@ -798,7 +806,7 @@ namespace DalriDor
                     // selection action, which starts a library photo play queue from that item.
                     tileContent = GetPhotoItemTileContent(listItem, PlexItemTileImageKind.MediumRectangle, "thumb");
 
-                    if (listItem.Type == PlexItemType.Photo)
+                    if (listItem.Type == PlexItemType.PhotoItem)
                     {
                         Action<PlexItemTileContent> onPhotoItemSelectedAction = (selectedItem) =>
                         {
@@ -806,7 +814,7 @@ namespace DalriDor
                         };
                         tileContent.Tag = onPhotoItemSelectedAction;
                     }
-                    if (listItem.Type == PlexItemType.Photo)
+                    if (listItem.Type == PlexItemType.PhotoItem)
                     {
                         // The photo list is filled here but not otherwise read in this method.
                         albumContentList.Add(tileContent as PhotoItemTileContent);
@@ -965,7 +973,7 @@ namespace DalriDor
                 content.Items.Add(tileContent);
                 _index++;
 
-                if (listItem.Type == PlexItemType.Photo)
+                if (listItem.Type == PlexItemType.PhotoItem)
                 {
                     tileContent.Title = string.Empty;
                 }
@@ -978,7 +986,7 @@ namespace DalriDor
         {
             PhotoItemTileContent tileContent = new PhotoItemSquareTileContent(listItem);
             tileContent.ImageUri = tileContent.GetImage(imageKind, !string.IsNullOrEmpty(imageAttribute) ? imageAttribute : tileContent.GetPosterImageAttribute(), false);
-            if (listItem.Type == PlexItemType.Photo)
+            if (listItem.Type == PlexItemType.PhotoItem)
             {
                 tileContent.Title = string.Empty;
             }

@@ -230,7 +230,7 @@ namespace DalriDor
 					// shown in that case.
 					RetryPromptQueue.Retry ();
 					return;
-				} else if (RelayHelper.Instance.State == RelayState.RelayDisconnected) {
+				} else if (RelayHelper.Instance.State == RelayState.NoRelay) {
 					if (!(Instance.DialogContent is NetworkErrorRetryModalContent)) {
 						var items = RetryPromptQueue.GetRetryItems ();
 						bool noMediaRequestErrors = items.Any(name => name != ValralioMediaServerRequest.MediaServerFriendlyName) == false;

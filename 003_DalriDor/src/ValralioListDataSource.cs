@@ -78,6 +78,14 @@ namespace DalriDor
              Initialize();
         }
 
+        /// <summary>
+        /// Loads the whole list in one request (no initial count).
+        /// </summary>
+        public ValralioListDataSource(PlexClient client, string address, Func<PlexItem, int, T> convertFunc)
+            : this(client, address, convertFunc, null)
+        {
+        }
+
         public ValralioListDataSource(PlexClient client, string address, Action<List<PlexItem>, ValralioListDataSource<T>> callback)
         {
             _client = client;

@@ -364,7 +364,7 @@ public class VideoPreplayPageDataSource : PageContentBase
         {
             // Shows that are channel items or clips never offer related titles; for any other item
             // this depends only on whether the related menu has entries.
-            if (Item != null && Item.Type == PlexItemType.Show)
+            if (Item != null && Item.Type == PlexItemType.ShowDirectory)
             {
                 if ((Item.IsChannelItem) || Item.Get("type") == "clip")
                     return false;

@@ -25,37 +25,37 @@ namespace DalriDor
         {
         }
 
-        public VirtualizedPlexListDataSource(PlexClient client, string address, Func<PlexItem, int, T> convertFunc, Func<int, object> placeHolderFunc, int? initialItemsCount)
-            : base(client, address, convertFunc, initialItemsCount, false)
+        public VirtualizedPlexListDataSource(PlexClient client, string address, Func<PlexItem, int, T> convertFunc, Func<int, object> noItem, int? pageSize = null)
+            : base(client, address, convertFunc, pageSize, false)
         {
-            _placeHolderFunc = placeHolderFunc;
+            _placeHolderFunc = noItem;
         }
 
-        public VirtualizedPlexListDataSource(bool _includeRelated, PlexClient client, string address, Func<PlexItem, int, T> convertFunc, Func<int, object> placeHolderFunc, int? initialItemsCount)
-            : base(client, address, convertFunc, initialItemsCount, _includeRelated)
+        public VirtualizedPlexListDataSource(bool _includeRelated, PlexClient client, string address, Func<PlexItem, int, T> convertFunc, Func<int, object> noItem, int? pageSize)
+            : base(client, address, convertFunc, pageSize, _includeRelated)
         {
-            _placeHolderFunc = placeHolderFunc;
+            _placeHolderFunc = noItem;
         }
 
-        public VirtualizedPlexListDataSource(bool _includeRelated, PlexClient client, string address, Func<PlexItem, int, T> convertFunc, Func<int, object> placeHolderFunc, int? initialItemsCount, bool listOnlyforTracks)
-            : base(client, address, convertFunc, initialItemsCount, _includeRelated)
+        public VirtualizedPlexListDataSource(bool _includeRelated, PlexClient client, string address, Func<PlexItem, int, T> convertFunc, Func<int, object> noItem, int? pageSize, bool listOnlyforTracks)
+            : base(client, address, convertFunc, pageSize, _includeRelated)
         {
-            _placeHolderFunc = placeHolderFunc;
+            _placeHolderFunc = noItem;
             _listOnlyforTracks = listOnlyforTracks;
         }
 
-        public VirtualizedPlexListDataSource(PlexClient client, string address, Func<PlexItem, int, T> convertFunc, Func<int, object> placeHolderFunc, int? initialItemsCount, bool listOnlyforTracks)
-            : base(client, address, convertFunc, initialItemsCount, false)
+        public VirtualizedPlexListDataSource(PlexClient client, string address, Func<PlexItem, int, T> convertFunc, Func<int, object> noItem, int? pageSize, bool listOnlyforTracks)
+            : base(client, address, convertFunc, pageSize, false)
         {
-            _placeHolderFunc = placeHolderFunc;
+            _placeHolderFunc = noItem;
             _listOnlyforTracks = listOnlyforTracks;
         }
 
-        public VirtualizedPlexListDataSource(PlexClient client, string address, Func<PlexItem, int, T> convertFunc, Func<int, object> placeHolderFunc, int? initialItemsCount, ValralioItemActionContent startUpTile)
-            : base(client, address, convertFunc, initialItemsCount, false)
+        public VirtualizedPlexListDataSource(PlexClient client, string address, Func<PlexItem, int, T> convertFunc, Func<int, object> noItem, int? pageSize, ValralioItemActionContent actionContent)
+            : base(client, address, convertFunc, pageSize, false)
         {
-            _placeHolderFunc = placeHolderFunc;
-            _additionalTileonStartup = startUpTile;
+            _placeHolderFunc = noItem;
+            _additionalTileonStartup = actionContent;
         }
 
         protected override void OnInitialize()
@@ -138,7 +138,7 @@ namespace DalriDor
             {
                 // In track-only mode non-track children are excluded from both the count and the
                 // indexes.
-                var relatedList = container.Children.Where(p => p.Type != PlexItemType.Track).ToList();
+                var relatedList = container.Children.Where(p => p.Type != PlexItemType.TrackItem).ToList();
                 if (relatedList != null)
                 {
                     TotalCount -= relatedList.Count;
@@ -178,7 +178,7 @@ namespace DalriDor
 
             foreach (var item in itemsListToUse)
             {
-                if (!_listOnlyforTracks || item.Type == PlexItemType.Track)
+                if (!_listOnlyforTracks || item.Type == PlexItemType.TrackItem)
                 {
                     var wrapped = _convertFunc(item, loadedItems);
                     if (wrapped != null)

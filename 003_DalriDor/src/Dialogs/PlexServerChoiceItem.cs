@@ -36,7 +36,7 @@ namespace DalriDor.Dialogs
                         {
                             if (RelayHelper.Instance.Server == null 
                                 || _server.Id != RelayHelper.Instance.Server.Id 
-                                || RelayHelper.Instance.State == RelayHelper.ConnectionState.Empty)
+                                || RelayHelper.Instance.State == RelayState.NoRelay)
                             {
                                 RelayHelper.Instance.MakeRelayConnection(_server, null);
                             }

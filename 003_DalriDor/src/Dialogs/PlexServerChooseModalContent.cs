@@ -160,7 +160,7 @@ namespace DalriDor.Dialogs
         /// </summary>
         public bool HasNoServers
         {
-            get { return ValralioServerManager.Current.State == ValralioServersState.Connected && ServersList != null && (ServersList.Items == null || ServersList.Items.Count == 0); }
+            get { return ValralioServerManager.Current.State == ValralioServersState.None && ServersList != null && (ServersList.Items == null || ServersList.Items.Count == 0); }
         }
 
         public string NoItemsFoundText
@@ -647,11 +647,11 @@ namespace DalriDor.Dialogs
             _timer.Interval = TimeSpan.FromSeconds(20);
 
             ValralioServersState state = ValralioServerManager.Current.State;
-            IsBusy = ServersList.Items.Count == 0 && (state == ValralioServersState.Refreshing || state == ValralioServersState.Connecting);
+            IsBusy = ServersList.Items.Count == 0 && (state == ValralioServersState.Refreshing || state == ValralioServersState.Testing);
 
             // Polling runs only in the settled states. Current_StateChanged starts and stops it as
             // the state changes.
-            if (state == ValralioServersState.Connected || state == ValralioServersState.Disconnected)
+            if (state == ValralioServersState.None || state == ValralioServersState.ErrorRefreshing)
             {
                 _timer.Start();
             }
@@ -666,11 +666,11 @@ namespace DalriDor.Dialogs
             {
                 // While switching user, IsBusy stays as OnSwitchUser set it and is not
                 // recalculated here.
-                IsBusy = ServersList.Items.Count == 0 && (state == ValralioServersState.Refreshing || state == ValralioServersState.Connecting);
+                IsBusy = ServersList.Items.Count == 0 && (state == ValralioServersState.Refreshing || state == ValralioServersState.Testing);
             }
             RaisePropertyChanged("HasNoServers");
 
-            if (state == ValralioServersState.Connected || state == ValralioServersState.Disconnected)
+            if (state == ValralioServersState.None || state == ValralioServersState.ErrorRefreshing)
             {
                 // Stopping and then starting resets the interval, so the next poll comes 20 s
                 // after the manager settles.
@@ -711,7 +711,7 @@ namespace DalriDor.Dialogs
                 ServersList.Items.ToList().ForEach(s => { s.VuiText = string.Format(AppStrings.ServerVuiText_Index, n);  n++; });
             }
             var state = ValralioServerManager.Current.State;
-            IsBusy = ServersList.Items.Count == 0 && (state == ValralioServersState.Refreshing || state == ValralioServersState.Connecting);
+            IsBusy = ServersList.Items.Count == 0 && (state == ValralioServersState.Refreshing || state == ValralioServersState.Testing);
             RaisePropertyChanged("HasNoServers");
         }
 
@@ -719,7 +719,7 @@ namespace DalriDor.Dialogs
         {
             ValralioServersState state = ValralioServerManager.Current.State;
 
-            if (state == ValralioServersState.Connected || state == ValralioServersState.Disconnected)
+            if (state == ValralioServersState.None || state == ValralioServersState.ErrorRefreshing)
             {
                 // Passes false here, where the navigation refresh passes true.
                 MainViewModel.Instance.Account.Refresh(false);

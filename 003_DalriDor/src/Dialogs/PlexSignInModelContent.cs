@@ -288,7 +288,7 @@ namespace DalriDor.Dialogs
                             Password = string.Empty;
                             // Changing the account state raises StatusChanged, and OnStatusChanged
                             // then sets the title and the visual state for the password form.
-                            account.UpdateAccountState(ValralioAccountStatusKind.NotSignedIntoPlex_WithPassword);
+                            account.UpdateAccountState(ValralioAccountStatusKind.NotSignedIntoValralio_WithPassword);
                         }
                     });
 
@@ -308,7 +308,7 @@ namespace DalriDor.Dialogs
                         {
                             // Going into the code state makes OnStatusChanged call
                             // RequestPlexActivationCode, which fetches a code to show.
-                            account.UpdateAccountState(ValralioAccountStatusKind.NotSignedIntoPlex_WithPlexCode);
+                            account.UpdateAccountState(ValralioAccountStatusKind.NotSignedIntoValralio_WithValralioCode);
                         }
                     });
 
@@ -431,18 +431,18 @@ namespace DalriDor.Dialogs
 
             // The busy flag follows only these three in-progress states; any other status clears
             // it, including spinners started by the commands.
-            IsBusy = account.Status == ValralioAccountStatusKind.CheckingPlexSignInStatus
+            IsBusy = account.Status == ValralioAccountStatusKind.CheckingValralioSignInStatus
                         || account.Status == ValralioAccountStatusKind.SigningIn
                         || account.Status == ValralioAccountStatusKind.SigningOut;
 
-            if (account.Status == ValralioAccountStatusKind.ErrorSigningIntoPlex)
+            if (account.Status == ValralioAccountStatusKind.ErrorSigningIntoValralio)
             {
                 switch (account.ErrorStatus)
                 {
                     case SignInErrorKind.BadLogin:
                         ErrorText = PlexResources.AppStrings.ErrorBadLogin;
                         break;
-                    case SignInErrorKind.PlexPassRequired:
+                    case SignInErrorKind.ValralioPassRequired:
                         ErrorText = PlexResources.AppStrings.PlexPassRequired;
                         break;
                     case SignInErrorKind.NetworkError:
@@ -457,7 +457,7 @@ namespace DalriDor.Dialogs
             // This is a separate if, not an else-if of the password error block above. A status
             // can only match one of them, and the chain below leaves Title unchanged for the two
             // error states.
-            if (account.Status == ValralioAccountStatusKind.ErrorSigningIntoPlexActivationCode)
+            if (account.Status == ValralioAccountStatusKind.ErrorSigningIntoValralioActivationCode)
             {
                 switch (account.ErrorStatus)
                 {
@@ -467,7 +467,7 @@ namespace DalriDor.Dialogs
                     case SignInErrorKind.NetworkError:
                         ActivationCodeErrorText = PlexResources.AppStrings.ServiceFailedText;
                         break;
-                    case SignInErrorKind.PlexPassRequired:
+                    case SignInErrorKind.ValralioPassRequired:
                         ActivationCodeErrorText = PlexResources.AppStrings.PlexPassRequired;
                         break;
                     // Unknown and other errors clear ErrorText, not ActivationCodeErrorText, so an
@@ -481,13 +481,13 @@ namespace DalriDor.Dialogs
                 // it again.
                 NotifyPropertyChanged("PinData");
             }
-            else if (account.Status == ValralioAccountStatusKind.NotSignedIntoPlex_WithPlexCode)
+            else if (account.Status == ValralioAccountStatusKind.NotSignedIntoValralio_WithValralioCode)
             {
                 Title = PlexResources.AppStrings.PlexPassPreviewTitleText;
                 //this will get called on startup
                 RequestPlexActivationCode();
             }
-            else if (account.Status == ValralioAccountStatusKind.CheckingPlexSignInStatus)
+            else if (account.Status == ValralioAccountStatusKind.CheckingValralioSignInStatus)
             {
                 Title = PlexResources.AppStrings.PlexSigningInText;
             }
@@ -495,7 +495,7 @@ namespace DalriDor.Dialogs
             {
                 Title = PlexResources.AppStrings.PleaseSignInText;
             }
-            else if (account.Status == ValralioAccountStatusKind.NotSignedIntoPlex_WithPassword)
+            else if (account.Status == ValralioAccountStatusKind.NotSignedIntoValralio_WithPassword)
             {
                 Title = PlexResources.AppStrings.PlexPassPreviewTitleText;
             }
@@ -542,7 +542,7 @@ namespace DalriDor.Dialogs
             var account = MainViewModel.Instance.Account;
             // The status is checked again because this method may run after the status has already
             // moved on.
-            if (account.Status == ValralioAccountStatusKind.NotSignedIntoPlex_WithPlexCode)
+            if (account.Status == ValralioAccountStatusKind.NotSignedIntoValralio_WithValralioCode)
             {
                 IsBusy = true;
                 Title = PlexResources.AppStrings.PlexPassPreviewTitleText;

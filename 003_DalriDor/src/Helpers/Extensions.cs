@@ -216,7 +216,7 @@ namespace DalriDor.Helpers
         /// Offers six choices, from clearing the rating at 0 up to five stars; the dialog opens
         /// with the item's current rating preselected.
         /// </summary>
-        public static void RateItem(PlexItem _plexitem, Action<double> OnRated = null)
+        public static void RateItem(this PlexItem _plexitem, Action<double> OnRated = null)
         {
             var rating = new StarRatingModalContent() { Title = AppStrings.RateText };
             rating.CurrentRating = Convert.ToInt32(_plexitem.Rating);

@@ -105,7 +105,7 @@ namespace DalriDor.Helpers
             var isShuffleEnabled = true;
             var librarySectionUuid = item.LibrarySectionUuid;
             var selectedKey = item.Address;
-            if (queueType == QueueType.Library)
+            if (queueType == QueueType.Tracks)
             {
                 var libraryAddress = item.ContainerAddress;
                 queueParameters["uri"] = GetLibraryUri(librarySectionUuid, libraryAddress);
@@ -122,7 +122,7 @@ namespace DalriDor.Helpers
             // For a mix, the URI is replaced with the first related item's directory. For anything
             // else, key is the selected item's address, and the server uses it to choose where the
             // queue starts.
-            if (queueType == QueueType.Library || queueType == QueueType.Playlist)
+            if (queueType == QueueType.Tracks || queueType == QueueType.Playlist)
             {
                 if (isValralioMix)
                 {
@@ -411,11 +411,11 @@ namespace DalriDor.Helpers
             }
             // A Hub with "play all" uses the photo URI form. A plain Hub uses the directory of its
             // key. Image and Library use the item's container.
-            if (photoType == PhotoType.Hub && isPlayAll == true)
+            if (photoType == PhotoType.Album && isPlayAll == true)
             {
                 queueParameters["uri"] = GetLibraryUriForPhoto(librarySectionUuid, item.Get("key")); 
             }
-            else if (photoType == PhotoType.Hub)
+            else if (photoType == PhotoType.Album)
             {
                 queueParameters["uri"] = GetLibraryUri(librarySectionUuid, item.Get("key")); 
             }
@@ -497,7 +497,7 @@ namespace DalriDor.Helpers
             _tileItem.ImageUri = _tileItem.GetImage(imageKind, !String.IsNullOrEmpty(imageAttribute) ? imageAttribute : _tileItem.GetPosterImageAttribute(), false);
 
             // Photo tiles show no title, only the image.
-            if(listItem.Type == PlexItemType.PHOTO)
+            if(listItem.Type == PlexItemType.PhotoItem)
             {
                 _tileItem.Title = String.Empty;
             }

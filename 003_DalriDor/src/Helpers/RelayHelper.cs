@@ -559,8 +559,8 @@ namespace DalriDor.Helpers
         {
             StopRelayCheckTimer();
 
-            if (ValralioServerManager.Current.State == ValralioServersState.NotStarted ||
-                ValralioServerManager.Current.State == ValralioServersState.Failed)
+            if (ValralioServerManager.Current.State == ValralioServersState.None ||
+                ValralioServerManager.Current.State == ValralioServersState.ErrorRefreshing)
             {
                 MainViewModel.Instance.Account.Refresh(false);
             }

@@ -171,7 +171,7 @@ namespace DalriDor.Pages
                     string artistImageSourceUri = _item.ToImageSourceAddress("thumb");
                     if (!string.IsNullOrEmpty(artistImageSourceUri))
                     {
-                        return _item.Client.GetPhotoTranscodeUri(new MediaResolution { X = (int)x, Y = (int)y }, artistImageSourceUri, true);
+                        return PlexClient.GetPhotoTranscodeUri(_item.Client, new MediaResolution { X = (int)x, Y = (int)y }, artistImageSourceUri, true);
                     }
                 }
 

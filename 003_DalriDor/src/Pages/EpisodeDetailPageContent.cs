@@ -587,7 +587,7 @@ namespace DalriDor.Pages
             {
                 // Library items can be deleted only when the server connection advertises delete
                 // support. Non-library items rely on CanDelete alone.
-                if (!Item.IsLibraryItem || Item.Client.Connection.Capabilities.HasFlag(ConnectionCapabilities.DeleteMedia))
+                if (!Item.IsLibraryItem || Item.Client.Connection.Capabilities.HasFlag(ConnectionCapabilities.AllowMediaDeletion))
                 {
                     var deleteChoiceItem = new FilterChoiceItem
                     {
@@ -725,7 +725,7 @@ namespace DalriDor.Pages
                             NotifyPropertyChanged("GrandParentTitle");
 							NotifyPropertyChanged("SeriesTitle");
                         }
-                    }, useCache: true);
+                    });
                 }
                 if (!Item.IsChannelItem && !(Item.Get("type") == "clip"))
                 {
@@ -742,7 +742,7 @@ namespace DalriDor.Pages
                             NotifyPropertyChanged("PlayerSubTitle");
                         }
 
-                    }, useCache: true);
+                    });
                 }
 
                 // The label is computed from _plexItem here and then set again from the detailed

@@ -334,7 +334,7 @@ namespace DalriDor.Pages
             // content is ready, manager state changes force Ready.
             if (!IsReady || IsServerUnAvailable)
             {
-                if (state == ValralioServersState.Initializing || state == ValralioServersState.Discovering)
+                if (state == ValralioServersState.Refreshing || state == ValralioServersState.Testing)
                 {
                     State = HomePageState.Discovering;
                     return;

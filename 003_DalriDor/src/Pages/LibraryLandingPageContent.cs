@@ -175,7 +175,7 @@ namespace DalriDor.Pages
                         default:
                             // Any type other than show, artist or photo falls back here, so
                             // unknown section types browse as movies.
-                            pageKind = _isHomeVideos ? PageKind.HomeVideos : PageKind.Movies;
+                            pageKind = _isHomeVideos ? PageKind.HomeMovies : PageKind.Movies;
                             break;
                     }
 

@@ -657,7 +657,7 @@ namespace DalriDor.Pages
                            
                         });
 
-                    },useCache:true,showErrors:false);
+                    },isPromptingRetry:false);
 
                 MainViewModel.Instance.SetAppBusy("GetFilterOptions", true);
 
@@ -678,7 +678,7 @@ namespace DalriDor.Pages
                         // inserted ahead of view options that already exist.
                         InitializeAlbumFilterGenereChoices();
                     });
-                },useCache:true,showErrors:false);
+                },isPromptingRetry:false);
             }
 
         }
@@ -1407,7 +1407,7 @@ namespace DalriDor.Pages
                                         UpdateVUI(libraryItem, index);
                                         return libraryItem;
                                     },
-                                    noItem: index => new PlaceholderTileContent() { IsEnabled = false },actionContent:playListLibrary);
+                                    noItem: index => new PlaceholderTileContent() { IsEnabled = false },pageSize:null,actionContent:playListLibrary);
                 }
                 else if (this._pageKind == PageKind.ContinueWatching ||
                     this._pageKind == PageKind.Queue ||
@@ -1942,7 +1942,7 @@ namespace DalriDor.Pages
                             this._jumpInfo.Add(new LetterJumpItem { Letter = character.Get("key"), Size = character.Get<int>("size") });
                         }
                     }
-                },useCache:true,showErrors:false);
+                },isPromptingRetry:false);
             }
         }
 
@@ -2030,7 +2030,7 @@ namespace DalriDor.Pages
                (listItem, index) =>
                {
                    var photoItem = GetPhotoItemTileContent(listItem, PlexItemTileImageKind.MediumRectangle, PlexItemTileConstants.Thumb);
-                   if (listItem.Type == PlexItemType.Photo)
+                   if (listItem.Type == PlexItemType.PhotoItem)
                    {
                        // The preview action is carried in Tag for the tile to invoke. Folders have
                        // no tag.
@@ -2038,7 +2038,7 @@ namespace DalriDor.Pages
                        photoItem.Tag = showPreview;
                    }
                    this.UpdateVUI(photoItem, index);
-                   if (listItem.Type == PlexItemType.Photo)
+                   if (listItem.Type == PlexItemType.PhotoItem)
                     Photos.Add(photoItem);
                    return photoItem;
                },
@@ -2074,7 +2074,7 @@ namespace DalriDor.Pages
             listItemTileContent.WatchedUnwatchedFlagEnabledonTiles = true;
             listItemTileContent.ImageUri = listItemTileContent.GetImage(imageKind, !string.IsNullOrEmpty(imageAttribute) ? imageAttribute : listItemTileContent.GetPosterImageAttribute(), false);
 
-            if (listItem.Type == PlexItemType.Photo)
+            if (listItem.Type == PlexItemType.PhotoItem)
             {                
                 listItemTileContent.Title = string.Empty;
             }
@@ -2129,7 +2129,7 @@ namespace DalriDor.Pages
                 if (this.Source == null || this.Source.Items == null)
                     return selectedItems;
 
-                foreach (var item in this.Source.Items)
+                foreach (KeyValuePair<int, WrappedItem> item in this.Source.Items)
                 {
                     WrappedItem wItem = item.Value;
                     FriendItemTileContent tileItem = (FriendItemTileContent)wItem.Content;
@@ -2246,19 +2246,19 @@ namespace DalriDor.Pages
                     (listItem, index) =>
                     {
                         PlexItemTileContent listItemTileContent = GetSmallSuqarePlexItemTileContent(listItem, PlexItemTileImageKind.Square, PlexItemTileConstants.Thumb);
-                        if (listItem.Type == PlexItemType.Track || isTracksList)
+                        if (listItem.Type == PlexItemType.TrackItem || isTracksList)
                         {
                             isTracksList = true;
                             listItemTileContent = this.GetTrackCardPlexItemTileContent(listItem, PlexItemTileImageKind.Square, PlexItemTileConstants.Thumb);
                             listItemTileContent.Tag = _item;
 
                             //Fix -when it last item has percentage then full window was used used to display tune title
-                            if (listItem.Type != PlexItemType.Track)
+                            if (listItem.Type != PlexItemType.TrackItem)
                             {
                                 listItemTileContent.Tag = ChannelTitle ;
                             }
                         }
-                        else if (listItem.Type == PlexItemType.Photo)
+                        else if (listItem.Type == PlexItemType.PhotoItem)
                         {
                             listItemTileContent = this.GetPhotoItemTileContent(listItem, PlexItemTileImageKind.MediumRectangle,
                                  listItem.Has(PlexItemTileConstants.Thumb) ? PlexItemTileConstants.Thumb : "key");
@@ -2277,8 +2277,8 @@ namespace DalriDor.Pages
                         this.UpdateVUI(listItemTileContent, index);
                         return listItemTileContent;
                     },
-                           pageSize: _pageSize,
-                           onErrorAction: (header, errorMessage) =>
+                           initialItemsCount: _pageSize,
+                           channelFailed: (header, errorMessage) =>
                            {
                                // Errors from the channel source show one dialog at a time.
                                // Confirming it closes the page.
@@ -2317,52 +2317,6 @@ namespace DalriDor.Pages
             MainViewModel.Instance.UpdateVuiText(AppStrings.SelectVuiText_Index, items);
         }  
     }  
-    #endregion
-    #region Protocols
-    public enum PageKind
-    {
-        Libraries,
-        OnDeck,
-        Recommends,
-        RecentlyAddedMovies,
-        RecentlyAddedHomeVideos,
-        RecentlyAddedTVShows,
-        TVShow,
-        TVEpisodes,
-        TVShowsHub_RecentlyAired,
-        TVShowsHub_Rediscover,
-        TVShowsHub_StartWatching,
-        TVShow_Related,
-        ContinueWatching,
-        Movies,
-        MovieHub_RecentlyReleased,
-        MovieHub_TopRated,
-        MovieHub_TopActor,
-        MovieHub_TopGenre,
-        Playlist,
-        BrowseFilterOptions,
-        TVShows,
-        HomeMovies,
-        Playlists,
-        UserPlayLists,
-        Watchlist,
-        Channels,
-        Friends,
-        Queue,
-        HomeUsers,
-        Tracks, // similar to playlist
-        Artists,
-        Albums,
-        SubChannels,
-        PhotoSection,
-        PhotoChannelSection,
-        LibraryPhotoSection,
-        ArtistHub_Extras,
-        ArtistAlbums,
-        HomeMovies_RecentlyAdded,
-        MovieExtras,
-        NowPlayingTracks
-    }
     #endregion
   
 }

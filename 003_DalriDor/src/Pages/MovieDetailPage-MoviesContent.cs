@@ -134,7 +134,7 @@ namespace DalriDor.Pages
         {
             get
             {
-                return Item != null && !Item.IsChannelItem && Item.Get("type") != "clip" && Item.Type != PlexItemType.PHOTO && Item.CanRate && !PlexClient.FromItem(Item).IsSecondaryServer;
+                return Item != null && !Item.IsChannelItem && Item.Get("type") != "clip" && Item.Type != PlexItemType.PhotoItem && Item.CanRate && !PlexClient.FromItem(Item).IsSecondaryServer;
             }
         }
 
@@ -189,7 +189,7 @@ namespace DalriDor.Pages
                 // Channel items and photos go straight to the player page. Everything else goes
                 // through a play queue holding just this movie, with no continuous play and no
                 // extras.
-                if (_plexItem.IsChannelItem || _plexItem.Type == PlexItemType.PHOTO)
+                if (_plexItem.IsChannelItem || _plexItem.Type == PlexItemType.PhotoItem)
                 {
                     MainViewModel.Instance.Navigate(new PlexVideoPlayerContent(_plexItem)
                     {
@@ -206,7 +206,7 @@ namespace DalriDor.Pages
                         Title = Item.GetTitle(),
                         LongTitle = Title,
                     };
-                    PlayQueueHelper.CreateVideoPlayQueue(_plexItem, QueueType.Movies, continuous:false, extras:false, metadata: md);
+                    PlayQueueHelper.CreateVideoPlayQueue(_plexItem, QueueType.Movies, videoMetaData: md);
                 }
             }
         }
@@ -432,7 +432,7 @@ namespace DalriDor.Pages
                 }
 
                 // Delete stuff
-                if (Item.CanDelete && (!Item.IsLibraryItem || ConnectionCapabilitiesExtensions.HasFlag(Item.Client.Connection.Capabilities, ConnectionCapabilities.ServerMediaDeletion)))
+                if (Item.CanDelete && (!Item.IsLibraryItem || ConnectionCapabilitiesExtensions.HasFlag(Item.Client.Connection.Capabilities, ConnectionCapabilities.AllowMediaDeletion)))
                 {
                     FilterChoiceItem deleteItem = new FilterChoiceItem()
                     {
@@ -517,13 +517,13 @@ namespace DalriDor.Pages
                     // beginning" reuses the same md, so once Resume has been chosen, a later
                     // restart also carries LastPosition.
                     md.LastPosition = resumeSpan;
-                    if (_plexItem.IsChannelItem || _plexItem.Type == PlexItemType.PHOTO)
+                    if (_plexItem.IsChannelItem || _plexItem.Type == PlexItemType.PhotoItem)
                     {
                         MainViewModel.Instance.Navigate(new PlexVideoPlayerContent(_plexItem) { Title = Item.GetTitle(), LongTitle = Title, BackgroundImageUri = BackgroundImageUri, LastPosition = resumeSpan});
                     }
                     else
                     {
-                        PlayQueueHelper.CreateVideoPlayQueue(_plexItem, QueueType.Movies, continuous:false, extras:false, metadata: md);
+                        PlayQueueHelper.CreateVideoPlayQueue(_plexItem, QueueType.Movies, videoMetaData: md);
                     }
                 },
             };
@@ -536,13 +536,13 @@ namespace DalriDor.Pages
                 VuiText = AppStrings.PlayFromBeginningText,
                 ChoiceAction = (item2) => 
                 {
-                    if (_plexItem.IsChannelItem || _plexItem.Type == PlexItemType.PHOTO)
+                    if (_plexItem.IsChannelItem || _plexItem.Type == PlexItemType.PhotoItem)
                     {
                         MainViewModel.Instance.Navigate(new PlexVideoPlayerContent(_plexItem) { Title = Item.GetTitle(), LongTitle = Title, BackgroundImageUri = BackgroundImageUri });
                     }
                     else
                     {
-                        PlayQueueHelper.CreateVideoPlayQueue(_plexItem, QueueType.Movies, continuous:false, extras:false, metadata: md);
+                        PlayQueueHelper.CreateVideoPlayQueue(_plexItem, QueueType.Movies, videoMetaData: md);
                     }
                 },
             };

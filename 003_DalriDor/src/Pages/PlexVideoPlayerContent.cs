@@ -208,11 +208,11 @@ namespace DalriDor.Pages
         {
             get
             {
-                if (item != null && item.Type==PlexItemType.Movie)
+                if (item != null && item.Type==PlexItemType.MovieItem)
                 {
                     return item.Get("year");
                 }
-                else if (item != null && item.Type == PlexItemType.Episode)
+                else if (item != null && item.Type == PlexItemType.EpisodeItem)
                 {
                     if (!string.IsNullOrEmpty(item.Get("originallyAvailableAt")))
                         return Convert.ToDateTime(item.Get("originallyAvailableAt")).ToString("dd MMM yyyy");
@@ -868,7 +868,7 @@ namespace DalriDor.Pages
             MainViewModel.Instance.NowPlaying.IsVideoPlaybackActive = false;
             if (MainViewModel.Instance.NowPlayingVideo.NowPlayingMediaItem != null)
             {
-                if (!MainViewModel.Instance.NowPlayingVideo.NowPlayingMediaItem.IsChannelItem && MainViewModel.Instance.NowPlayingVideo.NowPlayingMediaItem.Type != PlexItemType.Clip)
+                if (!MainViewModel.Instance.NowPlayingVideo.NowPlayingMediaItem.IsChannelItem && MainViewModel.Instance.NowPlayingVideo.NowPlayingMediaItem.Type != PlexItemType.ClipItem)
                 {
                     MainViewModel.Instance.NowPlayingVideo.ShowVideoMiniPlayer();
                 }
@@ -1483,7 +1483,7 @@ namespace DalriDor.Pages
                             {
                                 if (item != null)
                                 {
-                                    if (item.IsChannelItem || item.Type == PlexItemType.Clip)
+                                    if (item.IsChannelItem || item.Type == PlexItemType.ClipItem)
                                     {
                                         MainViewModel.Instance.Account.Store.Data.CurrentChannelVideoQualityId = (Convert.ToInt32(_selectedVideoQuality.Id)).ToString();
                                     }
@@ -1512,7 +1512,7 @@ namespace DalriDor.Pages
                 {
                     VideoQualitySetting videoQualitySetting;
 
-                    if (item.Type == PlexItemType.Clip || item.IsChannelItem)
+                    if (item.Type == PlexItemType.ClipItem || item.IsChannelItem)
                     {
                         if (!String.IsNullOrEmpty(MainViewModel.Instance.Account.Store.Data.CurrentChannelVideoQualityId))
                         {
@@ -1770,7 +1770,7 @@ namespace DalriDor.Pages
             if (item != null)
             {
                 MainViewModel.Instance.NowPlayingVideo.NowPlayingMediaItem = item;
-                if (item.Type == PlexItemType.Episode)
+                if (item.Type == PlexItemType.EpisodeItem)
                 {
                     this.LongTitle = this.Title = item.GetTitle();
                 }

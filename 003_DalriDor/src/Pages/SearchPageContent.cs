@@ -318,7 +318,7 @@ namespace DalriDor.Pages
                 SearchRequests++;
                 var path = string.Format("/search?query={0}", searchText);
                 _activeSearchRequest =
-                    currentServerViewModel.Client.GetContainerAsync<ValralioMediaServerResult>(path, (request, result) =>
+                    currentServerViewModel.Client.GetContainerAsync(path, (request, result) =>
                     {
                         // The collections are replaced here, not cleared, so lists already handed
                         // to Source.Items by an earlier search are left untouched while the new
@@ -351,7 +351,7 @@ namespace DalriDor.Pages
             if (currentServerViewModel != null)
             {
                 var path = searchKey;
-                currentServerViewModel.Client.GetContainerAsync<ValralioMediaServerResult>(path,
+                currentServerViewModel.Client.GetContainerAsync(path,
                     (request, result) =>
                     {
                         // Inner track requests are never cancelled, so a late reply for an older
@@ -384,22 +384,22 @@ namespace DalriDor.Pages
             {
                 switch (item.Type)
                 {
-                    case PlexItemType.Movie:
+                    case PlexItemType.MovieItem:
                         this._moviesSource.Add(GetPosterPlexItemTileContent(item));
                         break;
-                    case PlexItemType.Episode:
+                    case PlexItemType.EpisodeItem:
                         this._episodesSource.Add(GetPosterPlexItemTileContent(item));
                         break;
-                    case PlexItemType.Show:
+                    case PlexItemType.ShowDirectory:
                         this._tvShowsSource.Add(GetPosterPlexItemTileContent(item));
                         break;
-                    case PlexItemType.Artist:
+                    case PlexItemType.ArtistDirectory:
                         this._artistsSource.Add(GetSmallSuqarePlexItemTileContent(item, PlexItemTileImageKind.Square, "thumb".ToString()));
                         break;
-                    case PlexItemType.Album:
+                    case PlexItemType.AlbumDirectory:
                         this._albumsSource.Add(GetSmallSuqarePlexItemTileContent(item, PlexItemTileImageKind.Square, "thumb".ToString()));
                         break;
-                    case PlexItemType.Track:
+                    case PlexItemType.TrackItem:
                         SmallSquarePlexItemTileContent trackTileContent = GetSmallSuqarePlexItemTileContent(item, PlexItemTileImageKind.Square, "thumb".ToString());
                         trackTileContent.Tag = container;
                         this._tracksSource.Add(trackTileContent);
@@ -418,7 +418,7 @@ namespace DalriDor.Pages
                             trackListsStillLoading = true;
                         }
                         break;
-                    case PlexItemType.Clip:
+                    case PlexItemType.ClipItem:
                     case PlexItemType.Person:
                         break;
                     default:
@@ -491,13 +491,13 @@ namespace DalriDor.Pages
         {
             PosterPlexItemTileContent movieTileContent = new PosterPlexItemTileContent(listItem);
 
-            if (listItem.Type == PlexItemType.Movie)
+            if (listItem.Type == PlexItemType.MovieItem)
             {
                 // Movies always use the "thumb" attribute. Episodes and shows ask the tile which
                 // poster attribute to use. Other types get no image from this method.
                 movieTileContent.ImageUri = movieTileContent.GetImage(PlexItemTileImageKind.Portrait, "thumb");
             }
-            else if (listItem.Type == PlexItemType.Episode || listItem.Type == PlexItemType.Show)
+            else if (listItem.Type == PlexItemType.EpisodeItem || listItem.Type == PlexItemType.ShowDirectory)
             {
                 String imageType = movieTileContent.GetPosterImageAttribute();
                 movieTileContent.ImageUri = movieTileContent.GetImage(PlexItemTileImageKind.Portrait, imageType);

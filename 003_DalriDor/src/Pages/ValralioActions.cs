@@ -331,7 +331,7 @@ namespace DalriDor.Pages
             {
                 // Only the exact lowercase values "audio", "video" and "photo" are mapped; any
                 // other value keeps the default.
-                switch (valralioItem.Get(ValralioAttr.PlayListType))
+                switch (valralioItem.Get("playlistType"))
                 {
                     case "audio":
                         playListType = PlayListType.Audio;
@@ -588,7 +588,7 @@ namespace DalriDor.Pages
                 // The photo at the current play position is matched by PlayQueueItemID rather than
                 // by reference, because the list entries and the now-playing item are separate
                 // objects.
-                var index = photos.FirstOrDefault(p => p.Item.Get(BraviNor.ValralioAttr.PlayQueueItemID) == MainViewModel.Instance.NowPlayingPhoto.NowPlayingMediaItem.Get(ValralioAttr.PlayQueueItemID));
+                var index = photos.FirstOrDefault(p => p.Item.Get(BraviNor.ValralioAttr.playQueueItemID) == MainViewModel.Instance.NowPlayingPhoto.NowPlayingMediaItem.Get(ValralioAttr.playQueueItemID));
                 // When no photo matches, selectedIndex stays 0 and the preview opens at the first
                 // photo.
                 if (index != null)
@@ -635,7 +635,7 @@ namespace DalriDor.Pages
                 var currentItem = MainViewModel.Instance.NowPlayingPhoto.NowPlayingMediaItem;
                 // When no photo matches, FirstOrDefault yields null, IndexOf returns -1, and the
                 // guard below opens the first photo.
-                var index = PlayQueueHelper.Photos.IndexOf(PlayQueueHelper.Photos.FirstOrDefault(a => a.Item.Get(ValralioAttr.PlayQueueItemID) == currentItem.Get(ValralioAttr.PlayQueueItemID)));
+                var index = PlayQueueHelper.Photos.IndexOf(PlayQueueHelper.Photos.FirstOrDefault(a => a.Item.Get(ValralioAttr.playQueueItemID) == currentItem.Get(ValralioAttr.playQueueItemID)));
                 MainViewModel.Instance.Navigate(new PhotoPreviewContent(index > 0 ? index : 0, PlayQueueHelper.Photos));
             }
         }
@@ -662,9 +662,9 @@ namespace DalriDor.Pages
 
             // The resume choice restarts the queue at the current item by its PlayQueueItemID and
             // seeks to resumeSpan.
-            var t = new ChoiceItem() { Text = String.Format(AppStrings.ResumeatText_Time, resumeTimeText), VuiText = AppStrings.ResumeVuiText, ChoiceAction = (item) => PlayQueueHelper.GetVideoItems(currentItem.Get(ValralioAttr.PlayQueueItemID), false, resumeSpan) };
+            var t = new ChoiceItem() { Text = String.Format(AppStrings.ResumeatText_Time, resumeTimeText), VuiText = AppStrings.ResumeVuiText, ChoiceAction = (item) => PlayQueueHelper.GetVideoItems(currentItem.Get(ValralioAttr.playQueueItemID), false, resumeSpan) };
             items.Add(t);
-            t = new ChoiceItem() { Text = AppStrings.PlayFromBeginningText, VuiText = AppStrings.PlayFromBeginningText, ChoiceAction = (item) => PlayQueueHelper.GetVideoItems(currentItem.Get(ValralioAttr.PlayQueueItemID), false, null) };
+            t = new ChoiceItem() { Text = AppStrings.PlayFromBeginningText, VuiText = AppStrings.PlayFromBeginningText, ChoiceAction = (item) => PlayQueueHelper.GetVideoItems(currentItem.Get(ValralioAttr.playQueueItemID), false, null) };
             items.Add(t);
             if (items.Count > 0)
             {
@@ -683,7 +683,7 @@ namespace DalriDor.Pages
             }
             else
             {
-                PlayQueueHelper.GetVideoItems(currentItem.Get(ValralioAttr.PlayQueueItemID), false, null);
+                PlayQueueHelper.GetVideoItems(currentItem.Get(ValralioAttr.playQueueItemID), false, null);
             }
         }
     }

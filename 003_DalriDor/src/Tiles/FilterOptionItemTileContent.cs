@@ -8,7 +8,7 @@ namespace DalriDor.Tiles
     {
         public FilterOptionItemTileContent(PlexItem item) : base(item)
         {
-            if (item.Type == PlexItemType.Episode)
+            if (item.Type == PlexItemType.EpisodeItem)
             {
                 var grandParentTitle = item.Get("grandparentTitle");
                 var sEpisodeNbr = item.GetEpisodeNumber();

@@ -13,7 +13,7 @@ namespace DalriDor.Tiles
 		{
 			IsHome = true;
 			Friend = item;
-			if (item.Type == PlexItemType.Episode)
+			if (item.Type == PlexItemType.EpisodeItem)
 			{
 				var grandParentTitle = item.Get("grandparentTitle");
 				var sEpisodeNbr = item.GetEpisodeNumber();

@@ -17,7 +17,7 @@ namespace DalriDor.Tiles
 
 			// Episode tiles read "<show title> <episode number>"; other types keep the titles set
 			// by the base class.
-			if (item.Type == PlexItemType.Episode)
+			if (item.Type == PlexItemType.EpisodeItem)
 			{
 				var grandParentTitle = item.Get("grandparentTitle");
 				var sEpisodeNbr = item.GetEpisodeNumber();
@@ -58,7 +58,7 @@ namespace DalriDor.Tiles
 					{
 						// Resumes playback from the item's saved view offset inside the existing
 						// queue.
-						PlayQueueHelper.GetVideoItems(Item.Get("playQueueItemID"), offset: Item.ViewOffset);
+						PlayQueueHelper.GetVideoItems(Item.Get("playQueueItemID"), resumePosition: Item.ViewOffset);
 						return;
 					}
 					else if (Tag.ToString() == "MoviesExtras")
@@ -80,7 +80,7 @@ namespace DalriDor.Tiles
 				else
 				{
 
-					if (Item.Type == PlexItemType.Episode)
+					if (Item.Type == PlexItemType.EpisodeItem)
 						MainViewModel.Instance.Navigate(new EpisodeDetailPageContent(Item)
 						{
 							ImageUri = GetImage(PlexItemTileImageKind.DetailedPortrait, GetPosterImageAttribute())
@@ -107,7 +107,7 @@ namespace DalriDor.Tiles
 				{
 					// This check is not chained to the ones below it, so a TV show tile also
 					// reaches the final else and navigates a second time.
-					if (Item.Type == PlexItemType.TVShow)
+					if (Item.Type == PlexItemType.ShowDirectory)
 					{
 						var shows = new LongListPageContent(Item, PageKind.TVShow)
 						{
@@ -122,20 +122,20 @@ namespace DalriDor.Tiles
 						var photoLibraryPageContent = new DynamicHubPageContent(Item, DynamicHubPageContent.GeneralHubPageKind.PhotoLibrary);
 						MainViewModel.Instance.Navigate(photoLibraryPageContent);
 					}
-					else if (Item.Type == PlexItemType.Photo)
+					else if (Item.Type == PlexItemType.PhotoItem)
 					{
 
 						// The cast yields null unless this tile is a PhotoItemTileContent.
 						PlayQueueHelper.CreatePhotoPlayQueue(this as PhotoItemTileContent, Item, PhotoType.Image, "");
 
 					}
-					else if (Item.Type == PlexItemType.Season)
+					else if (Item.Type == PlexItemType.SeasonDirectory)
 					{
 						var title = string.Format("{0} -  {1}", Item.Get("parentTitle"), Item.Get("title"));
 						var show = new LongListPageContent(Item, PageKind.TVEpisodes){ Title=title, Rows = 2};
 						MainViewModel.Instance.Navigate(show);
 					}
-					else if (Item.Type == PlexItemType.Playlist)
+					else if (Item.Type == PlexItemType.PlayListDirectory)
 					{
 						var playList = new LongListPageContent(Item, PageKind.Playlist){Rows= 2};
 						MainViewModel.Instance.Navigate(playList);

@@ -43,7 +43,7 @@ namespace DalriDor.Tiles
                     action(this);
                 }
             }
-            else if (Item.Type == PlexItemType.Photo)
+            else if (Item.Type == PlexItemType.PhotoItem)
             {
                 PlayQueueHelper.GetPhotoItemTileContent(Item, PlexItemTileImageKind.MediumRectangle, "thumb");
                 PlayQueueHelper.CreatePhotoPlayQueue(this, Item, PhotoType.Library, "");

@@ -18,7 +18,7 @@ namespace DalriDor.Tiles
 		{
             _item = item;
 
-            if (item.Type == PlexItemType.Episode)
+            if (item.Type == PlexItemType.EpisodeItem)
             {
                 var grandParentTitle = item.Get("grandparentTitle");
                 var sEpisodeNbr = item.GetEpisodeNumber();
@@ -34,19 +34,19 @@ namespace DalriDor.Tiles
             LoggerHelper.Info(string.Format("On Action  {0}", !string.IsNullOrEmpty(VuiText) ? VuiText : _item != null ? _item.GetTitle() : string.Empty));
             // Video playlists open without a page title, while audio and photo playlists pass the
             // item title.
-            if (_item.Type == PlexItemType.Playlist &&
+            if (_item.Type == PlexItemType.PlayListDirectory &&
                 _item.Get("playlistType") == "video")
             {
                 var playListPageContent = new DynamicHubPageContent(_item, DynamicHubPageContent.GeneralHubPageKind.MediaPlaylist);
                 MainViewModel.Instance.Navigate(playListPageContent);
             }
-            else if (_item.Type == PlexItemType.Playlist && _item.Get("playlistType") == "audio")
+            else if (_item.Type == PlexItemType.PlayListDirectory && _item.Get("playlistType") == "audio")
             {
                 var title = _item.GetTitle();
                 var playListPageContent = new DynamicHubPageContent(_item, DynamicHubPageContent.GeneralHubPageKind.AudioPlaylist) { Title = title };
                 MainViewModel.Instance.Navigate(playListPageContent);
             }
-            else if (_item.Type == PlexItemType.Playlist && _item.Get("playlistType") == "photo")
+            else if (_item.Type == PlexItemType.PlayListDirectory && _item.Get("playlistType") == "photo")
             {
                 var title = _item.GetTitle();
                 var playListPageContent = new DynamicHubPageContent(_item, DynamicHubPageContent.GeneralHubPageKind.MediaPlaylist) { Title = title };

@@ -10,7 +10,7 @@ namespace DalriDor.Tiles
             : base(item)
         {
 
-            if (item.Type == PlexItemType.Episode)
+            if (item.Type == PlexItemType.EpisodeItem)
             {
                 var grandParentTitle = item.Get("grandparentTitle");
                 var sEpisodeNbr = item.GetEpisodeNumber();
@@ -50,7 +50,7 @@ namespace DalriDor.Tiles
             : base(item)
         {
 
-            if (item.Type == PlexItemType.Episode)
+            if (item.Type == PlexItemType.EpisodeItem)
             {
                 var grandParentTitle = item.Get("grandparentTitle");
                 var sEpisodeNbr = item.GetEpisodeNumber();

@@ -27,7 +27,7 @@ namespace DalriDor.Tiles
 
             // Episodes are titled "<show> <episode number>", and the short title is just the
             // episode number.
-            if (item.Type == PlexItemType.Episode)
+            if (item.Type == PlexItemType.EpisodeItem)
             {
                 string grandparentTitle = item.Get("grandparentTitle");
                 string episodeEpisodeNumber = item.GetEpisodeNumber();
@@ -246,7 +246,7 @@ namespace DalriDor.Tiles
                     }
                 }
 
-                if (_item.Type == PlexItemType.Episode)
+                if (_item.Type == PlexItemType.EpisodeItem)
                 {
                     Navigate(new EpisodeDetailPageContent(_item)
                                                     {
@@ -277,7 +277,7 @@ namespace DalriDor.Tiles
                     Navigate(new DynamicHubPageContent(_item,RemoteCommandClient));
                 }
             }
-            else if (_item.Type == PlexItemType.Show)
+            else if (_item.Type == PlexItemType.ShowDirectory)
             {
                 Navigate(new LongListPageContent(_item, PageKind.TVShow,RemoteCommandClient)
                            {
@@ -285,7 +285,7 @@ namespace DalriDor.Tiles
                            }
                       );
             }
-            else if (_item.Type == PlexItemType.Season)
+            else if (_item.Type == PlexItemType.SeasonDirectory)
             {
                 // This title is built but never passed on; the hub gets an empty title.
                 string navigationTitle = String.Format("{0} -  {1}",_item.Get("parentTitle"),_item.Get("title"));
@@ -298,11 +298,11 @@ namespace DalriDor.Tiles
                     );
             }
             
-            else if (_item.Type == PlexItemType.Playlist && _item.Get("playlistType")== "video")
+            else if (_item.Type == PlexItemType.PlayListDirectory && _item.Get("playlistType")== "video")
             {
                 Navigate(new LongListPageContent(_item, PageKind.Playlist, RemoteCommandClient){Rows= 2});
             }
-            else if (_item.Type == PlexItemType.Playlist && _item.Get("playlistType") == "audio")
+            else if (_item.Type == PlexItemType.PlayListDirectory && _item.Get("playlistType") == "audio")
             {
                 var navigationTitle = _item.GetTitle();
                 Navigate(new LongListPageContent(_item, PageKind.Tracks, RemoteCommandClient)
@@ -311,7 +311,7 @@ namespace DalriDor.Tiles
                            }
                     );
             }
-            else if (_item.Type == PlexItemType.Album)
+            else if (_item.Type == PlexItemType.AlbumDirectory)
             {
                 var navigationTitle = string.Format("{0} -  {1}",_item.Get("parentTitle"),_item.GetTitle());
                 if (_item.IsChannelItem)
@@ -334,7 +334,7 @@ namespace DalriDor.Tiles
                     );
                 }
             }
-            else if (_item.Type == PlexItemType.Track)
+            else if (_item.Type == PlexItemType.TrackItem)
             {
                 // Library tracks show the options dialog. Channel tracks start playing at once.
                 if (!_item.IsChannelItem)
@@ -385,12 +385,12 @@ namespace DalriDor.Tiles
                     }
                 );
             }
-            else if (_item.Type == PlexItemType.Photo)
+            else if (_item.Type == PlexItemType.PhotoItem)
             {
                // The cast yields null unless this tile is a PhotoItemTileContent.
                PlayQueueHelper.CreatePhotoPlayQueue(this as PhotoItemTileContent, _item, PhotoType.Image, string.Empty,false, false);
             }
-            else if (_item.Type == PlexItemType.PhotoPhotoalbum)
+            else if (_item.Type == PlexItemType.PhotoDirectory)
             {
                 if (Tag != null)
                 {
@@ -629,25 +629,25 @@ namespace DalriDor.Tiles
         {
             String legend = string.Empty;
 
-            if (_item.Type == PlexItemType.Movie
-                || _item.Type == PlexItemType.Episode
-                || _item.Type == PlexItemType.Show
-                || _item.Type == PlexItemType.Season
-                || _item.Type == PlexItemType.Playlist
+            if (_item.Type == PlexItemType.MovieItem
+                || _item.Type == PlexItemType.EpisodeItem
+                || _item.Type == PlexItemType.ShowDirectory
+                || _item.Type == PlexItemType.SeasonDirectory
+                || _item.Type == PlexItemType.PlayListDirectory
                 || _item.Type == PlexItemType.Channel
                 || _item.Type == PlexItemType.Collection
-                || _item.Type == PlexItemType.Artist
-                || _item.Type == PlexItemType.PhotoPhotoalbum
-                || _item.Type == PlexItemType.Photo
+                || _item.Type == PlexItemType.ArtistDirectory
+                || _item.Type == PlexItemType.PhotoDirectory
+                || _item.Type == PlexItemType.PhotoItem
                 )
             {
                 legend = _item.Get("title");
             }
-            else if (_item.Type == PlexItemType.Album)
+            else if (_item.Type == PlexItemType.AlbumDirectory)
             {
                 legend = string.Format("{0}", _item.GetTitle());
             }
-            else if (_item.Type == PlexItemType.Track)
+            else if (_item.Type == PlexItemType.TrackItem)
             {
                 string index = _item.Get("index");
                 if (!string.IsNullOrEmpty(index))
@@ -677,8 +677,8 @@ namespace DalriDor.Tiles
 
             switch (_item.Type)
             {
-                case PlexItemType.Movie:
-                case PlexItemType.Episode:
+                case PlexItemType.MovieItem:
+                case PlexItemType.EpisodeItem:
                 {
                     TimeSpan duration = _item.Duration;
                     var durationAsString = string.Empty;
@@ -692,7 +692,7 @@ namespace DalriDor.Tiles
                     var date = _item.Get("originallyAvailableAt");
                     if (!string.IsNullOrEmpty(date))
                     {                        
-                        if (_item.Type == PlexItemType.Episode)
+                        if (_item.Type == PlexItemType.EpisodeItem)
                         { 
                             // Episodes show a full friendly air date; movies show only the year.
                             date = _item.OriginallyAvailable.ToFriendlyDate();
@@ -720,8 +720,8 @@ namespace DalriDor.Tiles
                     break;
                 }
                 
-                case PlexItemType.Show:
-                case PlexItemType.Season:
+                case PlexItemType.ShowDirectory:
+                case PlexItemType.SeasonDirectory:
                 {
                     TimeSpan duration =_item.Duration;
                     var durationAsString = string.Empty;
@@ -738,7 +738,7 @@ namespace DalriDor.Tiles
                     }
                     break;
                 }
-                case PlexItemType.Track:
+                case PlexItemType.TrackItem:
                 {
                     TimeSpan duration = _item.Duration;
                     var durationAsString = string.Empty;
@@ -751,14 +751,14 @@ namespace DalriDor.Tiles
                     
                     break;
                 }
-                case PlexItemType.Photoalbum:
+                case PlexItemType.PhotoDirectory:
                     break;
-                case PlexItemType.Album:
+                case PlexItemType.AlbumDirectory:
                 {
                     subLegend = _item.Get("parentTitle");
                     break;
                 }
-                case PlexItemType.Playlist:
+                case PlexItemType.PlayListDirectory:
                     {
                         // Photo playlists show an item count instead of a duration.
                         if (_item.Get("playlistType") != "photo")

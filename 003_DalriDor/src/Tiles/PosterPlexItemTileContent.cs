@@ -9,7 +9,7 @@ namespace DalriDor.Tiles
 		{
 			// Episodes show "<show title> <episode number>" as the full title and just the number
 			// as the short title.
-			if (item.Type == PlexItemType.Episode)
+			if (item.Type == PlexItemType.EpisodeItem)
 			{
 				var grandParentTitle = item.Get("grandparentTitle");
 				var sEpisodeNbr = item.GetEpisodeNumber();
@@ -26,7 +26,7 @@ namespace DalriDor.Tiles
 			: base(item)
 		{
 
-			if (item.Type == PlexItemType.Episode)
+			if (item.Type == PlexItemType.EpisodeItem)
 			{
 				var grandParentTitle = item.Get("grandparentTitle");
 				var sEpisodeNbr = item.GetEpisodeNumber();

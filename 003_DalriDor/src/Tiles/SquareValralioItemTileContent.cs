@@ -8,7 +8,7 @@ namespace DalriDor.Tiles
 		public SquareValralioItemTileContent(PlexItem item)
 			: base(item)
 		{
-			if (item.Type == PlexItemType.Episode)
+			if (item.Type == PlexItemType.EpisodeItem)
 			{
 				var grandParentTitle = item.Get("grandparentTitle");
 				var sEpisodeNbr = item.GetEpisodeNumber();
@@ -61,7 +61,7 @@ namespace DalriDor.Tiles
 		public SmallSquarePlexItemTileContent(PlexItem item)
 			: base(item)
 		{
-			if (item.Type == PlexItemType.Episode)
+			if (item.Type == PlexItemType.EpisodeItem)
 			{
 				var grandParentTitle = item.Get("grandparentTitle");
 				var sEpisodeNbr = item.GetEpisodeNumber();

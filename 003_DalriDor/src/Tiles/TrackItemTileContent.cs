@@ -1,3 +1,4 @@
+using System;
 using IdentityMine.Xbox.Presentation.ViewModel;
 using IdentityMine.Xbox.ServiceAccess.Helpers;
 using BraviNor;
@@ -16,7 +17,7 @@ namespace DalriDor.Tiles
             : base(item)
         {
             _item = item;
-            if (item.Type == PlexItemType.Track)
+            if (item.Type == PlexItemType.TrackItem)
             {
                 Title = item.Get("title");
 
@@ -101,7 +102,7 @@ namespace DalriDor.Tiles
 
             _item = item;
 
-            if (item.Type == PlexItemType.Track)
+            if (item.Type == PlexItemType.TrackItem)
             {
                 Title = item.Get("title");
 

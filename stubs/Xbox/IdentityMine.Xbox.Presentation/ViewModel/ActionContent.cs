@@ -16,6 +16,11 @@ namespace IdentityMine.Xbox.Presentation.ViewModel
         private bool _isEnabled = true;
         private ICommand _actionCommand;
 
+        /// <summary>
+        /// The action run by OnAction, also read by subclasses.
+        /// </summary>
+        protected Action _action;
+
         public string Title
         {
             get { return _title; }
@@ -44,7 +49,11 @@ namespace IdentityMine.Xbox.Presentation.ViewModel
 
         public object Tag { get; set; }
 
-        public Action Action { get; set; }
+        public Action Action
+        {
+            get { return _action; }
+            set { _action = value; }
+        }
 
         public Action<ActionContent> ActionWithContent { get; set; }
 
@@ -77,9 +86,9 @@ namespace IdentityMine.Xbox.Presentation.ViewModel
             {
                 ActionWithContent(this);
             }
-            else if (Action != null)
+            else if (_action != null)
             {
-                Action();
+                _action();
             }
         }
     }

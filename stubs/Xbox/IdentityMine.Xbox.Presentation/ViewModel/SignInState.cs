@@ -4,6 +4,7 @@ namespace IdentityMine.Xbox.Presentation.ViewModel
     public enum SignInState
     {
         NotSignedIn,
+        SignedInNoProfile,
         SignedInLocal,
         SignedIn,
 

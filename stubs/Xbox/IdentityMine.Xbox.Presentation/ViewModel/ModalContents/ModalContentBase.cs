@@ -49,13 +49,14 @@ namespace IdentityMine.Xbox.Presentation.ViewModel.ModalContents
             OnDialogNavigatedTo();
         }
 
-        internal void NavigatedFrom(bool dismissed)
+        internal void NavigatedFrom()
         {
             OnDialogNavigatedFrom();
-            if (dismissed)
-            {
-                OnDismissed();
-            }
+        }
+
+        internal void Dismissed()
+        {
+            OnDismissed();
         }
     }
 }

@@ -1,7 +1,7 @@
-// Stand-in for the console framework's HttpUtility (IdentityMine.Xbox.ServiceAccess.Helpers).
+// Stand-in for the console framework's HttpUtility (IdentityMine.Xbox.ServiceAccess).
 using System.Net;
 
-namespace IdentityMine.Xbox.ServiceAccess.Helpers
+namespace IdentityMine.Xbox.ServiceAccess
 {
     public static class HttpUtility
     {

@@ -1,0 +1,10 @@
+// Stand-in for the app framework's IdentityMine.Xbox.Presentation.ViewModel.State namespace: imported by the app, nothing in it used.
+namespace IdentityMine.Xbox.Presentation.ViewModel.State
+{
+    /// <summary>
+    /// Placeholder so that the imported namespace exists.
+    /// </summary>
+    internal static class NamespacePlaceholder
+    {
+    }
+}
