@@ -529,9 +529,12 @@ namespace BraviNor
       DataProvider.RequestWeb(new ValralioMediaServerPingRequest(this, address), callback);
     }
 
+    /// <summary>
+    /// An action (watched state, rating, report) is always sent, never answered from the cache.
+    /// </summary>
     public IRequestItem SendRequestAsync(string path, Action<IRequestBase, EmptyWebResult> callback)
     {
-      return DataProvider.RequestWeb(new ValralioMediaServerRequest(this, path, true, false), callback);
+      return DataProvider.RequestWeb(new ValralioMediaServerRequest(this, path, true, false) { CacheLifetime = TimeSpan.Zero }, callback);
     }
 
     public IRequestItem SendDeleteRequestAsync(string path, Action<IRequestBase, EmptyWebResult> callback)

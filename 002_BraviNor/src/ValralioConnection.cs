@@ -184,10 +184,15 @@ namespace BraviNor
 				}
 				else if(!result.IsCanceled)
 				{
-					// A canceled test leaves the counter and state unchanged, yet still runs and
+					// A canceled test leaves the state unchanged, yet still runs and
 					// clears the callbacks below.
 					Interlocked.Decrement(ref tests);
 					SetConnectionState(ConnectionState.Unavailable, null);
+				}
+				else
+				{
+					// No longer outstanding, so a later refresh may test again.
+					Interlocked.Decrement(ref tests);
 				}
 
                 _currentTest = null;
@@ -286,8 +291,7 @@ namespace BraviNor
         /* Computed properties */
         public bool IsTesting
         {
-            // A nonzero counter means a test is outstanding; a canceled test never decrements it,
-            // so this stays true.
+            // A nonzero counter means a test is outstanding.
             get { return tests != 0; }
         }
 

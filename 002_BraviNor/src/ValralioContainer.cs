@@ -59,10 +59,11 @@ namespace BraviNor
                         // Items that share a key keep only the first one seen. Items without a key
                         // are always kept, duplicates included. This check is quadratic in the
                         // number of children.
+                        // Play queue entries of one item differ in playQueueItemID and are all kept.
                         if (!String.IsNullOrEmpty(item.Get("key")))
                         {
                             // filter out any duplicates...
-                            if (!Children.Any(p => p.Get("key") == item.Get("key")))
+                            if (!Children.Any(p => p.Get("key") == item.Get("key") && p.Get("playQueueItemID") == item.Get("playQueueItemID")))
                             {
                                 Children.Add(item);
                             }

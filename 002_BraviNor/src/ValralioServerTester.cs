@@ -66,7 +66,7 @@ namespace BraviNor
                     }
                     
                     // The first server to resolve connections will be set as the active.
-                    if (ValralioServerManager.Current.ActiveServer == null)
+                    if (ValralioServerManager.Current.ActiveServer == null && testedServer.IsAvailable)
                     {
                         ValralioServerManager.Current.SetActiveServer((ValralioServer)testedServer);
 

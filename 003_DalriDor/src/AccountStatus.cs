@@ -688,13 +688,12 @@ namespace DalriDor
             var manager = ValralioServerManager.Current;
             var state = manager.State;
 
-            // Refresh is skipped if the last one was less than 60 seconds ago. Because a state
-            // can't equal both Idle and FindingBestServer, the inner test is always true, so in
-            // practice a refresh proceeds only in the RefreshingServerConnectionList state.
+            // Refresh is skipped if the last one was less than 60 seconds ago, or while the
+            // manager is in none of the Refreshing, None and Testing states.
             if (DateTime.UtcNow - _lastRefresh < TimeSpan.FromSeconds(60) 
                 || (state != ValralioServersState.Refreshing 
                 && (state != ValralioServersState.None 
-                || state != ValralioServersState.Testing)))
+                && state != ValralioServersState.Testing)))
             {
                 return;
             }
@@ -779,7 +778,7 @@ namespace DalriDor
                 // Use the non-relay servers first
                 var firstPref = ValralioServerManager.Current.GetFirstPerferredServer();
                 // Let's not use a shared relay if we can help it.
-                if (firstPref.IsAvailable)
+                if (firstPref != null && firstPref.IsAvailable)
                 {
                     ValralioServerManager.Current.SetActiveServer(firstPref);
                 }
@@ -1247,6 +1246,8 @@ namespace DalriDor
                 // Unknown is set before the async load, so the later
                 // CheckValralioAuthenticatedStatus runs from a state other than NoGamerSignedIn.
                 Status = ValralioAccountStatusKind.Unknown;
+                // Unknown wipes the session, so the check must run again for the same gamer too.
+                _currentGamerTag = null;
                 AppStorage.Current.WhenLoaded(() =>
                     {
                         // The default headers are set before any account request in
@@ -1864,16 +1865,14 @@ namespace DalriDor
                        
                     }
 
-                    // The refresh is cancelled first. When the throttle condition holds, and with
-                    // the always-true inner test that means outside
-                    // RefreshingServerConnectionList, the switch is finished after a 5-second
-                    // delay.
+                    // The refresh is cancelled first. When the throttle condition holds, the
+                    // switch is finished after a 5-second delay.
                     ValralioServerManager.Current.CancelRefresh();
                     var state = ValralioServerManager.Current.State;
                     if (DateTime.UtcNow - _lastRefresh < TimeSpan.FromSeconds(60)
                         || (state != ValralioServersState.Refreshing
                         && (state != ValralioServersState.None
-                        || state != ValralioServersState.Testing)))
+                        && state != ValralioServersState.Testing)))
                     {
                         DispatcherTimerHelper.On(TimeSpan.FromSeconds(5), () =>
                         {

@@ -225,6 +225,8 @@ namespace DalriDor
                                 else
                                 {
                                     HeroTileContent content = GetHubSectionTileContent(hubSection, sectionMoreNumber);
+                                    if (content != null)
+                                    {
                                     var hubItem = new HubSectionViewModel
                                     {
                                         Id = hubSection.Get("hubIdentifier"),
@@ -233,6 +235,7 @@ namespace DalriDor
                                         SectionMoreNumber = sectionMoreNumber
                                     };
                                     this.Add(hubItem);
+                                    }
                                 }
                             }
                             sectionMoreNumber++;
@@ -246,8 +249,6 @@ namespace DalriDor
                 // belong on the home screen.
                 if (!string.IsNullOrEmpty(SectionKey))
                 {
-                    MainViewModel.Instance.SetAppBusy("UpdatingHubs", false);
-                    callback(this);
                     return;
                 }
 
@@ -1210,7 +1211,7 @@ namespace DalriDor
             int end = index + count;
 
             // loaded earlier items
-            if (index < _currentIndex)
+            if (index < _loadedIndexLow)
             {
                 // Rows are built only for a page outside the loaded range. A page overlapping what
                 // is already loaded just moves the bound.

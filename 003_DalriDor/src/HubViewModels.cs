@@ -32,8 +32,7 @@ namespace DalriDor
         }
 
         /// <summary>
-        /// Unlike Header, changing Content raises no property change, so bindings only see the
-        /// value that was present when they first read it.
+        /// Like Header, changing Content raises a property change, so a refreshed row is shown.
         /// </summary>
         public object Content
         {
@@ -43,6 +42,7 @@ namespace DalriDor
                 if (_content != value)
                 {
                     _content = value;
+                    NotifyPropertyChanged("Content");
                 }
             }
         }

@@ -22,7 +22,7 @@ namespace DalriDor
 
         public int NowPlayingLoopingSate { get; set; }
 
-        public int SubtitleSize { get; set; }
+        public int SubtitleSize { get; set; } = (int)DalriDor.Helpers.SubtitleSize.Normal;
 
         // We don't need to save volume, since that's gonna be fixed.
         public bool NowPlayingIsShuffled { get; set; }

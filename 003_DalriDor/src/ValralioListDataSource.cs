@@ -300,10 +300,9 @@ namespace DalriDor
             int numberOfReturnedItems = container.Children.Count;
             int receivedIndexHigh = requestedIndex + numberOfReturnedItems;
 
-            // A page that starts before the current index is treated as the upward fetch. Only
-            // entries below LoadedIndexLow are kept, which skips the overlap left by the clamped
-            // start.
-            if (requestedIndex < _currentIndex)
+            // A page that starts before LoadedIndexLow is the upward fetch. Only entries below
+            // LoadedIndexLow are kept, which skips the overlap left by the clamped start.
+            if (requestedIndex < _loadedIndexLow)
             {
                 int adjustedReceivedIndex = requestedIndex;
                 int counter = 0;

@@ -424,6 +424,7 @@ public class VideoPreplayPageDataSource : PageContentBase
     public void EnsureRelatedInitialized()
     {
         _relatedViewChoices = new ChooseModalContent() { Title = this.RelatedViewChoicesTitle };
+        NotifyPropertyChanged("RelatedViewChoices");
         List<ChoiceItem> viewChoices = new List<ChoiceItem>();
         var url = string.Format("/hubs/metadata/{0}/related", Item.Get("ratingKey"));
         // The busy flag is keyed "GetRelated" and cleared as the first step of the callback, so it
@@ -501,6 +502,7 @@ public class VideoPreplayPageDataSource : PageContentBase
                 _rateViewChoices.Items.Add(item);
             }
         }
+        NotifyPropertyChanged("RateViewChoices");
     }
 
     public void EnsureQueueInitialized()
@@ -515,12 +517,15 @@ public class VideoPreplayPageDataSource : PageContentBase
                 _queueChoices.Items.Add(item);
             }
         }
+        NotifyPropertyChanged("QueueChoices");
     }
 
     public void EnsureEpisodeRelatedInitialized()
     {
-        // This related menu takes the queue button's title, not RelatedViewChoicesTitle.
-        _relatedViewChoices = new ChooseModalContent() { Title = AppStrings.QueueButtonText};
+        // The entries join the related menu already built; only when none exists is one made,
+        // with the queue button's title.
+        if (_relatedViewChoices == null)
+            _relatedViewChoices = new ChooseModalContent() { Title = AppStrings.QueueButtonText};
         List<ChoiceItem> viewChoices = new List<ChoiceItem>();        
         this.OnAddRelatedViewChoices(viewChoices);
         if (viewChoices.Count > 0)
@@ -604,6 +609,7 @@ public class VideoPreplayPageDataSource : PageContentBase
                 _moreDetailsChoices.Items.Add(item);
             }
         }
+        NotifyPropertyChanged("MoreDetailsChoices");
     }
 
     public void EnsurePlayResumeInitialized()
@@ -618,6 +624,7 @@ public class VideoPreplayPageDataSource : PageContentBase
                 _playResumeViewChoices.Items.Add(item);
             }
         }
+        NotifyPropertyChanged("PlayResumeViewChoices");
     }
 
     /// <summary>

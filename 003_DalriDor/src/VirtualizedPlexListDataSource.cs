@@ -201,12 +201,12 @@ namespace DalriDor
         {
             var container = result.Container;
             var count = 0;
-            int start = request.Start != null ? request.Start.Value : 0;
+            int start = (request.Start != null ? request.Start.Value : 0) + StartupTileOffset;
 
             if (!IsExtras)
             {
-                // Page items are placed at request.Start onward. Unlike the initial response, no
-                // track-only filtering or start-up tile offset is applied here.
+                // Page items are placed at request.Start onward, after the start-up tile. Unlike
+                // the initial response, no track-only filtering is applied here.
                 count = container.Children.Count; 
             }
             else
@@ -248,6 +248,31 @@ namespace DalriDor
             }
 
             State = ValralioDataSourceState.Updated;
+        }
+
+        /// <summary>
+        /// Slots hold the start-up tile first, so a slot index is one more than the server's.
+        /// </summary>
+        private int StartupTileOffset
+        {
+            get { return _additionalTileonStartup != null ? 1 : 0; }
+        }
+
+        /// <summary>
+        /// Asks for the server's items that fill the slots from index on; the start-up tile's
+        /// slot is never asked for.
+        /// </summary>
+        private new void RequestPage(int index, int count)
+        {
+            if (index < StartupTileOffset)
+            {
+                count -= StartupTileOffset - index;
+                index = StartupTileOffset;
+            }
+            if (count > 0)
+            {
+                base.RequestPage(index - StartupTileOffset, count);
+            }
         }
 
         /// <summary>

@@ -29,6 +29,7 @@ namespace StubServer
 		readonly HashSet<string> _linkedConsoles = new HashSet<string>();
 		readonly Dictionary<string, Pin> _pins = new Dictionary<string, Pin>();
 		readonly Dictionary<string, bool> _relayRequested = new Dictionary<string, bool>();
+		readonly List<XElement> _extraServers = new List<XElement>();
 		readonly Random _random = new Random();
 		int _nextPinId = 1000;
 		bool _purchased, _stopped;
@@ -87,6 +88,40 @@ namespace StubServer
 		public void SetPurchased(bool purchased)
 		{
 			_purchased = purchased;
+		}
+
+		/// <summary>
+		/// Lists one more owned server in resources.xml (for tests): one local connection to
+		/// 127.0.0.1:port, no relay. The media server's own entry stays as it is.
+		/// </summary>
+		public void AddServer(string name, string clientIdentifier, string productVersion, int port)
+		{
+			lock (_extraServers)
+			{
+				_extraServers.Add(new XElement("Device",
+					new XAttribute("name", name),
+					new XAttribute("product", "Valralio Media Server"),
+					new XAttribute("productVersion", productVersion),
+					new XAttribute("clientIdentifier", clientIdentifier),
+					new XAttribute("provides", "server"),
+					new XAttribute("owned", "1"),
+					new XAttribute("synced", "0"),
+					new XAttribute("presence", "0"),
+					new XAttribute("updatedAt", DateTimeOffset.UtcNow.ToUnixTimeSeconds()),
+					new XElement("Connection", new XAttribute("protocol", "http"), new XAttribute("address", "127.0.0.1"), new XAttribute("port", port),
+						new XAttribute("uri", "http://127.0.0.1:" + port), new XAttribute("local", "1"))));
+			}
+		}
+
+		/// <summary>
+		/// Drops the servers AddServer listed.
+		/// </summary>
+		public void RemoveAddedServers()
+		{
+			lock (_extraServers)
+			{
+				_extraServers.Clear();
+			}
 		}
 
 		public void Stop()
@@ -263,6 +298,8 @@ namespace StubServer
 					Expires = DateTime.UtcNow.AddMinutes(15)
 				};
 				_pins[pin.Id] = pin;
+				// The person links the code as on the website; here with this request.
+				Console.WriteLine("PIN " + pin.Code + " created; link it: curl \"" + _baseUrl() + "pins/link.json?code=" + pin.Code + "&X-Valralio-Token=" + AccountToken + "\"");
 				return Response.Text(PinJson(pin), "application/json", 201);
 			}
 		}
@@ -287,13 +324,19 @@ namespace StubServer
 		}
 
 		/// <summary>
-		/// The media server, owned, reachable at its loopback address.
+		/// Any servers AddServer listed, then the media server, owned, reachable at its loopback address.
 		/// </summary>
 		XElement Resources(User user)
 		{
 			var media = _media();
 			int port = _mediaPort();
-			return new XElement("MediaContainer", new XAttribute("size", 1),
+			List<XElement> extra;
+			lock (_extraServers)
+			{
+				extra = _extraServers.Select(d => new XElement(d)).ToList();
+			}
+			extra.ForEach(d => d.Add(new XAttribute("accessToken", user.Token)));
+			return new XElement("MediaContainer", new XAttribute("size", 1 + extra.Count), extra,
 				new XElement("Device",
 					new XAttribute("name", media.FriendlyName),
 					new XAttribute("product", "Valralio Media Server"),

@@ -33,7 +33,10 @@ namespace StubServer
 				foreach (var item in channel.Elements().Where(IsItem))
 				{
 					Prepare(item, null, null);
-					item.SetAttributeValue("key", channel.Attribute("key").Value + "/" + item.Attribute("ratingKey").Value);
+					foreach (var entry in item.DescendantsAndSelf().Where(IsItem))
+					{
+						entry.SetAttributeValue("key", channel.Attribute("key").Value + "/" + entry.Attribute("ratingKey").Value);
+					}
 				}
 			}
 		}
@@ -92,6 +95,10 @@ namespace StubServer
 			foreach (var extra in item.Elements("Extras").Elements().Where(IsItem))
 			{
 				Prepare(extra, section, null);
+				if (item.Attribute("primaryExtraKey") == null)
+				{
+					item.SetAttributeValue("primaryExtraKey", extra.Attribute("key").Value);
+				}
 			}
 			foreach (var child in item.Elements().Where(IsItem))
 			{

@@ -28,9 +28,12 @@ namespace StubServer
 		readonly List<XElement> _commands = new List<XElement>();
 		readonly List<string> _responses = new List<string>();
 		readonly List<string> _timelines = new List<string>();
+		readonly List<string> _requests = new List<string>();
 		readonly Random _random = new Random(7);
 		int _nextQueueId = 1, _nextQueueItemId = 1, _nextPlaylistId = 100, _nextCommandId = 1;
 		bool _stopped;
+		readonly Dictionary<string, int> _polls = new Dictionary<string, int>();
+		int _lastPoll;
 
 		class PlayQueue
 		{
@@ -73,6 +76,10 @@ namespace StubServer
 		public Response Handle(Request r)
 		{
 			string path = r.Path.Length > 1 ? r.Path.TrimEnd('/') : r.Path;
+			lock (_requests)
+			{
+				_requests.Add(r.Method + " " + path + "?" + string.Join("&", r.Query.Where(p => !p.Key.StartsWith("X-", StringComparison.OrdinalIgnoreCase)).Select(p => p.Key + "=" + p.Value)));
+			}
 			if (!path.Contains("/transcode/universal/session/") && !_isValidToken(r.Token))
 			{
 				return Response.Text("<html><head><title>Unauthorized</title></head><body><h1>401 Unauthorized</h1></body></html>", "text/html", 401);
@@ -144,7 +151,7 @@ namespace StubServer
 			{
 				var channels = _library.Channels.Select(c => new XElement("Directory", new XAttribute("type", "channel"), c.Attributes(),
 					new XAttribute("thumb", c.Attribute("key").Value + "/thumb"))).ToList();
-				return Response.Xml(Container(channels, r, new XAttribute("title1", "Channels")));
+				return Response.Xml(Container(channels, r, new XAttribute("title1", "Channels"), new XAttribute("identifier", "com.plexapp.system")));
 			}
 			if (path == "/playlists" && r.Method == "POST")
 			{
@@ -311,7 +318,8 @@ namespace StubServer
 			{
 				return new Listing { Items = Similar(_library.Find(m.Groups[1].Value)), Attributes = LibraryAttributes(null, null).ToList() };
 			}
-			if ((m = Regex.Match(path, "^/library/metadata/(\\w+)(/children|/allLeaves)?$")).Success && _library.Find(m.Groups[1].Value) != null)
+			// A list page asks for an item's children at the children address plus "/all".
+			if ((m = Regex.Match(path, "^/library/metadata/(\\w+)(/children|/allLeaves)?(?:/all)?$")).Success && _library.Find(m.Groups[1].Value) != null)
 			{
 				var item = _library.Find(m.Groups[1].Value);
 				var section = MediaLibrary.SectionOf(item);
@@ -359,16 +367,21 @@ namespace StubServer
 				string channelKey = channel.Attribute("key").Value;
 				if (path == channelKey || path.StartsWith(channelKey + "/"))
 				{
-					var items = path == channelKey ? MediaLibrary.Children(channel).ToList() : MediaLibrary.Children(channel).Where(i => (string)i.Attribute("key") == path).ToList();
+					// Below the channel: a clip is listed alone, a directory (e.g. a paging one) by its children.
+					var items = path == channelKey ? MediaLibrary.Children(channel).ToList() : channel.Descendants().Where(i => MediaLibrary.IsItem(i) && (string)i.Attribute("key") == path)
+						.SelectMany(i => MediaLibrary.IsLeaf(i) ? new[] { i } : MediaLibrary.Children(i)).ToList();
 					if (path != channelKey && items.Count == 0)
 					{
 						return null;
 					}
-					return new Listing
+					var listing = new Listing
 					{
 						Items = items,
 						Attributes = { new XAttribute("identifier", channel.Attribute("identifier").Value), new XAttribute("title1", channel.Attribute("title").Value), new XAttribute("art", channelKey + "/art") }
 					};
+					// A channel that cannot list its content answers with a header and a message.
+					listing.Attributes.AddRange(channel.Attributes().Where(a => a.Name == "header" || a.Name == "message"));
+					return listing;
 				}
 			}
 			return null;
@@ -1026,6 +1039,11 @@ namespace StubServer
 
 		public List<string> Timelines { get { lock (_commands) { return _timelines.ToList(); } } }
 
+		/// <summary>
+		/// Every request received, as "METHOD path?name=value&…" (query names starting "X-" left out).
+		/// </summary>
+		public List<string> Requests { get { lock (_requests) { return _requests.ToList(); } } }
+
 		Response Remote(Request r, string path)
 		{
 			if (path == "/player/proxy/poll")
@@ -1033,13 +1051,20 @@ namespace StubServer
 				var commands = new List<XElement>();
 				lock (_commands)
 				{
+					// A device has one poll waiting: a newer poll from it (after a cancelled one) releases the older, empty.
+					string device = ClientIdentifier(r) ?? "";
+					int poll = _polls[device] = ++_lastPoll;
+					Monitor.PulseAll(_commands);
 					var deadline = DateTime.UtcNow + PollHold;
-					while (_commands.Count == 0 && !_stopped && DateTime.UtcNow < deadline)
+					while (_commands.Count == 0 && !_stopped && DateTime.UtcNow < deadline && _polls[device] == poll)
 					{
 						Monitor.Wait(_commands, deadline - DateTime.UtcNow);
 					}
-					commands.AddRange(_commands);
-					_commands.Clear();
+					if (_polls[device] == poll)
+					{
+						commands.AddRange(_commands);
+						_commands.Clear();
+					}
 				}
 				return Response.Xml(new XElement("MediaContainer", new XAttribute("size", commands.Count), commands));
 			}
@@ -1051,9 +1076,13 @@ namespace StubServer
 				}
 				return Response.Empty(200);
 			}
-			string client = r.Headers.AllKeys.Where(k => k != null && k.EndsWith("-Client-Identifier", StringComparison.OrdinalIgnoreCase) && !k.Contains("Target")).Select(k => r.Headers[k]).FirstOrDefault();
-			QueueCommand(path, r.Query, client);
+			QueueCommand(path, r.Query, ClientIdentifier(r));
 			return Response.Xml(new XElement("Response", new XAttribute("code", 200), new XAttribute("status", "OK")));
+		}
+
+		static string ClientIdentifier(Request r)
+		{
+			return r.Headers.AllKeys.Where(k => k != null && k.EndsWith("-Client-Identifier", StringComparison.OrdinalIgnoreCase) && !k.Contains("Target")).Select(k => r.Headers[k]).FirstOrDefault();
 		}
 
 		public void Stop()

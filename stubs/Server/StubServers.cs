@@ -71,6 +71,23 @@ namespace StubServer
 		}
 
 		/// <summary>
+		/// Lists one more owned server in the account's resources.xml, reached at 127.0.0.1:port
+		/// (e.g. a closed port for an unreachable server, or an old productVersion).
+		/// </summary>
+		public void AddServer(string name, string clientIdentifier, string productVersion, int port)
+		{
+			Account.AddServer(name, clientIdentifier, productVersion, port);
+		}
+
+		/// <summary>
+		/// Back to the default resources.xml: the media server only.
+		/// </summary>
+		public void RemoveAddedServers()
+		{
+			Account.RemoveAddedServers();
+		}
+
+		/// <summary>
 		/// Queues a remote-control command (e.g. "/player/playback/pause" with {"type":"video"})
 		/// for the device polling the media server; returns its command id.
 		/// </summary>

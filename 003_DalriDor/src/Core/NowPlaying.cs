@@ -286,22 +286,25 @@ namespace DalriDor.Core
                 RaisePropertyChanged("HasNowPlayingItem");
                 if (value == true)
                 {
-                    //set last player state to playing or closed
-                    if (IsPlaying)
+                    // Only the first true (the timer still stopped) sets these up; a reload on a
+                    // track change leaves them as they are.
+                    if (!_timer.IsEnabled)
                     {
-                        _lastPlayerState = MediaElementState.Playing;
-                    }
-                    else
-                    {
-                        _lastPlayerState = MediaElementState.Closed;
-                    }
+                        //set last player state to playing or closed
+                        if (IsPlaying)
+                        {
+                            _lastPlayerState = MediaElementState.Playing;
+                        }
+                        else
+                        {
+                            _lastPlayerState = MediaElementState.Closed;
+                        }
 
-                    // The handler is added each time this becomes true. Setting true twice without
-                    // false in between would double the ticks.
-                    _timer.Tick += new EventHandler(timer_Tick);
-                    _timer.Start();
+                        _timer.Tick += new EventHandler(timer_Tick);
+                        _timer.Start();
 
-                    RegisterVuiCommands();
+                        RegisterVuiCommands();
+                    }
                 }
                 else
                 {
@@ -608,6 +611,13 @@ namespace DalriDor.Core
                 // resolved asynchronously.
                 if (this.currentTrack != null)
                 {
+                    // A closed player has already sent its stop. Otherwise the old transcode
+                    // session is stopped and the "stopped" state is reported for the old track.
+                    if (_lastPlayerState != MediaElementState.Closed)
+                    {
+                        OnPlaybackCleared();
+                    }
+
                     MediaElement.Source = null;
                 }
 
@@ -624,13 +634,6 @@ namespace DalriDor.Core
 
                     currentTrack = value;
                     _hLSMediaStreamSource = null;
-
-                    // A closed player has already sent its stop. Otherwise the old transcode
-                    // session is stopped and the "stopped" state is reported before the switch.
-                    if (_lastPlayerState != MediaElementState.Closed)
-                    {
-                        OnPlaybackCleared();
-                    }
 
                     MainViewModel.Instance.SetAppBusy("Getting Url", true);
 
@@ -679,7 +682,6 @@ namespace DalriDor.Core
                 RaisePropertyChanged("Rating");
                 RaisePropertyChanged("CurrentTrack");
                 RaisePropertyChanged("NowPlayingTitle");
-                RaisePropertyChanged("CurrentTrackDuration");
                 RaisePropertyChanged("TrackDuration");
                 RaisePropertyChanged("CurrentTrackAtristandAlbumTitle");
                 RaisePropertyChanged("ContainerImageUri");
@@ -1548,6 +1550,14 @@ namespace DalriDor.Core
         {
             MainViewModel.Instance.SetAppBusy("LoadingPlaylist", false);
 
+            // Only the load's end counts: later page loads of the same list leave the track alone.
+            var source = (ValralioListDataSource<PlexItemTileContent>)sender;
+            if (source.State == ValralioDataSourceState.Updating)
+            {
+                return;
+            }
+            source.StateChanged -= NowPlayingSource_StateChanged;
+
             if (NowPlayingSource == null || NowPlayingSource.Items == null || NowPlayingSource.Items.Count == 0)
             {
                 return;
@@ -1560,6 +1570,11 @@ namespace DalriDor.Core
                 return;
             }
 
+            // A reload in a new order (the server's shuffle) moves the current track.
+            if (CurrentTrack != null)
+            {
+                SetCurrentTrackIndex();
+            }
             UpdatePriviousNextTrackAvailability();
 
             // Without play-on-initialize or an app-launch restore, only the previous and next
@@ -2244,6 +2259,8 @@ namespace DalriDor.Core
                 _transcodeSessionPingTimer = null;
             }
 
+            // The stop goes out now, for the track being left, even while a ping is in flight.
+            _activePingAddress = null;
             SendPlayStatePing("stopped");
 
             QueryStringBuilder query = new QueryStringBuilder();
@@ -2473,10 +2490,10 @@ namespace DalriDor.Core
 
             _playonInitialize = true;
 
-            // This does not change the stream in place. It reloads the whole play queue from the
-            // server with the target track's ratingKey as the selection, and
+            // This does not change the stream in place. It reloads the list being played (the
+            // play queue, or a list without one) with the target track's ratingKey as the selection, and
             // NowPlayingSource_StateChanged then sets CurrentTrack.
-            GetNowPlayingTracks(client, "", playerTrackTileItem.Item.Get("ratingKey"), true, MainViewModel.Instance.NowPlaying.AudioPlayQueueId, false, false, true);
+            GetNowPlayingTracks(client, _containerKey, playerTrackTileItem.Item.Get("ratingKey"), true, "", false, false, true);
         }
 
         public void SetCurrentTrackFromQueue(PlexItem selectedItem)
@@ -2640,9 +2657,9 @@ namespace DalriDor.Core
                 WrappedItem seedPoint = newItemsList[CurrentTrackIndex] as WrappedItem;
                 if (appLaunchSeed == 0)
                 {
-                    // A tick count of exactly 0 would be taken as "no seed", and on the next
-                    // launch it would not be restored.
-                    appLaunchSeed = Environment.TickCount;
+                    // The seed is kept positive: 0 or less would be taken as "no seed", and on
+                    // the next launch it would not be restored.
+                    appLaunchSeed = Math.Max(1, Environment.TickCount & int.MaxValue);
                 }
                 else
                 {

@@ -35,9 +35,11 @@ namespace DalriDor.Core
                 if (_item != value)
                 {
                     _item = value;
-                    // These names are raised so bindings refresh. Title is not raised, so a
-                    // binding to Title keeps its old value after the item changes.
-                    RaisePropertyChanged("NowPlayingVideoItem");
+                    // These names are raised so bindings refresh.
+                    RaisePropertyChanged("NowPlayingMediaItem");
+                    RaisePropertyChanged("HasNowPlayingVideoItem");
+                    RaisePropertyChanged("HasNowPlayingPhotoItem");
+                    RaisePropertyChanged("Title");
                     RaisePropertyChanged("HideVideoMiniPlayer");
                     RaisePropertyChanged("NowPlayingTitle");
                     RaisePropertyChanged("ParentTitle");
@@ -266,12 +268,12 @@ namespace DalriDor.Core
 
         public void OnAllowUnratedContentChanged()
         {
-            // When unrated content is disallowed, a playing channel item is cleared through the
-            // photo path, so the video queue is left untouched.
+            // When unrated content is disallowed, a playing channel item clears this instance's
+            // queue (video or photo).
             if (!MainViewModel.Instance.AllowUnratedContent && NowPlayingMediaItem != null)
             {
                 if (NowPlayingMediaItem.IsChannelItem)
-                    ClearNowPlaying(false);
+                    ClearNowPlaying(this == MainViewModel.Instance.NowPlayingVideo);
             }
         }
         #endregion

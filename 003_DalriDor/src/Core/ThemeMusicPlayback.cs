@@ -12,8 +12,8 @@ using IdentityMine.Xbox.Presentation.ViewModel;
 namespace DalriDor.Core
 {
     /// <summary>
-    /// Holds the media element and HLS state for theme music. Initialize, Start and Stop do nothing
-    /// here.
+    /// Plays a show's theme through its own media element, as a music transcode, looping until
+    /// stopped.
     /// </summary>
     public class ThemeMusicPlayback : ViewModelBase
     {
@@ -42,10 +42,39 @@ namespace DalriDor.Core
 
         public void Initialize(Func<MediaElement> getMediaElement)
         {
+            _getMediaElement = getMediaElement;
         }
 
+        /// <summary>
+        /// Plays the theme at path when theme music is on in settings. No path, or theme music off,
+        /// stops what plays; the theme already playing goes on.
+        /// </summary>
         public void Start(string path, PlexClient client)
         {
+            var store = MainViewModel.Instance.Account.Store;
+            if (string.IsNullOrEmpty(path) || client == null || _getMediaElement == null || store == null || !store.Data.IsThemeMusicEnabled)
+            {
+                Stop();
+                return;
+            }
+
+            string url = GetUrl(path, client);
+            if (url == _currentPlaybackUrl)
+            {
+                return;
+            }
+
+            if (MediaElement == null)
+            {
+                MediaElement = _getMediaElement();
+                MediaElement.CurrentStateChanged += MediaElement_CurrentStateChanged;
+                MediaElement.MediaEnded += MediaElement_MediaEnded;
+            }
+
+            _currentPlaybackUrl = url;
+            _hLSMediaStreamSource = new HLSMediaStreamSource(new HLSMediaStreamSourceOpenParam { uri = new Uri(GetUrl(GetHlsUrl(path), client)) });
+            MediaElement.SetSource(_hLSMediaStreamSource);
+            MediaElement.Play();
         }
 
         /// <summary>
@@ -80,6 +109,10 @@ namespace DalriDor.Core
 
         public void Stop()
         {
+            if (MediaElement != null)
+            {
+                MediaElement.Stop();
+            }
         }
 
         /// <summary>

@@ -165,7 +165,8 @@ namespace DalriDor.Core
             // string.
             message = Uri.EscapeDataString(message);
 
-            string url = string.Format("/log?level={0}&message={1}&source=xbox360", (int)level, message);
+            // The server's levels run from 0 (error) to 4 (verbose), one below ValralioEventLevel.
+            string url = string.Format("/log?level={0}&message={1}&source=xbox360", (int)level - 1, message);
 
             PlexServerViewModel server = GetLocalServer();
             if (server != null && server.Server != null)

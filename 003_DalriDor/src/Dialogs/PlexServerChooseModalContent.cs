@@ -749,9 +749,9 @@ namespace DalriDor.Dialogs
         }
 
         /// <summary>
-        /// Mirrors changes in the account's server list into ServersList.Items, using the same
-        /// indexes. ArrangeServers then moves the current server to the front again, which is why
-        /// the indexes are expected to line up with the source list.
+        /// Mirrors changes in the account's server list into ServersList.Items: additions at the
+        /// same index, removals by server, since ArrangeServers has moved the current server to the
+        /// front. ArrangeServers then moves it to the front again.
         /// </summary>
         void servers_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
@@ -768,7 +768,7 @@ namespace DalriDor.Dialogs
                 case NotifyCollectionChangedAction.Remove:
                     for (int n = 0; n < e.OldItems.Count; n++)
                     {
-                        ServersList.Items.RemoveAt(e.OldStartingIndex);
+                        ServersList.Items.Remove(ServersList.Items.First(i => ((PlexServerChoiceItem)i).Server == e.OldItems[n]));
                     }
                     NotifyServerChoicesChanged();
                     break;

@@ -279,9 +279,7 @@ namespace DalriDor.Dialogs
 
         private void OnToggleThemeMusic()
         {
-            MainViewModel.Instance.Toaster.Toast(PlexResources.AppStrings.SelectedServerOldToast);
-            // The flag is flipped in memory first; it is only saved in WhenLoaded, and only when
-            // the presence notification flag is not yet set.
+            // The flag is flipped in memory first; it is saved in WhenLoaded.
             MainViewModel.Instance.Account.Store.Data.IsThemeMusicEnabled = !MainViewModel.Instance.Account.Store.Data.IsThemeMusicEnabled;
             ToggleAction.Title = MainViewModel.Instance.Account.Store.Data.IsThemeMusicEnabled ? PlexResources.AppStrings.ThemeMusicEnabledText : PlexResources.AppStrings.ThemeMusicDisabledText;
             MainViewModel.Instance.Toaster.Toast(ToggleAction.Title);
@@ -293,9 +291,8 @@ namespace DalriDor.Dialogs
                 // loading is not saved over.
                 MainViewModel.Instance.Account.Store.WhenLoaded(() =>
                 {
-                    if(MainViewModel.Instance.Account.Store != null && MainViewModel.Instance.Account.Store.Data != null && !MainViewModel.Instance.Account.Store.Data.HasReceivedPresenceNotification)
+                    if(MainViewModel.Instance.Account.Store != null && MainViewModel.Instance.Account.Store.Data != null)
                     {
-                        MainViewModel.Instance.Account.Store.Data.HasReceivedPresenceNotification = true;
                         MainViewModel.Instance.Account.Store.Save();
                     }
                 });

@@ -219,7 +219,7 @@ namespace DalriDor.Helpers
         public static void RateItem(this PlexItem _plexitem, Action<double> OnRated = null)
         {
             var rating = new StarRatingModalContent() { Title = AppStrings.RateText };
-            rating.CurrentRating = Convert.ToInt32(_plexitem.Rating);
+            rating.CurrentRating = Convert.ToInt32(_plexitem.Rating) / 2;
 
             var choices = new List<ChoiceItem>();
             choices.Add(BuildTiles(_plexitem, AppStrings.RatingUnrateStarText, 0,OnRated));

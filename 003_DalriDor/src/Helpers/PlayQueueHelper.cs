@@ -649,7 +649,7 @@ namespace DalriDor.Helpers
             MainViewModel.Instance.SetAppBusy("Get video queue", true);
 
             string queueUrl = string.Format("/playQueues/{0}", MainViewModel.Instance.VideoPlayQueueId);
-            PlayQueueClient.GetContainerAsync(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
+            PlayQueueClient.GetContainerAsyncNoCache(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
             {
                 // The shared fetch flag is cleared before the result is checked, so a failure does
                 // not leave fetching blocked.
@@ -664,7 +664,7 @@ namespace DalriDor.Helpers
                         // An empty queue keeps the position at 0.
                         if (res.Container.Children.Count > 0)
                         {
-                            currentPosition = res.Container.Children.IndexOf(res.Container.Children.First(a => a.Get("playQueueItemID") == playQueueItemID));
+                            currentPosition = res.Container.Children.IndexOf(res.Container.Children.FirstOrDefault(a => a.Get("playQueueItemID") == playQueueItemID));
                         }
                         // With no resume position, playback starts at zero.
                         TimeSpan lastPos = new TimeSpan();
@@ -707,7 +707,7 @@ namespace DalriDor.Helpers
             MainViewModel.Instance.SetAppBusy("Get video queue", true);
 
             string queueUrl = string.Format("/playQueues/{0}", VideoPlayQueueId);
-            PlayQueueClient.GetContainerAsync(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
+            PlayQueueClient.GetContainerAsyncNoCache(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
             {
                 isFetchingQueue = false;
                 MainViewModel.Instance.SetAppBusy("Get video queue",false);
@@ -748,7 +748,7 @@ namespace DalriDor.Helpers
             MainViewModel.Instance.SetAppBusy("Loading Photos", true);
 
             string queueUrl = string.Format("/playQueues/{0}", MainViewModel.Instance.PhotoPlayQueueId);
-            PlayQueueClient.GetContainerAsync(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
+            PlayQueueClient.GetContainerAsyncNoCache(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
             {
                 isFetchingQueue = false;
                 MainViewModel.Instance.SetAppBusy("Loading Photos",false);
@@ -793,7 +793,7 @@ namespace DalriDor.Helpers
             string queueUrl = string.Format("/playQueues/{0}/{1}", MainViewModel.Instance.NowPlaying.AudioPlayQueueId, action);
 
             var server = MainViewModel.Instance.Account.CurrentServer;
-            var client = server.Client;
+            var client = PlayQueueClient;
             client.GetContainerAsync(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
             {
                 MainViewModel.Instance.SetAppBusy("shuffling audio queue",false);
@@ -896,7 +896,7 @@ namespace DalriDor.Helpers
                 queueParameters["type"] = "video";
                 queueParameters["playQueueID"] = MainViewModel.Instance.VideoPlayQueueId;
             }
-            else
+            else if(MainViewModel.Instance.PhotoPlayQueueId != null)
             {
                 dataAvailable = true;
                 queueParameters["type"] = "photo";
@@ -945,7 +945,7 @@ namespace DalriDor.Helpers
         /// Loads a queue started from a remote device and opens the player. RemoteHost records the
         /// device's host, so a later delete clears only local state.
         /// </summary>
-        public static void SetVideosFromUrl(PlexClient client, string queueUrl, VideoMetaData videoMetaData = null)
+        public static void SetVideosFromUrl(PlexClient client, string queueUrl, VideoMetaData videoMetaData = null, string selectedKey = null)
         {
             client.GetContainerAsync(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
             {
@@ -972,15 +972,17 @@ namespace DalriDor.Helpers
                     // When the current page already came from the remote device, it is replaced
                     // rather than stacked, so repeated remote starts do not pile up back entries.
                     bool isFromRemote = MainViewModel.Instance.Content != null && MainViewModel.Instance.Content.Context == "FromRemote";
+                    // Playback starts on the item whose key the remote device sent (the first one if none matches).
+                    int selectedIndex = Math.Max(0, res.Container.Children.FindIndex(c => c.Get("key") == selectedKey));
                     
                     if (isFromRemote)
                     {
                         // Without metadata, playback resumes from zero.
-                        MainViewModel.Instance.NavigateButReplace(new PlexVideoPlayerContent(res.Container.Children, 0, "") { IsFromRemote = true, Context = "FromRemote" ,LastPosition = videoMetaData != null ? videoMetaData.LastPosition : TimeSpan.FromMilliseconds(0) });
+                        MainViewModel.Instance.NavigateButReplace(new PlexVideoPlayerContent(res.Container.Children, selectedIndex, "") { IsFromRemote = true, Context = "FromRemote" ,LastPosition = videoMetaData != null ? videoMetaData.LastPosition : TimeSpan.FromMilliseconds(0) });
                     }
                     else
                     {
-                        MainViewModel.Instance.Navigate(new PlexVideoPlayerContent(res.Container.Children, 0, "") { IsFromRemote = true, Context = "FromRemote" , LastPosition = videoMetaData != null ? videoMetaData.LastPosition : TimeSpan.FromMilliseconds(0)});
+                        MainViewModel.Instance.Navigate(new PlexVideoPlayerContent(res.Container.Children, selectedIndex, "") { IsFromRemote = true, Context = "FromRemote" , LastPosition = videoMetaData != null ? videoMetaData.LastPosition : TimeSpan.FromMilliseconds(0)});
                     }
                 }
             }, true, false);
@@ -1176,7 +1178,7 @@ namespace DalriDor.Helpers
             MainViewModel.Instance.SetAppBusy("Get video queue", true);
 
             string queueUrl = string.Format("/playQueues/{0}", queueId);
-            PlayQueueClient.GetContainerAsync(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
+            PlayQueueClient.GetContainerAsyncNoCache(queueUrl, (IRequestBase req, ValralioMediaServerResult res) =>
             {
                 MainViewModel.Instance.SetAppBusy("Get video queue",false);
                 if (res.IsSuccessful)

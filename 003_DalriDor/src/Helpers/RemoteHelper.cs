@@ -178,9 +178,17 @@ namespace DalriDor.Helpers
                     }
                 }
 
-                if (AppRunConfig.RemoteConnection)
+                if (AppRunConfig.RemoteConnection && RemotePollingStarted)
                 {
-                    RemoteLongPolling();
+                    // After a failure the next poll waits a little, so an unreachable server is not polled in a tight loop.
+                    if (res.IsSuccessful || res.IsCanceled)
+                    {
+                        RemoteLongPolling();
+                    }
+                    else
+                    {
+                        DispatcherTimerHelper.On(TimeSpan.FromSeconds(5), () => { if (RemotePollingStarted) RemoteLongPolling(); });
+                    }
                 }
             },
             false,
@@ -444,11 +452,11 @@ namespace DalriDor.Helpers
                     else if (path.Contains(SetParameters))
                     {
                         // We don't support setting pleyex > 1 because the UI is not able to render it
-                        if (command.Get("queryShuffle") == "1" || command.Get("queryShuffle") == "0")
+                        if ((command.Get("queryShuffle") == "1") != MainViewModel.Instance.NowPlaying.IsShuffled && (command.Get("queryShuffle") == "1" || command.Get("queryShuffle") == "0"))
                         {
                             MainViewModel.Instance.NowPlaying.ToggleShuffle();
                         }
-                        else if (command.Get("queryRepeat") == "0")
+                        if (command.Get("queryRepeat") == "0")
                         {
                             MainViewModel.Instance.NowPlaying.CurrentLoopingState = NowPlaying.LoopStates.LS_RepeatOff;
                         }
@@ -799,7 +807,7 @@ namespace DalriDor.Helpers
                     }
                     else
                     {
-                        PlayQueueHelper.SetVideosFromUrl(client, queryContainerKey, videoMetaData);
+                        PlayQueueHelper.SetVideosFromUrl(client, queryContainerKey, videoMetaData, queryKey);
                     }
                 }
             }

@@ -1,14 +1,13 @@
 namespace DalriDor.Helpers
 {
     /// <summary>
-    /// Normal is 0 while the other sizes climb from 60 to 250, so ordering by value puts Normal
-    /// first.
+    /// Sizes in percent, sent as the transcoder's subtitleSize: 60 to 250, Normal being 100.
     /// </summary>
     public enum SubtitleSize
     {
         Tiny = 60,
         Small = 80,
-        Normal = 0,
+        Normal = 100,
         Large = 160,
         Huge = 250
     }

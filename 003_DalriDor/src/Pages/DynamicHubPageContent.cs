@@ -411,7 +411,7 @@ namespace DalriDor.Pages
                 _hubsSource.Add(new HubSectionViewModel() { Content = new QueueDetailActionsHubSection(false, list != null ? list.Count : 0) });
                 if (list != null)
                 {
-                    _hubsSource.LoadFromPlexList(list, 2);
+                    _hubsSource.LoadFromPlexList(list, 2, true);
                 }
                 IsReady = true;
                 HubSections = _hubsSource;

@@ -419,7 +419,7 @@ namespace DalriDor.Pages
                         VuiText = string.Format(AppStrings.ItemVuiText_Index, index),
                         ChoiceAction =
                             item =>
-                            MainViewModel.Instance.Navigate(new LongListPageContent(PageKind.TVShow_Related, url) {Title = lTitle})
+                            MainViewModel.Instance.Navigate(new LongListPageContent(PageKind.TVShow_Related, url, null) {Title = lTitle})
                     };
                     viewChoices.Add(choiceItem);
                     // At most three genre entries.
@@ -447,7 +447,7 @@ namespace DalriDor.Pages
                     Text = string.Format(AppLocalization.GetString("MoreWithText_Title"), role.Value),
                     VuiText = string.Format(AppStrings.ItemVuiText_Index, index),
                     ChoiceAction =
-                        item => MainViewModel.Instance.Navigate(new LongListPageContent(PageKind.TVShow_Related, url) { Title = lTitle })
+                        item => MainViewModel.Instance.Navigate(new LongListPageContent(PageKind.TVShow_Related, url, null) { Title = lTitle })
                 };
                 viewChoices.Add(choiceItem);
                 // At most three actor entries. That makes at most six related choices in total.
@@ -656,6 +656,8 @@ namespace DalriDor.Pages
                     return;
                 }
 
+                // The section UUID goes onto the original item, which the play queue is built from.
+                _plexItem.ContainerProperties.Set("librarySectionUUID", detailed.LibrarySectionUuid);
                 // Item must be set before the notifications and the helpers below, because they
                 // all read Item.
                 Item = detailed;
@@ -891,8 +893,8 @@ namespace DalriDor.Pages
 
             // myPlex requests go through the "/pms" prefix. Both endpoints are built in advance
             // and only one is sent.
-            string watchedEndpoint = Item.Client.IsMyPlex ? string.Format(":/pms/scrobble{0}", query) : string.Format(":/scrobble{0}", query);
-            string unWatchedEndpoint = Item.Client.IsMyPlex ? string.Format(":/pms/unscrobble{0}", query) : string.Format(":/unscrobble{0}", query);
+            string watchedEndpoint = Item.Client.IsMyPlex ? string.Format("pms/:/scrobble{0}", query) : string.Format(":/scrobble{0}", query);
+            string unWatchedEndpoint = Item.Client.IsMyPlex ? string.Format("pms/:/unscrobble{0}", query) : string.Format(":/unscrobble{0}", query);
 
             // CanMarkAsWatched decides the direction. True sends a scrobble, false sends an
             // unscrobble.

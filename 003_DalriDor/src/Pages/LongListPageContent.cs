@@ -313,7 +313,7 @@ namespace DalriDor.Pages
                 case PageKind.Channels:
                     {
                         this.Title = AppStrings.ChannelsText;
-                        this._requestUrl = @"/channels/all ";
+                        this._requestUrl = @"/channels/all";
                         break;
                     }
             }
@@ -582,7 +582,7 @@ namespace DalriDor.Pages
                     if (_albumfilterChoices.SelectedChoice != value)
                     {
                         _albumfilterChoices.SelectedChoice = value;
-                        NotifyPropertyChanged("SelectedAlbumGenereChoice");
+                        NotifyPropertyChanged("SelectedAlbumArtistChoice");
                         ViewOptions[_artistGenereindex].SubTitle = value.Text;
                         ReportSearchChanged(ViewChangedReason.ViewChange);
                     }
@@ -1193,11 +1193,11 @@ namespace DalriDor.Pages
                 else
                 {
                     // The busy indicator is shown only while the view needs rows that are not
-                    // loaded yet. That means the window end is below the loaded high mark or past
+                    // loaded yet. That means the window end is above the loaded high mark or past
                     // the item count, or the first visible row is at or before the loaded low
                     // mark. Fetches that happen off screen do not block input.
                     int lastItem = Source.CurrentIndex + Source.ItemsInView;
-                    if (Source.Items != null && (lastItem < Source.LoadedIndexHigh || lastItem >= Source.Items.Count))
+                    if (Source.Items != null && (lastItem > Source.LoadedIndexHigh || lastItem >= Source.Items.Count))
                     {
                         isBusy = true;
                     }
@@ -1690,6 +1690,9 @@ namespace DalriDor.Pages
         {
             base.OnNavigateTo();
             _isNavigatedFrom = false;
+            // LT opens the jump-to-letter overlay on lists that offer it, and its legend says so.
+            Microsoft.Xbox.XboxApplication.Current.RootFrame.GamePadTriggerMoved += RootFrame_GamePadTriggerMoved;
+            UpdateJumpToLeterLegend();
             if (this._pageKind == PageKind.TVShow)
             {
                 // Theme music plays only on a show or its episode list. Every other list stops it.
@@ -1758,6 +1761,7 @@ namespace DalriDor.Pages
         {
             base.OnNavigateFrom();
             _isNavigatedFrom = true;
+            Microsoft.Xbox.XboxApplication.Current.RootFrame.GamePadTriggerMoved -= RootFrame_GamePadTriggerMoved;
         }
 
         private void UpdateJumpToLeterLegend()

@@ -368,6 +368,15 @@ namespace DalriDor.Pages
             }
         }
 
+        /// <summary>
+        /// The related menu holds the genre and cast entries first, then the server's related hubs.
+        /// </summary>
+        protected override void OnAddRelatedViewChoices(List<ChoiceItem> viewChoices, List<PlexItem> relatedHubs)
+        {
+            OnAddRelatedViewChoices(viewChoices);
+            base.OnAddRelatedViewChoices(viewChoices, relatedHubs);
+        }
+
         protected override void OnAddSetWatchedViewChoices(List<ChoiceItem> viewChoices)
         {
         }

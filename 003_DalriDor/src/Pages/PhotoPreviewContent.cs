@@ -121,7 +121,7 @@ namespace DalriDor.Pages
 
         /// <summary>
         /// The selected item is matched by reference, and an item not found in Photos gives -1 from
-        /// IndexOf, which the clamp below turns into 0. Play is only created when there are photos,
+        /// IndexOf, which the clamp below turns into 0. Play is created whenever there are photos,
         /// and Refresh, the only reader of Play, is reached only in that case.
         /// </summary>
         public PhotoPreviewContent(ValralioListDataSource<PlexItemTileContent> source, PhotoItemTileContent selectedItem = null, ObservableCollection<PhotoItemTileContent> _photosOnly = null)
@@ -135,7 +135,10 @@ namespace DalriDor.Pages
             {
                 var index = Photos.IndexOf(selectedItem);
                 SelectedIndex = index > 0 ? index : 0;
+            }
 
+            if (_photosOnly != null && _photosOnly.Count > 0)
+            {
                 Play = new ActionContent
                 {
                     Title = AppStrings.PlayText,
@@ -175,6 +178,11 @@ namespace DalriDor.Pages
             var photoItemTileContent = new PhotoItemTileContent(item);
             Photos = new ObservableCollection<PhotoItemTileContent>();
             Photos.Add(photoItemTileContent);
+            Play = new ActionContent
+            {
+                Title = AppStrings.PlayText,
+                Action = TogglePlayPause
+            };
         }
 
 
@@ -588,6 +596,13 @@ namespace DalriDor.Pages
             for (int i=0; i<2; i++)
             {
                 RemoteHelper.Instance.SendPhotoTimeline(item.Item, "playing");
+            }
+
+            // When the index moved first (Next, Previous, the slideshow), it is put back on the
+            // photo being left for its "stopped" ping.
+            if (oldItem != null && Photos.Contains(oldItem))
+            {
+                _selectedIndex = Photos.IndexOf(oldItem);
             }
 
             SendPlayStatePing("stopped", delegate()

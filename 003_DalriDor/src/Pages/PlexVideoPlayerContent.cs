@@ -166,7 +166,7 @@ namespace DalriDor.Pages
                 if (isPlayingVideo != value)
                 {
                     isPlayingVideo = value;
-                    RaisePropertyChanged("IsPlaying");
+                    RaisePropertyChanged("IsPlayingVideo");
                     MainViewModel.Instance.UpdateGamersPresence(isPlayingVideo, this.Title, false, false);
                 }
             }
@@ -634,7 +634,7 @@ namespace DalriDor.Pages
 
         private void OnAudioChangedCommand()
         {
-            if (audioViewChoices.Items.Count > 0)
+            if (AudioViewChoices.Items.Count > 0)
             {
                 MainViewModel.Instance.ShowDialog(audioViewChoices);
             }
@@ -794,6 +794,10 @@ namespace DalriDor.Pages
                 this._transcodeSessionPingTimer.Stop();
                 this._transcodeSessionPingTimer = null;
             }
+            // The stopped report goes out now, for this title: a report still in flight must not
+            // hold it back until the next title is loaded.
+            _activePingAddress = null;
+            _needPingState = null;
             SendPlayStatePing("stopped");
             QueryStringBuilder builder = new QueryStringBuilder();
             builder["session"] = _session;
@@ -1168,8 +1172,8 @@ namespace DalriDor.Pages
                             {
                                 var action = new VideoPlayActionContent();
                                 action.StreamKind = GetStreamKindFromUrl(sourceUri.AbsoluteUri);
-                                // The absolute URI text is stored as a relative Uri.
-                                action.PlayUrl = new Uri(sourceUri.AbsoluteUri, UriKind.Relative);
+                                // The absolute URI text is stored as it is; the view plays its OriginalString.
+                                action.PlayUrl = new Uri(sourceUri.AbsoluteUri, UriKind.RelativeOrAbsolute);
                                 action.LongTitle = detailed.GetLongTitle();
                                 action.SubTitle = detailed.GetLongEpisodeNumber();
                                 action.MediaAssetId = client.MakeAbsoluteUrl(detailed.Get("key"));
@@ -1712,7 +1716,7 @@ namespace DalriDor.Pages
                                    {
                                        if (sourceUri != null)
                                        {
-                                           playAction.PlayUrl = new System.Uri(sourceUri.AbsoluteUri, UriKind.Relative);
+                                           playAction.PlayUrl = new System.Uri(sourceUri.AbsoluteUri, UriKind.RelativeOrAbsolute);
                                        }
                                        actionIndex++;
                                        if (VideoQualityChanged != null && VideoPlayActions.Count == actionIndex)
@@ -1740,7 +1744,7 @@ namespace DalriDor.Pages
         {
             if (!_selectedAudioId.HasValue || (_selectedAudioId.Value != AudioTypeId))
             {
-                audioViewChoices.SelectedChoice = audioViewChoices.Items.FirstOrDefault(choiceItem => ((int)choiceItem.Tag) == AudioTypeId);
+                AudioViewChoices.SelectedChoice = audioViewChoices.Items.FirstOrDefault(choiceItem => ((int)choiceItem.Tag) == AudioTypeId);
                 _selectedAudioId = AudioTypeId;
                 _needsNewPlaybackActions = true;
                 if (AudioStreamChanged != null)
@@ -1779,6 +1783,9 @@ namespace DalriDor.Pages
             }
 
             _needsNewPlaybackActions = true;
+            // A new title starts from its own default streams.
+            _selectedAudioId = null;
+            _selectedCaptionId = null;
             if (CurrentPlayListIndexChanged != null)
                 CurrentPlayListIndexChanged(this, new EventArgs());
             UpdateSkipButtons();

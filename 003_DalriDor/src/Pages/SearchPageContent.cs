@@ -259,6 +259,12 @@ namespace DalriDor.Pages
         private void GetSearchResults()
         {
             ClearItems();
+            // Any change of the text ends the pending search; a longer query starts a new one.
+            if (_activeSearchRequest != null)
+            {
+                _activeSearchRequest.Cancel();
+                _activeSearchRequest = null;
+            }
 
             if (string.IsNullOrEmpty(SearchText))
             {
@@ -324,6 +330,11 @@ namespace DalriDor.Pages
                         // to Source.Items by an earlier search are left untouched while the new
                         // results are built.
                         SearchRequests--;
+                        // A reply for an older query (or a cancelled one) is dropped.
+                        if (string.IsNullOrEmpty(SearchText) || searchText != SearchText.Trim())
+                        {
+                            return;
+                        }
                         _activeSearchRequest = null;
                         _moviesSource = new ObservableCollection<PlexItemTileContent>();
                         _episodesSource = new ObservableCollection<PlexItemTileContent>();
@@ -358,7 +369,7 @@ namespace DalriDor.Pages
                         // query can arrive. It is applied only while its query still matches the
                         // current SearchText; otherwise it is dropped without touching the result
                         // lists.
-                        if (searchText.Trim() == this.SearchText.Trim())
+                        if (!string.IsNullOrEmpty(SearchText) && searchText.Trim() == this.SearchText.Trim())
                         {
                             if (result.IsSuccessful)
                             {

@@ -105,8 +105,6 @@ namespace DalriDor.Tiles
 				}
 				else
 				{
-					// This check is not chained to the ones below it, so a TV show tile also
-					// reaches the final else and navigates a second time.
 					if (Item.Type == PlexItemType.ShowDirectory)
 					{
 						var shows = new LongListPageContent(Item, PageKind.TVShow)
@@ -117,7 +115,7 @@ namespace DalriDor.Tiles
 						MainViewModel.Instance.Navigate(shows);
 					}
 
-					if (Item.Type == PlexItemType.RecognizerReference)
+					else if (Item.Type == PlexItemType.RecognizerReference)
 					{
 						var photoLibraryPageContent = new DynamicHubPageContent(Item, DynamicHubPageContent.GeneralHubPageKind.PhotoLibrary);
 						MainViewModel.Instance.Navigate(photoLibraryPageContent);

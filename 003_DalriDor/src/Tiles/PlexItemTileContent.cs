@@ -287,11 +287,10 @@ namespace DalriDor.Tiles
             }
             else if (_item.Type == PlexItemType.SeasonDirectory)
             {
-                // This title is built but never passed on; the hub gets an empty title.
                 string navigationTitle = String.Format("{0} -  {1}",_item.Get("parentTitle"),_item.Get("title"));
                
                 Navigate(
-                    new DynamicHubPageContent(_item, DynamicHubPageContent.GeneralHubPageKind.TVEpisodes, string.Empty)
+                    new DynamicHubPageContent(_item, DynamicHubPageContent.GeneralHubPageKind.TVEpisodes, navigationTitle)
                            {
                                RemoteCommandClient = RemoteCommandClient
                            }

@@ -12,19 +12,12 @@ namespace IdentityMine.Xbox.ServiceAccess.Helpers
         private static LoggerHelper _current;
 
         /// <summary>
-        /// Setting a logger starts it (OnStart).
+        /// The logger the messages go to; whoever sets it starts it (OnStart).
         /// </summary>
         public static LoggerHelper Current
         {
             get { return _current; }
-            set
-            {
-                _current = value;
-                if (value != null)
-                {
-                    value.OnStart();
-                }
-            }
+            set { _current = value; }
         }
 
         public static void Info(string message)

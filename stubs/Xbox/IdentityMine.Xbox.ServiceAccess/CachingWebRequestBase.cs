@@ -4,7 +4,7 @@ using System;
 namespace IdentityMine.Xbox.ServiceAccess
 {
     /// <summary>
-    /// A request whose successful responses are kept for CacheLifetime under GetCacheKey(), when
+    /// A request whose successful GET responses are kept for CacheLifetime under GetCacheKey(), when
     /// CacheManager.IsEnabled. A zero lifetime or a null key turns caching off for the request.
     /// </summary>
     public abstract class CachingWebRequestBase : WebRequestBase

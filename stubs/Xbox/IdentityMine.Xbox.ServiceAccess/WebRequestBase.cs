@@ -137,7 +137,8 @@ namespace IdentityMine.Xbox.ServiceAccess
                 Console.Error.WriteLine("Could not build the cache key of " + FriendlyName + ": " + e.Message);
             }
 
-            if (useCache && cacheKey != null)
+            // Only plain GETs are cached: a request with a body (a form post) is always sent.
+            if (useCache && cacheKey != null && HasRequestStream() == RequestStreamKind.None)
             {
                 BufferedWebResponse cached = CacheManager.Get(cacheKey);
                 if (cached != null)
@@ -166,7 +167,7 @@ namespace IdentityMine.Xbox.ServiceAccess
 
                 if (result.IsSuccessful)
                 {
-                    if (cacheKey != null)
+                    if (cacheKey != null && outcome.Method == "GET")
                     {
                         CacheManager.Put(cacheKey, GetCacheLifetime(), outcome.Response);
                     }
@@ -235,6 +236,7 @@ namespace IdentityMine.Xbox.ServiceAccess
                 }
 
                 ModifyRequest(request);
+                outcome.Method = request.Method;
                 if (Timeout > TimeSpan.Zero)
                 {
                     request.Timeout = (int)Math.Min(int.MaxValue, Timeout.TotalMilliseconds);
@@ -347,6 +349,7 @@ namespace IdentityMine.Xbox.ServiceAccess
             public WebResultBase Result;
             public bool CanRetry;
             public BufferedWebResponse Response;
+            public string Method;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the console's parental content-rating check: the stand-in gamer may see everything.
+// Stand-in for the console's parental content-rating check: unrated content is allowed unless the console's family setting blocks it.
 namespace Microsoft.Xna.Framework.GamerServices
 {
     public sealed class ContentRating
@@ -9,9 +9,15 @@ namespace Microsoft.Xna.Framework.GamerServices
         {
         }
 
+        /// <summary>
+        /// The console's family setting for the signed-in gamers: whether content without a rating
+        /// is blocked (off by default).
+        /// </summary>
+        public static bool UnratedBlocked { get; set; }
+
         public static bool CanAccess(SignedInGamerCollection gamers, ContentRating rating)
         {
-            return true;
+            return rating != Unrated || !UnratedBlocked;
         }
     }
 

@@ -9,7 +9,7 @@ namespace System.Windows.Controls
     /// <summary>
     /// Plays a source as a clock. SetSource moves to Opening and opens the source on a worker
     /// thread; then MediaOpened is raised and the element plays when AutoPlay is on (else it stops).
-    /// Position advances with real time while Playing. At the source's duration the element stays
+    /// Position advances with real time while Playing; setting it seeks. At the source's duration the element stays
     /// paused at the end and raises MediaEnded; Play there does nothing until Stop. A source without
     /// a duration plays until stopped. A source that cannot be opened closes the element and raises
     /// MediaFailed. Source = null closes it. Every event is raised on the UI dispatcher.
@@ -61,6 +61,19 @@ namespace System.Windows.Controls
                 lock (_sync)
                 {
                     return CurrentPosition();
+                }
+            }
+            set
+            {
+                lock (_sync)
+                {
+                    bool playing = CurrentState == MediaElementState.Playing;
+                    StopClock();
+                    _clockStart = value;
+                    if (playing)
+                    {
+                        StartClock();
+                    }
                 }
             }
         }
