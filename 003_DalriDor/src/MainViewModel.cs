@@ -635,9 +635,8 @@ namespace DalriDor
 
 		public void SetCustomFocus ()
 		{
-			// This throws if no handler is subscribed, because the delegate is invoked without a
-			// null check.
-			setCustomFocusHandlers(this, null);
+			if (setCustomFocusHandlers != null)
+				setCustomFocusHandlers(this, null);
 		}
 
 		public event EventHandler OnAllowUnratedContentChanged
