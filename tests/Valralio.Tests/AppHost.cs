@@ -106,6 +106,15 @@ namespace Valralio.Tests
 			return dialog != null ? dialog.Items.OfType<UserChoiceItem>().FirstOrDefault(u => u.IsAdmin) : null;
 		}
 
+		/// <summary>
+		/// The item with that rating key in a listing fetched fresh from the current server.
+		/// </summary>
+		public static PlexItem Fetch(string path, string ratingKey)
+		{
+			return StandIn.Wait<PlexItem>(done => OnUi(() => App.Account.CurrentServer.Client.GetContainerAsyncNoCache(path,
+				(request, result) => done(result.Container.Children.First(c => c.Get("ratingKey") == ratingKey)))));
+		}
+
 		public static void OnUi(Action action)
 		{
 			Deployment.Current.Dispatcher.Invoke(action);

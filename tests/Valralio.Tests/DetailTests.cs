@@ -23,12 +23,6 @@ namespace Valralio.Tests
 
 		readonly int _mark = StandIn.Servers.Media.Requests.Count;
 
-		static PlexItem Fetch(string path, string ratingKey)
-		{
-			return StandIn.Wait<PlexItem>(done => AppHost.OnUi(() => App.Account.CurrentServer.Client.GetContainerAsyncNoCache(path,
-				(request, result) => done(result.Container.Children.First(c => c.Get("ratingKey") == ratingKey)))));
-		}
-
 		/// <summary>
 		/// Requests the media server received since this test began.
 		/// </summary>
@@ -43,7 +37,7 @@ namespace Valralio.Tests
 		static T Open<T>(string path, string ratingKey) where T : VideoPreplayPageDataSource
 		{
 			AppHost.SignedInAtHome();
-			var item = Fetch(path, ratingKey);
+			var item = AppHost.Fetch(path, ratingKey);
 			AppHost.OnUi(() => new HDItemTileContent(item).ActionCommand.Execute(null));
 			return WaitForPage<T>();
 		}
@@ -79,7 +73,7 @@ namespace Valralio.Tests
 		public void MovieDetailShowsTheMovieWithGenreCastRelatedAndExtras()
 		{
 			AppHost.SignedInAtHome();
-			var movie = Fetch("/library/sections/1/all", "1");
+			var movie = AppHost.Fetch("/library/sections/1/all", "1");
 			var raised = new List<string>();
 			AppHost.OnUi(() =>
 			{
@@ -114,7 +108,7 @@ namespace Valralio.Tests
 		public void ShowSeasonAndEpisodePagesLeadToPlayback()
 		{
 			AppHost.SignedInAtHome();
-			var show = Fetch("/library/sections/2/all", "10");
+			var show = AppHost.Fetch("/library/sections/2/all", "10");
 			AppHost.OnUi(() => new PlexItemTileContent(show).ActionCommand.Execute(null));
 			var seasons = WaitForList("seasons");
 			var season = AppHost.OnUi(() => ListTiles(seasons.Source.Items).Single());
@@ -156,7 +150,7 @@ namespace Valralio.Tests
 		public void MarkWatchedAndUnwatchedFlipsTheLabelAndTheServer()
 		{
 			var p = Open<EpisodeDetailPageContent>("/library/metadata/11/children", "12");
-			Func<string> watched = () => Fetch("/library/metadata/12", "12").Get("viewCount");
+			Func<string> watched = () => AppHost.Fetch("/library/metadata/12", "12").Get("viewCount");
 			if (AppHost.OnUi(() => p.SetWatched.Text) == AppStrings.SetUnWatchedText)
 			{
 				Choose(p.MoreDetailsChoices, AppStrings.SetUnWatchedText);
@@ -186,7 +180,7 @@ namespace Valralio.Tests
 			AppHost.OnUi(() => p.RateViewChoices.Items[4].ChoiceCommand.Execute(null));
 			AppHost.WaitFor(() => p.Rating == 8, 20, "rating 8");
 			Assert.Equal(1, Requests("/:/rate?key=2&identifier=com.plexapp.plugins.library&rating=8"));
-			Assert.Equal("8", Fetch("/library/metadata/2", "2").Get("userRating"));
+			Assert.Equal("8", AppHost.Fetch("/library/metadata/2", "2").Get("userRating"));
 		}
 
 		[Fact]

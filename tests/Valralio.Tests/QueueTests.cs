@@ -25,12 +25,6 @@ namespace Valralio.Tests
 
 		readonly int _mark = StandIn.Servers.Media.Requests.Count;
 
-		static PlexItem Fetch(string path, string ratingKey)
-		{
-			return StandIn.Wait<PlexItem>(done => AppHost.OnUi(() => App.Account.CurrentServer.Client.GetContainerAsyncNoCache(path,
-				(request, result) => done(result.Container.Children.First(c => c.Get("ratingKey") == ratingKey)))));
-		}
-
 		/// <summary>
 		/// Requests the media server received since this test began.
 		/// </summary>
@@ -82,7 +76,7 @@ namespace Valralio.Tests
 		public void QueuesOfEachKindAreCreatedFromASeasonAnAlbumAndAPhotoAlbum()
 		{
 			AppHost.SignedInAtHome();
-			var season = OpenHub(Fetch("/library/metadata/10/children", "11"), DynamicHubPageContent.GeneralHubPageKind.TVEpisodes);
+			var season = OpenHub(AppHost.Fetch("/library/metadata/10/children", "11"), DynamicHubPageContent.GeneralHubPageKind.TVEpisodes);
 			Create(Hub<SeasonDetailActionsHubSection>(season).Shuffle.Action);
 			AppHost.WaitFor(() => App.Content is PlexVideoPlayerContent, 20, "player");
 			Assert.Equal(1, Requests("POST /playQueues?type=video&shuffle=1&uri=library://0a1b2c3d-0000-4000-8000-000000000002/directory/%2Flibrary%2Fmetadata%2F11%2Fchildren"));
@@ -91,14 +85,14 @@ namespace Valralio.Tests
 			Assert.Equal(player.MediaPlayList[0].ContainerProperties.Get("playQueueID"), AppHost.OnUi(() => App.VideoPlayQueueId));
 
 			AppHost.OnUi(() => App.NowPlaying.Initialize(() => new MediaElement()));
-			var album = OpenHub(Fetch("/library/metadata/20/children", "21"), DynamicHubPageContent.GeneralHubPageKind.AlbumDetail);
+			var album = OpenHub(AppHost.Fetch("/library/metadata/20/children", "21"), DynamicHubPageContent.GeneralHubPageKind.AlbumDetail);
 			Create(Hub<AlbumDetailActionsHubSection>(album).Play.Action);
 			AppHost.WaitFor(() => App.Content is MusicPlayerPageContent && App.NowPlaying.CurrentTrack != null, 20, "now playing");
 			Assert.Equal(1, Requests("POST /playQueues?uri=library://0a1b2c3d-0000-4000-8000-000000000003/item/library/metadata/21&type=audio&shuffle=0"));
 			Assert.Null(AppHost.OnUi(() => App.VideoPlayQueueId));
 			Assert.Equal(AppHost.OnUi(() => App.NowPlaying.CurrentTrack.ContainerProperties.Get("playQueueID")), AppHost.OnUi(() => App.NowPlaying.AudioPlayQueueId));
 
-			var photos = OpenHub(Fetch("/library/sections/4/all", "30"), DynamicHubPageContent.GeneralHubPageKind.PhotoLibrary);
+			var photos = OpenHub(AppHost.Fetch("/library/sections/4/all", "30"), DynamicHubPageContent.GeneralHubPageKind.PhotoLibrary);
 			Create(Hub<PhotoDetailActionsHubSection>(photos).Play.Action);
 			AppHost.WaitFor(() => App.Content is PhotoPreviewContent, 20, "photo preview");
 			Assert.Equal(new[] { "31", "32" }, AppHost.OnUi(() => ((PhotoPreviewContent)App.Content).Photos.Select(p => p.Item.Get("ratingKey")).ToArray()));
@@ -111,7 +105,7 @@ namespace Valralio.Tests
 		/// </summary>
 		static MovieDetailPageContent MoviePage(string ratingKey)
 		{
-			var movie = Fetch("/library/sections/1/all", ratingKey);
+			var movie = AppHost.Fetch("/library/sections/1/all", ratingKey);
 			AppHost.OnUi(() => new HDItemTileContent(movie).ActionCommand.Execute(null));
 			AppHost.WaitFor(() => App.Content is MovieDetailPageContent p && p.Item != null && p.QueueChoices.Items.Count == 2 && !App.IsAppBusy, 20, "movie page");
 			return AppHost.OnUi(() => (MovieDetailPageContent)App.Content);
@@ -177,7 +171,7 @@ namespace Valralio.Tests
 		public void QueueIsSavedAsAPlaylistUnderACheckedNameAndPlaysFromIt()
 		{
 			AppHost.SignedInAtHome();
-			var season = OpenHub(Fetch("/library/metadata/10/children", "11"), DynamicHubPageContent.GeneralHubPageKind.TVEpisodes);
+			var season = OpenHub(AppHost.Fetch("/library/metadata/10/children", "11"), DynamicHubPageContent.GeneralHubPageKind.TVEpisodes);
 			Create(Hub<SeasonDetailActionsHubSection>(season).Play.Action);
 			AppHost.WaitFor(() => App.Content is PlexVideoPlayerContent, 20, "player");
 			var queueId = AppHost.OnUi(() => App.VideoPlayQueueId);
@@ -217,7 +211,7 @@ namespace Valralio.Tests
 		{
 			AppHost.SignedInAtHome();
 			AppHost.OnUi(() => App.NowPlaying.Initialize(() => new MediaElement()));
-			var album = OpenHub(Fetch("/library/metadata/20/children", "21"), DynamicHubPageContent.GeneralHubPageKind.AlbumDetail);
+			var album = OpenHub(AppHost.Fetch("/library/metadata/20/children", "21"), DynamicHubPageContent.GeneralHubPageKind.AlbumDetail);
 			Create(Hub<AlbumDetailActionsHubSection>(album).Play.Action);
 			AppHost.WaitFor(() => App.NowPlaying.CurrentTrack != null && App.Account.Store.Data.CurrentPlayQueueType == "audio", 20, "queue saved");
 			var queueId = AppHost.OnUi(() => App.NowPlaying.AudioPlayQueueId);
@@ -240,7 +234,7 @@ namespace Valralio.Tests
 		public void PlayingAnItemNoLongerInTheQueueStartsAtItsFirstItem()
 		{
 			AppHost.SignedInAtHome();
-			var movie = Fetch("/library/sections/1/all", "2");
+			var movie = AppHost.Fetch("/library/sections/1/all", "2");
 			Create(() => PlayQueueHelper.CreateVideoPlayQueue(movie, QueueType.Movies));
 			AppHost.WaitFor(() => App.Content is PlexVideoPlayerContent && !App.IsAppBusy, 20, "player");
 			var first = AppHost.OnUi(() => App.Content);
