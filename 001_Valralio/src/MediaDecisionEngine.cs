@@ -362,7 +362,7 @@ namespace Valralio {
 			List<PartDecision> decisions = new List<PartDecision>(choice.Parts);
 			decisions.Sort(this.ComparePartDecisions);
 
-			choice.WorstPart = decisions.LastOrDefault();
+			choice.WorstPart = decisions.FirstOrDefault();
 		}
 
 		/// <summary>
@@ -441,7 +441,7 @@ namespace Valralio {
 
 			// test resolution
 			if (selectedVideoStream != null) {
-				MediaResolution resolution = selectedVideoStream.GetResolution();
+				MediaResolution resolution = selectedVideoStream.GetResolution().HasValue ? selectedVideoStream.GetResolution() : null;
 				// An unknown resolution counts as too high. Example: a 1080-line source with a
 				// 720p preset fails this test.
 				if (resolution == null || (resolution.HasValue && resolution.Y.Value > this.videoQuality.Resolution.Y.Value)) {
@@ -613,7 +613,7 @@ namespace Valralio {
 			}
 
 			// test resolution
-			MediaResolution resolution = video.GetResolution();
+			MediaResolution resolution = video.GetResolution().HasValue ? video.GetResolution() : null;
 			if (resolution == null || (resolution.HasValue && resolution.Y.Value > this.videoQuality.Resolution.Y.Value)) {
 				reason = string.Format("The video's resolution ({0}) is higher than the preferred resolution ({1})", resolution == null ? "unknown" : resolution.ToString(), this.videoQuality.Resolution.ToString());
 				return false;

@@ -28,7 +28,7 @@ namespace BraviNor
         {
             Parameters = new Dictionary<string, string>();
 
-            Regex keyValues = new Regex("([^=]+)=([^&]*)", RegexOptions.IgnoreCase);        
+            Regex keyValues = new Regex("([^=&]+)=([^&]*)", RegexOptions.IgnoreCase);        
 
             // Drops the leading '?'. Example: "?a=1&b=" gives a→"1" and b→"".
             string query = uri.Query.Length > 0 ? uri.Query.Substring(1) : String.Empty;

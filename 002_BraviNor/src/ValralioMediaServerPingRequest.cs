@@ -38,8 +38,11 @@ namespace BraviNor
             string url = PlexClient.CombinePaths(_client.Connection.Address.AbsoluteUri, FragmentPath);
             QueryStringAppender appender = new QueryStringAppender(url);
 
-            // The token is always added, even when it is null.
-            appender["X-Valralio-Token"] = _client.Connection.AccessToken;
+            // The token is added when the connection has one.
+            if (_client.Connection.AccessToken != null)
+            {
+                appender["X-Valralio-Token"] = _client.Connection.AccessToken;
+            }
             return url + appender.ToString();
         }
 

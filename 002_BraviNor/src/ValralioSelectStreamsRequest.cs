@@ -51,7 +51,10 @@ namespace BraviNor
             }
 
             // The access token travels in the query string, because this PUT carries no body.
-            builder["X-Valralio-Token"] = _client.Connection.AccessToken; 
+            if (_client.Connection.AccessToken != null)
+            {
+                builder["X-Valralio-Token"] = _client.Connection.AccessToken; 
+            }
             
             // Example: part 42 with audio 7 gives roughly
             // /library/parts/42?audioStreamID=7&X-Valralio-Token=..., resolved against the

@@ -586,9 +586,14 @@ namespace StubServer
 			return Response.Xml(Container(hubs, r, new XAttribute("identifier", MediaLibrary.LibraryIdentifier)));
 		}
 
-		static XElement Hub(string identifier, string title, string type, string key, List<XElement> items)
+		/// <summary>
+		/// How many items a hub carries before it is trimmed and marked as having more.
+		/// </summary>
+		public int HubSize { get; set; } = 10;
+
+		XElement Hub(string identifier, string title, string type, string key, List<XElement> items)
 		{
-			const int count = 10;
+			int count = HubSize;
 			return new XElement("Hub",
 				new XAttribute("hubIdentifier", identifier),
 				new XAttribute("key", key),

@@ -120,6 +120,44 @@ namespace Valralio.Tests
 			AppHost.OnUi(() => App.GoHome());
 		}
 
+		static ActionContent MoreOfContinueRow()
+		{
+			var home = App.Content as HomePageContent;
+			var row = home == null ? null : home.HubSections.FirstOrDefault(r => r.Id == "home.continue");
+			return row == null ? null : ((HeroTileContent)row.Content).Items.FirstOrDefault(t => t.Title == PlexResources.AppStrings.MoreText);
+		}
+
+		[Fact]
+		public void HubMoreOpensTheWholeHub()
+		{
+			var actions = HomeActions();
+			try
+			{
+				// A hub holding more than the server puts in it comes trimmed and marked as having more.
+				StandIn.Servers.Media.HubSize = 1;
+				Send("/:/timeline?ratingKey=1&state=stopped&time=70000&duration=5400000");
+				Send("/:/timeline?ratingKey=2&state=stopped&time=70000&duration=6600000");
+				OpenList(actions.Libraries, PageKind.Libraries);
+				AppHost.OnUi(() => App.GoHome());
+				AppHost.WaitFor(() => MoreOfContinueRow() != null, 20, "the More tile in the continue row");
+				var list = OpenList(AppHost.OnUi(MoreOfContinueRow), PageKind.GenericLongList);
+				Assert.Equal("Continue Watching", AppHost.OnUi(() => list.Title));
+				var all = Fetch("/hubs/home/continueWatching").Select(i => i.GetTitle()).ToList();
+				Assert.Contains("The Quiet Harbour", all);
+				Assert.Contains("Copper Mountain Run", all);
+				AppHost.WaitFor(() => Tiles(list.Source.Items).OfType<PlexItemTileContent>().Select(t => t.Item.GetTitle()).SequenceEqual(all), 20, "every item of the hub");
+			}
+			finally
+			{
+				StandIn.Servers.Media.HubSize = 10;
+				// In a form of their own: the client keeps a GET's answer for a while.
+				Send("/:/unscrobble?identifier=com.plexapp.plugins.library&key=1");
+				Send("/:/unscrobble?identifier=com.plexapp.plugins.library&key=2");
+				AppHost.OnUi(() => App.GoHome());
+				AppHost.WaitFor(() => App.Content is HomePageContent && MoreOfContinueRow() == null, 20, "the continue row untrimmed");
+			}
+		}
+
 		[Fact]
 		public void SectionListSortsFiltersJumpsAndOpensAMovie()
 		{
