@@ -44,7 +44,7 @@ namespace Valralio.Tests
 			AppHost.SignedInAtHome();
 			Assert.Equal("Stand-in Media Server", AppHost.OnUi(() => AppHost.App.Account.CurrentServer.Name));
 			Assert.Contains("The Quiet Harbour", HubTitles());
-			AppHost.WaitFor(() => ((HomePageContent)AppHost.App.Content).HubSections.FirstOrDefault()?.Content is HomeActionsHubSection, 30, "the actions row first");
+			AppHost.WaitFor(() => ((HomePageContent)AppHost.App.Content).HubSections?.FirstOrDefault()?.Content is HomeActionsHubSection, 30, "the actions row first");
 
 			AppHost.Start(false);
 			AppHost.WaitFor(() => AppHost.App.Account.Status == ValralioAccountStatusKind.SignedIn, 30, "signed in with the stored link");

@@ -5,8 +5,8 @@ using System.Collections.Generic;
 namespace IdentityMine.Xbox.ServiceAccess
 {
     /// <summary>
-    /// Keeps successful response bodies by cache key until their lifetime ends. Nothing is
-    /// cached or read while IsEnabled is false.
+    /// Keeps successful response bodies by cache key until their lifetime ends, or until a
+    /// request that changes the server succeeds. Nothing is cached or read while IsEnabled is false.
     /// </summary>
     public static class CacheManager
     {
@@ -37,6 +37,14 @@ namespace IdentityMine.Xbox.ServiceAccess
             lock (_entries)
             {
                 _entries[key] = new Entry { Expires = DateTime.UtcNow + lifetime, Response = response };
+            }
+        }
+
+        internal static void Clear()
+        {
+            lock (_entries)
+            {
+                _entries.Clear();
             }
         }
 

@@ -167,7 +167,12 @@ namespace IdentityMine.Xbox.ServiceAccess
 
                 if (result.IsSuccessful)
                 {
-                    if (cacheKey != null && outcome.Method == "GET")
+                    if (outcome.Method != "GET")
+                    {
+                        // A request that changed the server leaves every kept reply stale.
+                        CacheManager.Clear();
+                    }
+                    else if (cacheKey != null)
                     {
                         CacheManager.Put(cacheKey, GetCacheLifetime(), outcome.Response);
                     }
