@@ -24,7 +24,7 @@ namespace Valralio.Tests
 		/// The tiles of a list, read slot by slot as the view reads them (a virtualized list's slots
 		/// hold them wrapped).
 		/// </summary>
-		static List<ActionContent> Tiles(IList items)
+		internal static List<ActionContent> Tiles(IList items)
 		{
 			return items == null ? new List<ActionContent>() : Enumerable.Range(0, items.Count).Select(i => (items[i] is WrappedItem w ? w.Content : items[i]) as ActionContent).ToList();
 		}
@@ -34,7 +34,7 @@ namespace Valralio.Tests
 			return page.Source == null ? new List<string>() : Tiles(page.Source.Items).Select(t => t == null ? null : t.Title).ToList();
 		}
 
-		static void Act(ActionContent action)
+		internal static void Act(ActionContent action)
 		{
 			AppHost.OnUi(() => action.ActionCommand.Execute(null));
 		}
@@ -44,26 +44,26 @@ namespace Valralio.Tests
 			AppHost.OnUi(() => choice.ChoiceCommand.Execute(null));
 		}
 
-		static T Page<T>(string what) where T : class
+		internal static T Page<T>(string what) where T : class
 		{
 			AppHost.WaitFor(() => App.Content is T, 20, what);
 			return AppHost.OnUi(() => App.Content as T);
 		}
 
-		static HomeActionsHubSection HomeActions()
+		internal static HomeActionsHubSection HomeActions()
 		{
 			AppHost.SignedInAtHome();
 			return AppHost.OnUi(() => (HomeActionsHubSection)((HomePageContent)App.Content).HubSections[0].Content);
 		}
 
-		static LongListPageContent OpenList(ActionContent action, PageKind kind)
+		internal static LongListPageContent OpenList(ActionContent action, PageKind kind)
 		{
 			Act(action);
 			AppHost.WaitFor(() => App.Content is LongListPageContent l && l.Kind == kind, 20, kind + " list");
 			return AppHost.OnUi(() => (LongListPageContent)App.Content);
 		}
 
-		static ActionContent TileTitled(LongListPageContent page, string title)
+		internal static ActionContent TileTitled(LongListPageContent page, string title)
 		{
 			AppHost.WaitFor(() => Titles(page).Contains(title), 20, "tile " + title);
 			return AppHost.OnUi(() => Tiles(page.Source.Items).First(t => t != null && t.Title == title));

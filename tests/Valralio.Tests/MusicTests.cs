@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Windows.Controls;
+using System.Xml.Linq;
 using BraviNor;
 using DalriDor;
 using DalriDor.Dialogs;
@@ -9,12 +12,13 @@ using DalriDor.ModelContents;
 using DalriDor.Pages;
 using DalriDor.Tiles;
 using Microsoft.Xbox;
+using StubServer;
 using Xunit;
 
 namespace Valralio.Tests
 {
 	/// <summary>
-	/// Music against the stand-in's artist (20), album (21) with tracks 22 and 23, and the show (10)
+	/// Music against the stand-in's artist (20), album (21) with tracks 22, 23 and 24, and the show (10)
 	/// with a theme. The view's part: the audio elements handed in through Initialize.
 	/// </summary>
 	[Collection("StandIn")]
@@ -77,16 +81,45 @@ namespace Valralio.Tests
 		}
 
 		/// <summary>
-		/// Opens the album page and presses its Play.
+		/// Opens the album page and presses its Play; gives the album page.
 		/// </summary>
-		static void PlayAlbum()
+		static DynamicHubPageContent PlayAlbum()
 		{
 			var album = Item("/library/metadata/21");
 			AppHost.OnUi(() => App.Navigate(new DynamicHubPageContent(album, DynamicHubPageContent.GeneralHubPageKind.AlbumDetail)));
 			AppHost.WaitFor(() => App.Content is DynamicHubPageContent page && page.HubSections != null, 30, "album hubs");
-			AppHost.OnUi(() => ((AlbumDetailActionsHubSection)((DynamicHubPageContent)App.Content).HubSections[0].Content).Play.Action());
+			var albumPage = AppHost.OnUi(() => (DynamicHubPageContent)App.Content);
+			AppHost.OnUi(() => ((AlbumDetailActionsHubSection)albumPage.HubSections[0].Content).Play.Action());
 			ConfirmNewQueue();
 			WaitPlaying("22");
+			return albumPage;
+		}
+
+		/// <summary>
+		/// The media server's queue, read over HTTP, and the player's now-playing list: rating keys in order.
+		/// </summary>
+		static List<string> ServerQueue(string queue)
+		{
+			string xml = new HttpClient().GetStringAsync(StandIn.Servers.MediaUrl + "playQueues/" + queue + "?X-Valralio-Token=" + AccountService.AccountToken).Result;
+			return XElement.Parse(xml).Elements().Select(e => (string)e.Attribute("ratingKey")).ToList();
+		}
+
+		static List<string> NowPlayingOrder()
+		{
+			var source = App.NowPlaying.NowPlayingSource;
+			return Enumerable.Range(0, source == null || source.Items == null ? 0 : source.Items.Count).Select(i => (source.Items[i] as WrappedItem)?.Content as PlayerTrackPlexItemTileContent)
+				.Select(t => t == null ? null : t.Item.Get("ratingKey")).ToList();
+		}
+
+		/// <summary>
+		/// Turns shuffle on or off and waits for the player to load the queue again.
+		/// </summary>
+		static void Shuffle(bool on)
+		{
+			var before = AppHost.OnUi(() => App.NowPlaying.NowPlayingSource);
+			AppHost.OnUi(() => App.NowPlaying.ShuffleCommand.Execute(null));
+			AppHost.WaitFor(() => App.NowPlaying.IsShuffled == on && App.NowPlaying.NowPlayingSource != before
+				&& App.NowPlaying.NowPlayingSource.State == ValralioDataSourceState.Updated && !App.IsAppBusy, 10, "queue loaded after shuffle " + on);
 		}
 
 		static void ToEnd()
@@ -98,7 +131,7 @@ namespace Valralio.Tests
 		public void AlbumPlaysNextPreviousPauseStopWithReports()
 		{
 			SignedInWithPlayer();
-			PlayAlbum();
+			var albumPage = PlayAlbum();
 			Assert.IsType<MusicPlayerPageContent>(AppHost.OnUi(() => App.Content));
 			AppHost.WaitFor(() => Requests(Report("22", "playing")) > 0, 10, "playing report of 22");
 			string session = Regex.Match(StandIn.Servers.Media.Requests.Last(r => r.Contains("start.m3u8?") && r.Contains("metadata/22")), "session=(\\w+)").Groups[1].Value;
@@ -124,8 +157,10 @@ namespace Valralio.Tests
 			Assert.True(AppHost.OnUi(() => App.Content is MusicPlayerPageContent && App.HideMiniPlayer));
 
 			int stopped = Requests(Report("22", "stopped"));
-			XboxApplication.Current.RootFrame.RaiseMediaCommand(MediaCommand.Stop);
+			// Stop goes back to the page playback started from.
+			AppHost.OnUi(() => App.NowPlaying.StopTrackCommand.Execute(null));
 			AppHost.WaitFor(() => !App.NowPlaying.HasNowPlayingItem && !(App.Content is MusicPlayerPageContent), 10, "player closed");
+			Assert.Same(albumPage, AppHost.OnUi(() => App.Content));
 			AppHost.WaitFor(() => Requests(Report("22", "stopped")) > stopped, 10, "stopped report of 22");
 		}
 
@@ -134,13 +169,21 @@ namespace Valralio.Tests
 		{
 			SignedInWithPlayer();
 			PlayAlbum();
-			var before = AppHost.OnUi(() => App.NowPlaying.NowPlayingSource);
-			AppHost.OnUi(() => App.NowPlaying.ShuffleCommand.Execute(null));
-			AppHost.WaitFor(() => App.NowPlaying.IsShuffled && App.NowPlaying.NowPlayingSource != before
-				&& App.NowPlaying.NowPlayingSource.State == ValralioDataSourceState.Updated, 10, "shuffled queue loaded");
 			string queue = AppHost.OnUi(() => App.NowPlaying.AudioPlayQueueId);
-			var order = AppHost.OnUi(() => Enumerable.Range(0, App.NowPlaying.NowPlayingSource.Items.Count).Select(i => ((PlayerTrackPlexItemTileContent)((WrappedItem)App.NowPlaying.NowPlayingSource.Items[i]).Content).Item.Get("ratingKey")).ToList());
-			Assert.Equal(1, Requests("PUT /playQueues/" + queue + "/shuffle"));
+			var album = AppHost.OnUi(NowPlayingOrder);
+			Assert.Equal(ServerQueue(queue), album);
+
+			// The server shuffles at random: shuffled again until its order differs from the album's.
+			int shuffles = Requests("PUT /playQueues/" + queue + "/shuffle");
+			Shuffle(true);
+			while (ServerQueue(queue).SequenceEqual(album))
+			{
+				Shuffle(false);
+				Shuffle(true);
+			}
+			var order = AppHost.OnUi(NowPlayingOrder);
+			Assert.Equal(ServerQueue(queue), order);
+			Assert.True(Requests("PUT /playQueues/" + queue + "/shuffle") > shuffles);
 			Assert.Equal(order.IndexOf("22"), AppHost.OnUi(() => App.NowPlaying.CurrentTrackIndex));
 
 			// Repeat all: the end of a track moves on, and from the last one back to the first.
@@ -165,6 +208,21 @@ namespace Valralio.Tests
 			}
 			ToEnd();
 			AppHost.WaitFor(() => !App.NowPlaying.HasNowPlayingItem && !(App.Content is MusicPlayerPageContent), 10, "queue ended");
+		}
+
+		/// <summary>
+		/// The album's Add to queue on its own playing queue: the player lists what the server's queue holds.
+		/// </summary>
+		[Fact]
+		public void AddToQueueOnAPlayingQueueListsTheServersQueue()
+		{
+			SignedInWithPlayer();
+			var albumPage = PlayAlbum();
+			string queue = AppHost.OnUi(() => App.NowPlaying.AudioPlayQueueId);
+			AppHost.OnUi(() => ((AlbumDetailActionsHubSection)albumPage.HubSections[0].Content).AddToQueue.Action());
+			AppHost.WaitFor(() => ServerQueue(queue).Count == 6, 10, "six tracks in the server's queue");
+			AppHost.WaitFor(() => NowPlayingOrder().SequenceEqual(ServerQueue(queue)), 10, "the player listing the server's queue");
+			AppHost.OnUi(() => App.NowPlaying.Stop());
 		}
 
 		[Fact]

@@ -122,14 +122,25 @@ namespace Valralio.Tests
 			ClearQueue();
 		}
 
+		/// <summary>
+		/// Libraries, the photo section, Browse: the album's tile in the section's list opens its
+		/// photos, and a photo's tile there opens the viewer at that photo.
+		/// </summary>
 		[Fact]
-		public void PhotoTileOpensThePreviewAtThatPhoto()
+		public void SectionAlbumTileOpensItsPhotosAndAPhotoTheViewerAtIt()
 		{
-			AppHost.SignedInAtHome();
-			var photo = StandIn.Wait<BraviNor.PlexItem>(done => AppHost.OnUi(() => App.Account.CurrentServer.Client.GetContainerAsync("/library/metadata/30/children",
-				(request, result) => done(result.Container.Children.Last()), false, false)));
+			var libraries = BrowseTests.OpenList(BrowseTests.HomeActions().Libraries, PageKind.Libraries);
+			BrowseTests.Act(BrowseTests.TileTitled(libraries, "Photos"));
+			var landing = BrowseTests.Page<LibraryLandingPageContent>("library landing page");
+			AppHost.WaitFor(() => landing.IsReady, 20, "section hubs");
+			var section = BrowseTests.OpenList(AppHost.OnUi(() => ((LibraryActionsHubSection)landing.HubSections[0].Content).Browse), PageKind.LibraryPhotoSection);
+			BrowseTests.Act(BrowseTests.TileTitled(section, "Summer Trip"));
+			AppHost.WaitFor(() => App.Content is LongListPageContent l && l.Kind == PageKind.PhotoSection
+				&& BrowseTests.Tiles(l.Source.Items).OfType<PhotoItemTileContent>().Count() == 2, 20, "the album's photos");
+			var photo = AppHost.OnUi(() => BrowseTests.Tiles(((LongListPageContent)App.Content).Source.Items).OfType<PhotoItemTileContent>().Single(t => t.Item.Get("ratingKey") == "32"));
+
 			int played = MusicTests.Requests(Report("32", "playing"));
-			AppHost.OnUi(() => new PhotoItemTileContent(photo).ActionCommand.Execute(null));
+			BrowseTests.Act(photo);
 			MusicTests.ConfirmNewQueue();
 			var page = Preview();
 			Assert.Equal(1, page.SelectedIndex);

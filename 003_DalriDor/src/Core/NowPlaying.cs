@@ -2581,10 +2581,9 @@ namespace DalriDor.Core
                 MediaElement.Stop();
             }
 
-            //Since its unrealistic to use player stop button, Clear playlist is executed along with Stop
+            //Since its unrealistic to use player stop button, Clear playlist is executed along with Stop;
+            //its OnPlaylistEnd takes the music player page back to the page playback started from
             this.ClearNowPlayingQueue();
-            //Return to Previous page
-            MainViewModel.Instance.ClosePage();
         }
 
         /// <summary>

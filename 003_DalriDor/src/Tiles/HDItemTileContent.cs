@@ -138,6 +138,11 @@ namespace DalriDor.Tiles
 						var playList = new LongListPageContent(Item, PageKind.Playlist){Rows= 2};
 						MainViewModel.Instance.Navigate(playList);
 					}
+					else if (Item.Type == PlexItemType.PhotoDirectory)
+					{
+						// A photo album opens its photos as any item tile opens it.
+						base.OnAction();
+					}
 					else 
 					{
 						var show = new LongListPageContent(Item);

@@ -49,6 +49,11 @@ namespace DalriDor.Tiles
                 PlayQueueHelper.CreatePhotoPlayQueue(this, Item, PhotoType.Library, "");
 
             }
+            else
+            {
+                // Albums and the other types open as any HD tile opens them.
+                base.OnAction();
+            }
 
         }
 
