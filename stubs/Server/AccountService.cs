@@ -1,4 +1,4 @@
-// Stand-in for the online account service: one account, PIN linking, sign-in, Home users, the server list, requirements, relay and purchase state.
+// Stand-in for the online account service: one account, PIN linking, sign-in, Home users, the server list, Watch Later, Recommended, friends and playlists, requirements, relay and purchase state.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,6 +11,8 @@ namespace StubServer
 	/// <summary>
 	/// A plain account service. Consoles are known by their Authorization header; a console is
 	/// linked to the account by a password sign-in or a linked PIN, and unlinked by sign-out.
+	/// The users' Watch Later and Recommended lists and the friends come from account.xml; their
+	/// items, watched state, playlists and what the player sends are the media server's.
 	/// </summary>
 	public class AccountService
 	{
@@ -21,6 +23,7 @@ namespace StubServer
 		public const string AccountId = "1";
 		public const string ProtectedUserId = "2";
 		public const string ProtectedUserPin = "1234";
+		const string Identifier = "com.plexapp.plugins.myplex";
 		static readonly TimeSpan RelayHold = TimeSpan.FromSeconds(15);
 
 		readonly Func<MediaServer> _media;
@@ -31,7 +34,8 @@ namespace StubServer
 		readonly Dictionary<string, bool> _relayRequested = new Dictionary<string, bool>();
 		readonly List<XElement> _extraServers = new List<XElement>();
 		readonly Random _random = new Random();
-		int _nextPinId = 1000;
+		readonly XElement _lists;
+		int _nextPinId = 1000, _nextEntryId;
 		bool _purchased, _stopped;
 
 		class Pin
@@ -51,11 +55,13 @@ namespace StubServer
 			new User { Id = ProtectedUserId, Title = "Robin", Token = "robin-home-token", Pin = ProtectedUserPin }
 		};
 
-		public AccountService(Func<MediaServer> media, Func<int> mediaPort, Func<string> baseUrl)
+		public AccountService(Func<MediaServer> media, Func<int> mediaPort, Func<string> baseUrl, XElement lists)
 		{
 			_media = media;
 			_mediaPort = mediaPort;
 			_baseUrl = baseUrl;
+			_lists = lists;
+			_nextEntryId = _lists.Descendants("Item").Select(e => (int)e.Attribute("id")).DefaultIfEmpty(0).Max() + 1;
 		}
 
 		public bool IsValidToken(string token)
@@ -174,6 +180,12 @@ namespace StubServer
 			{
 				return _media().Handle(new Request { Method = "GET", Path = "/photo/:/transcode", Query = { { "width", "32" }, { "height", "32" }, { "url", path }, { "X-Token", AccountToken } }, Headers = r.Headers });
 			}
+			// What the player sends here for an account item is the media server's to answer; it
+			// checks the token itself (a transcode's playlists are fetched without one).
+			if (path == "" || Regex.IsMatch(path, "^/(playQueues|library/|video/:/transcode/universal/|:/rate$|playlists/\\d+/composite$)"))
+			{
+				return Forward(r, r.Path);
+			}
 			var user = _users.FirstOrDefault(u => u.Token == r.Token);
 			if (user == null)
 			{
@@ -219,22 +231,112 @@ namespace StubServer
 				case "/pms/resources.xml":
 					return Response.Xml(Resources(user));
 				case "/pms/friends/all":
-					return Response.Xml(new XElement("MediaContainer", new XAttribute("friendlyName", "Stand-in Account Service"), new XAttribute("identifier", "com.plexapp.plugins.myplex"), new XAttribute("size", 1),
-						new XElement("User", new XAttribute("id", "3"), new XAttribute("title", "Sam"), new XAttribute("username", "sam"), new XAttribute("thumb", _baseUrl() + "users/3/avatar.png"),
-							new XAttribute("recommendationsPlaylistId", "sam-recommendations"))));
-				case "/pms/playlists/queue/all":
-				case "/pms/playlists/recommendations/all":
-					return Response.Xml(new XElement("MediaContainer", new XAttribute("identifier", "com.plexapp.plugins.myplex"), new XAttribute("size", 0),
-						new XAttribute("title1", path.Contains("queue") ? "Watch Later" : "Recommended")));
-				case "/pms/photo/:/transcode":
-					return _media().Handle(new Request { Method = "GET", Path = "/photo/:/transcode", Query = new Dictionary<string, string>(r.Query, StringComparer.OrdinalIgnoreCase), Headers = r.Headers });
+					var friends = _lists.Elements("Friend").Select(f => new XElement("User", f.Attributes(), new XAttribute("thumb", _baseUrl() + "users/" + f.Attribute("id").Value + "/avatar.png"))).ToList();
+					return Response.Xml(MediaServer.Container(friends, r, new XAttribute("friendlyName", "Stand-in Account Service"), new XAttribute("identifier", Identifier)));
+				case "/pms/playlists":
+					return Forward(r, "/playlists/all");
 			}
-			if (path.StartsWith("/pms/"))
+			if (Regex.IsMatch(path, "^/pms/(:/(scrobble|unscrobble|progress)|photo/:/transcode)$"))
 			{
-				return Response.Empty(200);
+				return Forward(r, path.Substring("/pms".Length));
+			}
+			if ((m = Regex.Match(path, "^/pms/playlists/(queue|recommendations)/(?:all|items/(\\d+))$")).Success)
+			{
+				return ListRequest(r, user, m.Groups[1].Value, m.Groups[2].Success ? m.Groups[2].Value : null);
+			}
+			if ((m = Regex.Match(path, "^/pms/playlists/(\\d+)/items$")).Success && r.Method == "POST")
+			{
+				return Recommend(r, user, m.Groups[1].Value);
 			}
 			return Response.Empty(404);
 		}
+
+		/// <summary>
+		/// Hands a request on to the media server under the given path.
+		/// </summary>
+		Response Forward(Request r, string path)
+		{
+			return _media().Handle(new Request { Method = r.Method, Path = path, Query = r.Query, Form = r.Form, Headers = r.Headers, Body = r.Body });
+		}
+
+		#region Watch Later and Recommended
+
+		/// <summary>
+		/// The user's Watch Later (queue) or Recommended list: all lists its entries; an entry's key
+		/// details the entry's item, and DELETE of it removes the entry.
+		/// </summary>
+		Response ListRequest(Request r, User user, string kind, string id)
+		{
+			lock (_lists)
+			{
+				var entries = _lists.Elements("Playlist").Where(p => (string)p.Attribute("user") == user.Id && (string)p.Attribute("type") == kind).Elements("Item");
+				if (id == null)
+				{
+					var items = entries.Select(e => RenderEntry(e, kind)).Where(i => i != null).ToList();
+					return Response.Xml(MediaServer.Container(items, r, new XAttribute("identifier", Identifier), new XAttribute("title1", kind == "queue" ? "Watch Later" : "Recommended")));
+				}
+				var entry = entries.FirstOrDefault(e => (string)e.Attribute("id") == id);
+				if (entry == null)
+				{
+					return Response.Empty(404);
+				}
+				if (r.Method == "DELETE")
+				{
+					entry.Remove();
+					return Response.Empty(200);
+				}
+				var item = RenderEntry(entry, kind);
+				if (item == null)
+				{
+					return Response.Empty(404);
+				}
+				return Response.Xml(new XElement("MediaContainer", new XAttribute("size", 1), new XAttribute("identifier", Identifier),
+					new XAttribute("librarySectionUUID", (string)item.Attribute("librarySectionUUID") ?? ""), item));
+			}
+		}
+
+		/// <summary>
+		/// An entry as the lists show it: the media server's item as it is now, under the entry's id
+		/// and key, with its address as url, its watched state and offset (0 when none) and, on a
+		/// recommendation, who sent it. Null when the library no longer has the item.
+		/// </summary>
+		XElement RenderEntry(XElement entry, string kind)
+		{
+			string ratingKey = entry.Attribute("ratingKey").Value;
+			var item = _media().RenderItem(ratingKey);
+			if (item == null)
+			{
+				return null;
+			}
+			item.SetAttributeValue("id", entry.Attribute("id").Value);
+			item.SetAttributeValue("key", "/pms/playlists/" + kind + "/items/" + entry.Attribute("id").Value);
+			item.SetAttributeValue("url", "http://127.0.0.1:" + _mediaPort() + "/library/metadata/" + ratingKey);
+			item.SetAttributeValue("viewCount", (string)item.Attribute("viewCount") ?? "0");
+			item.SetAttributeValue("viewOffset", (string)item.Attribute("viewOffset") ?? "0");
+			item.SetAttributeValue("recommender", (string)entry.Attribute("recommender"));
+			return item;
+		}
+
+		/// <summary>
+		/// Adds the item that url names (a rating key, or an address ending in one) to a friend's
+		/// recommendations playlist, with the sender as recommender.
+		/// </summary>
+		Response Recommend(Request r, User user, string playlistId)
+		{
+			string ratingKey = Regex.Match(r["url"] ?? "", "(\\w+)$").Groups[1].Value;
+			lock (_lists)
+			{
+				var playlist = _lists.Elements("Playlist").FirstOrDefault(p => (string)p.Attribute("id") == playlistId && (string)p.Attribute("type") == "recommendations");
+				if (playlist == null || _media().RenderItem(ratingKey) == null)
+				{
+					return Response.Empty(404);
+				}
+				playlist.Add(new XElement("Item", new XAttribute("id", _nextEntryId++), new XAttribute("ratingKey", ratingKey), new XAttribute("recommender", user.Title)));
+				return Response.Empty(201);
+			}
+		}
+
+		#endregion
 
 		Response SignIn(Request r, string console)
 		{

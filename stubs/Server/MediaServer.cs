@@ -73,6 +73,19 @@ namespace StubServer
 
 		public string Version { get { return (string)_library.Root.Attribute("version"); } }
 
+		/// <summary>
+		/// The item with that rating key as the server lists it now (watched state and view offset
+		/// included); null when the library has no such item.
+		/// </summary>
+		public XElement RenderItem(string ratingKey)
+		{
+			lock (_library)
+			{
+				var item = _library.Find(ratingKey);
+				return item == null ? null : MediaLibrary.Render(item);
+			}
+		}
+
 		public Response Handle(Request r)
 		{
 			string path = r.Path.Length > 1 ? r.Path.TrimEnd('/') : r.Path;
@@ -229,7 +242,7 @@ namespace StubServer
 		/// <summary>
 		/// MediaContainer around a page of children: X-…-Container-Start/Size from query or headers.
 		/// </summary>
-		static XElement Container(List<XElement> children, Request r, params XAttribute[] attributes)
+		internal static XElement Container(List<XElement> children, Request r, params XAttribute[] attributes)
 		{
 			int start = Math.Max(0, r.Paging("Start") ?? 0);
 			int? size = r.Paging("Size");

@@ -17,9 +17,9 @@ namespace StubServer
 
 		StubServers(int mediaPort, int accountPort)
 		{
-			string file = Path.Combine(Path.GetDirectoryName(typeof(StubServers).Assembly.Location), "library.xml");
-			Account = new AccountService(() => Media, () => _mediaHost.Port, () => AccountUrl);
-			Media = new MediaServer(new MediaLibrary(XDocument.Load(file).Root), token => Account.IsValidToken(token));
+			string folder = Path.GetDirectoryName(typeof(StubServers).Assembly.Location);
+			Account = new AccountService(() => Media, () => _mediaHost.Port, () => AccountUrl, XDocument.Load(Path.Combine(folder, "account.xml")).Root);
+			Media = new MediaServer(new MediaLibrary(XDocument.Load(Path.Combine(folder, "library.xml")).Root), token => Account.IsValidToken(token));
 			_mediaHost = new HttpHost(mediaPort, Media.Handle);
 			try
 			{

@@ -138,8 +138,8 @@ namespace Valralio.Tests
 
 		/// <summary>
 		/// A profile change (the shell refreshes the signed-in gamers) under a family setting that
-		/// blocks unrated content hides channels; lifting it shows them again. Each change signs
-		/// the account back in and returns home.
+		/// blocks unrated content hides channels and the account's Watch Later and Recommended rows;
+		/// lifting it shows them again. Each change signs the account back in and returns home.
 		/// </summary>
 		[Fact]
 		public void ParentalGateFollowsProfileChanges()
@@ -150,10 +150,13 @@ namespace Valralio.Tests
 				ContentRating.UnratedBlocked = true;
 				AppHost.OnUi(() => App.SignedInGamers.Refresh());
 				AppHost.SignedInAtHome();
+				AppHost.WaitFor(() => !App.IsAppBusy, 20, "home loaded");
 				AppHost.OnUi(() =>
 				{
 					Assert.False(App.AllowUnratedContent);
 					Assert.False(App.CanShowChannels);
+					Assert.Empty(AccountTests.RowTiles(AccountTests.QueueRow));
+					Assert.Empty(AccountTests.RowTiles(AccountTests.RecommendedRow));
 				});
 			}
 			finally
@@ -167,6 +170,7 @@ namespace Valralio.Tests
 				Assert.True(App.AllowUnratedContent);
 				Assert.True(App.CanShowChannels);
 			});
+			AppHost.WaitFor(() => AccountTests.RowTiles(AccountTests.QueueRow).Count > 0 && AccountTests.RowTiles(AccountTests.RecommendedRow).Count > 0, 20, "the account rows back");
 		}
 	}
 }
