@@ -180,9 +180,10 @@ namespace StubServer
 			{
 				return _media().Handle(new Request { Method = "GET", Path = "/photo/:/transcode", Query = { { "width", "32" }, { "height", "32" }, { "url", path }, { "X-Token", AccountToken } }, Headers = r.Headers });
 			}
-			// What the player sends here for an account item is the media server's to answer; it
-			// checks the token itself (a transcode's playlists are fetched without one).
-			if (path == "" || Regex.IsMatch(path, "^/(playQueues|library/|video/:/transcode/universal/|:/rate$|playlists/\\d+/composite$)"))
+			// What the player and the item's page send here for an account item is the media
+			// server's to answer; it checks the token itself (a transcode's playlists are fetched
+			// without one).
+			if (path == "" || Regex.IsMatch(path, "^/(playQueues|library/|hubs/metadata/|video/:/transcode/universal/|:/rate$|playlists/\\d+/composite$)"))
 			{
 				return Forward(r, r.Path);
 			}
