@@ -55,10 +55,7 @@ namespace Valralio.Tests
 
 		static ActionContent ListTile(string title)
 		{
-			AppHost.WaitFor(() => App.Content is LongListPageContent l && l.Source != null && l.Source.Items != null
-				&& Enumerable.Range(0, l.Source.Items.Count).Any(i => (l.Source.Items[i] as WrappedItem)?.Content is ActionContent a && a.Title == title), 20, "tile " + title);
-			var items = AppHost.OnUi(() => ((LongListPageContent)App.Content).Source.Items);
-			return AppHost.OnUi(() => Enumerable.Range(0, items.Count).Select(i => (items[i] as WrappedItem)?.Content as ActionContent).First(a => a != null && a.Title == title));
+			return BrowseTests.TileTitled(BrowseTests.Page<LongListPageContent>("a list"), title);
 		}
 
 		[Fact]
