@@ -347,6 +347,12 @@ namespace Valralio
 						}
 						value = x;
 						break;
+					case "DOUBLE":
+						value = reader.ReadDouble();
+						break;
+					case "ULONG":
+						value = reader.ReadUInt64();
+						break;
 					default:
 						throw new InvalidOperationException("Unsupported property value type!");
 				}
@@ -398,7 +404,7 @@ namespace Valralio
 					writer.Write("STRING");
 					writer.Write((string)kvp.Value);
 				}
-				else if (kvp.Value is int?)
+				else if (kvp.Value is int? || kvp.Value == null)
 				{
 					writer.Write("INT?");
 					var value = (int?)kvp.Value;
@@ -407,6 +413,16 @@ namespace Valralio
 					{
 						writer.Write(value.Value);
 					}
+				}
+				else if (kvp.Value is double)
+				{
+					writer.Write("DOUBLE");
+					writer.Write((double)kvp.Value);
+				}
+				else if (kvp.Value is ulong)
+				{
+					writer.Write("ULONG");
+					writer.Write((ulong)kvp.Value);
 				}
 				else
 				{
@@ -1139,7 +1155,7 @@ namespace Valralio
             {
                 string dateStr = this.Get<string>(Preferences.Names.RateReminderLaunchDate);
                 DateTime parsedDate;
-                if(!String.IsNullOrEmpty(dateStr) && DateTime.TryParse(dateStr, out parsedDate))
+                if(!String.IsNullOrEmpty(dateStr) && DateTime.TryParse(dateStr, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out parsedDate))
                 {
                     return parsedDate;
                 }
