@@ -67,6 +67,12 @@ namespace BraviNor
                         maxOrderedWeight = currentOrderedWeight;
                     }
                 }
+                else if (maxOrderedWeight < 0)
+                {
+                    // With no optional criteria, the first item passing the required ones wins.
+                    chosenItem = item;
+                    maxOrderedWeight = 0;
+                }
             }
 
             return chosenItem;
