@@ -122,10 +122,8 @@ namespace BraviNor
 
         public override int GetHashCode()
         {
-            var result = base.GetHashCode();
-            // Includes the reference-based base hash, so two equal instances usually hash
-            // differently.
-            return HasValue ? result ^ X.Value ^ Y.Value : result;
+            // Built from the dimensions only, so two equal instances hash alike.
+            return HasValue ? X.Value ^ Y.Value : 0;
         }
 
         /// <summary>
@@ -158,10 +156,9 @@ namespace BraviNor
             if (originalRatio > boundRatio)
             {
                 newX = Math.Min(result.X.Value, bound.X.Value); // Never upscale
-                // The other side uses the bound's size even when the limiting side was capped at
-                // the original, e.g. 1920x800 into 1280x720 gives 1280x533, then 1280x534 when
-                // even.
-                newY = (result.Y.Value * bound.X.Value) / result.X.Value;
+                // The other side follows the limiting side's size, e.g. 1920x800 into 1280x720
+                // gives 1280x533, then 1280x534 when even.
+                newY = (result.Y.Value * newX) / result.X.Value;
 
                 if (even)
                 {
@@ -172,7 +169,7 @@ namespace BraviNor
             else
             {
                 newY = Math.Min(result.Y.Value, bound.Y.Value); // Never upscale
-                newX = (result.X.Value * bound.Y.Value) / result.Y.Value;
+                newX = (result.X.Value * newY) / result.Y.Value;
 
                 if (even)
                 {
