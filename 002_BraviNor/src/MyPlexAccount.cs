@@ -41,13 +41,14 @@ namespace BraviNor
         }
 
         /// <summary>
-        /// Any null string field throws here. Mixing in the base object hash means two accounts
-        /// that compare equal still hash differently, so they cannot be used as dictionary keys.
+        /// Null string fields hash as zero. Only the fields compared by Equals are mixed in,
+        /// so two accounts that compare equal hash the same.
         /// </summary>
         public override int GetHashCode()
         {
-            int hash = base.GetHashCode() ^ Username.GetHashCode() ^ EmailAddress.GetHashCode() ^ AccessToken.GetHashCode() ^ 
-                JoinedAt.GetHashCode() ^ Id.GetHashCode() ^ Thumb.GetHashCode() ^ QueueEmail.GetHashCode();
+            int hash = (Username != null ? Username.GetHashCode() : 0) ^ (EmailAddress != null ? EmailAddress.GetHashCode() : 0) ^ 
+                (AccessToken != null ? AccessToken.GetHashCode() : 0) ^ JoinedAt.GetHashCode() ^ Id.GetHashCode() ^ 
+                (Thumb != null ? Thumb.GetHashCode() : 0) ^ (QueueEmail != null ? QueueEmail.GetHashCode() : 0);
             if (Subscription != null)
                 hash ^= Subscription.GetHashCode();
 
