@@ -21,12 +21,11 @@ namespace BraviNor
         }
 
         /// <summary>
-        /// Mixing in the base object hash makes equal features hash differently, and a null Id
-        /// throws here.
+        /// Hashes only the Id, so equal features hash equally; a null Id hashes to zero.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode () ^ Id.GetHashCode ();
+            return Id == null ? 0 : Id.GetHashCode ();
         }
     }
 
@@ -55,9 +54,9 @@ namespace BraviNor
 
         public override int GetHashCode()
         {
-            // Mixing in the base object hash and the list's reference hash makes equal
-            // subscriptions hash differently; a null Status or Plan throws.
-            return base.GetHashCode() ^ Active.GetHashCode() ^ Status.GetHashCode() ^ Plan.GetHashCode() ^ Features.GetHashCode();
+            // Hashes the compared scalar fields only, so equal subscriptions hash equally; null
+            // Status or Plan hash to zero.
+            return Active.GetHashCode() ^ (Status == null ? 0 : Status.GetHashCode()) ^ (Plan == null ? 0 : Plan.GetHashCode());
         }
 
         bool FeaturesEquals(MyPlexAccountSubscription that)
