@@ -333,7 +333,7 @@ namespace BraviNor
         /// example Query_address is "queryAddress", not "address".
         /// </summary>
         public const string Query_address = "queryAddress";
-        public const string Query_commandID = "queryCommandid";
+        public const string Query_commandID = "queryCommandID";
         public const string Query_containerKey = "queryContainerKey";
         public const string Query_key = "queryKey";
         public const string Query_machineIdentifier = "queryMachineIdentifier";
