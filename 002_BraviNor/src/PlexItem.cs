@@ -189,9 +189,9 @@ namespace BraviNor
                         {
                             case "Directory":
                                 relatedDirectory = new PlexItem(client, container, reader);
-                                // After the nested item has read its element, one further Read
-                                // advances past the following node before the next loop test.
-                                reader.Read();
+                                // After the nested item has read its element, the reader is moved
+                                // to the next content node before the next loop test.
+                                reader.MoveToContent();
                                 break;
                         }
                     }
@@ -655,7 +655,7 @@ namespace BraviNor
                     address = PlexClient.CombinePaths(ContainerAddress, address);
                 }
 
-                if (AddressParameters.Count > 0)
+                if (AddressParameters != null && AddressParameters.Count > 0)
                 {
                     QueryStringAppender qsa = new QueryStringAppender(address);
                     foreach (KeyValuePair<string, string> kvp in AddressParameters)
@@ -1459,13 +1459,13 @@ namespace BraviNor
         public string GetImageTranscodeUrl(string key, string codec, int maxWidth, int maxHeight)
         {
             string actualThumbUrl = PlexClient.CombinePaths(ContainerAddress, key);
-            Uri thumbUri = new Uri(actualThumbUrl);
+            Uri thumbUri = new Uri(actualThumbUrl, UriKind.RelativeOrAbsolute);
 
             // A relative thumb has no host and is rewritten to the local server on port 32400 so
             // the transcoder can fetch it.
-            if (string.IsNullOrEmpty(thumbUri.Host))
+            if (!thumbUri.IsAbsoluteUri || string.IsNullOrEmpty(thumbUri.Host))
             {
-                UriBuilder thumbUriBuilder = new UriBuilder(thumbUri);
+                UriBuilder thumbUriBuilder = new UriBuilder(thumbUri.IsAbsoluteUri ? thumbUri : new Uri(new Uri("http://127.0.0.1"), thumbUri));
                 thumbUriBuilder.Scheme = Uri.UriSchemeHttp;
                 thumbUriBuilder.Host = "127.0.0.1";
                 thumbUriBuilder.Port = 32400;
