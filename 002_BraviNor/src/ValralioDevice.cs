@@ -340,9 +340,9 @@ namespace BraviNor
 
         internal void SetActiveConnection(ValralioConnection connection)
         {
-            // While relay is forced, an active relay connection is never replaced by a non-relay
-            // one; this check runs outside the lock.
-            if (ValralioServerManager.ForceRelayConnection && ActiveConnection != null && ActiveConnection.Type == ValralioConnectionType.Relay && connection.Type != ValralioConnectionType.Relay)
+            // While relay is forced, an active relay connection still held by this device is never
+            // replaced by a non-relay one; this check runs outside the lock.
+            if (ValralioServerManager.ForceRelayConnection && ActiveConnection != null && ActiveConnection.Type == ValralioConnectionType.Relay && connections.Contains(ActiveConnection) && connection != null && connection.Type != ValralioConnectionType.Relay)
                 return;
 
             lock (thisLock)
