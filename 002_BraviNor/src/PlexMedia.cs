@@ -38,12 +38,15 @@ namespace BraviNor
             {
                 while (reader.IsStartElement())
                 {
-                    // Only Part children are recognised here. Any other child element name falls
-                    // through the switch.
+                    // Only Part children are recognised here. Any other child element is
+                    // skipped.
                     switch (reader.Name)
                     {
                         case "Part":
                             this.Parts.Add(new ValralioPart(this, reader));
+                            break;
+                        default:
+                            reader.Skip();
                             break;
                     }
                 }
