@@ -105,8 +105,10 @@ namespace Valralio.Tests
 			var settings = OpenSettings();
 			AppHost.OnUi(() => settings.EnableLoggingAction.ActionCommand.Execute(null));
 			AppHost.WaitFor(() => StandIn.Servers.Media.Requests.Any(r => r == "POST /log/networked?minutes=10") && ((DalriDor.Core.ValralioTrace)LoggerHelper.Current).IsLogging, 30, "networked logging");
+			LoggerHelper.Error("settings test User line");
 			LoggerHelper.Error("settings test error line");
 			AppHost.WaitFor(() => StandIn.Servers.Media.Requests.Any(r => r.StartsWith("GET /log?level=0&message=settings test error line")), 30, "the error line at level 0");
+			Assert.DoesNotContain(StandIn.Servers.Media.Requests, r => r.Contains("User line"));
 
 			AppHost.OnUi(() => settings.EnableLoggingAction.ActionCommand.Execute(null));
 			Assert.False(AppHost.OnUi(() => ((DalriDor.Core.ValralioTrace)LoggerHelper.Current).IsLogging));

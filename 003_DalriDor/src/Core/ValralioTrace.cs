@@ -151,11 +151,12 @@ namespace DalriDor.Core
             if (MainViewModel.Instance.Account == null || message.Contains("/log"))
                 return;
 
-            // Matching is case-sensitive substring search, so "User" or "PIN" in other casing
-            // still passes this filter.
-            if (message.Contains("/log") || message.Contains("login")
-                || message.Contains("user") || message.Contains("password") || message.Contains("email")
-                || message.Contains("pin"))
+            // Matching is case-insensitive substring search, so "User" or "PIN" in any casing
+            // is caught by this filter.
+            string lowered = message.ToLowerInvariant();
+            if (lowered.Contains("/log") || lowered.Contains("login")
+                || lowered.Contains("user") || lowered.Contains("password") || lowered.Contains("email")
+                || lowered.Contains("pin"))
                 return;
 
             if (MainViewModel.Instance.Account.Status != ValralioAccountStatusKind.SignedIn)
