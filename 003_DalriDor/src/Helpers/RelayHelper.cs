@@ -200,7 +200,7 @@ namespace DalriDor.Helpers
                             {
                                 // The long poll starts before the relay request, so the relay
                                 // address published in response can be received.
-                                if (_server.Server.CanRelay)
+                                if (_server != null && _server.Server.CanRelay)
                                 {
                                     OnServerRelayed = onServerRelayed;
                                     DoLongPolling();
@@ -409,7 +409,7 @@ namespace DalriDor.Helpers
             _server.Server.SetRelayConnection(relayResult.Host, relayResult.Port,
                 (relayConnection) =>
                 {
-                    if (relayConnection.IsAvailable)
+                    if (_server != null && relayConnection.IsAvailable)
                     {
                         _server.Refresh();
                         Initialize();
@@ -442,7 +442,7 @@ namespace DalriDor.Helpers
                             {
                                 OnServerRelayed(cachedServer);
                             }
-                            else if (MainViewModel.Instance.Account.CurrentServer.Id == _server.Id)
+                            else if (MainViewModel.Instance.Account.CurrentServer != null && MainViewModel.Instance.Account.CurrentServer.Id == _server.Id)
                             {
                                 MainViewModel.Instance.Account.CurrentServer.Refresh(cachedServer);
                             }
@@ -479,11 +479,12 @@ namespace DalriDor.Helpers
             else if (_server.IsAvailable &&
                         !_server.IsRelayConnected)
             {
+                PlexServerViewModel server = _server;
                 StopRelay(StopRelayReason.DirectConnectionNowAvailable);
 
-                if (MainViewModel.Instance.Account.CurrentServer != null && MainViewModel.Instance.Account.CurrentServer.Id == _server.Id)
+                if (MainViewModel.Instance.Account.CurrentServer != null && MainViewModel.Instance.Account.CurrentServer.Id == server.Id)
                 {
-                    ValralioServer cachedServer = ValralioServerManager.Current.FindServer(_server.Id, false);
+                    ValralioServer cachedServer = ValralioServerManager.Current.FindServer(server.Id, false);
                     if (cachedServer != null)
                     {
                         MainViewModel.Instance.Account.CurrentServer.Refresh(cachedServer);
