@@ -40,8 +40,7 @@ namespace DalriDor.Pages
         private PlexItem _plexItem;
         /// <summary>
         /// This stays null until the detailed item arrives. UpdateDetails writes SetWatched.Text
-        /// without checking for null, so it depends on GetVideoDetail having already run and
-        /// succeeded.
+        /// only when GetVideoDetail has already run and succeeded.
         /// </summary>
         public ChoiceItem SetWatched;
 
@@ -535,10 +534,9 @@ namespace DalriDor.Pages
                     {
 						if (_grandParentItem != null)
 						{
-							// The portrait image comes from the season item, which is null-checked
-							// only indirectly. If the season load failed but the series load
-							// succeeded, this throws.
-							Uri im = _parentItem.GetImage(PlexItemTileImageKind.Portrait, "thumb");
+							// The portrait image comes from the season item, and stays null while
+							// that item has not loaded.
+							Uri im = _parentItem != null ? _parentItem.GetImage(PlexItemTileImageKind.Portrait, "thumb") : null;
 							MainViewModel.Instance.Navigate(new LongListPageContent(_grandParentItem, PageKind.TVShow, null) { ParentImageUri = im });
 						}
                     }
@@ -800,8 +798,11 @@ namespace DalriDor.Pages
  				// playing.
  				EnsurePlayResumeInitialized();
 
-                SetWatched.Text = Item.CanMarkAsWatched ? AppStrings.SetWatchedText : AppStrings.SetUnWatchedText;
-                RaisePropertyChanged("SetWatched");
+                if (SetWatched != null)
+                {
+                    SetWatched.Text = Item.CanMarkAsWatched ? AppStrings.SetWatchedText : AppStrings.SetUnWatchedText;
+                    RaisePropertyChanged("SetWatched");
+                }
 
 
 				RaisePropertyChanged("HasQueue");
