@@ -425,7 +425,8 @@ namespace DalriDor.Pages
         /// <summary>
         /// At most one ping is in flight. A request made while one is pending only records its
         /// state, overwriting any earlier pending state, and runs its callback at once. When the
-        /// active ping completes, the latest pending state is sent with that completion's callback.
+        /// active ping completes, the latest pending state is sent without a callback, since the
+        /// request that queued it has already run its own.
         /// A photo without a ratingKey sends nothing and calls back immediately.
         /// </summary>
         void SendPlayStatePing(string stateText, Action callback)
@@ -467,7 +468,7 @@ namespace DalriDor.Pages
                         {
                             var state = _needPingState;
                             _needPingState = null;
-                            SendPlayStatePing(state, callback);
+                            SendPlayStatePing(state, null);
                         }
                         else if (callback != null)
                         {
