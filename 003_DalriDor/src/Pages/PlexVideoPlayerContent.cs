@@ -1157,8 +1157,11 @@ namespace DalriDor.Pages
                     }
                     
                     int index = 0;
+                    var orderedActions = new VideoPlayActionContent[playbacks.Count];
+                    int partIndex = 0;
                     foreach (var playback in playbacks)
                     {
+                        var slot = partIndex++;
                         // The quality and bitrate are set on every part just before its source URL
                         // is requested, because the URL depends on them.
                         playback.Settings.VideoQuality = SelectedVideoQuality.Quality;
@@ -1180,11 +1183,12 @@ namespace DalriDor.Pages
                                 action.DurationInSeconds = playback.Decision.Part.Duration.TotalSeconds;
                                 action.Tag = playback;
 
-                                VideoPlayActions.Add(action);
+                                orderedActions[slot] = action;
                             }
 
                             if (index == playbacks.Count)
                             {
+                                VideoPlayActions.AddRange(orderedActions.Where(a => a != null));
                                 if (VideoPlayActions != null && VideoPlayActions.Count > 0)
                                 {
                                     SelectStreams(() =>
@@ -1754,8 +1758,8 @@ namespace DalriDor.Pages
 
         public void SetSubtitleFromRemote(int SubtitleId)
         {
-            // This throws if no caption choice is selected yet.
-            if (((int)captionViewChoices.SelectedChoice.Tag != SubtitleId))
+            // Nothing happens until the caption choices exist.
+            if (captionViewChoices != null && (captionViewChoices.SelectedChoice == null || (int)captionViewChoices.SelectedChoice.Tag != SubtitleId))
             {
                 captionViewChoices.SelectedChoice = captionViewChoices.Items.FirstOrDefault(choiceItem => ((int)choiceItem.Tag) == SubtitleId);
                 SelectedCaption = AvailableCaptions.Where(i => i.Id == SubtitleId).FirstOrDefault();
