@@ -46,6 +46,9 @@ namespace Valralio.Tests
 			var episode = AppHost.OnUi(() => (PlexItemTileContent)search.Source.Items[0]);
 			Assert.Equal("Opening Night", episode.Item.GetTitle());
 
+			Type(search, "Canción", SearchPageState.searchResults);
+			Assert.Equal(new[] { "Tracks 1" }, Headers(search));
+
 			Type(search, "Nothing like this", SearchPageState.noResultsFound);
 			Assert.Empty(Headers(search));
 			Type(search, "ab", SearchPageState.noQuery);

@@ -277,7 +277,7 @@ namespace DalriDor.Pages
             // space, and writes the result back to SearchText so later checks and FinalizeSearch
             // see the cleaned query. The raw text is kept in searched_tracked to tell "typed too
             // little" from "typed only symbols".
-            SearchText = Regex.Replace(SearchText, @"[^a-zA-Z0-9_\-' ]+", "");
+            SearchText = Regex.Replace(SearchText, @"[^\p{L}\p{M}\p{N}_\-' ]+", "");
             var searcheHeader = SearchText.Trim();
 
             // Queries shorter than 3 characters after cleaning are never sent. If the raw input
@@ -465,9 +465,9 @@ namespace DalriDor.Pages
 
         private void FinalizeSearch()
         {
-            // SearchText may be null, so Trim is only called when it has text. If it is null,
-            // sText stays null and the Length check below throws whenever no items are shown.
-            var sText = string.IsNullOrEmpty(SearchText) ? SearchText : SearchText.Trim();
+            // SearchText may be null, so Trim is only called when it has text. If it is null or
+            // empty, sText is an empty string.
+            var sText = string.IsNullOrEmpty(SearchText) ? string.Empty : SearchText.Trim();
             if (!string.IsNullOrEmpty(sText))
                 PoulateSearchResult();
             else
