@@ -181,8 +181,7 @@ namespace BraviNor
 
                 if (!isEmpty)
                 {
-                    // Only Directory children are consumed here; any other child element would
-                    // leave the reader in place and keep this loop running.
+                    // Only Directory children are read here; any other child element is skipped.
                     while (reader.IsStartElement())
                     {
                         switch (reader.Name)
@@ -192,6 +191,9 @@ namespace BraviNor
                                 // After the nested item has read its element, the reader is moved
                                 // to the next content node before the next loop test.
                                 reader.MoveToContent();
+                                break;
+                            default:
+                                reader.Skip();
                                 break;
                         }
                     }

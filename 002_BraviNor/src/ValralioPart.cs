@@ -30,14 +30,16 @@ namespace BraviNor
 			reader.ReadStartElement("Part");
 			if (!empty)
 			{
-				// Only Stream children are kept; any other child must be consumed elsewhere or
-				// this loop will not advance.
+				// Only Stream children are kept; any other child element is skipped.
 				while (reader.IsStartElement())
 				{
 					switch (reader.Name)
 					{
 						case "Stream":
 							this.Streams.Add(new ValralioStream(reader));
+							break;
+						default:
+							reader.Skip();
 							break;
 					}
 				}
