@@ -703,7 +703,10 @@ namespace DalriDor.Pages
 
                 EnsurePlayResumeInitialized();
 
-                SetWatched.Text = Item.CanMarkAsWatched ? PlexResources.AppStrings.SetWatchedText : PlexResources.AppStrings.SetUnWatchedText;
+                if (SetWatched != null)
+                {
+                    SetWatched.Text = Item.CanMarkAsWatched ? PlexResources.AppStrings.SetWatchedText : PlexResources.AppStrings.SetUnWatchedText;
+                }
 
                 MainViewModel.Instance.SetAppBusy("MovieDetailPageContent",false);
             });
