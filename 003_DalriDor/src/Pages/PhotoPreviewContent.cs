@@ -436,24 +436,23 @@ namespace DalriDor.Pages
             // describes the photo being left.
             var ratingKey = Photos[SelectedIndex].Item.Get("ratingKey");
             var key = Photos[SelectedIndex].Item.Get("key");
-            var guid1 = Photos[SelectedIndex].Item.Get("guid");
             var pc = MainViewModel.Instance.Account.CurrentServer.Client;
 
             if (!string.IsNullOrEmpty(ratingKey))
             {
-                var first40 = String.Empty;
+                var pingPath = String.Empty;
                 // Servers reached through the myPlex relay take the progress path. Direct servers
                 // take the timeline path.
                 if (!pc.IsMyPlex)
                 {
-                    first40 = $"/:/timeline";
+                    pingPath = "/:/timeline";
                 }
                 else
                 {
-                    first40 = $"/pms/:/progress";
+                    pingPath = "/pms/:/progress";
                 }
 
-                var pingItemKey = $"{first40}?ratingKey={ratingKey}&key={key}&state={stateText}";
+                var pingItemKey = $"{pingPath}?ratingKey={ratingKey}&key={key}&state={stateText}";
 
                 // An empty address means no ping is in flight. It is cleared in the completion
                 // handler before any pending state is sent, so that resend is not queued again.
@@ -591,9 +590,6 @@ namespace DalriDor.Pages
         {
             MainViewModel.Instance.NowPlayingPhoto.NowPlayingMediaItem = item.Item;
 
-            var ratingKey = item.Item.Get("ratingKey");
-            var key = item.Item.Get("key");
-            var guid1 = item.Item.Get("guid");
             for (int i=0; i<2; i++)
             {
                 RemoteHelper.Instance.SendPhotoTimeline(item.Item, "playing");
