@@ -1470,7 +1470,7 @@ namespace BraviNor
                 UriBuilder thumbUriBuilder = new UriBuilder(thumbUri.IsAbsoluteUri ? thumbUri : new Uri(new Uri("http://127.0.0.1"), thumbUri));
                 thumbUriBuilder.Scheme = Uri.UriSchemeHttp;
                 thumbUriBuilder.Host = "127.0.0.1";
-                thumbUriBuilder.Port = 32400;
+                thumbUriBuilder.Port = PlexClient.DefaultPort;
                 thumbUri = thumbUriBuilder.Uri;
             }
             else
@@ -1494,7 +1494,7 @@ namespace BraviNor
                 {
                     UriBuilder thumbUriBuilder = new UriBuilder(thumbUri);
                     thumbUriBuilder.Host = "127.0.0.1";
-                    thumbUriBuilder.Port = 32400;
+                    thumbUriBuilder.Port = PlexClient.DefaultPort;
                     thumbUri = thumbUriBuilder.Uri;
                 }
             }

@@ -199,7 +199,7 @@ namespace BraviNor
 			{
 				var builder = new UriBuilder(originalUri);
 				builder.Host = "127.0.0.1";
-				builder.Port = 32400;
+				builder.Port = PlexClient.DefaultPort;
 				url = builder.Uri.AbsoluteUri;
 			}
 
