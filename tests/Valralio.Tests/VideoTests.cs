@@ -25,7 +25,7 @@ namespace Valralio.Tests
 		static MainViewModel App { get { return AppHost.App; } }
 
 		/// <summary>
-		/// What the player page's view did (GAPS §3.5): play the part URL on a media element by its
+		/// What the player page's view did: play the part URL on a media element by its
 		/// stream kind, seek to LastPosition once open, pass states and position on, and at the end
 		/// move to the next part or queue item, or go back.
 		/// </summary>
