@@ -1467,7 +1467,7 @@ namespace BraviNor
             // the transcoder can fetch it.
             if (!thumbUri.IsAbsoluteUri || string.IsNullOrEmpty(thumbUri.Host))
             {
-                UriBuilder thumbUriBuilder = new UriBuilder(thumbUri.IsAbsoluteUri ? thumbUri : new Uri(new Uri("http://127.0.0.1"), thumbUri));
+                UriBuilder thumbUriBuilder = new UriBuilder(new Uri(new Uri("http://127.0.0.1"), thumbUri));
                 thumbUriBuilder.Scheme = Uri.UriSchemeHttp;
                 thumbUriBuilder.Host = "127.0.0.1";
                 thumbUriBuilder.Port = PlexClient.DefaultPort;

@@ -1158,10 +1158,9 @@ namespace DalriDor.Pages
                     
                     int index = 0;
                     var orderedActions = new VideoPlayActionContent[playbacks.Count];
-                    int partIndex = 0;
                     foreach (var playback in playbacks)
                     {
-                        var slot = partIndex++;
+                        var slot = playbacks.IndexOf(playback);
                         // The quality and bitrate are set on every part just before its source URL
                         // is requested, because the URL depends on them.
                         playback.Settings.VideoQuality = SelectedVideoQuality.Quality;
