@@ -684,9 +684,13 @@ namespace Valralio {
 		}
 
 		/// <summary>
-		/// Compare media choices by their worst parts, worst-to-best
+		/// Compare media choices by their worst parts, worst-to-best; a media with no parts ranks
+		/// lowest.
 		/// </summary>
 		private int CompareMediaChoices(MediaChoice x, MediaChoice y) {
+			if (x.WorstPart == null || y.WorstPart == null) {
+				return (x.WorstPart != null).CompareTo(y.WorstPart != null);
+			}
 			return this.ComparePartDecisions(x.WorstPart, y.WorstPart);
 		}
 

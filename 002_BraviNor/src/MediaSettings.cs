@@ -22,11 +22,10 @@ namespace BraviNor
         /// returns at once and leaves the reader where it was.
         /// </summary>
         internal MediaSettings(XmlReader reader)
+            : this()
         {
             try 
             {
-                // This path skips the defaults set by the parameterless constructor, so DirectPlay
-                // and DirectStream start false and the resolutions start null.
                 if (!reader.IsStartElement("MediaSettings")) 
                     return;
 
@@ -36,48 +35,37 @@ namespace BraviNor
                 bool isEmptyElement = reader.IsEmptyElement;
                 
                 value = reader.GetAttribute("videoQuality");
-                // A missing or unparsable value leaves the property null. A negative value stops
-                // parsing altogether, so the attributes after it are never read.
+                // A missing, unparsable or negative value leaves the property null.
                 if (int.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out temp))
                 {
-                    // Returning here also skips ReadEndElement, so the reader stays inside the
-                    // element.
-                    if (temp < 0) 
-                        return;
-
-                    VideoQuality = temp;
+                    if (temp >= 0) 
+                        VideoQuality = temp;
                 }
 
                 value = reader.GetAttribute("maxVideoBitrate");
                 if (int.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out temp))
                 {
-                    if (temp < 0) 
-                        return;
-
-                    MaxVideoBitrate = temp;
+                    if (temp >= 0) 
+                        MaxVideoBitrate = temp;
                 }
 
                 value = reader.GetAttribute("musicBitrate");
                 if (int.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out temp))
                 {
-                    if (temp < 0)
-                        return;
-
-                    MusicBitrate = temp;
+                    if (temp >= 0)
+                        MusicBitrate = temp;
                 }
 
                 value = reader.GetAttribute("photoQuality");
                 if (int.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out temp))
                 {
-                    if (temp < 0) 
-                        return;
-
-                    PhotoQuality = temp;
+                    if (temp >= 0) 
+                        PhotoQuality = temp;
                 }
 
                 value = reader.GetAttribute("videoResolution");
                 MediaResolution res;
-                // An unparsable resolution keeps the previous value, which is null on this path.
+                // An unparsable resolution keeps the default.
                 if (MediaResolution.TryParse(value, out res))
                 {
                     VideoResolution = res;
@@ -92,19 +80,15 @@ namespace BraviNor
                 value = reader.GetAttribute("subtitleSize");
                 if (int.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out temp))
                 {
-                    if (temp < 0) 
-                        return;
-
-                    SubtitleSize = temp;
+                    if (temp >= 0) 
+                        SubtitleSize = temp;
                 }
 
                 value = reader.GetAttribute("audioBoost");
                 if (int.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out temp))
                 {
-                    if (temp < 0) 
-                        return;
-
-                    AudioBoost = temp;
+                    if (temp >= 0) 
+                        AudioBoost = temp;
                 }
 
                 value = reader.GetAttribute("directPlay");
@@ -129,8 +113,7 @@ namespace BraviNor
                 }
 
 
-                // The start tag is never consumed, so ReadEndElement succeeds only if the reader
-                // has been moved past it elsewhere.
+                reader.ReadStartElement("MediaSettings");
                 if (!isEmptyElement)
                 {
                     reader.ReadEndElement();

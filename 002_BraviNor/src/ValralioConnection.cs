@@ -198,10 +198,10 @@ namespace BraviNor
                 _currentTest = null;
 
                 // Call the callbacks
-                _testingCallbacks.ForEach(a => a(this));
-                // Cleared after invoking, so a callback that starts a new test adds to this list
-                // and is then dropped.
+                var callbacks = new List<Action<ValralioConnection>>(_testingCallbacks);
+                // Cleared before invoking, so a callback that starts a new test runs that test.
                 _testingCallbacks.Clear();
+                callbacks.ForEach(a => a(this));
             });
 
             return _currentTest;

@@ -276,8 +276,8 @@ namespace DalriDor
         }
 
         /// <summary>
-        /// This is a seeded Fisher–Yates shuffle that swaps only Content, so each WrappedItem keeps
-        /// its Index. It then moves firstItem's content to slot 0.
+        /// This is a seeded Fisher–Yates shuffle that swaps only Content and its placeholder flag, so
+        /// each WrappedItem keeps its Index. It then moves firstItem's content to slot 0.
         /// </summary>
         public void Shuffle(WrappedItem firstItem, int seed, Action callback)
         {
@@ -310,6 +310,9 @@ namespace DalriDor
             var tmp = ((WrappedItem)_sourceItems[first]).Content;
             ((WrappedItem)_sourceItems[first]).Content = ((WrappedItem)_sourceItems[second]).Content;
             ((WrappedItem)_sourceItems[second]).Content = tmp;
+            var tmpPlaceholder = ((WrappedItem)_sourceItems[first]).HasPlaceholder;
+            ((WrappedItem)_sourceItems[first]).HasPlaceholder = ((WrappedItem)_sourceItems[second]).HasPlaceholder;
+            ((WrappedItem)_sourceItems[second]).HasPlaceholder = tmpPlaceholder;
         }
 
         /// <summary>

@@ -118,6 +118,10 @@ namespace Valralio.Tests
 			AppHost.WaitFor(() => App.Content is DynamicHubPageContent d && d.HubSections != null && d.HubSections.Any(h => h.Content is HeroTileContent), 20, "episodes");
 			var episode = AppHost.OnUi(() => ((DynamicHubPageContent)App.Content).HubSections.Select(h => h.Content).OfType<HeroTileContent>()
 				.SelectMany(h => h.Items).OfType<PlexItemTileContent>().First(t => t.Item.Get("ratingKey") == "13"));
+			// Go to Show on the season's actions row opens the show, and the app is idle again.
+			AppHost.OnUi(() => ((DynamicHubPageContent)App.Content).HubSections.Select(h => h.Content).OfType<SeasonDetailActionsHubSection>().Single().GoToShow.Action());
+			AppHost.WaitFor(() => App.Content is LongListPageContent l && l != seasons && !App.IsAppBusy, 20, "the show, not busy");
+			AppHost.OnUi(() => App.GoBack());
 
 			AppHost.OnUi(() => episode.ActionCommand.Execute(null));
 			var p = WaitForPage<EpisodeDetailPageContent>();

@@ -150,6 +150,14 @@ namespace Valralio.Tests
 			XboxApplication.Current.RootFrame.RaiseMediaCommand(MediaCommand.Rewind);
 			WaitPlaying("22");
 
+			// The saved queue, restored as a new home page restores it, selects the track but does not play it.
+			var source = AppHost.OnUi(() => App.NowPlaying.NowPlayingSource);
+			AppHost.OnUi(() => App.InitializeNowPlayingWithStoreData());
+			AppHost.WaitFor(() => App.NowPlaying.NowPlayingSource != source && !App.IsAppBusy
+				&& App.NowPlaying.MediaElement.CurrentState == MediaElementState.Stopped, 10, "the queue restored, stopped");
+			XboxApplication.Current.RootFrame.RaiseMediaCommand(MediaCommand.Play);
+			WaitPlaying("22");
+
 			// Leaving the player shows the mini player, which opens the player again.
 			AppHost.OnUi(() => App.GoBack());
 			Assert.False(AppHost.OnUi(() => App.HideMiniPlayer));

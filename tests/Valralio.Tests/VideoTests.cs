@@ -17,7 +17,7 @@ namespace Valralio.Tests
 	/// <summary>
 	/// Video playback against the stand-in's movies "The Quiet Harbour" (1: mp4, h264/aac, an SRT
 	/// subtitle) and "Copper Mountain Run" (2: mkv, hevc 10-bit, dca and ac3 audio, an ASS
-	/// subtitle), started with Play on the movie's detail page.
+	/// subtitle; a second media with no parts), started with Play on the movie's detail page.
 	/// </summary>
 	[Collection("StandIn")]
 	public class VideoTests

@@ -648,12 +648,9 @@ namespace DalriDor.Core
                                 _hLSMediaStreamSource = new HLSMediaStreamSource(new HLSMediaStreamSourceOpenParam { uri = new Uri(uri) }) { BufferLength = TimeSpan.FromSeconds(30) };
                                 MediaElement.SetSource(_hLSMediaStreamSource);
 
-                                // AutoPlay is set only after SetSource, and only when requested.
-                                // The MediaElement setter always starts it as false.
-                                if (_playonInitialize)
-                                {
-                                    MediaElement.AutoPlay = true;
-                                }
+                                // AutoPlay is set after SetSource, on only when play was
+                                // requested, so a reused player does not keep an earlier track's.
+                                MediaElement.AutoPlay = _playonInitialize;
                             }
 
                             // Both flags reset after every resolution, including a failed one with
@@ -1400,8 +1397,10 @@ namespace DalriDor.Core
         {
             MainViewModel.Instance.SetAppBusy("LoadingPlaylist", false);
 
-            // Dropping the reference does not stop a running poller. Its tick handler still runs
-            // and still uses its own stored client.
+            // A running poller is stopped and its busy flag cleared, so only the poller for this
+            // load runs.
+            _omuTimer?.Stop();
+            MainViewModel.Instance.SetAppBusy("OptionalMediaUpdate", false);
             _omuTimer = null;
 
             if (string.IsNullOrEmpty(playQueueID))
@@ -2474,9 +2473,10 @@ namespace DalriDor.Core
             client.PingTranscode(uri, new Action<IRequestBase, EmptyWebResult>(
                     delegate(IRequestBase request, EmptyWebResult result)
                     {
+                        // The timer is gone if the track changed while the ping was in flight.
                         if (_lastPlayerState == MediaElementState.Paused)
                         {
-                            _transcodeSessionPingTimer.Start();
+                            _transcodeSessionPingTimer?.Start();
                         }
                     }));
         }

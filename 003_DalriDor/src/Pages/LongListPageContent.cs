@@ -293,7 +293,7 @@ namespace DalriDor.Pages
                     {
                         this.Title = AppLocalization.GetString("RecentlyAddedHomeVideosText");
 
-                        this._requestUrl = @"library/sections/4/all?sort=addedAt:desc";
+                        this._requestUrl = @"library/all?sort=addedAt:desc&type=1&agent=com.plexapp.agents.none&includeAll=0";
                         break;
                     }
                 case PageKind.Playlists:

@@ -1283,9 +1283,10 @@ namespace DalriDor.Pages
             this._transcodeSessionPingTimer.Stop();
             client.PingTranscode(urlPath, (request, result) =>
             {
+                // The timer is gone if playback was cleared while the ping was in flight.
                 if (_lastPlayerState == MediaPluginState.Playing)
                 {
-                    this._transcodeSessionPingTimer.Start();
+                    this._transcodeSessionPingTimer?.Start();
                 }
             });
         }

@@ -148,7 +148,7 @@ namespace DalriDor.Pages
 
 				// Home Videos and other clips.
 				var recentlyAddedHomeVideos = new ValralioHeroTileContent(server.Client,
-					"library/sections/4/all?sort=addedAt:desc",
+					"library/all?sort=addedAt:desc&type=1&agent=com.plexapp.agents.none&includeAll=0",
 					(listItem, index) =>
 					{
 						var video = new PlexItemTileContent(listItem);

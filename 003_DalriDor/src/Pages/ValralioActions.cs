@@ -517,10 +517,10 @@ namespace DalriDor.Pages
             {
                 // The callback runs when the request completes; a failure or an empty container
                 // leaves the user on the current page.
+                MainViewModel.Instance.SetAppBusy("EpisodeDetail-GetParent");
                 _valralioItem.Client.GetContainerAsync(_valralioItem.Get(ValralioAttr.ParentKey), (request, result) =>
                 {
-                    // This busy tag is set inside the callback, after the request has finished.
-                    MainViewModel.Instance.SetAppBusy("EpisodeDetail-GetParent");
+                    MainViewModel.Instance.SetAppBusy("EpisodeDetail-GetParent", false);
                     if (result.IsSuccessful && result.Container.Children.Count > 0)
                     {
                         // Only the first child of the parent container is used as the show.
